@@ -1,0 +1,13 @@
+/// <summary>
+/// None is 0, so a default field means no interaction mode.
+/// </summary>
+public enum EInteractionMode {
+	None,
+	Touch,
+	Activate,
+	Unlock,
+	Detect,
+	Block,
+	Attack,
+	Destroy
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Default is 0, so an unset point of interest is Default.
+/// </summary>
+public enum EPointOfInterestType {
+	Default,
+	Fireflies,
+	CameraFocus,
+}

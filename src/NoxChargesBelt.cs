@@ -1,0 +1,131 @@
+using DG.Tweening;
+using UnityEngine;
+
+/// <summary>
+/// Belt of charge indicators that follows the anchor horizontally exactly and vertically with a lag
+/// clamped to maxDistance.
+/// </summary>
+public class NoxChargesBelt : MonoBehaviour
+{
+	public Transform anchor;
+
+	public Animator[] charges;
+
+	public float maxDistance = 0.5f;
+
+	public float moveRatio = 0.7f;
+
+	private int maxChargesCount;
+
+	private int previousChargesCount;
+
+	private const float MIN_MOVE = 0.01f;
+
+	private int IS_SHOWN_HASH = Animator.StringToHash("isShown");
+
+	private void Awake()
+	{
+		// Detached from its parent so the belt can lag behind the anchor instead of moving rigidly
+		// with it.
+		base.transform.parent = null;
+	}
+
+	private void Start()
+	{
+		maxChargesCount = Singletons.noxBlox.blox.chargeCount;
+		previousChargesCount = maxChargesCount;
+		Singletons.noxAnim.onShown += OnNoxShown;
+		Singletons.noxAnim.onHidden += OnNoxHidden;
+		Singletons.noxBlox.blox.onChargesCountChanged += OnChargeChange;
+		NoxBlox.onSomethingUnlocked += OnBloxUnlockedSomething;
+	}
+
+	private void OnDestroy()
+	{
+		Singletons.noxAnim.onShown -= OnNoxShown;
+		Singletons.noxAnim.onHidden -= OnNoxHidden;
+		Singletons.noxBlox.blox.onChargesCountChanged -= OnChargeChange;
+		NoxBlox.onSomethingUnlocked -= OnBloxUnlockedSomething;
+	}
+
+	private void FixedUpdate()
+	{
+		Vector2 vector = default(Vector2);
+		Vector2 vector2 = (Vector2)anchor.position;
+		vector.x = vector2.x;
+		float num = vector2.y - base.transform.position.y;
+		if (Mathf.Abs(num) < 0.01f)
+		{
+			vector.y = vector2.y;
+		}
+		else if (Mathf.Abs(num) > maxDistance)
+		{
+			// Beyond maxDistance the belt is held just past that distance from the anchor, on the
+			// side it already lies.
+			vector.y = vector2.y + (maxDistance + Mathf.Epsilon) * (0f - Mathf.Sign(num));
+		}
+		else
+		{
+			// Example: anchor 0.2 above the belt with moveRatio 0.7 puts the belt 0.14 below the
+			// anchor, closing 30% of the gap each step.
+			vector.y = vector2.y + moveRatio * (0f - num);
+		}
+		base.transform.position = (Vector3)vector;
+	}
+
+	private void OnNoxHidden()
+	{
+		Hide(maxChargesCount);
+	}
+
+	private void OnNoxShown()
+	{
+		if (Singletons.noxBlox.IsAnyBloxFeatureUnlocked())
+		{
+			Show(maxChargesCount);
+		}
+	}
+
+	private void OnBloxUnlockedSomething()
+	{
+		Show(maxChargesCount);
+	}
+
+	private void OnChargeChange(int chargesCount)
+	{
+		// Repeated counts are ignored so animator bools are not reset for no change.
+		if (chargesCount != previousChargesCount)
+		{
+			if (chargesCount > previousChargesCount)
+			{
+				Show(chargesCount);
+			}
+			else
+			{
+				Hide(chargesCount);
+			}
+			previousChargesCount = chargesCount;
+		}
+	}
+
+	private void Show(int chargesCount)
+	{
+		for (int i = 0; i < chargesCount; i++)
+		{
+			charges[i].SetBool(IS_SHOWN_HASH, true);
+		}
+	}
+
+	/// <summary>
+	/// Hides from index 0 upward, clearing charges.Length - chargesCount indicators; with 5
+	/// indicators and 3 charges, indices 1 and 0 go off.
+	/// </summary>
+	private void Hide(int chargesCount)
+	{
+		int num = charges.Length - chargesCount;
+		for (int num2 = num - 1; num2 >= 0; num2--)
+		{
+			charges[num2].SetBool(IS_SHOWN_HASH, false);
+		}
+	}
+}

@@ -1,0 +1,28 @@
+using UnityEngine;
+
+public class PlayAnimationOnNoxDeath : MonoBehaviour
+{
+	public bool onDeath = true;
+	public bool onDeathTeleport;
+	public string animToPlay;
+	public Animator anim;
+
+	void Start()
+    {
+		// Both flags may be set, which plays the animation twice per death; nothing unsubscribes
+		// on destroy.
+		if(onDeath)
+			Singletons.noxState.onDeath += PlayAnim;
+
+		if(onDeathTeleport)
+			Singletons.noxState.onDeathTeleport += PlayAnim;
+
+		if(anim == null)
+			anim = GetComponent<Animator>();
+	}
+	
+	void PlayAnim()
+	{
+		anim.Play(animToPlay);
+	}
+}

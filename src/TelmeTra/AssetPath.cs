@@ -1,0 +1,8 @@
+using System;
+
+namespace TelmeTra {
+	[Serializable]
+	public class AssetPath {
+		public string path;
+	}
+}
