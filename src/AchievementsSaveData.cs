@@ -29,7 +29,7 @@ public class AchievementsSaveData : Savable {
                 EAchievement achievement = (EAchievement)reader.ReadInt32();
                 // The flag is read only for non-NONE entries, matching Write which stores no flag
                 // for NONE.
-                if (achievement != EAchievement.NONE && reader.ReadBoolean()) {
+                if (achievement != EAchievement.None && reader.ReadBoolean()) {
                     BaseAchievement baseAch = BaseAchievement.Get(achievement);
                     if (baseAch != null) {
                         // Passes false where runtime unlocks pass true.
@@ -46,7 +46,7 @@ public class AchievementsSaveData : Savable {
             writer.Write(achievements.Count);
             for (int i = 0; i < achievements.Count; ++i) {
                 writer.Write((int)achievements[i].achievementType);
-                if (achievements[i].achievementType != EAchievement.NONE) {
+                if (achievements[i].achievementType != EAchievement.None) {
                     writer.Write(achievements[i].isUnlocked);
                 }
             }

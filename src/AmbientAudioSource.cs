@@ -414,7 +414,7 @@ public class AmbientAudioSource : InteractibleToggle {
             activeSound.ActingVariation.JumpToTime(jumpToTime);
 
             const bool REALTIME = true;
-            GameUpdate.ETimerType timerType = REALTIME ? GameUpdate.ETimerType.Time : GameUpdate.ETimerType.Timer;
+            GameUpdate.ETimerType timerType = REALTIME ? GameUpdate.ETimerType.Time : GameUpdate.ETimerType.FixedTime;
 
             // Repeating timer every animation length re-arms the sync so audio drift is corrected
             // once per loop.

@@ -82,7 +82,7 @@ public class AnimateOnBloxContact : AnimateOnContact {
     #region Interaction
     private void OnDoAnimate() {
         // Notifies only when both enums are set to something other than INVALID.
-        if(bloxInteractionMode != EInteractionMode.INVALID && objectType != EInteractionTarget.INVALID) {
+        if(bloxInteractionMode != EInteractionMode.None && objectType != EInteractionTarget.None) {
             Blox.NotifyOfInteraction(this, objectType, bloxInteractionMode);
         }
     }

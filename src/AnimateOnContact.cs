@@ -300,7 +300,7 @@ public class AnimateOnContact : MonoBehaviour {
 
             //set animator parameters
             if (finishAnimAfterOneLoopForBool || !useBool) {
-                animWaitOp = anim.WaitForNextAnimation(ANIM_LAYER, finish_: FinishAnimation_Internal);
+                animWaitOp = anim.WaitForNextAnimation(ANIM_LAYER, onExit: FinishAnimation_Internal);
             }
 
             if (useTrigger) {

@@ -60,7 +60,7 @@ public class BaseInputTutorial : MonoBehaviour
 		if(tutoControllerNintendo != null) tutoControllerNintendo.SetActive(false);
 		
 		EInputMode inputMode = Singletons.inputController.GetInputModeQuick();
-		if(inputMode != EInputMode.Keyboard)
+		if(inputMode != EInputMode.KeyboardMouse)
 		{
 			if(inputMode == EInputMode.MicrosoftController)
 			{

@@ -208,7 +208,7 @@ public class Bat : MonoBehaviour
 		if (!col.CompareTag("Blox")) return;
 		
 		// A spinning Blox counts as a dash and a still one as a bump.
-		Blox.NotifyOfInteraction(this, EInteractionTarget.Enemy_Bat, Singletons.noxBlox.blox.IsBloxInstanceSpinning(col) ? EInteractionMode.PlayerDash : EInteractionMode.PlayerBump);
+		Blox.NotifyOfInteraction(this, EInteractionTarget.Enemy_Bat, Singletons.noxBlox.blox.IsBloxInstanceSpinning(col) ? EInteractionMode.Attack : EInteractionMode.Destroy);
 
 		isDead = true;
 
@@ -219,7 +219,7 @@ public class Bat : MonoBehaviour
 
 		// Cancels any earlier wait so only the latest death animation hides the bat.
 		animWaitOp.SafeCancel();
-		animWaitOp = anim.WaitForNextAnimation(BAT_ANIM_LAYER, onAnimationDone: () =>
+		animWaitOp = anim.WaitForNextAnimation(BAT_ANIM_LAYER, onExit: () =>
 		{
 			toMove.gameObject.SetActive(false);
 		});
@@ -228,19 +228,19 @@ public class Bat : MonoBehaviour
 	[ContextMenu("SetTo1f")]
 	private void SetTo1F()
 	{
-		toMove.SetAllRenderersAlpha(1f);
+		RendererUtil.SetAllRenderersAlpha(toMove, 1f);
 	}
 
 	[ContextMenu("SetTo0f")]
 	private void SetTo0F()
 	{
-		toMove.SetAllRenderersAlpha(0f);
+		RendererUtil.SetAllRenderersAlpha(toMove, 0f);
 	}
 
 	[ContextMenu("SetTo05f")]
 	private void SetTo05F()
 	{
-		toMove.SetAllRenderersAlpha(0.5f);
+		RendererUtil.SetAllRenderersAlpha(toMove, 0.5f);
 	}
 
 	private void StopFlightSFX()

@@ -1,7 +1,6 @@
 using Camera2D;
 using TelmeTra.CharacterNavigation;
 using DG.Tweening;
-using Lightfall;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -37,7 +36,7 @@ public class Blox : MonoBehaviour
 		// Interactions are ignored without a player blox, a target, a type or a mode.
 		if( Singletons.noxBlox == null || Singletons.noxBlox.blox == null )
 			return;
-		if( target == null || type == EInteractionTarget.None_InteractionTarget || mode == EInteractionMode.None_InteractionMode )
+		if( target == null || type == EInteractionTarget.None || mode == EInteractionMode.None )
 			return;
 		onInteraction.SafeInvoke( new Interaction{ blox = Singletons.noxBlox.blox, target = target, type = type, interaction = mode } );
 	}
@@ -394,7 +393,7 @@ public class Blox : MonoBehaviour
 
 	public GameUpdate.ETimerType GetTimeType()
 	{
-		return isFixedUpdate ? GameUpdate.ETimerType.Fixed : GameUpdate.ETimerType.Update;
+		return isFixedUpdate ? GameUpdate.ETimerType.FixedTime : GameUpdate.ETimerType.Time;
 	}
 
 	void OnTick( float dt )
@@ -674,9 +673,12 @@ public class Blox : MonoBehaviour
 		return true;
 	}
 
-	public bool Spin( bool clockwise, bool queueIfCantSpin = true )
+	/// <summary>
+	/// A spin waits for the respawn cooldown like a respawn does, unless skipCooldown is set.
+	/// </summary>
+	public bool Spin( bool clockwise, bool queueIfCantSpin = true, bool skipCooldown = false )
 	{
-		if( canSpin )
+		if( canSpin && ( skipCooldown || !cooldownTimer.IsRunningSafe() ) )
 		{
 			if( controlMode != BloxControlMode.StaticSpin )
 			{

@@ -21,7 +21,7 @@ public class BloxDynamicArea : BloxSpinInstanceDynamicArea
     private void OnBloxControlChanged(BloxControlMode old, BloxControlMode mode)
     {
         // can't navigate onto blox while in those mods so we don't need the blox constrol dynamic navigation obstacle
-        if (mode == BloxControlMode.Ground || mode == BloxControlMode.RotoBlox || mode == BloxControlMode.FreeControl)
+        if (mode == BloxControlMode.Nothing || mode == BloxControlMode.RotoBlox || mode == BloxControlMode.FreeControl)
             Deactivate();
         else
             Activate();

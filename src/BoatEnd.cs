@@ -33,8 +33,8 @@ public class BoatEnd : MonoBehaviour {
         if (!Singletons.gameMode.isSpeedRun && checkpointToActivate != null) {
             // Carrying collectibles uses OnLand activation instead of Full.
             checkpointToActivate.Activate(Singletons.saveGame.IsCarryingCollectibles()
-                ? Checkpoint.EActivationMode.OnLand
-                : Checkpoint.EActivationMode.Full);
+                ? Checkpoint.EActivationMode.Collect
+                : Checkpoint.EActivationMode.Default);
         }
 
         boat.Crash();

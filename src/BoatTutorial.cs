@@ -1,4 +1,3 @@
-using Lightfall;
 using UnityEngine;
 
 /// <summary>

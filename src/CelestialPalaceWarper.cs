@@ -1,4 +1,3 @@
-using Lightfall;
 using MarkLight;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -67,7 +66,7 @@ public class CelestialPalaceWarper : InteractibleToggle
 		// If we died during fading / animation, de-block controls.
 		if (isBlockingControls) {
 			isBlockingControls = false;
-			Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, preserveVelocity: false);
+			Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, false);
 		}
 
 		// If we die during this, make sure we close the fading screen.
@@ -101,7 +100,7 @@ public class CelestialPalaceWarper : InteractibleToggle
 		// remains after death.
 		if (isBlockingControls) {
 			isBlockingControls = false;
-			Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, preserveVelocity: false);
+			Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, false);
 		}
 		if (doResetOnDeath)
 		{
@@ -237,13 +236,13 @@ public class CelestialPalaceWarper : InteractibleToggle
 		if (Singletons.noxState.isDead) {
 			if(isBlockingControls){
 				isBlockingControls = false;
-				Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, preserveVelocity: false);
+				Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, false);
 			}
 			return;
 		}
 		if(isBlockingControls){
 			isBlockingControls = false;
-			Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, preserveVelocity: false);
+			Singletons.noxController.RestoreControl(PreventNoxControlSource.Teleport, false);
 		}
 		Singletons.noxAnim.Show();
 	}

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using DarkTonic.MasterAudio;
-using Debug = LightfallDebug;
 
 public class CinematicPlayer
 {

@@ -329,7 +329,7 @@ public class Collectible : AbstractActivable
     {
         // Kamloop collectibles skip the carried state and unlock straight away. Other types are
         // only picked up here and are unlocked later through Unlock.
-        if (info.type == ECollectibleType.Kamloop)
+        if (info.type == ECollectibleType.SimplePickUp)
         {
             Singletons.audio.PlaySound("Collectibles_KamloopBreakFree");
             Unlock();
@@ -343,7 +343,7 @@ public class Collectible : AbstractActivable
             // This is called after the Unlock above, which has already called
             // CollectNewCollectible for a new collectible, so a new kamloop reaches it twice in a
             // row.
-            Singletons.saveGame.CollectNewCollectible(this);
+            Singletons.saveGame.CollectNewCollectible(this, null);
         }
         else
         {
@@ -474,7 +474,7 @@ public class Collectible : AbstractActivable
 
     void OnCollectiblesSaved(TelmeTra.ESaveResult result)
     {
-        if (result != TelmeTra.ESaveResult.Saved)
+        if (result != TelmeTra.ESaveResult.Success)
         {
         }
     }

@@ -1,4 +1,5 @@
 using UnityEngine;
+using TelmeTra;
 
 public class CollectiblesMenu : AbstractMenu
 {

@@ -1,6 +1,5 @@
 using TelmeTra;
 using DG.Tweening;
-using Lightfall;
 using UnityEngine;
 
 public class ContinueMainMenuPanel : MainMenuPanel

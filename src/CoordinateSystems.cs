@@ -139,7 +139,7 @@ public struct LightFallRect
 		return new LightFallRect(rect);
 	}
 	
-	public static explicit operator LightFallRect(Bounds bounds)
+	public static implicit operator LightFallRect(Bounds bounds)
 	{
 		return new LightFallRect(bounds);
 	}

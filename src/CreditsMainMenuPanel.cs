@@ -1,5 +1,4 @@
 using DG.Tweening;
-using Lightfall;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -54,7 +54,7 @@ public class DifficultyPopup : AbstractMenu
     {
         if (e.IsButtonDown())
         {
-            e.Consume(isConsumedInternally: true);
+            e.Consume(true);
             return true;
         }
 

@@ -22,10 +22,10 @@ public class ELeaderboardsMap : ScriptableObject
         {
             case EDifficulty.Hard:
                 // The chosen id must also exist in the asset, otherwise GetData returns null.
-                eLeaderboardId = (isAnyPercent ? ELeaderboardId.FullRunSR_HMAnyPercent : ELeaderboardId.FullRunSR_HMComplete);
+                eLeaderboardId = (isAnyPercent ? ELeaderboardId.FullRun_HM : ELeaderboardId.FullRun_HM_Complete);
                 break;
             default:
-                eLeaderboardId = (isAnyPercent ? ELeaderboardId.FullRunSR_AnyPercent : ELeaderboardId.FullRunSR_Complete);
+                eLeaderboardId = (isAnyPercent ? ELeaderboardId.FullRun : ELeaderboardId.FullRun_Complete);
                 break;
         }
 

@@ -154,7 +154,7 @@ public class EterniumWarlord : MonoBehaviour {
         if (wasCompleted || isActive) {
             return;
         }
-        if (col.CompareTag(Tags.player)) { 
+        if (col.CompareTag(ETag.PLAYER)) { 
             isActive = true;
             SetDoorState(false);
             // After a death without a phase reset, re-entry picks a fresh attack instead of
@@ -186,7 +186,7 @@ public class EterniumWarlord : MonoBehaviour {
             phaseDelayTimer.StartAutoTimer( 
                 delayBetweenPhases, 
                 SelectNextAttack,
-                raw: true
+                isRealtime: true
             );
         }
     }

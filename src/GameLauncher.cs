@@ -12,7 +12,7 @@ public class GameLauncher : MonoBehaviour
 	{
 		if (Singletons.menu.currentMainMenu == null)
 		{
-			Singletons.menu.ShowMainMenu(LandingScreen.wasLoaded && LandingScreen.loadedUser.IsValidSafe() ? EMenu.LoadOptionsScreen : EMenu.MainMenu);
+			Singletons.menu.ShowMainMenu(LandingScreen.wasLoaded && LandingScreen.loadedUser.IsValidSafe() ? startWith : EMenu.MainMenu);
 		}
 	}
 }

@@ -1,5 +1,5 @@
 using TelmeTra;
-using GameUpdate;
+using static GameUpdate;
 using System;
 using UnityEngine;
 

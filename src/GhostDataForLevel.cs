@@ -684,7 +684,7 @@ public class GhostDataForLevel : ISavable
         animation.Add(anim);
     }
 
-    public void AddBloxVisiblePosition(float time, Vector2 pos, bool canMove, bool isRotoBloxInstance)
+    public void AddBloxVisiblePosition(float time, Vector2 pos, bool canMove, bool isRotoBloxInstance = false)
     {
         if (isRotoBloxInstance)
         {
@@ -696,7 +696,7 @@ public class GhostDataForLevel : ISavable
         }
     }
 
-    public void AddBloxDespawn(float time, bool isRotoBloxInstance)
+    public void AddBloxDespawn(float time, bool isRotoBloxInstance = false)
     {
         if (isRotoBloxInstance)
         {

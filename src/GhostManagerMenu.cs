@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using TelmeTra;
-using TelmeTra.BishopStringUtilities;
-using TelmeTra.Utilities;
+using static TelmeTra.BishopStringUtilities;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -437,7 +436,7 @@ public class GhostManagerMenu : AbstractMenu {
             } else {
                 // Clearing the list blocks input right away, before the rescan and the refetch.
                 ghosts = null;
-                GhostReplaysManager.DiscoverAllGhosts();
+                GhostReplaysManager.DiscoverAllGhosts(null);
                 this.RefreshAllGhostEntries();
             }
         }
@@ -719,11 +718,11 @@ public class GhostManagerMenu : AbstractMenu {
         }
 
         this.ShowSpinnerPopup();
-        // Saving is turned off from the rival's percentage, not from the percentage the player
-        // asked for.
+        // The 100% attempt follows the rival's percentage, not the percentage the player asked
+        // for.
         bool isAnyPct = rival.isCollection ? rival.collection.IsAnyPercent() : rival.ghost.IsAnyPercent();
-        // Whole-game runs switch the speedRunTimer flag off.
-        Singletons.gameMode.SetGameMode(difficulty, rewire: true, speedRunTimer: !isFullSpeedRun, forceNoSave: !isAnyPct);
+        // Whole-game runs are not single-level runs.
+        Singletons.gameMode.SetGameMode(difficulty, true, !isFullSpeedRun, !isAnyPct);
         Singletons.gameMode.StartGame(loadInfo, delegate () {
             // The main menu and this one are only closed once the game has started, so the spinner
             // stays up while it loads.
@@ -749,8 +748,8 @@ public class GhostManagerMenu : AbstractMenu {
             GhostReplaysManager.SetRival(null);
         }
         this.ShowSpinnerPopup();
-        // Here saving is turned off from the player's percentage choice, not from a rival.
-        Singletons.gameMode.SetGameMode(difficulty, rewire: true, speedRunTimer: !isFullSpeedRun, forceNoSave: isAttemptingAnyPct);
+        // Here the 100% attempt follows the player's percentage choice, not a rival.
+        Singletons.gameMode.SetGameMode(difficulty, true, !isFullSpeedRun, !isAttemptingAnyPct);
         Singletons.gameMode.StartGame(loadInfo, delegate () {
             Singletons.menu.HideMenu(Singletons.menu.currentMainMenu);
             this.Close_Internal();

@@ -95,7 +95,7 @@ public class GhostReplayUI : MonoBehaviour {
                     "Font_UI-Text");
             }
             if (timeLabel != null) {
-                timeLabel.text = LightfallUtilities.FormatMs(ghost.GetCompletionTime(), drawMinutes: true, drawMilliseconds: false);
+                timeLabel.text = LightfallUtilities.FormatMs(ghost.GetCompletionTime(), true, false);
             }
         } else {
             rawData = null;

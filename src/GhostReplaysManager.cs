@@ -1284,7 +1284,7 @@ public abstract class GhostReplaysManager
 			bool success = true;    // We consider success unless proven otherwise, ghosts with legacy version will be loaded as erroneous and counted here, to allow friendlier error messaging to the player ;
 
 			// Parse valid results ;
-			if (loadResult == ELoadResult.Completed && loadData != null)
+			if (loadResult == ELoadResult.Success && loadData != null)
 			{
 				GhostDataWrapper gdw = new GhostDataWrapper(loadData);
 				if (gdw.HasValidData()) { buffer.Add(gdw); }

@@ -8,6 +8,11 @@ public struct GlobalCollectibleId {
 	/// </summary>
 	public int id;
 
+	/// <summary>
+	/// No collectible: ids below zero name none.
+	/// </summary>
+	public static readonly GlobalCollectibleId NONE = -1;
+
 	public static implicit operator int(GlobalCollectibleId obj) {
 		return obj.id;
 	}

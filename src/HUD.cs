@@ -730,7 +730,7 @@ public class HUD : AbstractMenu {
         }
 
         var id  = (int)collectible.id;
-        ShowNotification(notifDisplayTime, UIData.INPUTMAP_ROTOBLOX, ENotificationMode.CollectibleUnlocked, delegate() {
+        ShowNotification(notifDisplayTime, EInput.ROTOBLOX, ENotificationMode.CollectibleUnlocked, delegate() {
             // id is reset to -1 after the first call, so the popup opens at most once even if the
             // delegate runs again.
             if (id >= 0) {
@@ -746,7 +746,7 @@ public class HUD : AbstractMenu {
     }
 
     public void AllowSkippingAnimation(Action onSkip) {
-        ShowNotification(0f, UIData.INPUTMAP_ROTOBLOX, ENotificationMode.SkipAnimation, onSkip);
+        ShowNotification(0f, EInput.ROTOBLOX, ENotificationMode.SkipAnimation, onSkip);
     }
     public void StopSkippingAnimation() {
         HideNotification();

@@ -1,5 +1,4 @@
 using TelmeTra;
-using Lightfall;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -41,7 +40,7 @@ public class InfoPopup : AbstractMenu {
 		}
 
 		// Any input mode other than keyboard is treated as a controller.
-		if (input.inputMode != RawInputType.Keyboard) {
+		if (input.inputMode != EInputMode.KeyboardMouse) {
 			OnStartUsingController();
 		}
 		else {

@@ -7,6 +7,11 @@ public struct KamloopCollectibleId {
 	/// </summary>
 	public int id;
 
+	/// <summary>
+	/// No collectible: ids below zero name none.
+	/// </summary>
+	public static readonly KamloopCollectibleId NONE = -1;
+
 	public static implicit operator int (KamloopCollectibleId obj) {
 		return obj.id;
 	}

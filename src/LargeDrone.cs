@@ -100,7 +100,7 @@ public class LargeDrone : BasicAI {
 			// Cancels any pending wait so an earlier retreat cannot hide a drone that has since
 			// been respawned.
 			animWaitOp.SafeCancel();
-			animWaitOp = cachedAnimator.WaitForNextAnimation(ANIM_LAYER, OnAnimationLoop: OnRetreatAnimDone);
+			animWaitOp = cachedAnimator.WaitForNextAnimation(ANIM_LAYER, onExit: OnRetreatAnimDone);
 			cachedAnimator.SetTrigger(retreatAnimTrigger);
 		}
 		else {

@@ -94,7 +94,7 @@ public class LeaderboardExporter
     {
         Con.Log("Exporting has ended with result: " + result);
         // On a failed result the index does not advance, so the export stops on the current board.
-        if (result != LeaderboardManager.EResult.Ok)
+        if (result != LeaderboardManager.EResult.Success)
         {
             return;
         }

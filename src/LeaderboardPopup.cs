@@ -165,7 +165,7 @@ public class LeaderboardPopup : AbstractMenu
 		if(isExiting)
 		{
 			e.FullyConsume();
-			Singletons.inputController.Stop(forceToZeroTimeScale: true);
+			Singletons.inputController.Stop(true, true);
 		}
 		else
 		{

@@ -246,17 +246,17 @@ public class LevelManager : MonoBehaviour
 	/// </summary>
 	public class LoadSceneOp
 	{
-		private AsyncOperation op;
-		private TelmeTra.AsyncOperation async;
+		private UnityEngine.AsyncOperation op;
+		private AsyncOperation async;
 		private Action<bool> onResult;
 		private Action endCallback;
 
-		public LoadSceneOp(AsyncOperation op, Action<bool> callback)
+		public LoadSceneOp(UnityEngine.AsyncOperation op, Action<bool> callback)
 		{
 			this.op = op;
 			this.onResult = callback;
 
-			async = new TelmeTra.AsyncOperation(Init, Tick, Finish, false, false);
+			async = new AsyncOperation(Init, Tick, Finish, false, false);
 
 			// When the operation cannot start, the failure is reported at once.
 			if (!async.Run())

@@ -219,7 +219,7 @@ public class LevelSelectorPanel : MainMenuPanel
         // registered only once that menu closes.
         if(!isStory && Singletons.saveGame.settings.GetLastSpeedrunPlayed() != ApplicationData.GetInstance().speedRunVersion)
         {
-            NewSeasonMenu menu = (NewSeasonMenu)TelmeTra.Singletons.menu.ShowMenu(EMenu.NewSeasonMenu);
+            NewSeasonMenu menu = (NewSeasonMenu)Singletons.menu.ShowMenu(EMenu.NewSeasonMenu);
             this.menu.active.isAllowedToCancel = false;
             menu.onClose += OnNewSeasonMenuClosed;
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using TelmeTra;
-using TelmeTra.UI;
 
 /// <summary>
 /// Player options saved in the "Settings" buffer. Write and Read must consume fields in the same
@@ -809,7 +808,7 @@ public class LightFallSettings : Savable
         {
             // Vibrations
             writer.Write(vibrationStrengths.Length);
-            for (int i = 0; i < (int)EVibrationSetting.Count; i++)
+            for (int i = 0; i < (int)EVibrationSetting.Max; i++)
             {
                 writer.Write(i);
                 writer.Write(GetVibration((EVibrationSetting)i));
@@ -921,7 +920,7 @@ public class LightFallSettings : Savable
         {
             // Vibration. Now just a vibration strength instead of boolean
             bool doVibrate = reader.ReadBoolean();
-            for (int i = 0; i < (int)EVibrationSetting.Count; i++)
+            for (int i = 0; i < (int)EVibrationSetting.Max; i++)
             {
                 SetVibration((EVibrationSetting)i, doVibrate ? 1f : 0f);
             }
@@ -930,7 +929,7 @@ public class LightFallSettings : Savable
         {
             // Vibration. Now per controller and intensity settings
             float intensity = reader.ReadSingle();
-            for (int i = 0; i < (int)EVibrationSetting.Count; i++)
+            for (int i = 0; i < (int)EVibrationSetting.Max; i++)
             {
                 SetVibration((EVibrationSetting)i, intensity);
             }
@@ -949,7 +948,7 @@ public class LightFallSettings : Savable
         }
         else
         {
-            for (int i = 0; i < (int)EVibrationSetting.Count; i++)
+            for (int i = 0; i < (int)EVibrationSetting.Max; i++)
             {
                 SetVibration((EVibrationSetting)i, DEFAULT_VIBRATION);
             }
@@ -1076,10 +1075,10 @@ public class LightFallSettings : Savable
         showSubtitles = 0; // Default setting is subs off
         hasUserSetSubtitles = 0;
 
-        // The array is sized to EVibrationSetting.Count, and every vibration index elsewhere
+        // The array is sized to EVibrationSetting.Max, and every vibration index elsewhere
         // relies on that size.
-        vibrationStrengths = new float[(int)EVibrationSetting.Count];
-        for (int i = 0; i < (int)EVibrationSetting.Count; i++)
+        vibrationStrengths = new float[(int)EVibrationSetting.Max];
+        for (int i = 0; i < (int)EVibrationSetting.Max; i++)
         {
             vibrationStrengths[i] = DEFAULT_VIBRATION;
         }

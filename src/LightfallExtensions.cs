@@ -269,7 +269,7 @@ public static class LightfallExtensions {
 	/// compares against.
 	/// </summary>
 	public static UnhandledOperation WaitForAnimation(this Animator animator, string stateName, int stateLayer = 0, Action onEnter = null, Action onExit = null)
-		=> animator.WaitForAnimation(Animator.StringToHash((animator.GetLayerName(stateLayer).GetGameThreadSharedString() + "." + stateName).ToString()), stateLayer, onEnter, onExit);
+		=> animator.WaitForAnimation(Animator.StringToHash((BishopStringUtilities.GetGameThreadSharedString(animator.GetLayerName(stateLayer)) + "." + stateName).ToString()), stateLayer, onEnter, onExit);
 	public static UnhandledOperation WaitForAnimation(this Animator animator, int stateHash, int stateLayer = 0, Action onEnter = null, Action onExit = null)
 		=> WaitForAnimationInternal(animator, stateHash, stateLayer, onEnter, onExit);
 	/// <summary>
@@ -366,7 +366,7 @@ public static class LightfallExtensions {
 	}
 	
 	public static AsyncOperation WaitForEndOfAnimation(this Animator animator, string stateName, int layer = 0, Action onEnter = null, Action onEndOrExit = null)
-		=> animator.WaitForEndOfAnimation(Animator.StringToHash((animator.GetLayerName(layer).GetGameThreadSharedString() + "." + stateName).ToString()), layer, onEnter, onEndOrExit);
+		=> animator.WaitForEndOfAnimation(Animator.StringToHash((BishopStringUtilities.GetGameThreadSharedString(animator.GetLayerName(layer)) + "." + stateName).ToString()), layer, onEnter, onEndOrExit);
 	/// <summary>
 	/// The poller returns true to finish the operation; a missing or disabled animator still fires
 	/// both callbacks so callers are never left waiting.
@@ -415,7 +415,7 @@ public static class LightfallExtensions {
 		UnhandledOperation op = new UnhandledOperation(true);
 		op.Run();
 		
-		int hash = Animator.StringToHash((animator.GetLayerName(stateLayer).GetGameThreadSharedString() + "." + stateName).ToString());
+		int hash = Animator.StringToHash((BishopStringUtilities.GetGameThreadSharedString(animator.GetLayerName(stateLayer)) + "." + stateName).ToString());
 		
 		// Determine if we should immediately return by checking if we're not inside the animator state
 		if (animator.GetCurrentAnimatorStateInfo(stateLayer).fullPathHash != hash) {
@@ -460,7 +460,7 @@ public static class LightfallExtensions {
 	/// Also true while a transition into the state is under way, before it becomes current.
 	/// </summary>
 	public static bool IsAnimationPlayingOrInTransition(this Animator animator, string stateName, int layer = 0) {
-		string fullStateName = (animator.GetLayerName(layer).GetGameThreadSharedString() + "." + stateName).ToString();
+		string fullStateName = (BishopStringUtilities.GetGameThreadSharedString(animator.GetLayerName(layer)) + "." + stateName).ToString();
 		return (
 			animator.GetCurrentAnimatorStateInfo(layer).IsName(fullStateName) ||
 			(animator.IsInTransition(layer) && animator.GetNextAnimatorStateInfo(layer).IsName(fullStateName))

@@ -12,7 +12,7 @@ using UnityEngine;
 /// Static Utilities class that wraps all calculations that do not belong on a specialized Utility.
 /// All functions here are available from anywhere in the code by calling LightfallUtilities.FunctionName();
 /// </summary>
-public class LightfallUtilities
+public static class LightfallUtilities
 {
 
     #region Float and Angle calculations
@@ -25,7 +25,7 @@ public class LightfallUtilities
     /// <summary>
     /// Inclusive: a difference of exactly tolerance still counts as equal.
     /// </summary>
-    public static bool IsApproxEqual(float lhs, float rhs, float tolerance = EPSILON)
+    public static bool IsApproxEqual(this float lhs, float rhs, float tolerance = EPSILON)
     {
         return Mathf.Abs(lhs - rhs) <= tolerance;
     }
@@ -33,7 +33,7 @@ public class LightfallUtilities
     /// <summary>
     /// True when lhs is below rhs or above it by at most tolerance.
     /// </summary>
-    public static bool IsApproxOrLess(float lhs, float rhs, float tolerance = EPSILON)
+    public static bool IsApproxOrLess(this float lhs, float rhs, float tolerance = EPSILON)
     {
         return lhs <= rhs + tolerance;
     }
@@ -41,27 +41,27 @@ public class LightfallUtilities
     /// <summary>
     /// True when lhs is above rhs or below it by at most tolerance.
     /// </summary>
-    public static bool IsApproxOrMore(float lhs, float rhs, float tolerance = EPSILON)
+    public static bool IsApproxOrMore(this float lhs, float rhs, float tolerance = EPSILON)
     {
         return lhs >= rhs - tolerance;
     }
 
-    public static bool IsApproxEqual(Vector2 lhs, Vector2 rhs)
+    public static bool IsApproxEqual(this Vector2 lhs, Vector2 rhs)
     {
         return IsApproxEqual(lhs, rhs, EPSILON);
     }
 
-    public static bool IsApproxEqual(Vector2 lhs, Vector2 rhs, float tolerance)
+    public static bool IsApproxEqual(this Vector2 lhs, Vector2 rhs, float tolerance)
     {
         return IsApproxEqual(lhs.x, rhs.x, tolerance) && IsApproxEqual(lhs.y, rhs.y, tolerance);
     }
 
-    public static bool IsApproxEqual(Vector3 lhs, Vector3 rhs)
+    public static bool IsApproxEqual(this Vector3 lhs, Vector3 rhs)
     {
         return IsApproxEqual(lhs, rhs, EPSILON);
     }
 
-    public static bool IsApproxEqual(Vector3 lhs, Vector3 rhs, float tolerance)
+    public static bool IsApproxEqual(this Vector3 lhs, Vector3 rhs, float tolerance)
     {
         return IsApproxEqual(lhs.x, rhs.x, tolerance) && IsApproxEqual(lhs.y, rhs.y, tolerance) && IsApproxEqual(lhs.z, rhs.z, tolerance);
     }
@@ -115,7 +115,7 @@ public class LightfallUtilities
     /// Builds the rotation from whichever horizontal axis faces the same side as direction, so a
     /// leftward direction turns from left and never rolls upside down.
     /// </summary>
-    public static Quaternion DirectionToUpDownRotation(Vector2 direction)
+    public static Quaternion DirectionToUpDownRotation(this Vector2 direction)
     {
         // A zero direction has no defined rotation, so identity is returned.
         if (IsApproxEqual(direction, Vector2.zero))
@@ -152,7 +152,7 @@ public class LightfallUtilities
     /// <summary>
     /// Compares two angles after clamping both between 0 and 360
     /// </summary>
-    public static bool IsAngleEqual(float lhs, float rhs, float tolerance = EPSILON)
+    public static bool IsAngleEqual(this float lhs, float rhs, float tolerance = EPSILON)
     {
         return IsApproxEqual(ClampAngle(lhs), ClampAngle(rhs), tolerance);
     }
@@ -160,7 +160,7 @@ public class LightfallUtilities
     /// <summary>
     /// Clamps a given angle between 0 and 360
     /// </summary>
-    public static float ClampAngle(float angle)
+    public static float ClampAngle(this float angle)
     {
         // The int cast truncates toward zero, so negative angles stay negative here; e.g. -370
         // becomes -10.
@@ -178,7 +178,7 @@ public class LightfallUtilities
     }
 
     // Read: http://lab.polygonal.de/?p=162 assuming Vector2.up as the input up
-    public static float PolarAngle(Vector2 v)
+    public static float PolarAngle(this Vector2 v)
     {
         return PolarAngleNormalized(v.normalized, Vector2.up);
     }
@@ -189,7 +189,7 @@ public class LightfallUtilities
     }
 
     // input must be normalized
-    public static float PolarAngleNormalized(Vector2 v)
+    public static float PolarAngleNormalized(this Vector2 v)
     {
         return PolarAngleNormalized(v, Vector2.up);
     }
@@ -249,14 +249,14 @@ public class LightfallUtilities
         return Mathf.Sqrt(SqDistanceXY(lhs, rhs));
     }
 
-    public static float SqDistanceXY(Vector3 lhs, Vector3 rhs)
+    public static float SqDistanceXY(this Vector3 lhs, Vector3 rhs)
     {
         float dX = rhs.x - lhs.x;
         float dY = rhs.y - lhs.y;
         return dX * dX + dY * dY;
     }
 
-    public static float SqDistance(Vector2 lhs, Vector2 rhs)
+    public static float SqDistance(this Vector2 lhs, Vector2 rhs)
     {
         float dX = rhs.x - lhs.x;
         float dY = rhs.y - lhs.y;
@@ -267,7 +267,7 @@ public class LightfallUtilities
     /// A divisor component within EPSILON of zero leaves that component of lhs unchanged rather
     /// than dividing.
     /// </summary>
-    public static Vector2 DivideVector(Vector2 lhs, Vector2 rhs)
+    public static Vector2 DivideVector(this Vector2 lhs, Vector2 rhs)
     {
         if (!IsApproxEqual(rhs.x, 0, EPSILON))
         {
@@ -285,7 +285,7 @@ public class LightfallUtilities
     /// <summary>
     /// Unlike DivideVector, a zero component in rhs gives infinity or NaN.
     /// </summary>
-    public static Vector2 InverseScale(Vector2 lhs, Vector2 rhs)
+    public static Vector2 InverseScale(this Vector2 lhs, Vector2 rhs)
     {
         return new Vector2(lhs.x / rhs.x, lhs.y / rhs.y);
     }
@@ -370,7 +370,7 @@ public class LightfallUtilities
     /// Fractional seconds are truncated to milliseconds, e.g. 61.5 gives 01:01.500; a negative time
     /// gives the placeholder unless allowNegative adds a leading minus.
     /// </summary>
-    static public string FormatMs(float time, bool doShowHours = true, bool allowNegative = false)
+    static public string FormatMs(this float time, bool doShowHours = true, bool allowNegative = false)
     {
         bool isNegative = false;
         if (allowNegative && time < 0)
@@ -452,7 +452,7 @@ public class LightfallUtilities
         return to.world - to.pos - (from.world - from.pos);
     }
 
-    public static Vector2 OffsetFromColliderToHitTarget(LightFallRect aabb, RectLocalSpacePoint target)
+    public static Vector2 OffsetFromColliderToHitTarget(this LightFallRect aabb, RectLocalSpacePoint target)
     {
         // target.space is a fraction of the box size, so (0.5, 0.5) gives the box centre when
         // position is the minimum corner.

@@ -28,7 +28,7 @@ public class ListSelectionButton : MenuButton
 	protected override void Awake()
 	{
 		base.Awake();
-		label = base.GetComponentInHierarchy<UnityEngine.UI.Text>();
+		label = this.GetComponentInHierarchy<UnityEngine.UI.Text>();
 	}
 
 	private UnityEngine.UI.Text label;

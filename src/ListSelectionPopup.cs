@@ -43,7 +43,7 @@ public class ListSelectionPopup : AbstractMenu
 		{
 			rawInput.EnableMenuMode();
 		}
-		if (rawInput.inputMode != EInputMode.Keyboard)
+		if (rawInput.inputMode != EInputMode.KeyboardMouse)
 		{
 			this.OnStartUsingController();
 		}

@@ -154,7 +154,7 @@ public class LoadLevelOnContact : AbstractActivable
                 outroScript.OnStartOutro();
             if(outroScript != null)
                 outroScript.OnSkipOutro();
-            s_OutroPlayer.ChangeLevel(toLoad, outroScript, doSyncAmbieceAudio: true);
+            s_OutroPlayer.ChangeLevel(toLoad, outroScript);
         }
         else
         {
@@ -205,7 +205,7 @@ public class LoadLevelOnContact : AbstractActivable
                 outroScript.OnSkipOutro();
         }
 
-        s_OutroPlayer.ChangeLevel(toLoad, outroScript, doSyncAmbieceAudio: true);
+        s_OutroPlayer.ChangeLevel(toLoad, outroScript);
     }
 
     public override void Activate()

@@ -55,7 +55,7 @@ public class LowerableGround : MovableNavigationArea {
             isLowered = false;
             animWaitOp.SafeCancel();
             // The ground stays movable until the rise animation ends, then becomes static again.
-            animWaitOp = anim.WaitForNextAnimation(ANIM_LAYER, onComplete: MakeStatic);
+            animWaitOp = anim.WaitForNextAnimation(ANIM_LAYER, onExit: MakeStatic);
             anim.SetBool(LOWERED_ANIM_PARAM, false);
         }
     }

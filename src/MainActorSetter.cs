@@ -1,5 +1,4 @@
 using TelmeTra.CharacterNavigation;
-using TelmeTra.IO.Components.Switch;
 using UnityEngine;
 
 public class MainActorSetter : AbstractActivable

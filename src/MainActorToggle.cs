@@ -1,5 +1,4 @@
 using TelmeTra.CharacterNavigation;
-using TelmeTra.IO.Components.InteractiblePoint;
 using UnityEngine;
 
 public class MainActorToggle : InteractibleToggle

@@ -8,19 +8,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
-public enum EMainMenuState
-{
-    None,
-    Continue,
-    LoadGame,
-    LevelSelect,
-    SpeedRun,
-    Options,
-    Credits,
-    Quit,
-    Extras
-}
-
 public class MainMenu : AbstractMenu
 {
     public enum EMainMenuOpenMode
@@ -529,7 +516,7 @@ public class MainMenu : AbstractMenu
         bool cantMove = isInTransition || (active != null && active.isInTransition);
         if (cantMove)
         {
-            ctrl.Stop(prevent_BUTTONS: true, prevent_AXISES: true);
+            ctrl.Stop(true, true);
         }
     }
 
@@ -918,13 +905,13 @@ public class MainMenu : AbstractMenu
             // Report buttons and axises as consumed (at very least being attempted to be used in some code!)
             foreach (var btn in cccsButtons)
             {
-                btn.Consume(singleButtons: true);
+                btn.Consume(true);
             }
             cccsButtons.Clear();
 
             foreach (var axi in cccsAxises)
             {
-                axi.Consume(buttonStatesToo: false);
+                axi.Consume(false);
             }
             cccsAxises.Clear();
         }
@@ -980,13 +967,13 @@ public class MainMenu : AbstractMenu
         // Report buttons and axises as consumed (at very least being attempted to be used in some code!)
         foreach (var btn in cccsButtons)
         {
-            btn.Consume(singleButtons: true);
+            btn.Consume(true);
         }
         cccsButtons.Clear();
 
         foreach (var axi in cccsAxises)
         {
-            axi.Consume(buttonStatesToo: false);
+            axi.Consume(false);
         }
         cccsAxises.Clear();
     }

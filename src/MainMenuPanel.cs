@@ -122,7 +122,7 @@ public class MainMenuPanel : MenuComponent {
 
         animWaitOp = anim.WaitForNextAnimation(
             ANIM_LAYER,
-            onAnimDoneCallback: () => {
+            onExit: () => {
                 isInTransition = false;
                 onStateChangeAndAnimDone.SafeInvoke(this);
                 callback.SafeInvoke();
@@ -146,7 +146,7 @@ public class MainMenuPanel : MenuComponent {
 
         animWaitOp = anim.WaitForNextAnimation(
             ANIM_LAYER,
-            onAnimDoneCallback: () => {
+            onExit: () => {
                 onStateChangeAndAnimDone.SafeInvoke(this);
                 callback.SafeInvoke();
             }

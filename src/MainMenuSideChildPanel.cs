@@ -1,7 +1,5 @@
 using TelmeTra;
-using TelmeTra.AudioSystem;
 using DG.Tweening;
-using Lightfall;
 using Rewired;
 using System;
 using UnityEngine;

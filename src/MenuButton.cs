@@ -1,5 +1,4 @@
 using TelmeTra;
-using Lightfall;
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -93,7 +93,7 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 
 	protected virtual void Awake()
 	{
-		this.parentMenu = base.GetParent<AbstractMenu>();
+		this.parentMenu = this.GetParent<AbstractMenu>();
 		this.RefreshChildComponents();
 		// Children of an order-dependent parent are barred from registering themselves, so only
 		// the parent's walk assigns their priorities; the parent keeps its own flag.
@@ -243,12 +243,12 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 				// When the custom order ends with this part, found parts go just before it so it
 				// stays last; otherwise they are appended.
 				int index = (this.children.LastIndexOf(this) == this.children.Count - 1) ? (this.children.Count - 1) : this.children.Count;
-				this.children.InsertRange(index, base.GetComponentsInHierarchy<MenuComponent>((MenuComponent cmp) => !this.children.Contains(cmp)));
+				this.children.InsertRange(index, this.GetComponentsInHierarchy<MenuComponent>((MenuComponent cmp) => !this.children.Contains(cmp)));
 			}
 		}
 		else if (this.data.autoDetectComponents)
 		{
-			this.children = base.GetComponentsInHierarchy<MenuComponent>();
+			this.children = this.GetComponentsInHierarchy<MenuComponent>();
 			int num = this.children.IndexOf(this);
 			if (num >= 0)
 			{

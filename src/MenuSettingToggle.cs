@@ -30,7 +30,7 @@ public class MenuSettingToggle : MenuToggle
     public bool GetValue()
     {
         // The setting is stored as an int; any non-zero value counts as on.
-        return Singletons.saveGame.settings.GetIntValue(setting, defaultValue: false) != 0;
+        return Singletons.saveGame.settings.GetIntValue(setting) != 0;
     }
 
     void SetValue(bool val)

@@ -677,7 +677,7 @@ public class Mictlan : MonoBehaviour {
             // Each active platform is warned before the level ends; with the player sprite hidden
             // the blox does not stay on a platform that is leaving.
             for (int i = 0; i < activePlatforms.Count; i++) {
-                activePlatforms[i].NotifyOfUpcomingDeactivation();
+                activePlatforms[i].NotifyOfUpcomingDeactivation(null);
             }
             if (cameraWallsToDeactivateOnCompletion != null && cameraWallsToDeactivateOnCompletion.Length > 0) {
                 for (int i = 0; i < cameraWallsToDeactivateOnCompletion.Length; i++) {

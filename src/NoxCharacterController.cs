@@ -380,7 +380,7 @@ public class NoxCharacterController : CharacterNavigationController, IMovingChar
 
     public GameUpdate.ETimerType GetTimeType()
     {
-        return isFixedUpdate ? GameUpdate.ETimerType.FixedUpdate : GameUpdate.ETimerType.Update;
+        return isFixedUpdate ? GameUpdate.ETimerType.FixedTime : GameUpdate.ETimerType.Time;
     }
 
     // ===================================================================
@@ -618,7 +618,7 @@ public class NoxCharacterController : CharacterNavigationController, IMovingChar
                                                     CharacterNavigationController.EForceType.Impulse, true);
                                             }
                                         }, true, Singletons.inputController.IsFixedUpdate() ?
-                                            GameUpdate.ETimerType.FixedUpdate : GameUpdate.ETimerType.Update);
+                                            GameUpdate.ETimerType.FixedTime : GameUpdate.ETimerType.Time);
                                 }
                             }
                             else
@@ -692,7 +692,7 @@ public class NoxCharacterController : CharacterNavigationController, IMovingChar
             {
                 Jump();
                 e.Consume(false); // In case there are other scripts listening to this button press. Forced Update to false in case input mode is mouse.
-                if (inputMode != EInputMode.Keyboard)
+                if (inputMode != EInputMode.KeyboardMouse)
                 {
                     ConsumeBloxPlatformInput(e); // platform input is only relevant if we are not using mouse
                 }

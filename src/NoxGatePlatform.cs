@@ -98,7 +98,7 @@ public class NoxGatePlatform : MonoBehaviour
         }
 
         // While the helper object is in Model mode it never materialises platforms.
-        if (Singletons.noxBlox.blox.controlMode == BloxControlMode.Model)
+        if (Singletons.noxBlox.blox.controlMode == BloxControlMode.Nothing)
         {
             isBloxInRange = false;
             return;
@@ -209,7 +209,7 @@ public class NoxGatePlatform : MonoBehaviour
         {
             // The listener is registered before the parameter is set, so OnStateChanged runs once
             // the transition animation has been reached.
-            animOp = cachedAnimator.WaitForNextAnimation(ANIM_LAYER, onComplete: OnStateChanged);
+            animOp = cachedAnimator.WaitForNextAnimation(ANIM_LAYER, onExit: OnStateChanged);
             cachedAnimator.SetBool(ACTIVE_ANIM_PARAM, isPlatformActive);
         }
         else

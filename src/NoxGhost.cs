@@ -930,7 +930,7 @@ public class NoxGhost : MonoBehaviour
 		if(Singletons.gameMode.isSpeedRun && isInitialSpawn)
 		{
 			// kill spawn listening for single-level runs, but not for full speedruns, so we can reboot each level. Later levels won't have time to run, though
-			if(!Singletons.gameMode.isSingleLevel || Singletons.gameMode.difficulty == ECampaignDifficulty.Hard)
+			if(!Singletons.gameMode.isSingleLevel || Singletons.gameMode.difficulty == EDifficulty.Hard)
 			{
 				isInitialSpawn = false;
 			}
@@ -1058,7 +1058,7 @@ public class NoxGhost : MonoBehaviour
 				// remove the collectible data in case a lore thing got double-picked-up when dying
 				collectiblesToRemove.Remove(collectible.info.id);
 			}
-			else if (collectible.info.type == ECollectibleType.Upgrade)
+			else if (collectible.info.type == ECollectibleType.SimplePickUp)
 			{
 				// upgrade collectibles need to be delayed until unlock because data config is potentially contentious for multiple unlocks in the same place, even in the same process
 				if (ghostForCurrentRun != null)

@@ -83,7 +83,7 @@ public class ParticlesOnContact : MonoBehaviour
         if (particles != null)
         {
             initialEmissionRate = isDistanceEmitter ? particles.emission.rateOverDistanceMultiplier : particles.emission.rateOverTimeMultiplier;
-            initialTransform.SetFromTransform(particles.transform, doingPosition: true, doingRotation: true, doingScale: true);
+            initialTransform.SetFromTransform(particles.transform, true, true, true);
         }
 
         // Particles begin stopped and emitting nothing, so nothing shows until a valid contact.
@@ -310,7 +310,7 @@ public class ParticlesOnContact : MonoBehaviour
                     emissionRateChangeTimer.StartAutoTimer(EMISSION_CHANGE_DELAY, () =>
                         {
                             emitMod.rateOverDistanceMultiplier = initialEmissionRate;
-                        }, useUnscaledTime: false);
+                        }, isRealtime: false);
                 }
                 else
                 {

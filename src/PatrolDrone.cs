@@ -115,7 +115,7 @@ public class PatrolDrone : BasicAI {
       this.target = this.patrolPoints[0];
     }
 
-    this.initialTransform.SetFromTransform(this.transform, setPosition: true, setRotation: true, setLocalScale: true);
+    this.initialTransform.SetFromTransform(this.transform, true, true, true);
 
     this.cachedAnimator = this.GetComponentInHierarchy<Animator>();
     this.wasLastGoingLeft = this.facesLeftByDefault;
@@ -180,7 +180,7 @@ public class PatrolDrone : BasicAI {
     this.target = null;
     // callExit runs the current state's exit, so the moving animation flag and direction are
     // reset.
-    this.stateMachine.ChangeState(EState.Idle, callExit: true);
+    this.stateMachine.ChangeState(EState.Idle, true);
     this.initialTransform.ApplyToTransform(this.transform);
     this.wasLastGoingLeft = this.facesLeftByDefault;
     this.canInteract = true;
@@ -490,7 +490,7 @@ public class PatrolDrone : BasicAI {
       this.interactionAnimOp.SafeCancel();
       // The wait is registered before the trigger is set, so the animation the trigger starts is
       // the one awaited.
-      this.interactionAnimOp = this.cachedAnimator.WaitForNextAnimation(ANIM_LAYER, onAnimExit: OnInteractionAnimFinished);
+      this.interactionAnimOp = this.cachedAnimator.WaitForNextAnimation(ANIM_LAYER, onExit: OnInteractionAnimFinished);
       this.cachedAnimator.SetTrigger(this.interactAnimTrigger);
     }
     else {

@@ -142,7 +142,7 @@ public class PauseMenu : AbstractMenu
             return;
         }
 
-        if (data.rawInput.inputMode == EInputMode.DirectInput)
+        if (data.rawInput.inputMode == EInputMode.GenericController)
         {
             if (!hasConsumedInitialInput)
             {
@@ -286,7 +286,7 @@ public class PauseMenu : AbstractMenu
             Singletons.noxState.PrepareForLevelReload();
         }
 
-        Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(Singletons.levelManager.currentLevel), false, onLoadComplete: () => {
+        Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(Singletons.levelManager.currentLevel), false, onFadeBlackComplete: () => {
             Close(() => {
                 Singletons.menu.HideMenu(EMenu.Blocker);
             });
@@ -341,7 +341,7 @@ public class PauseMenu : AbstractMenu
 
         // An empty load info is used to go to the main menu; input mode is not switched to play
         // afterwards.
-        Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(), false, onLoadComplete: () => {
+        Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(), false, onFadeBlackComplete: () => {
             Close(() =>
             {
                 Singletons.menu.HideMenu(EMenu.Blocker);

@@ -84,7 +84,7 @@ public class PowerGenerator : BreakOnSpin {
       this.vulnAnimOp.SafeCancel();
       // The wait is registered before the bool changes, so the animation it starts is the one
       // awaited.
-      this.vulnAnimOp = this.cachedAnimator.WaitForNextAnimation(ANIM_LAYER, onAnimExit: MakeVulerable);
+      this.vulnAnimOp = this.cachedAnimator.WaitForNextAnimation(ANIM_LAYER, onExit: MakeVulerable);
       this.cachedAnimator.SetBool(this.vulnerableAnimParam, true);
     }
     else {

@@ -301,7 +301,7 @@ public class Projectile : MonoBehaviour
         }
 
         // Only a block in a mode other than Control can stop projectiles.
-        if (Singletons.noxBlox == null || Singletons.noxBlox.blox == null || Singletons.noxBlox.blox.controlMode == EBloxControlMode.Control)
+        if (Singletons.noxBlox == null || Singletons.noxBlox.blox == null || Singletons.noxBlox.blox.controlMode == BloxControlMode.FreeControl)
         {
             return false;
         }

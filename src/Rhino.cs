@@ -329,7 +329,7 @@ public class Rhino : BasicAI {
             );
 
             cachedAnimator.WaitForNextAnimation(RHINO_ANIM_LAYER,
-                                                OnAnimationLoop: () => {
+                                                onExit: () => {
                                                     // Guards against a loop callback that arrives after
                                                     // another transition, such as a death reset, has
                                                     // already left Anticipating.
@@ -450,7 +450,7 @@ public class Rhino : BasicAI {
 
         if (cachedAnimator != null) {
             cachedAnimator.WaitForNextAnimation(RHINO_ANIM_LAYER,
-                                                OnAnimationLoop: OnFiringAnimFinished);
+                                                onExit: OnFiringAnimFinished);
             cachedAnimator.SetTrigger(fireAnimTrigger);
         } else {
             OnFiringAnimFinished();
@@ -483,8 +483,8 @@ public class Rhino : BasicAI {
                     projectiles[i].Reset();
                 }
                 projectiles[i]
-                    .Activate(ShouldProjectileBeDestroyed, useFlip: true,
-                              useSpawnRotation: true);
+                    .Activate(ShouldProjectileBeDestroyed, true,
+                              true);
             }
         }
     }

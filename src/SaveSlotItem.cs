@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using TelmeTra;
-using TelmeTra.Controls;
 
 /**
  * This class is attached to a ui component containing save slot informations

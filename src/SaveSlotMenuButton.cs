@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TelmeTra;
-using TelmeTra.Controls;
 
 /**
  * This MenuButton provides an easy way to refresh the

@@ -75,12 +75,12 @@ public class SaveSlotPanel : MainMenuPanel
         curSlot = slots[curSlotIndex];
         MoveToSlot(curSlotIndex, skipTween: true);
         UpdateActionButtonText();
-        InputController.RegisterToSingleButtonEvent(InputAction.MenuUp, OnUpInput, GetInputPriority(), ownerLocalPlayerId);
-        InputController.RegisterToSingleButtonEvent(InputAction.MenuDown, OnDownInput, GetInputPriority(), ownerLocalPlayerId);
-        InputController.RegisterToSingleButtonEvent(InputAction.MenuExtraOption, OnExtraOption, GetInputPriority(), ownerLocalPlayerId);
-        InputController.RegisterToSingleButtonEvent(InputAction.MenuOk, OnOkInput, GetInputPriority(), ownerLocalPlayerId);
+        InputController.RegisterToSingleButtonEvent(EInputMenu.UP, OnUpInput, GetInputPriority(), ownerLocalPlayerId);
+        InputController.RegisterToSingleButtonEvent(EInputMenu.DOWN, OnDownInput, GetInputPriority(), ownerLocalPlayerId);
+        InputController.RegisterToSingleButtonEvent(EInputMenu.EXTRA_OPTION, OnExtraOption, GetInputPriority(), ownerLocalPlayerId);
+        InputController.RegisterToSingleButtonEvent(EInputMenu.OK, OnOkInput, GetInputPriority(), ownerLocalPlayerId);
         // Cancel registers one priority below the other buttons.
-        InputController.RegisterToSingleButtonEvent(InputAction.MenuCancel, OnCancelInput, GetInputPriority() - 1, ownerLocalPlayerId);
+        InputController.RegisterToSingleButtonEvent(EInputMenu.CANCEL, OnCancelInput, GetInputPriority() - 1, ownerLocalPlayerId);
 
         // Set every slot based on difficulty
         var progress = Singletons.saveGame.currentProgressionSlot;
@@ -113,11 +113,11 @@ public class SaveSlotPanel : MainMenuPanel
 
     void RemoveInput()
     {
-        TelmeTra.InputController.UnregisterFromSingleButtonEvent(InputAction.MenuUp, OnUpInput);
-        TelmeTra.InputController.UnregisterFromSingleButtonEvent(InputAction.MenuDown, OnDownInput);
-        TelmeTra.InputController.UnregisterFromSingleButtonEvent(InputAction.MenuExtraOption, OnExtraOption);
-        TelmeTra.InputController.UnregisterFromSingleButtonEvent(InputAction.MenuCancel, OnCancelInput);
-        TelmeTra.InputController.UnregisterFromSingleButtonEvent(InputAction.MenuOk, OnOkInput);
+        TelmeTra.InputController.UnregisterFromSingleButtonEvent(EInputMenu.UP, OnUpInput);
+        TelmeTra.InputController.UnregisterFromSingleButtonEvent(EInputMenu.DOWN, OnDownInput);
+        TelmeTra.InputController.UnregisterFromSingleButtonEvent(EInputMenu.EXTRA_OPTION, OnExtraOption);
+        TelmeTra.InputController.UnregisterFromSingleButtonEvent(EInputMenu.CANCEL, OnCancelInput);
+        TelmeTra.InputController.UnregisterFromSingleButtonEvent(EInputMenu.OK, OnOkInput);
     }
 
     void SpawnSlots()
@@ -286,7 +286,7 @@ public class SaveSlotPanel : MainMenuPanel
     {
         if (e.IsButtonDown())
         {
-            e.Consume(isConsumedInternally: true);
+            e.Consume(true);
             return true;
         }
 

@@ -18,7 +18,7 @@ public class SaveSlotsMainMenuPanel : MainMenuPanel
     public bool isLoading { get; private set; }
     public ContainerUI[] slotContainersInOrder = new ContainerUI[3];
 
-    public SaveSlotsMainMenuPanel() : base(allowCustomInputOrder: true, closeableWithCancelButton: true, verticalLayout: false)
+    public SaveSlotsMainMenuPanel() : base(true, true, false)
     {
     }
 

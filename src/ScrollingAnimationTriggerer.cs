@@ -44,7 +44,7 @@ public class ScrollingAnimationTriggerer : MonoBehaviour {
         if (isStarted) {
             return;
         }
-        if (!other.CompareTag(Tags.player)) {
+        if (!other.CompareTag(ETag.PLAYER)) {
             return;
         }
         isStarted = true;

@@ -1,5 +1,4 @@
 using BishopAssetUtils;
-using Lightfall;
 using UnityEngine;
 
 /// <summary>

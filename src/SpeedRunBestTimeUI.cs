@@ -72,11 +72,11 @@ public class SpeedRunBestTimeUI : MonoBehaviour
                     // fetch leaves it there.
                     rank.text = NO_RANK_LABEL;
 
-                    // Easy maps to the 01 local leaderboards and any other difficulty to the 02
-                    // ones.
-                    ELeaderboardId lbId = difficulty == EDifficulty.Easy ?
-                        (isAnyPct ? ELeaderboardId.Local_AnyPct_01 : ELeaderboardId.Local_100Pct_01) :
-                        (isAnyPct ? ELeaderboardId.Local_AnyPct_02 : ELeaderboardId.Local_100Pct_02);
+                    // Normal maps to the full-run boards and any other difficulty to the hard-mode
+                    // (_HM) ones, the boards the full-run score is uploaded to.
+                    ELeaderboardId lbId = difficulty == EDifficulty.Normal ?
+                        (isAnyPct ? ELeaderboardId.FullRun : ELeaderboardId.FullRun_Complete) :
+                        (isAnyPct ? ELeaderboardId.FullRun_HM : ELeaderboardId.FullRun_HM_Complete);
 
                     var lbData = ELeaderboardsMap.GetData(lbId);
 

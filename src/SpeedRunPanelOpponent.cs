@@ -41,7 +41,7 @@ public class SpeedRunPanelOpponent : MonoBehaviour
             if (opponentName != null)
             {
                 // Player names use the dedicated user-name font rather than the localized UI font.
-                LocalizationUtils.LocalizeFontRaw(ref opponentName, ghost.GetUserName().StripUserName(), ApplicationData.GetInstance().userNameFont.font);
+                LocalizationUtils.LocalizeFontRaw(ref opponentName, LocalizationUtils.StripUserName(ghost.GetUserName()), ApplicationData.GetInstance().userNameFont.font);
             }
 
             if (opponentScore != null)

@@ -1,5 +1,4 @@
 using TelmeTra;
-using TelmeTra.Utilities;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -68,7 +67,7 @@ public class SpeedrunEndMenu : AbstractMenu {
                 bool shouldClose = (Singletons.menu.currentMainMenu == this);
                 Singletons.menu.ShowMainMenu(EMenu.MainMenu, null);
                 if (!shouldClose) Singletons.menu.HideMenu(this);
-            }, autoRecycle: true, eTimerType: GameUpdate.ETimerType.Time);
+            }, cancelOldTimer: true, type: GameUpdate.ETimerType.Time);
             // The press that closes the screen is consumed so nothing underneath also acts on it.
             data.FullyConsumeAndSkipNextUpdate(-1);
             Singletons.inputController.Stop(true, true);

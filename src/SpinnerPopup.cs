@@ -6,7 +6,7 @@ using TelmeTra;
 /// </summary>
 public class SpinnerPopup : AbstractMenu
 {
-    public SpinnerPopup() : base(false, true)
+    public SpinnerPopup() : base(false, true, false)
     {
     }
 

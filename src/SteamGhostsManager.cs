@@ -15,14 +15,14 @@ public class SteamGhostsManager : GhostReplaysManager
     List<GhostDataWrapper> lbBuffer;
     GhostsDiscoveryResult lbResult;
     Action<GhostsDiscoveryResult> lbCallback;
-    PelnetixString steamStringBuffer;
+    BishopString steamStringBuffer;
 
     static readonly GhostBundle[] GHOST_BUNDLES = new GhostBundle[] { };
     
     protected override void Initialize()
     {
         ongoing = new List<SteamWorkshopDownloader>();
-        steamStringBuffer = new PelnetixString(128);
+        steamStringBuffer = new BishopString(128);
     }
 
     protected override bool UseGhostsBundles() { return false; }

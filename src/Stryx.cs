@@ -60,7 +60,7 @@ public class Stryx : MonoBehaviour
 		if (Singletons.gameMode.isSpeedRun) return;
 
 		// Any action first makes it visible again; Invisible then hides it again.
-		transform.SetAllRenderersVisibility(true);
+		RendererUtil.SetAllRenderersVisibility(transform, true);
 
 		switch (action)
 		{
@@ -92,6 +92,6 @@ public class Stryx : MonoBehaviour
 
 	private void SetInvisible()
 	{
-		transform.SetAllRenderersVisibility(false);
+		RendererUtil.SetAllRenderersVisibility(transform, false);
 	}
 }

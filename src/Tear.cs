@@ -42,7 +42,7 @@ public class Tear: MonoBehaviour{
 		// Trigger colliders never break the tear; only solid contacts do.
 		if(col.isTrigger)return;
 
-		if(col.CompareTag("Blox"))Blox.NotifyOfInteraction(this, EInteractionTarget.Enemy_Tears, Singletons.noxBlox.blox.IsBloxInstanceSpinning(col)? EInteractionMode.ShuriSpinHit : EInteractionMode.ShuriPhaseHit);
+		if(col.CompareTag("Blox"))Blox.NotifyOfInteraction(this, EInteractionTarget.Enemy_Tears, Singletons.noxBlox.blox.IsBloxInstanceSpinning(col)? EInteractionMode.Attack : EInteractionMode.Destroy);
 
 		if(cachedAnimator != null)cachedAnimator.SetTrigger(DEATH_ANIM_TRIGGER);
 		deathSound = Singletons.audio.PlaySound("Tear_Destroyed");

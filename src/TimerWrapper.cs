@@ -18,8 +18,9 @@ public class TimerWrapper {
 
 	/// <summary> Start timer(GU will invoke the callback), this will automaticly nullify the timer upon elapsion of the passed callback.
 	/// Does nothing if 'GameUpdate' is null(if it is, its safe to assume that the application is closing)
+	/// A real-time timer (isRealtime) runs on unscaled time whatever the type, so pauses and slow-downs don't hold it back.
 	/// </summary>
-	public void StartAutoTimer(float delay, System.Action callback, bool cancelOldTimer = true, GameUpdate.ETimerType type = GameUpdate.ETimerType.Time){
+	public void StartAutoTimer(float delay, System.Action callback, bool cancelOldTimer = true, GameUpdate.ETimerType type = GameUpdate.ETimerType.Time, bool isRealtime = false){
 		// With no GameUpdate no timer starts and the callback never fires; callers like
 		// TimedOperation check for this themselves.
 		if(Singletons.gameUpdate == null){return;}
@@ -31,7 +32,7 @@ public class TimerWrapper {
 			// wrapper without it being wiped afterwards.
 			timer = null;
 			LightfallExtensions.SafeInvoke(callback);
-		}, type);
+		}, isRealtime ? GameUpdate.ETimerType.UnscaledTime : type);
 	}
 	/// <summary>
 	/// The name argument is not passed on; this overload behaves exactly like the one above.

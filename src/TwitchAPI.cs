@@ -1,5 +1,4 @@
 using UnityEngine;
-using SelveTro;
 
 using System;
 using System.Collections;

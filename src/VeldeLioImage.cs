@@ -1,4 +1,3 @@
-using BishopEngineExtensions;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -40,7 +40,7 @@ public class YesNoPopup : AbstractMenu
             inputPoller.EnableMenuMode();
         }
 
-        if (inputPoller.inputMode == EPlayerInputMode.KEYBOARD_MOUSE)
+        if (inputPoller.inputMode == EInputMode.KeyboardMouse)
         {
             OnStartUsingKeyboard();
         }

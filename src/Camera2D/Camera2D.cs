@@ -1,5 +1,4 @@
 using UnityEngine;
-using TweenUtilities;
 
 namespace Camera2D
 {

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Camera2D
 {
-    public class DoubleTargetActor : Camera2D.Actor
+    public class DoubleTargetActor : Actor
     {
         public float zoomOutLimit = 20f;
         public float zoomInLimit = 55f;

@@ -785,7 +785,7 @@ namespace TelmeTra
                 return new UnhandledOperation.Wrapper<Operation>(NewDummyQueueOperation());
             }
 
-            LeaderboardData lbd = leaderboard.GetData();
+            LeaderboardData lbd = ELeaderboardsMap.GetData(leaderboard);
             if (lbd == null)
             {
                 onResult.SafeInvoke(EResult.MiscFailure, EResult.MiscFailure);
@@ -1254,7 +1254,7 @@ namespace TelmeTra
         {
             isBusy = false;
 
-            onBecomeAvailable.SafeInvokeAndNull();
+            LightfallUtilities.SafeInvokeAndNull(ref onBecomeAvailable);
         }
 
         public abstract bool CheckValuesBeforeSubmittingUpdate();
@@ -1711,7 +1711,7 @@ namespace TelmeTra
         public void CancelAllQueuedOperations()
         {
             onBecomeAvailable = null;
-            onQueueCleared.SafeInvokeAndNull();
+            LightfallUtilities.SafeInvokeAndNull(ref onQueueCleared);
         }
 
         /// <summary>

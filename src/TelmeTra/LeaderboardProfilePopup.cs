@@ -390,7 +390,7 @@ public class LeaderboardProfilePopup : AbstractMenu
     {
         if (!string.IsNullOrEmpty(debugMsg))
         {
-            DevLogger.LogError(debugMsg);
+            UnityEngine.Debug.LogError(debugMsg);
         }
 
         if (!string.IsNullOrEmpty(locKey))

@@ -10,6 +10,7 @@ namespace TelmeTra
 	public abstract class Savable : ISavable
 	{
 		private ulong id;
+		private bool includeCheckSum;
 
 		/// <summary>
 		/// The map holds only weak references through Info, so tracking alone never keeps a savable
@@ -25,7 +26,11 @@ namespace TelmeTra
 
 		public global::CrossPlatformUser user { get; private set; }
 
-		public Savable(global::CrossPlatformUser user, ulong uniqueId, bool autoRegisterSavable = true)
+		/// <summary>
+		/// includeCheckSum stores a checksum after the savable's data, so data altered outside the
+		/// game fails to load (see WriteWithCheckSum and ReadWithCheckSum).
+		/// </summary>
+		public Savable(global::CrossPlatformUser user, ulong uniqueId, bool autoRegisterSavable = true, bool includeCheckSum = false)
 		{
 			//replace any savable already tracked under this id for this user.
 			Savable existing = GetSavableById(uniqueId, user);
@@ -35,6 +40,7 @@ namespace TelmeTra
 			}
 			this.user = user;
 			this.id = uniqueId;
+			this.includeCheckSum = includeCheckSum;
 			// ResetData runs before tracking and registration, so the object starts with default
 			// data before the save system can see it.
 			this.ResetData();
@@ -86,6 +92,67 @@ namespace TelmeTra
 			int index = s_SavablesById.FindValue(obj.id, (Info info) => object.ReferenceEquals(info.user, obj.user));
 			// The index is not checked here; this relies on the object having been tracked before.
 			s_SavablesById.RemoveValueAt(obj.id, index);
+		}
+
+		/// <summary>
+		/// Writes the data, followed by its checksum when the savable includes one.
+		/// </summary>
+		public void WriteWithCheckSum(BinaryWriter writer, int version)
+		{
+			if(!includeCheckSum)
+			{
+				Write(writer, version);
+				return;
+			}
+			using(var memStream = new MemoryStream())
+			{
+				using(var dataWriter = new BinaryWriter(memStream))
+				{
+					Write(dataWriter, version);
+					dataWriter.Flush();
+					byte[] data = memStream.ToArray();
+					writer.Write(data);
+					writer.Write(ComputeCheckSum(data));
+				}
+			}
+		}
+
+		/// <summary>
+		/// Reads the data, then checks it against the checksum stored after it when the savable
+		/// includes one. On a mismatch the data is reset and the read throws, so the save system
+		/// reports the data as corrupted.
+		/// </summary>
+		public void ReadWithCheckSum(BinaryReader reader, int version)
+		{
+			long start = reader.BaseStream.Position;
+			Read(reader, version);
+			if(!includeCheckSum)
+			{
+				return;
+			}
+			long end = reader.BaseStream.Position;
+			uint storedCheckSum = reader.ReadUInt32();
+			reader.BaseStream.Position = start;
+			byte[] data = reader.ReadBytes((int)(end - start));
+			reader.BaseStream.Position = end + sizeof(uint);
+			if(ComputeCheckSum(data) != storedCheckSum)
+			{
+				ResetData();
+				throw new InvalidDataException("Checksum mismatch in savable " + id);
+			}
+		}
+
+		/// <summary>
+		/// 32-bit FNV-1a hash of the bytes.
+		/// </summary>
+		private static uint ComputeCheckSum(byte[] data)
+		{
+			uint hash = 2166136261;
+			for(int i = 0; i < data.Length; ++i)
+			{
+				hash = (hash ^ data[i]) * 16777619u;
+			}
+			return hash;
 		}
 
 		public virtual bool CanBeSaved()

@@ -1001,7 +1001,7 @@ namespace TelmeTra
 						continue;
 					}
 					reader.BaseStream.Position = buffer.savables[i].byteStart;
-					savables[i].Read(reader, buffer.version);
+					savables[i].ReadWithCheckSum(reader, buffer.version);
 				}
 				
 				// Stores the full file bytes as the cache. This only works because callers always
@@ -1072,7 +1072,7 @@ namespace TelmeTra
 							}
 					
 							buffer.savables[i].byteStart = currByteStart + savablesBaseOffset;
-							savables[i].Write(binWriter, buffer.version);
+							savables[i].WriteWithCheckSum(binWriter, buffer.version);
 							// byteCount is the growth of the payload stream during this savable's
 							// Write. For example, if the stream grew from 40 to 65 bytes,
 							// byteCount is 25 and the next savable starts at offset 65 +
@@ -1302,7 +1302,7 @@ namespace TelmeTra
 				{
 					using (var binReader = new BinaryReader(memStream))
 					{
-						savable.Read(binReader, buffer.version);
+						savable.ReadWithCheckSum(binReader, buffer.version);
 					}
 				}
 			}
@@ -1377,7 +1377,7 @@ namespace TelmeTra
 				{
 					using (var binWriter = new BinaryWriter(memStream))
 					{
-						savable.Write(binWriter, buffer.version);
+						savable.WriteWithCheckSum(binWriter, buffer.version);
 						bytes = memStream.ToArray();
 						after = memStream.Length;
 					}

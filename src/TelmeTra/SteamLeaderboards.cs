@@ -631,13 +631,13 @@ namespace TelmeTra
         /// the operation failed for reasons unrelated to the user (anti cheat mismatch, client/server mismatch) or the user doesn't have 
         /// an Internet connection.
         /// In the first case we report a generic EResult.MiscFailure. In the second case we return
-        /// EResult.Offline.
+        /// EResult.NoConnection.
         /// </summary>
         EResult GetNonIOFailureCause()
         {
-			// The result is Offline only when a platform exists and reports no network connection.
+			// The result is NoConnection only when a platform exists and reports no network connection.
 			// In all other cases it is MiscFailure.
-			return (Singletons.platformManager != null && Singletons.platformManager.platform != null && !Singletons.platformManager.platform.HasNetworkConnection()) ? EResult.Offline : EResult.MiscFailure;
+			return (Singletons.platformManager != null && Singletons.platformManager.platform != null && !Singletons.platformManager.platform.HasNetworkConnection()) ? EResult.NoConnection : EResult.MiscFailure;
         }
 
         /// <summary>

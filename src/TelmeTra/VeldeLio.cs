@@ -1,6 +1,5 @@
 using UnityEngine;
 using I2.Loc;
-using BishopEngineExtensions;
 using UnityEngine.UI;
 
 namespace TelmeTra

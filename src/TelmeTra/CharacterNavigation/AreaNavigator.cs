@@ -498,8 +498,8 @@ namespace TelmeTra.CharacterNavigation
 					// and on the same update kind as the nav grid.
 					containmentCheckTimer.StartAutoTimer(config.containmentCheckInterval, null, true,
 						data.updateCellsOnFixedUpdate
-							? GameUpdate.ETimerType.GameTimeFixed
-							: GameUpdate.ETimerType.GameTimeFrame);
+							? GameUpdate.ETimerType.FixedTime
+							: GameUpdate.ETimerType.Time);
 				}
 				else
 				{
@@ -1656,7 +1656,7 @@ namespace TelmeTra.CharacterNavigation
 					{
 						RectLocalSpacePoint corner = RectLocalSpacePoint.BottomLeft(aabb);
 						unresolvedLines.Add(new LineDistanceAndCorner(linesBuffer[j].line, corner,
-							linesBuffer[j].distance));
+							linesBuffer[j].distance, false));
 					}
 
 					return navAreas[i];

@@ -486,7 +486,7 @@ namespace TelmeTra.CharacterNavigation
 		/// Forces are ignored while physics is disabled. isOffNavigation makes the navigator
 		/// release its surface before the force is added.
 		/// </summary>
-		public void AddForce(Vector2 force, EForceType type, bool isOffNavigation)
+		public void AddForce(Vector2 force, EForceType type, bool isOffNavigation = false)
 		{
 			if (!arePhysicsEnabled)
 				return;

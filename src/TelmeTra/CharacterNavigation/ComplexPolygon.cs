@@ -1218,7 +1218,7 @@ namespace TelmeTra.CharacterNavigation
 				for(int j = 0; j < lines.Count; j++)
 				{
 					Vector2 closestPoint = lines[j].ClosestPointOnLine( intersections[i], 
-						clampToSegment: true );
+						clamp: true );
 					float sqDist = LightfallUtilities.SqDistance( closestPoint, intersections[i] );
 					if(sqDist <= tolerance)
 					{

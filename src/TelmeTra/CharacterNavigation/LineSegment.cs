@@ -120,6 +120,41 @@ namespace TelmeTra.CharacterNavigation
         }
 
         /// <summary>
+        /// Segments that touch at an end intersect there. Parallel segments, collinear ones
+        /// included, never intersect, and point is then Vector2.zero.
+        /// </summary>
+        public bool Intersects(LineSegment other, out Vector2 point)
+        {
+            point = Vector2.zero;
+            if (other == null)
+            {
+                return false;
+            }
+
+            Vector2 r = direction;
+            Vector2 s = other.direction;
+            float denominator = r.x * s.y - r.y * s.x;
+            if (denominator == 0f || LightfallUtilities.IsApproxEqual(denominator / Mathf.Sqrt(r.sqrMagnitude * s.sqrMagnitude), 0f, 0.00001f))
+            {
+                return false;
+            }
+
+            // From + r * t meets other.from + s * u; both parameters must lie within 0..1, with a
+            // small tolerance so that a shared end point is not lost to rounding.
+            Vector2 diff = other.from - from;
+            float t = (diff.x * s.y - diff.y * s.x) / denominator;
+            float u = (diff.x * r.y - diff.y * r.x) / denominator;
+            const float tolerance = 0.00001f;
+            if (t < -tolerance || t > 1f + tolerance || u < -tolerance || u > 1f + tolerance)
+            {
+                return false;
+            }
+
+            point = from + r * Mathf.Clamp01(t);
+            return true;
+        }
+
+        /// <summary>
         /// Reverses the endpoints when changing winding so that the normal keeps its side.
         /// </summary>
         public void MakeClockwise()

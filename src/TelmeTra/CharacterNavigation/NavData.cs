@@ -252,7 +252,7 @@ namespace TelmeTra.CharacterNavigation
 
             LightFallRect aabb = (LightFallRect)Singletons.noxController.cachedCollider.bounds;
             // The block's bounds count only while the player is not controlling it.
-            if (Singletons.noxBlox.blox.controlMode != ControlMode.OwnedByPlayer)
+            if (Singletons.noxBlox.blox.controlMode != BloxControlMode.Nothing)
             {
                 aabb.Encapsulate((LightFallRect)Singletons.noxBlox.blox.cachedCollider2D.bounds);
             }
@@ -1773,7 +1773,7 @@ namespace TelmeTra.CharacterNavigation
 
         /// <summary>
         /// Combines nav outline hits with Physics2D circle cast hits and sorts them by distance.
-        /// Nav hits store squared distance, so the two kinds are compared on different scales.
+        /// Both kinds store the squared distance, so they sort on one scale.
         /// </summary>
         public bool CircleCastAll(ref List<NavRaycastHit> hits, UnityEngine.Vector2 origin, float radius, UnityEngine.Vector2 direction, float distance = float.MaxValue, int layers = -1, bool draw = false)
         {
