@@ -24,7 +24,7 @@ public class GameMode
 	// The level difficulty
 	public EDifficulty difficulty
 	{
-		get { return (EDifficulty)difficultyInternal; }
+		get { return (EDifficulty)(int)difficultyInternal; }
 		private set { difficultyInternal = (int)value; }
 	}
 

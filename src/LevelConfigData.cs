@@ -211,19 +211,13 @@ public class LevelConfigData
     /// </summary>
     public bool CanBeSavedLocally( GhostDataWrapper ghost )
     {
-        if( ghost == null || !ghost.HasValidData() )
-        {
-            return false;
-        }
-
-        float time = ghost.GetCompletionTimeForLevel( level );
-        if( time <= NO_TIME )
+        if( !HoldsValidRun( ghost ) )
         {
             return false;
         }
 
         float savedTime = GetSavedTime( ghost );
-        return savedTime <= NO_TIME || time < savedTime;
+        return savedTime <= NO_TIME || ghost.GetCompletionTimeForLevel( level ) < savedTime;
     }
 
     /// <summary>
@@ -235,26 +229,20 @@ public class LevelConfigData
     public byte[] GetGhostDataForUpload( GhostDataWrapper ghost, out EGhostUploadState state )
     {
         state = EGhostUploadState.InvalidData;
-        if( ghost == null )
-        {
-            return null;
-        }
-
-        float time = ghost.GetCompletionTimeForLevel( level );
-        if( time <= NO_TIME )
+        if( !HoldsValidRun( ghost ) )
         {
             return null;
         }
 
         SpeedRunConfigData config = SpeedRunConfig.GetData();
         bool doLimitTime = config == null || config.doLimitGhostTimeForUpload;
-        if( doLimitTime && time > timeToUploadGhost )
+        if( doLimitTime && ghost.GetCompletionTimeForLevel( level ) > timeToUploadGhost )
         {
             state = EGhostUploadState.CompletionTimeTooLong;
             return null;
         }
 
-        // Null when the ghost or collection is not valid.
+        // Null only when writing the data fails.
         byte[] bytes = ghost.GetBytesForLevel( level );
         if( bytes == null )
         {
@@ -289,6 +277,35 @@ public class LevelConfigData
     }
 
     /// <summary>
+    /// Whether the ghost holds a valid run of this level: a whole valid collection for the full
+    /// speed run, else this level's own ghost, alone or from a collection.
+    /// </summary>
+    private bool HoldsValidRun( GhostDataWrapper ghost )
+    {
+        if( ghost == null )
+        {
+            return false;
+        }
+
+        if( IsFullSpeedRun() )
+        {
+            return ghost.isCollection && ghost.HasValidData();
+        }
+
+        GhostDataForLevel run = GetLevelRun( ghost );
+        return run != null && run.HasGhostData();
+    }
+
+    /// <summary>
+    /// This level's ghost in the wrapper, or null when it holds another level's.
+    /// </summary>
+    private GhostDataForLevel GetLevelRun( GhostDataWrapper ghost )
+    {
+        GhostDataForLevel run = ghost.isCollection ? ( ghost.collection != null ? ghost.collection.GetGhost( level ) : null ) : ghost.ghost;
+        return run != null && run.level == level ? run : null;
+    }
+
+    /// <summary>
     /// Completion time of the ghost saved for this level in the ghost's difficulty and percentage,
     /// or 0 when there is none or the save is not loaded.
     /// </summary>
@@ -306,7 +323,7 @@ public class LevelConfigData
             return collection != null ? saveGame.GetBestGlobalRunTime( collection.difficulty, collection.IsAnyPercent() ) : 0f;
         }
 
-        GhostDataForLevel run = ghost.isCollection ? ghost.collection.GetGhost( level ) : ghost.ghost;
+        GhostDataForLevel run = GetLevelRun( ghost );
         if( run == null )
         {
             return 0f;

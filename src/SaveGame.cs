@@ -841,7 +841,7 @@ public class SaveGame : MonoBehaviour
 
     private void TrackLevelCompletion(float time)
     {
-        currentLevelStats.CompleteLevel(Singletons.gameMode.deathCount);
+        currentLevelStats.CompleteLevel(Singletons.gameMode.deathCount, !Singletons.gameMode.isSpeedRun);
 
         var eventDict = GetLevelEventDict();
         if (!time.IsApproxOrLess(0f))

@@ -279,7 +279,7 @@ public class Startup : MonoBehaviour
         }
         // A null prefab is passed on when no speedrun loader is assigned.
         Singletons.gameMode.InitGameModePerLevel(speedrunPrefab);
-        Singletons.audio.AddSnapshotTransition(EAudioSnapshot.Default);
+        Singletons.audio.AddSnapshotTransition(EAudioSnapshot.Default, AudioController.DEFAULT_TRANSITION_DURATION, 0);
         AmbientAudioSource.SetGlobalAmbience(globalAmbience, true);
 
         GameObject colorPalettesGo = GameObject.Find("ColorPalettes");

@@ -51,37 +51,37 @@ namespace TelmeTra
         protected override void GetAttachment(ELeaderboardId leaderboard, int season, LeaderboardEntry entry, Operation<OpCallbackData2<EResult, object>> onResult, System.Action<Downloader> onDownloadStarted)
         {
             onResult.GetCallbackData().SetResult(EResult.FeatureNotSupported, null);
-            onResult.Complete();
+            onResult.Complete(false);
         }
 
         protected override void GetCurrentuserFriendsScores(ELeaderboardId leaderboard, int season, Operation<OpCallbackData2<EResult, List<LeaderboardEntry>>> onResult)
         {
             onResult.GetCallbackData().SetResult(EResult.FeatureNotSupported, null);
-            onResult.Complete();
+            onResult.Complete(false);
         }
 
         protected override void GetCurrentUserSurroundingScores(int count, ELeaderboardId leaderboard, int season, Operation<OpCallbackData2<EResult, List<LeaderboardEntry>>> onResult)
         {
             onResult.GetCallbackData().SetResult(EResult.FeatureNotSupported, null);
-            onResult.Complete();
+            onResult.Complete(false);
         }
 
         protected override void GetScoreForUser(CrossPlatformUser user, ELeaderboardId leaderboard, int season, Operation<OpCallbackData2<EResult, LeaderboardEntry>> onResult)
         {
             onResult.GetCallbackData().SetResult(EResult.FeatureNotSupported, null);
-            onResult.Complete();
+            onResult.Complete(false);
         }
 
         protected override void GetScoresForRanks(int startRank, int count, ELeaderboardId leaderboard, int season, Operation<OpCallbackData2<EResult, List<LeaderboardEntry>>> onResult)
         {
             onResult.GetCallbackData().SetResult(EResult.FeatureNotSupported, null);
-            onResult.Complete();
+            onResult.Complete(false);
         }
 
         protected override void GetScoresForUsers(List<CrossPlatformUser> users, ELeaderboardId leaderboard, int season, Operation<OpCallbackData2<EResult, List<LeaderboardEntry>>> onResult)
         {
             onResult.GetCallbackData().SetResult(EResult.FeatureNotSupported, null);
-            onResult.Complete();
+            onResult.Complete(false);
         }
 
         protected override void SetScoreForUser(CrossPlatformUser user, ELeaderboardId leaderboard, int season, float value, object currentAttachmentId, byte[] attachment, Operation<OpCallbackData4<EResult, EResult, int, object>> onResult)
@@ -89,7 +89,7 @@ namespace TelmeTra
             // Both result slots get FeatureNotSupported and the rank is -1, so no caller can take
             // it as a valid position.
             onResult.GetCallbackData().SetResult(EResult.FeatureNotSupported, EResult.FeatureNotSupported, -1, null);
-            onResult.Complete();
+            onResult.Complete(false);
         }
 
         /// <summary>

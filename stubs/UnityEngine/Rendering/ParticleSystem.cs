@@ -68,6 +68,16 @@ namespace UnityEngine
 
         public void Play()
         {
+            Play(true);
+        }
+
+        public void Play(bool withChildren)
+        {
+            if (!withChildren)
+            {
+                PlaySelf();
+                return;
+            }
             foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>())
             {
                 ps.PlaySelf();
