@@ -6,7 +6,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Bounds : IEquatable<Bounds>, IFormattable
+    public struct Bounds : IEquatable<Bounds>
     {
         [SerializeField] private Vector3 m_Center;
         [SerializeField] private Vector3 m_Extents;
@@ -126,26 +126,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
-        }
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F1";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return string.Format("Center: {0}, Extents: {1}",
-                m_Center.ToString(format, formatProvider), m_Extents.ToString(format, formatProvider));
+            return string.Format("Center: {0}, Extents: {1}", m_Center, m_Extents);
         }
 
         #endregion

@@ -6,7 +6,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Color : IEquatable<Color>, IFormattable
+    public struct Color : IEquatable<Color>
     {
         public float r;
         public float g;
@@ -126,34 +126,14 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
-        }
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F3";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return string.Format("RGBA({0}, {1}, {2}, {3})",
-                r.ToString(format, formatProvider), g.ToString(format, formatProvider),
-                b.ToString(format, formatProvider), a.ToString(format, formatProvider));
+            return ValueFormat.Join("RGBA({0}, {1}, {2}, {3})", "F3", r, g, b, a);
         }
 
         #endregion
     }
 
     [Serializable]
-    public struct Color32 : IFormattable
+    public struct Color32
     {
         public byte r;
         public byte g;
@@ -228,23 +208,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
-        }
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return string.Format("RGBA({0}, {1}, {2}, {3})",
-                r.ToString(format, formatProvider), g.ToString(format, formatProvider),
-                b.ToString(format, formatProvider), a.ToString(format, formatProvider));
+            return string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Quaternion : IEquatable<Quaternion>, IFormattable
+    public struct Quaternion : IEquatable<Quaternion>
     {
         public const float kEpsilon = 0.000001f;
 
@@ -496,27 +496,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
-        }
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F1";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return string.Format("({0}, {1}, {2}, {3})",
-                x.ToString(format, formatProvider), y.ToString(format, formatProvider),
-                z.ToString(format, formatProvider), w.ToString(format, formatProvider));
+            return ValueFormat.Join("({0}, {1}, {2}, {3})", "F1", x, y, z, w);
         }
 
         #endregion

@@ -6,7 +6,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Rect : IEquatable<Rect>, IFormattable
+    public struct Rect : IEquatable<Rect>
     {
         [SerializeField] private float m_XMin;
         [SerializeField] private float m_YMin;
@@ -238,27 +238,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
-        }
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F2";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return string.Format("(x:{0}, y:{1}, width:{2}, height:{3})",
-                x.ToString(format, formatProvider), y.ToString(format, formatProvider),
-                width.ToString(format, formatProvider), height.ToString(format, formatProvider));
+            return ValueFormat.Join("(x:{0}, y:{1}, width:{2}, height:{3})", "F2", x, y, width, height);
         }
 
         #endregion

@@ -6,7 +6,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Vector2 : IEquatable<Vector2>, IFormattable
+    public struct Vector2 : IEquatable<Vector2>
     {
         public const float kEpsilon = 0.00001f;
         public const float kEpsilonNormalSqrt = 1e-15f;
@@ -308,25 +308,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
-        }
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F1";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return string.Format("({0}, {1})", x.ToString(format, formatProvider), y.ToString(format, formatProvider));
+            return ValueFormat.Join("({0}, {1})", "F1", x, y);
         }
 
         #endregion

@@ -6,7 +6,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Vector4 : IEquatable<Vector4>, IFormattable
+    public struct Vector4 : IEquatable<Vector4>
     {
         public const float kEpsilon = 0.00001f;
 
@@ -157,27 +157,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
-        }
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F1";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return string.Format("({0}, {1}, {2}, {3})",
-                x.ToString(format, formatProvider), y.ToString(format, formatProvider),
-                z.ToString(format, formatProvider), w.ToString(format, formatProvider));
+            return ValueFormat.Join("({0}, {1}, {2}, {3})", "F1", x, y, z, w);
         }
     }
 }

@@ -65,8 +65,9 @@ namespace TelmeTra.CharacterNavigation {
         public void Initialize( NavArea a )
         {
             // Only the first call counts, whether from NavArea registration, the dynamic area
-            // event or the update fallback.
-            if( wasInitialized )
+            // event or the update fallback. Registration while the dynamic area is still being
+            // built is skipped, so its onInit does the initialization.
+            if( wasInitialized || ( dynNavArea != null && dynNavArea.area == null ) )
             {
                 return;
             }
