@@ -32,7 +32,7 @@ public class ApplicationData : ScriptableObject
 	/// <summary>
 	/// Matched against the language string by exact equality in IsAsianLayoutLanguage.
 	/// </summary>
-	public LocalizationLanguageId[] asianLayoutLanguages = new LocalizationLanguageId[] { new LocalizationLanguageId("ja"), new LocalizationLanguageId("zh"), new LocalizationLanguageId("ko") };
+	public LocalizationLanguageId[] asianLayoutLanguages = new LocalizationLanguageId[] { new LocalizationLanguageId(LocalizationUtils.LOC_LANG_JAPANESE), new LocalizationLanguageId(LocalizationUtils.LOC_LANG_CHINESE), new LocalizationLanguageId(LocalizationUtils.LOC_LANG_KOREAN) };
 	public PlatformSpecificFont userNameFont;
 
 	/// <summary>

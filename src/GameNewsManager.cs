@@ -31,9 +31,13 @@ public class GameNewsManager : MonoBehaviour
     }
 
     private const string URL_ROOT = "https://gamenews.example/latest/";
-    private const string URL_NEWS = URL_ROOT + "index";
-    private const string URL_LANG = URL_ROOT + "lang";
-    private const string URL_ATLAS = URL_ROOT + "atlas.png";
+    /// <summary>
+    /// Address of the news server, under which the three files are read. The fixed address by default.
+    /// </summary>
+    public string newsServerUrl = URL_ROOT;
+    private string URL_NEWS { get { return newsServerUrl + "index"; } }
+    private string URL_LANG { get { return newsServerUrl + "lang"; } }
+    private string URL_ATLAS { get { return newsServerUrl + "atlas.png"; } }
     
     private List<GameNews> news;
     private bool requestedNews;

@@ -151,6 +151,7 @@ public class LandingScreen : AbstractMenu {
 		}
 
 		isInputDisabled = true;
+		RegisterToInput();
 
 		lastState = EState.None;
 

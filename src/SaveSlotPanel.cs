@@ -265,7 +265,7 @@ public class SaveSlotPanel : MainMenuPanel
             Singletons.saveGame.currentProgressionSlot.StartLevel(firstLevel, selectedDifficulty);
             Singletons.saveGame.progression.Save(result =>
             {
-                menu.PlayCurrentProgression();
+                menu.PlayStoryLevel(firstLevel, selectedDifficulty);
             });
 
             e.FullyConsumeAndSkipNextUpdate();

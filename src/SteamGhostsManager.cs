@@ -150,7 +150,7 @@ public class SteamGhostsManager : GhostReplaysManager
             {
                 steamStringBuffer.Recycle(itemPath);
                 steamStringBuffer.TrimEnd(SaveGameManager.POSSIBLE_PATH_SEPARATORS);
-                steamStringBuffer.Append("\\");
+                steamStringBuffer.Append("/");
                 steamStringBuffer.Append("ghostreplay.dat");
                 itemPath = steamStringBuffer.ToString();
             }

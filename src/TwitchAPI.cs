@@ -11,6 +11,10 @@ public class TwitchAPI
 	private const string CLIENT_ID = "YOUR_TWITCH_CLIENT_ID";
 	private const string CLIENT_SECRET = "YOUR_TWITCH_CLIENT_SECRET";
 	private const string BASE_URL = "https://api.twitch.tv/kraken";
+	/// <summary>
+	/// Address of the Twitch API that requests go to; BASE_URL unless set otherwise.
+	/// </summary>
+	public static string baseUrl = BASE_URL;
 	private const string AUTH_URL = "/oauth2/token";
 	private const string API_VERSION = "v3";
 	// this seems low but it's being used for authentication - so if the user is not logged in the whole perimiter should be dropping on that user - not on any others so 5 seconds is about right
@@ -115,7 +119,7 @@ public class TwitchAPI
 		loginForm.AddField("scope", GetAuthenticationScopes());
 
 		SetupVersionHeaders(loginForm);
-		WWW www = new WWW(BASE_URL + AUTH_URL, loginForm);
+		WWW www = new WWW(baseUrl + AUTH_URL, loginForm);
 		// Any earlier callback still pending is told it failed before it is replaced.
 		s_LoginCallback.SafeInvoke(false);
 		s_LoginCallback = onLogin;

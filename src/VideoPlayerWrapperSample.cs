@@ -15,6 +15,8 @@ public class VideoPlayerWrapperSample : MonoBehaviour
 	{
 		// Created in Awake so the player exists before Start, which may call Play.
 		player = VideoPlayerWrapper.Create();
+		// A new wrapper plays nothing until it is initialized.
+		player.ReInitializeIfAppropriate();
 	}
 
 	private void Start()

@@ -33,6 +33,11 @@ namespace TelmeTra
 				}
 				return s_DefaultPath.ToString();
 			}
+			// Another folder for the saves (the start's persistent data folder); null goes back to the default.
+			set
+			{
+				s_DefaultPath = value == null ? null : new BishopString(value.TrimEnd(POSSIBLE_PATH_SEPARATORS) + Path.DirectorySeparatorChar);
+			}
 		}
 
 		private BishopString bufferInput  = null;

@@ -298,9 +298,9 @@ namespace TelmeTra
 			{
 				path.Recycle(Application.persistentDataPath);
 			}
-			// Ends with exactly one backslash, whatever separator the platform path ended with.
+			// Ends with exactly one separator (the platform's), whatever separator the path ended with.
 			path.TrimEnd(POSSIBLE_PATH_SEPARATORS);
-			path.Append(PATH_SEPARATOR_STRING);
+			path.Append(Path.DirectorySeparatorChar);
 			return true;
 		}
 		

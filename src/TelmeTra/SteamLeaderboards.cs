@@ -355,7 +355,7 @@ namespace TelmeTra
                         else
                         {
                             finalPathOnDisk = rootPathOnDisk.TrimEnd(SaveGameManager.POSSIBLE_PATH_SEPARATORS);
-                            finalPathOnDisk += "\\" + ATTACHMENT_FILE_NAME;
+                            finalPathOnDisk += "/" + ATTACHMENT_FILE_NAME;
                         }
 
 						if (!File.Exists (finalPathOnDisk))
@@ -505,9 +505,9 @@ namespace TelmeTra
 
             // The whole temp folder is sent as the item content, so it must hold only the replay
             // file.
-            appFolderPath += "\\" + TEMP_ATTACHMENT_FOLDER; 				//the steam runtime extracts the zip into this
+            appFolderPath += "/" + TEMP_ATTACHMENT_FOLDER; 				//the steam runtime extracts the zip into this
 
-            string fileDestinationPath = appFolderPath + "\\" + ATTACHMENT_FILE_NAME;
+            string fileDestinationPath = appFolderPath + "/" + ATTACHMENT_FILE_NAME;
 
             try
             {

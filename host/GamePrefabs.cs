@@ -1,0 +1,545 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using DarkTonic.MasterAudio;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>
+    /// The blank placeholder prefabs the code asks for: the ones Startup's fields name, the ones loaded by path
+    /// (ResourcesItemLoader paths and the EMenu paths), and the main menu with the buttons and panels a player moves
+    /// through. No art: components and the children their fields need, nothing more.
+    /// </summary>
+    public sealed class GamePrefabs
+    {
+        // Resources paths the Startup loaders point at (the scene's values are not known; these are the start's).
+        public const string InputManagerPath = "Managers/RewiredInputManager";
+        public const string MasterMixerPath = "Audio/MasterMixer";
+        public const string MasterAudioPath = "Audio/MasterAudio";
+        public const string SpeedrunPrefabPath = "Gameplay/HardModeLevelObjects";
+        public const string NoxGhostPath = "Gameplay/NoxGhost";
+        public const string VoiceOverDataPath = "VoiceOver/VoiceOverData";
+
+        // Buses the settings set volumes on (LightFallSettings' categories other than Master).
+        private static readonly string[] Buses = { "Music", "SFX", "Ambience", "VoiceOver" };
+
+        // Sound groups the code plays by name (string literals passed to the audio calls in src/).
+        private static readonly string[] SoundGroups =
+        {
+            "Ambience_FinalBoss_Loop", "Bat_Die", "Bat_Flight_Loop", "Bat_Trigger", "Blox_FailSpawn", "Boat_Crash",
+            "Boat_Fall", "Boat_Move_Loop", "Boat_Stop", "Checkpoint_Trigger", "Checkpoint_TurnIn", "Collectibles_Collect",
+            "Collectibles_KamloopBreakFree", "Crystal_PopOutIntense", "Divinities_PlatformTrigger_Standalone",
+            "DivinityGem_PickUp", "DivinityGem_TurnIn", "Earthquake_Loop", "FallingPlatform_Fall_Loop",
+            "FallingRock_Explosion", "FinalBoss_GroundLower", "FinalBoss_Pillars_Pop", "FinalBoss_Pillars_Warning",
+            "FirasEnigmaA3L04_ActivateAnimal", "FirasEnigmaA3L04_Cog_Loop", "FirasEnigmaA3L04_Complete",
+            "FirasEnigmaA3L04_Fail", "FirasEnigmaA3L04_Next", "FirasEnigmaA3L04_Platform_Initialize",
+            "FirasEnigmaA3L04_Platform_Trigger", "Laser_Blocked_Loop", "Laser_Idle_Loop", "LevelPortal_Trigger",
+            "Mictlan_GetHit", "Mictlan_PlatformVanish", "NoBloxZone_Active_Loop", "NoBloxZone_Enter", "NoBloxZone_Exit",
+            "NoxPlatform_Despawn", "NoxPlatform_Spawn", "Nox_Death", "Nox_GrabWall", "Nox_WallSlide_Grass",
+            "Portal_Teleport", "Prologue", "Rhino_Charging", "Rhino_Footstep_Loop", "Rhino_Hit",
+            "ShooterBullet_Destroyed", "Shooter_Attack", "Shooter_Close", "Shooter_Open", "Slime_Die", "Slime_Respawn",
+            "Stryx_GameCredits", "Tear_Destroyed", "UI_Back", "UI_Confirm", "UI_ExtraOption", "UI_Invalid",
+            "UI_Navigation", "UI_OptionsTab", "WaspNest_Destroyed", "Wasp_Attack", "Wasp_Die", "Wasp_Respawn"
+        };
+
+        // Menus whose class is not named after the EMenu value.
+        private static readonly Dictionary<EMenu, Type> MenuClasses = new Dictionary<EMenu, Type>
+        {
+            { EMenu.ActWelcome, typeof(ActWelcomeMenu) },
+            { EMenu.Blocker, typeof(BlockerScreen) },
+            { EMenu.Collectibles, typeof(CollectiblesMenu) },
+            { EMenu.GhostManager, typeof(GhostManagerMenu) },
+            { EMenu.SpeedRunEnd, typeof(SpeedrunEndMenu) },
+            { EMenu.StoryEnd, typeof(StoryEndMenu) },
+            { EMenu.Subtitles, typeof(SubtitlesUI) },
+            { EMenu.CheatMenu, typeof(TelmeTra.CheatMenu) },
+        };
+
+        private readonly PrefabBuilder b = new PrefabBuilder();
+
+        /// <summary>Menus with a path but no menu class in the code (reported once at start).</summary>
+        public readonly List<string> MenusWithoutClass = new List<string>();
+
+        // Startup's prefabs, made once.
+        public GameObject AudioControllerPrefab;
+        public GameObject SfxPlaylistControllerPrefab;
+        public GameObject MusicPlayerPrefab;
+        public GameObject MenuSystemPrefab;
+        public GameObject BackgroundPrefab;
+        public GameObject SaveGamePrefab;
+        public GameObject AchievementsManagerPrefab;
+
+        public ResourcesItemLoader VoiceOverDataLoader;
+        public ResourcesItemLoader SpeedrunPrefabLoader;
+        public ResourcesItemLoader MasterMixerLoader;
+        public ResourcesItemLoader MasterAudioLoader;
+        public ResourcesItemLoader InputManagerLoader;
+        public ResourcesItemLoader NoxGhostLoader;
+
+        public GamePrefabs()
+        {
+            // Optional references the code tests before use: left unset, as a prefab without them would be.
+            b.LeaveNull(typeof(MainMenu), "cheatBtn");
+            b.LeaveNull(typeof(MainMenu), "cheatBtnArrow");
+            b.LeaveNull(typeof(PauseMenu), "cheatMenuButton");
+            b.LeaveNull(typeof(Startup), "spawnCheckpoint");
+            // Only the main list's buttons open a panel; the side panels' buttons name none.
+            b.LeaveNull(typeof(MainMenuButton), "panel");
+        }
+
+        #region Everything
+
+        public void BuildAndRegister()
+        {
+            BuildLoaderPrefabs();
+            BuildStartupPrefabs();
+            RegisterMenus();
+        }
+
+        #endregion
+
+        #region Loaded by path (ResourcesItemLoader)
+
+        private static ResourcesItemLoader Loader(string path)
+        {
+            ResourcesItemLoader loader = ScriptableObject.CreateInstance<ResourcesItemLoader>();
+            loader.name = path.Substring(path.LastIndexOf('/') + 1) + "Loader";
+            loader.resourcesPath = path;
+            return loader;
+        }
+
+        private void BuildLoaderPrefabs()
+        {
+            // The Rewired input manager: Rewired's stand-in is static, so the prefab is a named blank object.
+            GameObject inputManager = b.Prefab(EName.INPUT_MANAGER, false);
+            Resources.Register(InputManagerPath, inputManager);
+
+            // The audio mixer: its snapshots are the EAudioSnapshot names, which AudioController looks up.
+            AudioMixer mixer = (AudioMixer)Activator.CreateInstance(typeof(AudioMixer), true);
+            mixer.name = "MasterMixer";
+            PrefabBuilder.Set(mixer, "m_Snapshots", Enum.GetNames(typeof(EAudioSnapshot)));
+            Resources.Register(MasterMixerPath, mixer);
+
+            // MasterAudio: the buses the settings drive and the sound groups the code plays.
+            GameObject masterAudioGo = b.Prefab("MasterAudio", false, typeof(MasterAudio));
+            MasterAudio masterAudio = masterAudioGo.GetComponent<MasterAudio>();
+            foreach (string bus in Buses)
+            {
+                masterAudio.groupBuses.Add(new GroupBus { busName = bus });
+            }
+            masterAudio.soundGroupNames.AddRange(SoundGroups);
+            Resources.Register(MasterAudioPath, masterAudioGo);
+
+            // The hard-mode objects a level adds on Hard, and the speedrun ghost: blank.
+            Resources.Register(SpeedrunPrefabPath, b.Prefab("HardModeLevelObjects", false));
+            GameObject ghost = b.Prefab("NoxGhost", false, typeof(NoxGhost));
+            b.FillTree(ghost);
+            Resources.Register(NoxGhostPath, ghost);
+
+            // The voice-over loader is named by Startup but not read (VoiceOverConfig has its own loaders): unregistered.
+            VoiceOverDataLoader = Loader(VoiceOverDataPath);
+            SpeedrunPrefabLoader = Loader(SpeedrunPrefabPath);
+            MasterMixerLoader = Loader(MasterMixerPath);
+            MasterAudioLoader = Loader(MasterAudioPath);
+            InputManagerLoader = Loader(InputManagerPath);
+            NoxGhostLoader = Loader(NoxGhostPath);
+        }
+
+        #endregion
+
+        #region Startup's prefabs
+
+        private void BuildStartupPrefabs()
+        {
+            AudioControllerPrefab = b.Prefab("AudioController", false, typeof(AudioController));
+            AudioController audio = AudioControllerPrefab.GetComponent<AudioController>();
+            audio.musicPlaylistPrefab = b.Prefab("MusicPlaylistController", false, typeof(PlaylistController));
+            audio.worldSoundPrefab = b.Prefab("WorldSound", false, typeof(WorldSound));
+            b.FillTree(AudioControllerPrefab);
+
+            SfxPlaylistControllerPrefab = b.Prefab("SFXPlaylistController", false, typeof(PlaylistController));
+
+            MusicPlayerPrefab = b.Prefab("MusicPlayer", false, typeof(MusicPlayer));
+            b.FillTree(MusicPlayerPrefab);
+
+            MenuSystemPrefab = b.Prefab("MenuSystem", true, typeof(Canvas), typeof(MenuSystem));
+
+            BackgroundPrefab = Menu(EMenu.Background, typeof(AbstractMenu));
+
+            SaveGamePrefab = b.Prefab("SaveGame", false, typeof(SaveGame));
+            b.FillTree(SaveGamePrefab);
+
+            AchievementsManagerPrefab = b.Prefab("AchievementsManager", false, typeof(LightFallAchievements));
+            b.FillTree(AchievementsManagerPrefab);
+        }
+
+        #endregion
+
+        #region Menus
+
+        /// <summary>A menu prefab: a UI root with the menu's class, of that menu type, filled.</summary>
+        private GameObject Menu(EMenu menuType, Type menuClass)
+        {
+            GameObject root = b.Prefab(menuType.ToString(), true, typeof(Canvas));
+            AbstractMenu menu = (AbstractMenu)root.AddComponent(menuClass);
+            menu.menuType = menuType;
+            b.FillTree(root);
+            return root;
+        }
+
+        private static Type FindMenuClass(EMenu menuType)
+        {
+            Type type;
+            if (MenuClasses.TryGetValue(menuType, out type))
+            {
+                return type;
+            }
+            string name = menuType.ToString();
+            foreach (Type candidate in typeof(AbstractMenu).Assembly.GetTypes())
+            {
+                if (typeof(AbstractMenu).IsAssignableFrom(candidate) && !candidate.IsAbstract &&
+                    (candidate.Name == name || candidate.Name == name + "Menu" || candidate.Name == name + "Screen" || candidate.Name == name + "UI"))
+                {
+                    return candidate;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Registers a prefab for every EMenu path: the main menu built in full, the others filled blank.</summary>
+        private void RegisterMenus()
+        {
+            foreach (EMenu menuType in (EMenu[])Enum.GetValues(typeof(EMenu)))
+            {
+                string path = menuType.GetPath();
+                if (string.IsNullOrEmpty(path))
+                {
+                    continue;
+                }
+                GameObject prefab;
+                if (menuType == EMenu.MainMenu)
+                {
+                    prefab = BuildMainMenu();
+                }
+                else if (menuType == EMenu.PauseMenu)
+                {
+                    prefab = BuildPauseMenu();
+                }
+                else
+                {
+                    Type menuClass = FindMenuClass(menuType);
+                    if (menuClass == null)
+                    {
+                        MenusWithoutClass.Add(menuType + " (" + path + ")");
+                        continue;
+                    }
+                    prefab = Menu(menuType, menuClass);
+                }
+                Resources.Register(path, prefab);
+            }
+        }
+
+        #endregion
+
+        #region Pause menu
+
+        /// <summary>The pause menu: its six buttons in a column, each with the arrow anchor its index picks.</summary>
+        private GameObject BuildPauseMenu()
+        {
+            GameObject root = b.Prefab(EMenu.PauseMenu.ToString(), true, typeof(Canvas));
+            PauseMenu pause = root.AddComponent<PauseMenu>();
+            pause.menuType = EMenu.PauseMenu;
+            pause.resumeButton = Button<MenuButton>(root, "Resume", 0);
+            pause.lastCheckpointButton = Button<MenuButton>(root, "LastCheckpoint", 1);
+            pause.restartLevelButton = Button<MenuButton>(root, "RestartLevel", 2);
+            pause.optionsButton = Button<MenuButton>(root, "Options", 3);
+            pause.collectiblesButton = Button<MenuButton>(root, "Collectibles", 4);
+            pause.mainMenuButton = Button<MenuButton>(root, "MainMenu", 5);
+            LinkColumn(new[] { pause.resumeButton, pause.lastCheckpointButton, pause.restartLevelButton, pause.optionsButton, pause.collectiblesButton, pause.mainMenuButton });
+            pause.arrow = PrefabBuilder.AddOrGet<RectTransform>(b.Child(root, "Arrow"));
+            pause.arrowAnchors = new RectTransform[6];
+            for (int i = 0; i < pause.arrowAnchors.Length; i++)
+            {
+                pause.arrowAnchors[i] = PrefabBuilder.AddOrGet<RectTransform>(b.Child(root, "ArrowAnchor" + i));
+                pause.arrowAnchors[i].localPosition = new Vector3(-60f, -40f * i, 0f);
+            }
+            b.FillTree(root);
+            return root;
+        }
+
+        #endregion
+
+        #region Main menu
+
+        private struct ButtonEntry
+        {
+            public string Label;
+            public EMainMenuState State;
+
+            public ButtonEntry(string label, EMainMenuState state)
+            {
+                Label = label;
+                State = state;
+            }
+        }
+
+        // The main list: what a player moves through from the landing screen on.
+        private static readonly ButtonEntry[] MainButtons =
+        {
+            new ButtonEntry("Continue", EMainMenuState.Continue),
+            new ButtonEntry("LoadGame", EMainMenuState.LoadGame),
+            new ButtonEntry("Options", EMainMenuState.Options),
+            new ButtonEntry("Extras", EMainMenuState.Extras),
+            new ButtonEntry("Credits", EMainMenuState.Credits),
+            new ButtonEntry("Quit", EMainMenuState.Quit),
+        };
+
+        /// <summary>
+        /// The main menu: panels in the order MainMenu.Awake reads them (0 Continue, 1 save slots, 2 level selector,
+        /// 3 and 4 the left-side panels, 5 Options, 6 Credits, 7 Quit, 8 news), and the button configs on the left
+        /// panel, each button bound to its state's panel.
+        /// </summary>
+        private GameObject BuildMainMenu()
+        {
+            GameObject root = b.Prefab("MainMenu", true, typeof(Canvas), typeof(Animator));
+            MainMenu mainMenu = root.AddComponent<MainMenu>();
+            mainMenu.menuType = EMenu.MainMenu;
+            // The menu registers its own listeners (transition lock, cheat codes) as the first of its input order.
+            mainMenu.data.customInputOrder = new MenuComponent[] { mainMenu };
+
+            GameObject[] panels = new GameObject[9];
+            panels[0] = b.Child(root, "ContinuePanel", typeof(ContinueMainMenuPanel));
+            panels[1] = BuildSaveSlotPanel(root);
+            panels[2] = b.Child(root, "LevelSelectorPanel", typeof(LevelSelectorPanel));
+            panels[3] = b.Child(root, "LeftPanel");
+            panels[4] = b.Child(root, "LeftScrollPanel");
+            panels[5] = BuildOptionsPanel(root);
+            panels[6] = b.Child(root, "CreditsPanel", typeof(CreditsMainMenuPanel));
+            panels[7] = b.Child(root, "QuitPanel", typeof(QuitMainMenuPanel));
+            panels[8] = BuildNewsPanel(root);
+            mainMenu.panels = panels;
+
+            Dictionary<EMainMenuState, MainMenuPanel> panelByState = new Dictionary<EMainMenuState, MainMenuPanel>
+            {
+                { EMainMenuState.Continue, panels[0].GetComponent<MainMenuPanel>() },
+                { EMainMenuState.LoadGame, panels[1].GetComponent<MainMenuPanel>() },
+                { EMainMenuState.LevelSelect, panels[2].GetComponent<MainMenuPanel>() },
+                { EMainMenuState.SpeedRun, panels[2].GetComponent<MainMenuPanel>() },
+                { EMainMenuState.Options, panels[5].GetComponent<MainMenuPanel>() },
+                { EMainMenuState.Credits, panels[6].GetComponent<MainMenuPanel>() },
+                { EMainMenuState.Quit, panels[7].GetComponent<MainMenuPanel>() },
+            };
+
+            // Both the config for players with a save and the one for a first launch list the same buttons here.
+            mainMenu.defaultButtonConfig = BuildButtonConfig(panels[3], "DefaultButtons", panelByState);
+            mainMenu.newGameButtonConfig = BuildButtonConfig(panels[3], "NewGameButtons", panelByState);
+            mainMenu.cubeGameButtonConfig = b.Child<MainMenuButtonsConfig>(panels[3], "CubeGameButtons");
+            mainMenu.onlySpeedrunButtonConfig = b.Child<MainMenuButtonsConfig>(panels[3], "OnlySpeedrunButtons");
+            mainMenu.eventsButtonConfig = b.Child<MainMenuButtonsConfig>(panels[3], "EventsButtons");
+
+            b.FillTree(root);
+
+            // Placeholders have no animations: the panels switch at once.
+            foreach (MainMenuPanel panel in root.GetComponentsInChildren<MainMenuPanel>(true))
+            {
+                panel.hasMainMenuFadeInAnim = false;
+                panel.hasMainMenuFadeOutAnim = false;
+            }
+            return root;
+        }
+
+        private MainMenuButtonsConfig BuildButtonConfig(GameObject parent, string name, Dictionary<EMainMenuState, MainMenuPanel> panelByState)
+        {
+            GameObject go = b.Child(parent, name);
+            MainMenuButtonsConfig config = go.AddComponent<MainMenuButtonsConfig>();
+
+            List<MenuButton> buttons = new List<MenuButton>();
+            MainMenuButtonsList list = ButtonsList(go, "MainButtons");
+            foreach (ButtonEntry entry in MainButtons)
+            {
+                MainMenuButton button = Button<MainMenuButton>(list.gameObject, entry.Label, buttons.Count);
+                button.state = entry.State;
+                MainMenuPanel panel;
+                // Extras opens the side child panel instead of a panel of its own; its button still names one so the
+                // menu takes the click.
+                button.panel = panelByState.TryGetValue(entry.State, out panel) ? panel : panelByState[EMainMenuState.Continue];
+                buttons.Add(button);
+                if (entry.State == EMainMenuState.Quit)
+                {
+                    config.quitButton = button;
+                    config.quitArrow = b.Child(go, "QuitArrow");
+                }
+            }
+            FinishButtonsList(list, buttons);
+            config.mainButtonsList = list;
+            config.childPanel = BuildSideChildPanel(go);
+            return config;
+        }
+
+        /// <summary>A button list: a CanvasGroup (faded by the configs), an arrow, and one arrow anchor per button.</summary>
+        private MainMenuButtonsList ButtonsList(GameObject parent, string name)
+        {
+            GameObject go = b.Child(parent, name, typeof(CanvasGroup));
+            MainMenuButtonsList list = go.AddComponent<MainMenuButtonsList>();
+            list.arrow = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "Arrow"));
+            return list;
+        }
+
+        private void FinishButtonsList(MainMenuButtonsList list, List<MenuButton> buttons)
+        {
+            list.buttons = buttons.ToArray();
+            RectTransform[] anchors = new RectTransform[buttons.Count];
+            for (int i = 0; i < anchors.Length; i++)
+            {
+                anchors[i] = PrefabBuilder.AddOrGet<RectTransform>(b.Child(list.gameObject, "ArrowAnchor" + i));
+                anchors[i].localPosition = new Vector3(-60f, -40f * i, 0f);
+            }
+            list.arrowAnchors = anchors;
+        }
+
+        /// <summary>Links buttons in a column: Up and Down move between neighbours, without wrapping.</summary>
+        private static void LinkColumn(MenuButton[] buttons)
+        {
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                if (i > 0)
+                {
+                    buttons[i].SetDirection(new InputDirection(EInputDirection.Up, buttons[i - 1]));
+                }
+                if (i < buttons.Length - 1)
+                {
+                    buttons[i].SetDirection(new InputDirection(EInputDirection.Down, buttons[i + 1]));
+                }
+            }
+        }
+
+        /// <summary>A button with a text label, placed one row below the previous one.</summary>
+        private T Button<T>(GameObject parent, string label, int row) where T : MenuButton
+        {
+            GameObject go = b.Child(parent, label);
+            go.transform.localPosition = new Vector3(0f, -40f * row, 0f);
+            Text text = b.Child<Text>(go, "Label");
+            text.text = label;
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>The Extras side panel: cinematics, soundtrack, credits, collectibles and back, with its cinematic list.</summary>
+        private MainMenuSideChildPanel BuildSideChildPanel(GameObject parent)
+        {
+            GameObject go = b.Child(parent, "ExtrasPanel", typeof(CanvasGroup));
+            MainMenuSideChildPanel panel = go.AddComponent<MainMenuSideChildPanel>();
+
+            List<MenuButton> buttons = new List<MenuButton>();
+            MainMenuButtonsList list = ButtonsList(go, "ExtrasButtons");
+            panel.cinematicsBtn = Button<MainMenuButton>(list.gameObject, "Cinematics", 0);
+            panel.soundtrackBtn = Button<MainMenuButton>(list.gameObject, "Soundtrack", 1);
+            panel.creditsBtn = Button<MainMenuButton>(list.gameObject, "ExtrasCredits", 2);
+            panel.collectiblesBtn = Button<MainMenuButton>(list.gameObject, "Collectibles", 3);
+            panel.backBtn = Button<MainMenuButton>(list.gameObject, "Back", 4);
+            buttons.AddRange(new[] { panel.cinematicsBtn, panel.soundtrackBtn, panel.creditsBtn, panel.collectiblesBtn, panel.backBtn });
+            FinishButtonsList(list, buttons);
+            panel.buttonsList = list;
+
+            GameObject cinematicsGo = b.Child(go, "CinematicsPanel", typeof(CanvasGroup));
+            MainMenuCinematicPanel cinematics = cinematicsGo.AddComponent<MainMenuCinematicPanel>();
+            List<MenuButton> cinematicButtons = new List<MenuButton>();
+            MainMenuButtonsList cinematicList = ButtonsList(cinematicsGo, "CinematicButtons");
+            // One cinematic (the first level's, whose unlock the player's progress decides); Back is appended by the panel.
+            cinematicButtons.Add(Button<MainMenuCinematicButton>(cinematicList.gameObject, "Cinematic0", 0));
+            FinishButtonsList(cinematicList, cinematicButtons);
+            cinematics.buttonsList = cinematicList;
+            cinematics.backButton = Button<MainMenuButton>(cinematicsGo, "CinematicsBack", 1);
+            cinematics.backArrowAnchor = PrefabBuilder.AddOrGet<RectTransform>(b.Child(cinematicsGo, "BackArrowAnchor"));
+            panel.cinematicPanel = cinematics;
+            return panel;
+        }
+
+        /// <summary>The save slots: three anchors to place them, and the two slot prefabs (saved game, new game).</summary>
+        private GameObject BuildSaveSlotPanel(GameObject parent)
+        {
+            GameObject go = b.Child(parent, "SaveSlotPanel");
+            SaveSlotPanel panel = go.AddComponent<SaveSlotPanel>();
+            panel.slotsContainer = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "SlotsContainer"));
+            panel.slotAnchors = new RectTransform[SaveSlotPanel.SLOTS_COUNT];
+            panel.slideAnchors = new RectTransform[SaveSlotPanel.SLOTS_COUNT];
+            for (int i = 0; i < SaveSlotPanel.SLOTS_COUNT; i++)
+            {
+                panel.slotAnchors[i] = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "SlotAnchor" + i));
+                panel.slotAnchors[i].localPosition = new Vector3(0f, -200f * i, 0f);
+                panel.slideAnchors[i] = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "SlideAnchor" + i));
+                panel.slideAnchors[i].localPosition = new Vector3(0f, 200f * i, 0f);
+            }
+            panel.saveSlotPrefab = SlotPrefab("SaveSlot", typeof(SaveSlotItem));
+            panel.newGameSlotPrefab = SlotPrefab("NewGameSlot", typeof(NewGameSlotItem));
+            return go;
+        }
+
+        private GameObject SlotPrefab(string name, Type itemType)
+        {
+            GameObject go = b.Prefab(name, true, typeof(Animator), itemType);
+            b.FillTree(go);
+            return go;
+        }
+
+        // The audio tab's volume sliders and the buses they drive (LightFallSettings' categories).
+        private static readonly string[] VolumeSliders = { "Master", "Music", "SFX", "Ambience", "VoiceOver" };
+
+        /// <summary>
+        /// The options panel host and the options prefab it instantiates in its container: one tab, Audio, with a
+        /// volume slider per category, linked up and down.
+        /// </summary>
+        private GameObject BuildOptionsPanel(GameObject parent)
+        {
+            GameObject go = b.Child(parent, "OptionsPanel");
+            OptionsMainMenuPanel panel = go.AddComponent<OptionsMainMenuPanel>();
+            panel.container = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "Container"));
+
+            GameObject options = b.Prefab("Options", true, typeof(OptionsPanel));
+            GameObject tabGo = b.Child(options, "AudioTab");
+            OptionsTab tab = tabGo.AddComponent<OptionsTab>();
+            tab.tabName = "Options_Audio";
+            tab.tabContents = b.Child(tabGo, "AudioContents");
+            List<MenuSlider> sliders = new List<MenuSlider>();
+            foreach (string bus in VolumeSliders)
+            {
+                GameObject sliderGo = b.Child(tab.tabContents, bus + "Volume");
+                sliderGo.transform.localPosition = new Vector3(0f, -40f * sliders.Count, 0f);
+                AudioSlider slider = sliderGo.AddComponent<AudioSlider>();
+                PrefabBuilder.Set(slider, "bus", bus);
+                slider.label = b.Child<Text>(sliderGo, "Label");
+                slider.label.text = bus;
+                // A horizontal bar: the slider takes its direction from the longer side of its background.
+                slider.background = PrefabBuilder.AddOrGet<RectTransform>(b.Child(sliderGo, "Background"));
+                slider.background.sizeDelta = new Vector2(200f, 20f);
+                slider.fill = PrefabBuilder.AddOrGet<RectTransform>(b.Child(slider.background.gameObject, "Fill"));
+                slider.handle = PrefabBuilder.AddOrGet<RectTransform>(b.Child(slider.background.gameObject, "Handle"));
+                sliders.Add(slider);
+            }
+            LinkColumn(sliders.ToArray());
+            OptionsPanel optionsPanel = options.GetComponent<OptionsPanel>();
+            optionsPanel.sliders = sliders.ToArray();
+            b.FillTree(options);
+            panel.optionsPrefab = options;
+            return go;
+        }
+
+        /// <summary>The news carousel, with its slide and dot prefabs.</summary>
+        private GameObject BuildNewsPanel(GameObject parent)
+        {
+            GameObject go = b.Child(parent, "NewsPanel", typeof(Animator));
+            MainMenuNewsPanel panel = go.AddComponent<MainMenuNewsPanel>();
+            GameObject slide = b.Prefab("NewsSlide", true, typeof(NewsSlide));
+            b.FillTree(slide);
+            panel.newsPrefab = slide;
+            GameObject dot = b.Prefab("NewsDot", true, typeof(MenuToggle));
+            b.FillTree(dot);
+            panel.dotPrefab = dot;
+            return go;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>
+    /// Reports what a player would see change on screen, by looking after each frame: the menus MenuSystem has
+    /// open (it raises no event, so its list is compared frame to frame), the main menu's state, the button that
+    /// has the highlight, and the save slot that is selected.
+    /// </summary>
+    public sealed class MenuWatcher
+    {
+        private static readonly FieldInfo ShownMenusField = typeof(MenuSystem).GetField("shownMenus", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo SlotSelectedField = typeof(AbstractSlotItem).GetField("isSelected", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private readonly Action<string> report;
+        private readonly List<AbstractMenu> shown = new List<AbstractMenu>();
+        private readonly HashSet<AbstractMenu> hidden = new HashSet<AbstractMenu>();
+        private readonly Dictionary<MenuButton, int> hoverSince = new Dictionary<MenuButton, int>();
+        private readonly HashSet<AbstractSlotItem> selectedSlots = new HashSet<AbstractSlotItem>();
+        private string mainMenuState;
+
+        public MenuWatcher(Action<string> report)
+        {
+            this.report = report;
+        }
+
+        public void Poll()
+        {
+            PollMenus();
+            PollMainMenuState();
+            PollHover();
+            PollSlots();
+            PollSliders();
+            PollDifficulty();
+        }
+
+        private string difficulty;
+
+        /// <summary>The difficulty the difficulty popup points at while it is open.</summary>
+        private void PollDifficulty()
+        {
+            string now = null;
+            foreach (AbstractMenu menu in shown)
+            {
+                DifficultyPopup popup = menu as DifficultyPopup;
+                if (popup != null && popup)
+                {
+                    now = popup.GetDifficulty().ToString();
+                }
+            }
+            if (now != null && now != difficulty)
+            {
+                report("difficulty: " + now);
+            }
+            difficulty = now;
+        }
+
+        private readonly Dictionary<MenuSlider, int> sliderValues = new Dictionary<MenuSlider, int>();
+
+        /// <summary>A slider's value as the player moves it (its first value, set as it opens, is not reported).</summary>
+        private void PollSliders()
+        {
+            foreach (MenuSlider slider in UnityEngine.Object.FindObjectsOfType<MenuSlider>())
+            {
+                int before;
+                int value = slider.GetValue();
+                if (sliderValues.TryGetValue(slider, out before) && before != value)
+                {
+                    report("slider " + slider.name + ": " + value);
+                }
+                sliderValues[slider] = value;
+            }
+        }
+
+        private void PollMenus()
+        {
+            MenuSystem system = Singletons.menu;
+            List<AbstractMenu> open = new List<AbstractMenu>();
+            List<AbstractMenu> candidates = new List<AbstractMenu>();
+            if (system != null && ShownMenusField != null)
+            {
+                List<AbstractMenu> list = ShownMenusField.GetValue(system) as List<AbstractMenu>;
+                if (list != null)
+                {
+                    foreach (AbstractMenu menu in list)
+                    {
+                        if ((object)menu != null)
+                        {
+                            open.Add(menu);
+                        }
+                    }
+                }
+                // In the order they were shown: a menu shown and hidden within one frame is no longer listed, but it
+                // stays under the menu system until the end of the frame destroys it.
+                foreach (Transform child in system.transform)
+                {
+                    AbstractMenu menu = child.GetComponent<AbstractMenu>();
+                    if (menu != null)
+                    {
+                        candidates.Add(menu);
+                    }
+                }
+                foreach (AbstractMenu menu in open)
+                {
+                    if (!candidates.Contains(menu))
+                    {
+                        candidates.Add(menu);
+                    }
+                }
+            }
+            foreach (AbstractMenu menu in candidates)
+            {
+                if (!shown.Contains(menu) && (open.Contains(menu) || !hidden.Contains(menu)))
+                {
+                    report("menu shown: " + menu.menuType);
+                    shown.Add(menu);
+                }
+                if (shown.Contains(menu) && !open.Contains(menu))
+                {
+                    report("menu hidden: " + menu.menuType);
+                    shown.Remove(menu);
+                    hidden.Add(menu);
+                }
+            }
+            foreach (AbstractMenu menu in shown.ToArray())
+            {
+                if (!candidates.Contains(menu))
+                {
+                    report("menu hidden: " + menu.menuType);
+                    shown.Remove(menu);
+                }
+            }
+            hidden.RemoveWhere(menu => !candidates.Contains(menu));
+        }
+
+        private void PollMainMenuState()
+        {
+            string state = null;
+            MainMenu mainMenu = null;
+            foreach (AbstractMenu menu in shown)
+            {
+                mainMenu = menu as MainMenu;
+                if (mainMenu != null)
+                {
+                    break;
+                }
+            }
+            if (mainMenu != null && mainMenu)
+            {
+                try
+                {
+                    state = mainMenu.state.ToString();
+                }
+                catch (Exception)
+                {
+                    state = null;
+                }
+            }
+            if (state != null && state != mainMenuState)
+            {
+                report("main menu state: " + state);
+            }
+            mainMenuState = state;
+        }
+
+        /// <summary>
+        /// A button counts as highlighted once it has been hovered and visible for two frames: a list that is hidden
+        /// as it opens (faded out, its default button hovered by its own Start) is not reported.
+        /// </summary>
+        private void PollHover()
+        {
+            HashSet<MenuButton> now = new HashSet<MenuButton>();
+            foreach (MenuButton button in UnityEngine.Object.FindObjectsOfType<MenuButton>())
+            {
+                if (button.isHover && button.isActiveAndEnabled && IsVisible(button.transform))
+                {
+                    now.Add(button);
+                }
+            }
+            foreach (MenuButton button in now)
+            {
+                int since;
+                if (!hoverSince.TryGetValue(button, out since))
+                {
+                    hoverSince[button] = Time.frameCount;
+                }
+                else if (since >= 0 && Time.frameCount - since >= 1)
+                {
+                    report("highlighted: " + button.name);
+                    hoverSince[button] = -1;
+                }
+            }
+            foreach (MenuButton button in new List<MenuButton>(hoverSince.Keys))
+            {
+                if (!now.Contains(button))
+                {
+                    hoverSince.Remove(button);
+                }
+            }
+        }
+
+        /// <summary>Under no CanvasGroup faded below half (the main menu hides its side panels by fading them out).</summary>
+        private static bool IsVisible(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.alpha < 0.5f)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private void PollSlots()
+        {
+            if (SlotSelectedField == null)
+            {
+                return;
+            }
+            HashSet<AbstractSlotItem> now = new HashSet<AbstractSlotItem>();
+            foreach (AbstractSlotItem slot in UnityEngine.Object.FindObjectsOfType<AbstractSlotItem>())
+            {
+                if ((bool)SlotSelectedField.GetValue(slot))
+                {
+                    now.Add(slot);
+                }
+            }
+            foreach (AbstractSlotItem slot in now)
+            {
+                if (!selectedSlots.Contains(slot))
+                {
+                    report("save slot selected: " + (slot.slotIndex + 1) + (slot is NewGameSlotItem ? " (empty: new game)" : " (saved game)"));
+                }
+            }
+            selectedSlots.Clear();
+            selectedSlots.UnionWith(now);
+        }
+    }
+}
+
+namespace Host
+{
+    /// <summary>The start's own object: polls the watcher late in each frame, before the frame's deferred destroys.</summary>
+    internal sealed class HostObserver : MonoBehaviour
+    {
+        public MenuWatcher watcher;
+
+        private void LateUpdate()
+        {
+            if (watcher != null)
+            {
+                watcher.Poll();
+            }
+        }
+    }
+}
