@@ -47,7 +47,7 @@ public abstract class BaseLevelStartOrEndAchievement : BaseAchievement
         {
             // Relies on enum order, so the A1L01 to A4L05 range includes every value declared
             // between them.
-            if (ELevelsMap.s_AllLevels[a] >= ELevel.A1L01 && ELevelsMap.s_AllLevels[a] <= ELevel.A4L05) // Only 20 to 40. No bonus worlds
+            if (ELevelsMap.s_AllLevels[a] >= ELevel.A1L01 && ELevelsMap.s_AllLevels[a] <= LightFallProgression.LAST_STORY_LEVEL) // Only 20 to 40. No bonus worlds
             {
                 s_AllLevelNames.Add(ELevelsMap.s_AllLevels[a].ToString());
             }

@@ -34,7 +34,7 @@ public class CoolStoryBroAch : BaseCollectibleAchievement
 
         for (int a = 0; a < s_AllLoreCollectibles.Count; a++)
         {
-            if (!Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(s_AllLoreCollectibles[a].id))
+            if (s_AllLoreCollectibles[a].id != collectible.id.id && !Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(s_AllLoreCollectibles[a].id))
             {
                 return false; // If at least one lore collectible is not unlocked, dont give the achievement
             }

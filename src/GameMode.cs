@@ -442,7 +442,11 @@ public class GameMode
 				Singletons.inputController.GetRawInputQuick().EnableMenuMode();
 			}
 			// The time scale is saved so that an existing slow motion comes back on resume.
-			timescaleBeforePause = Time.timeScale;
+			// The scale is 0 only while an earlier unpause is still pending: the saved one is kept.
+			if (Time.timeScale > 0f)
+			{
+				timescaleBeforePause = Time.timeScale;
+			}
 			Time.timeScale = 0f;
 			onStateChanged.SafeInvoke();
 			onPauseStateChanged.SafeInvoke(isPaused);

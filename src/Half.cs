@@ -245,7 +245,7 @@ internal struct half
         }
 
         int negativeFlag = (isNegative) ? MASK_MANTISSA_NEGATIVE_BIT : 0;
-        mantissa = mantissa & MASK_MANTISSA_VALUE;
+        mantissa = (isNegative ? mantissa - 1 : mantissa) & MASK_MANTISSA_VALUE;
 
         // The exponent must already be 0..3 here, or its bits would spill past 16 bits when cast
         // to ushort.

@@ -194,6 +194,9 @@ public class LevelScreenshot : MonoBehaviour
 	/// </summary>
 	public void StartSnapshots()
 	{
+		// Infos discarded since the last run are collected again before the run starts.
+		RefreshInfoList();
+
 		// Saved before the camera starts moving so it can be put back once the last texture is
 		// done.
 		startPosition = transform.position;

@@ -31,7 +31,7 @@ public class LiberatorAch : BaseCollectibleAchievement
 
         for (int a = 0; a < s_AllKamloopCollectibles.Count; a++)
         {
-            if (!Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(s_AllKamloopCollectibles[a].id))
+            if (s_AllKamloopCollectibles[a].id != collectible.id.id && !Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(s_AllKamloopCollectibles[a].id))
             {
                 return false; // If at least one pick-up collectible is not unlocked, dont give the achievement
             }

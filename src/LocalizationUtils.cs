@@ -504,6 +504,12 @@ public class LocalizationUtils
                 }
             }
 
+            // use default loc when this platform has no data of its own
+            if (LocalizationManager.GetTermData(key) != null)
+            {
+                return key;
+            }
+
             // try all non-matching platforms
             for (int i = 0; i < keys.Count; ++i)
             {

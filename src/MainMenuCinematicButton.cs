@@ -40,8 +40,8 @@ public class MainMenuCinematicButton : MenuButton
 
 	public void Lock()
 	{
-		isLocked = true;
 		Disable();
+		isLocked = true;
 	}
 
 

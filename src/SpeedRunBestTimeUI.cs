@@ -72,13 +72,7 @@ public class SpeedRunBestTimeUI : MonoBehaviour
                     // fetch leaves it there.
                     rank.text = NO_RANK_LABEL;
 
-                    // Normal maps to the full-run boards and any other difficulty to the hard-mode
-                    // (_HM) ones, the boards the full-run score is uploaded to.
-                    ELeaderboardId lbId = difficulty == EDifficulty.Normal ?
-                        (isAnyPct ? ELeaderboardId.FullRun : ELeaderboardId.FullRun_Complete) :
-                        (isAnyPct ? ELeaderboardId.FullRun_HM : ELeaderboardId.FullRun_HM_Complete);
-
-                    var lbData = ELeaderboardsMap.GetData(lbId);
+                    var lbData = ELeaderboardsMap.GetFullSpeedRunData(difficulty, isAnyPct);
 
                     if (lbData != null)
                     {

@@ -1673,7 +1673,7 @@ namespace TelmeTra
 
 			// Removes every occurrence of the base path, not only a leading prefix. A path outside
 			// the folder comes back unchanged, and the method still returns true.
-			result = path.Replace(result.ToString(), string.Empty);
+			result.Recycle(path.ToString().Replace(result.ToString(), string.Empty));
 			return true;
 		}
 

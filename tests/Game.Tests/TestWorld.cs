@@ -25,6 +25,7 @@ namespace Game.Tests
             DataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
             Application.persistentDataPath = DataPath;
+            TelmeTra.LocalSaveGameManager.defaultSaveDirectory = DataPath;
         }
 
         /// <summary>Runs the frame loop for the given number of frames.</summary>
@@ -47,6 +48,7 @@ namespace Game.Tests
             Engine.Reset();
             InputSource.Reset();
             SteamAPI.ResetStandIn();
+            TelmeTra.LocalSaveGameManager.defaultSaveDirectory = null;
             try
             {
                 Directory.Delete(DataPath, true);
