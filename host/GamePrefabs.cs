@@ -295,6 +295,9 @@ namespace Host
             new ButtonEntry("Extras", EMainMenuState.Extras),
             new ButtonEntry("Credits", EMainMenuState.Credits),
             new ButtonEntry("Quit", EMainMenuState.Quit),
+            // The level selector in its two modes, below the list so the rows above keep their places.
+            new ButtonEntry("LevelSelect", EMainMenuState.LevelSelect),
+            new ButtonEntry("SpeedRun", EMainMenuState.SpeedRun),
         };
 
         /// <summary>
@@ -313,7 +316,7 @@ namespace Host
             GameObject[] panels = new GameObject[9];
             panels[0] = b.Child(root, "ContinuePanel", typeof(ContinueMainMenuPanel));
             panels[1] = BuildSaveSlotPanel(root);
-            panels[2] = b.Child(root, "LevelSelectorPanel", typeof(LevelSelectorPanel));
+            panels[2] = BuildLevelSelector(root);
             panels[3] = b.Child(root, "LeftPanel");
             panels[4] = b.Child(root, "LeftScrollPanel");
             panels[5] = BuildOptionsPanel(root);
@@ -523,6 +526,71 @@ namespace Host
             optionsPanel.sliders = sliders.ToArray();
             b.FillTree(options);
             panel.optionsPrefab = options;
+            return go;
+        }
+
+        /// <summary>
+        /// The level selector: one act per act of the level table (the prologue opens the first, the speedrun levels
+        /// and the full run make the last), each with an anchor per level at its index in the act, and the level card
+        /// prefab with its story and speedrun variants.
+        /// </summary>
+        private GameObject BuildLevelSelector(GameObject parent)
+        {
+            GameObject go = b.Child(parent, "LevelSelectorPanel");
+            LevelSelectorPanel panel = go.AddComponent<LevelSelectorPanel>();
+            panel.actsContainer = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "Acts"));
+            panel.filters = b.Child(go, "Filters", typeof(Animator)).AddComponent<LevelSelectorFilters>();
+
+            GameObject card = b.Prefab("LevelCard", true, typeof(LevelSelectorLevelComponent));
+            LevelSelectorLevelComponent cardComponent = card.GetComponent<LevelSelectorLevelComponent>();
+            cardComponent.storyModeAsset = b.Child(card, "Story", typeof(Animator)).AddComponent<LevelSelectorLevelAsset>();
+            cardComponent.speedrunAsset = b.Child(card, "SpeedRun", typeof(Animator)).AddComponent<LevelSelectorLevelAsset>();
+            b.FillTree(card);
+
+            SortedDictionary<int, SortedDictionary<int, ELevel>> levelsByAct = new SortedDictionary<int, SortedDictionary<int, ELevel>>();
+            foreach (ELevel level in (ELevel[])Enum.GetValues(typeof(ELevel)))
+            {
+                // NONE is the full run's entry; levels outside the table have no data.
+                LevelConfigData data = ELevelsMap.GetData(level);
+                if (data == null)
+                {
+                    continue;
+                }
+                int act = Math.Max(data.Act(), 1);
+                SortedDictionary<int, ELevel> slots;
+                if (!levelsByAct.TryGetValue(act, out slots))
+                {
+                    slots = levelsByAct[act] = new SortedDictionary<int, ELevel>();
+                }
+                slots[data.LevelIndexInAct()] = data.Level();
+            }
+
+            List<LevelSelectorActComponent> acts = new List<LevelSelectorActComponent>();
+            List<RectTransform> actAnchors = new List<RectTransform>();
+            foreach (KeyValuePair<int, SortedDictionary<int, ELevel>> act in levelsByAct)
+            {
+                GameObject actGo = b.Child(panel.actsContainer.gameObject, "Act" + act.Key, typeof(CanvasGroup));
+                actGo.transform.localPosition = new Vector3(0f, -400f * acts.Count, 0f);
+                LevelSelectorActComponent actComponent = actGo.AddComponent<LevelSelectorActComponent>();
+                actComponent.levelAssetPrefab = card;
+                actComponent.levelsContainer = PrefabBuilder.AddOrGet<RectTransform>(b.Child(actGo, "Levels"));
+                actComponent.centerAnchor = PrefabBuilder.AddOrGet<RectTransform>(b.Child(actGo, "Center"));
+                List<RectTransform> anchors = new List<RectTransform>();
+                foreach (ELevel level in act.Value.Values)
+                {
+                    GameObject anchor = b.Child(actComponent.levelsContainer.gameObject, "Anchor" + level);
+                    anchor.transform.localPosition = new Vector3(300f * anchors.Count, 0f, 0f);
+                    anchor.AddComponent<LevelSelectorLevelAnchor>().levelToLoad = level;
+                    anchors.Add(PrefabBuilder.AddOrGet<RectTransform>(anchor));
+                }
+                actComponent.levelAnchors = anchors.ToArray();
+                acts.Add(actComponent);
+                RectTransform actAnchor = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "ActAnchor" + act.Key));
+                actAnchor.localPosition = new Vector3(0f, 400f * actAnchors.Count, 0f);
+                actAnchors.Add(actAnchor);
+            }
+            panel.acts = acts.ToArray();
+            panel.actsAnchor = actAnchors.ToArray();
             return go;
         }
 

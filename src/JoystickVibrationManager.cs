@@ -28,7 +28,7 @@ public class JoystickVibrationManager
 	/// </summary>
 	~JoystickVibrationManager()
 	{
-		Singletons.gameUpdate.onUpdate -= OnUpdate;
+		if (Singletons.gameUpdate != null) Singletons.gameUpdate.onUpdate -= OnUpdate;
 		LevelManager.onReachedLevelEnd -= OnLevelEnd;
 	}
 

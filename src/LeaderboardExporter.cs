@@ -12,6 +12,11 @@ public class LeaderboardExporter
 {
     private static LeaderboardExporter instance;
 
+    /// <summary>
+    /// Pause before each board's fetch, so the boards are asked for one after the other.
+    /// </summary>
+    private const float DELAY_BETWEEN_BOARDS = 1f;
+
     private TimerWrapper delayer;
     private LeaderboardCacher.Op listExpandOp;
 
@@ -38,6 +43,7 @@ public class LeaderboardExporter
     public void ExportAll()
     {
         GenerateLbdList();
+        curLbdIndex = 0;
         ExportNext();
     }
 
@@ -62,7 +68,7 @@ public class LeaderboardExporter
         var config = ELevelsMap.GetData(level);
         // && binds tighter than ||, so a level qualifies when it is a full speedrun that can be
         // speedrun, or when it can be speedrun standalone.
-        if (config.IsFullSpeedRun() && config.CanSpeedRun() || config.CanSpeedRunAsStandalone())
+        if (config != null && (config.IsFullSpeedRun() && config.CanSpeedRun() || config.CanSpeedRunAsStandalone()))
         {
             var lbd = ELeaderboardsMap.GetData(level, difficulty, isAnyPercent);
             lbdList.Add(lbd);
@@ -76,7 +82,17 @@ public class LeaderboardExporter
 
     private void ExportNext()
     {
+        if (curLbdIndex >= lbdList.Count)
+        {
+            Con.Log("##### Exporting done #####");
+            return;
+        }
 
+        if (delayer == null)
+        {
+            delayer = new TimerWrapper();
+        }
+        delayer.StartAutoTimer(DELAY_BETWEEN_BOARDS, OnDelayFinished);
     }
 
     private void OnDelayFinished()

@@ -161,7 +161,7 @@ public class LocalLeaderboardSavedData : TelmeTra.Savable
         {
             int leaderboardsCount = reader.ReadInt32();
 
-            for (int i = 0; i < 0; i++)
+            for (int i = 0; i < leaderboardsCount; i++)
             {
                 ELeaderboardId leaderboard = (ELeaderboardId)reader.ReadInt32();
                 data.AddKey(leaderboard);

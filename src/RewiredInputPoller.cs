@@ -49,7 +49,7 @@ public class RewiredInputPoller : InputPoller
 
     ~RewiredInputPoller()
     {
-        Singletons.gameUpdate.onUpdate -= OnUpdate;
+        if (Singletons.gameUpdate != null) Singletons.gameUpdate.onUpdate -= OnUpdate;
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ public class VoiceOverPlayer
 
     public string currentSequence { get; private set; }
 
-    private Dictionary<string, VoiceOverSequenceData> sequencesData;
+    private Dictionary<string, VoiceOverSequenceData> sequencesData = new Dictionary<string, VoiceOverSequenceData>();
     private string currentClip;
     private int currentItem;
     private TimerWrapper timer;

@@ -32,6 +32,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         private static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         private static readonly List<DestroyEntry> s_Destroys = new List<DestroyEntry>();
+        private static readonly List<Object> s_Retired = new List<Object>();
         private static int s_FixedStepCount;
         private static bool s_InTick;
 
@@ -599,6 +600,11 @@ namespace UnityEngine
         // destroy, scene load and registered resource, and resets Time. Tests call it between cases.
         public static void Reset()
         {
+            // What a reset drops stays referenced for the life of the process: the game's finalizers reach into its
+            // singletons, and on this runtime an exception on the finalizer thread ends the process (Unity logs it).
+            s_Retired.AddRange(s_GameObjects);
+            s_Retired.AddRange(s_Behaviours);
+            s_Retired.AddRange(s_ScriptableObjects);
             foreach (GameObject go in s_GameObjects.ToArray())
             {
                 if (!go.m_Destroyed && go.transform.m_Parent == null)
