@@ -29,7 +29,7 @@ namespace Host
         // Sound groups the code plays by name (string literals passed to the audio calls in src/).
         private static readonly string[] SoundGroups =
         {
-            "Ambience_FinalBoss_Loop", "Bat_Die", "Bat_Flight_Loop", "Bat_Trigger", "Blox_FailSpawn", "Boat_Crash",
+            "Ambience_FinalBoss_Loop", "Bat_Die", "Bat_Flight_Loop", "Bat_Trigger", "Blox_FailSpawn", "Blox_Recharge", "Blox_Spawn", "Blox_Spin", "Boat_Crash",
             "Boat_Fall", "Boat_Move_Loop", "Boat_Stop", "Checkpoint_Trigger", "Checkpoint_TurnIn", "Collectibles_Collect",
             "Collectibles_KamloopBreakFree", "Crystal_PopOutIntense", "Divinities_PlatformTrigger_Standalone",
             "DivinityGem_PickUp", "DivinityGem_TurnIn", "Earthquake_Loop", "FallingPlatform_Fall_Loop",
@@ -38,7 +38,7 @@ namespace Host
             "FirasEnigmaA3L04_Fail", "FirasEnigmaA3L04_Next", "FirasEnigmaA3L04_Platform_Initialize",
             "FirasEnigmaA3L04_Platform_Trigger", "Laser_Blocked_Loop", "Laser_Idle_Loop", "LevelPortal_Trigger",
             "Mictlan_GetHit", "Mictlan_PlatformVanish", "NoBloxZone_Active_Loop", "NoBloxZone_Enter", "NoBloxZone_Exit",
-            "NoxPlatform_Despawn", "NoxPlatform_Spawn", "Nox_Death", "Nox_GrabWall", "Nox_WallSlide_Grass",
+            "NoxPlatform_Despawn", "NoxPlatform_Spawn", "Nox_Death", "Nox_GrabWall", "Nox_Landing_Blox", "Nox_WallSlide_Grass",
             "Portal_Teleport", "Prologue", "Rhino_Charging", "Rhino_Footstep_Loop", "Rhino_Hit",
             "ShooterBullet_Destroyed", "Shooter_Attack", "Shooter_Close", "Shooter_Open", "Slime_Die", "Slime_Respawn",
             "Stryx_GameCredits", "Tear_Destroyed", "UI_Back", "UI_Confirm", "UI_ExtraOption", "UI_Invalid",

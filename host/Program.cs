@@ -21,7 +21,8 @@ namespace Host
     /// The program ends at the end of its input (after letting the game settle) or when the game quits.
     ///
     /// Options: --steam starts the Steam stand-in's client (the game takes its Steam paths);
-    ///          --persistent DIR sets the persistent data folder (default ./persistent).
+    ///          --persistent DIR sets the persistent data folder (default ./persistent);
+    ///          --news URL sets the address the game news are read under (default the game's own).
     /// </summary>
     public static class Program
     {
@@ -31,6 +32,7 @@ namespace Host
         private static int frame;
         private static bool quitRequested;
         private static MenuWatcher watcher;
+        private static string newsServer;
 
         public static int Main(string[] args)
         {
@@ -46,9 +48,13 @@ namespace Host
                 {
                     persistent = args[++i];
                 }
+                else if (args[i] == "--news" && i + 1 < args.Length)
+                {
+                    newsServer = args[++i];
+                }
                 else
                 {
-                    Console.Error.WriteLine("usage: host [--steam] [--persistent DIR] < commands");
+                    Console.Error.WriteLine("usage: host [--steam] [--persistent DIR] [--news URL] < commands");
                     return 2;
                 }
             }
@@ -179,6 +185,12 @@ namespace Host
             {
                 frame++;
                 Engine.Tick(FrameSeconds);
+                // The news manager is made by the bootstrap; its first download starts a moment after the menu shows.
+                if (newsServer != null && Singletons.gameNews != null)
+                {
+                    Singletons.gameNews.newsServerUrl = newsServer;
+                    newsServer = null;
+                }
                 watcher.Poll();
             }
         }

@@ -580,7 +580,7 @@ public class MapMainMenuPanel : MainMenuPanel {
             break;
         case 3: DisplayGhostManagerPopup(isExportMode: true); break;
         case 4:
-            inputStringBuffer.Recycle("GhostReplays/Imports/");
+            inputStringBuffer.Recycle(GhostReplaysManager.GHOST_EXPORT_FOLDER);
             if (SaveGameManager.AppendToPersistentData(inputStringBuffer, ref outputStringBuffer)) {
                 DisplayYesNoPopup(
                     LocalizationUtils.LocalizeString(LOC_KEY_EMPTY_EXPORTS_CONFIRM).Replace(LOC_TAG_FOLDER_PATH, outputStringBuffer.ToString()),

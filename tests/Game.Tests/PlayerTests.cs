@@ -1,0 +1,902 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using Rewired;
+using TelmeTra.CharacterNavigation;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>C1, C3, C4, C5: the player character, the Blox and its unlocks, death and respawn, collectibles.</summary>
+    public class PlayerTests
+    {
+        private const float Frame = 0.02f;
+
+        #region C1 Character control
+
+        [Fact]
+        public void CharacterRunsSprintsAndJumpsOnANavigationArea()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxCharacterController nox = Singletons.noxController;
+            Assert.True(nox.IsTouchingGround());
+            Assert.Equal(new Vector3(-10f, 1f, 0f), nox.transform.position);
+
+            InputSource.Set("MoveX", 1f);
+            world.Run(50, Frame);
+            Assert.Equal(nox.maxMovementSpeed, nox.velocity.x, 2);
+            InputSource.Press("Sprint");
+            world.Run(50, Frame);
+            Assert.True(nox.isSprinting);
+            Assert.Equal(nox.sprintMaxSpeed, nox.velocity.x, 2);
+            InputSource.ReleaseAll();
+            world.Run(50, Frame);
+            Assert.False(nox.isSprinting);
+            Assert.Equal(Vector2.zero, nox.velocity);
+
+            // Held: the first burst launches at 13.5, the next ones follow every jumpBurstsDelay.
+            InputSource.Press("Jump");
+            world.Run(1, Frame);
+            Assert.True(nox.isJumping);
+            Assert.InRange(nox.velocity.y, 12.5f, 13.5f);
+            world.Run(5, Frame);
+            float beforeSecondBurst = nox.velocity.y;
+            world.Run(1, Frame);
+            Assert.True(nox.velocity.y > beforeSecondBurst + 6f);
+            float heldApex = Apex(world);
+            Assert.False(nox.isJumping);
+            Assert.True(nox.IsTouchingGround());
+            Assert.Equal(1f, nox.transform.position.y, 2);
+            world.Run(5, Frame);
+
+            // Tapped: releasing cancels the remaining bursts, so the jump is lower.
+            InputSource.Press("Jump");
+            InputSource.Release("Jump");
+            float tappedApex = Apex(world);
+            Assert.True(tappedApex > 1.5f);
+            Assert.True(heldApex > tappedApex + 2f);
+        }
+
+        [Fact]
+        public void ControlStaysLockedUntilEverySourceRestoresItAndReachXWalksWithoutInput()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxCharacterController nox = Singletons.noxController;
+
+            nox.PreventControl(PreventNoxControlSource.Death);
+            nox.PreventControl(PreventNoxControlSource.Interactible);
+            InputSource.Set("MoveX", 1f);
+            InputSource.Press("Jump");
+            world.Run(30, Frame);
+            Assert.False(nox.CanControl());
+            Assert.False(nox.isJumping);
+            Assert.Equal(-10f, nox.transform.position.x, 3);
+
+            nox.RestoreControl(PreventNoxControlSource.Death);
+            world.Run(30, Frame);
+            Assert.Equal(-10f, nox.transform.position.x, 3);
+
+            nox.RestoreControl(PreventNoxControlSource.Interactible);
+            world.Run(30, Frame);
+            Assert.True(nox.CanControl());
+            Assert.True(nox.transform.position.x > -9f);
+
+            // A forced walk takes control away, walks to the target and hands control back.
+            InputSource.ReleaseAll();
+            world.Run(50, Frame);
+            nox.ReachX(-15f);
+            world.Run(2, Frame);
+            Assert.False(nox.CanControl());
+            Assert.True(nox.velocity.x < 0f);
+            RunUntil(world, nox.CanControl, 200);
+            Assert.True(nox.CanControl());
+            Assert.InRange(nox.transform.position.x, -15.5f, -14.9f);
+        }
+
+        [Fact]
+        public void InvertedSprintRunsFastUntilSprintIsHeld()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxCharacterController nox = Singletons.noxController;
+            Singletons.saveGame.settings.SetInvertSprint(true);
+
+            InputSource.Set("MoveX", 1f);
+            world.Run(40, Frame);
+            Assert.True(nox.isSprinting);
+            Assert.Equal(nox.sprintMaxSpeed, nox.velocity.x, 2);
+
+            InputSource.Press("Sprint");
+            world.Run(30, Frame);
+            Assert.False(nox.isSprinting);
+            Assert.Equal(nox.maxMovementSpeed, nox.velocity.x, 2);
+        }
+
+        [Fact]
+        public void JumpInputBuffersForgiveAPressJustBeforeLandingOrJustAfterLeavingALedge()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxCharacterController nox = Singletons.noxController;
+
+            // Late: walking off the ledge, a press within jumpInputBuffer still jumps; a later one does not.
+            foreach (int framesAfterLeaving in new[] { 3, 12 })
+            {
+                nox.TeleportTo(new Vector2(GameplayLevel.LedgeRight - 1f, GameplayLevel.LedgeTop + 1f));
+                world.Run(20, Frame);
+                Assert.True(nox.IsTouchingGround());
+                InputSource.Set("MoveX", 1f);
+                RunUntil(world, () => !nox.IsTouchingGround(), 50);
+                world.Run(framesAfterLeaving, Frame);
+                InputSource.Press("Jump");
+                world.Run(1, Frame);
+                InputSource.ReleaseAll();
+                Assert.Equal(framesAfterLeaving == 3, nox.isJumping);
+                RunUntil(world, () => nox.IsTouchingGround() && !nox.isJumping, 300);
+            }
+
+            // Early: a press up to jumpInputBuffer before landing jumps on touchdown; an earlier one is dropped.
+            foreach (int framesBeforeLanding in new[] { 4, 15 })
+            {
+                nox.TeleportTo(new Vector2(0f, 8f));
+                int fall = 0;
+                for (; !nox.IsTouchingGround(); fall++)
+                {
+                    world.Run(1, Frame);
+                }
+                nox.TeleportTo(new Vector2(0f, 8f));
+                world.Run(fall - framesBeforeLanding, Frame);
+                InputSource.Press("Jump");
+                world.Run(1, Frame);
+                InputSource.ReleaseAll();
+                world.Run(framesBeforeLanding + 2, Frame);
+                Assert.Equal(framesBeforeLanding == 4, nox.isJumping && nox.velocity.y > 0f);
+                RunUntil(world, () => nox.IsTouchingGround() && !nox.isJumping, 300);
+            }
+        }
+
+        [Fact]
+        public void WallGrabHangsThenSlidesAndAWallJumpPushesAwayFromTheWall()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxCharacterController nox = Singletons.noxController;
+            nox.TeleportTo(new Vector2(GameplayLevel.FloorRight - 3f, 1f));
+            world.Run(5, Frame);
+
+            InputSource.Set("MoveX", 1f);
+            InputSource.Press("Jump");
+            world.Run(1, Frame);
+            InputSource.Release("Jump");
+            RunUntil(world, () => nox.isGrabbingWall, 200);
+            Assert.True(nox.isGrabbingWall);
+            Assert.True(nox.IsTouchingWall());
+            float grabY = nox.transform.position.y;
+            Assert.True(grabY > 2f);
+
+            // Stuck for wallStickTime, then sliding down along the wall's curves.
+            world.Run(10, Frame);
+            Assert.Equal(grabY, nox.transform.position.y, 3);
+            world.Run(30, Frame);
+            Assert.True(nox.isGrabbingWall);
+            Assert.True(nox.velocity.y < 0f);
+            Assert.True(nox.transform.position.y < grabY);
+
+            InputSource.Press("Jump");
+            world.Run(1, Frame);
+            InputSource.ReleaseAll();
+            Assert.True(nox.isJumping);
+            Assert.True(nox.isWallJump);
+            Assert.False(nox.isGrabbingWall);
+            world.Run(3, Frame);
+            Assert.True(nox.velocity.x < 0f);
+            Assert.True(nox.velocity.y > 0f);
+            Assert.True(nox.transform.position.x < GameplayLevel.FloorRight - 0.6f);
+        }
+
+        #endregion
+
+        #region C3 Blox
+
+        [Fact]
+        public void BloxAbilitiesFollowStoryProgressAndUnlockersCompleteThem()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 3, false, () =>
+            {
+                Singletons.saveGame.currentProgressionSlot.StartLevel(ELevel.A1L02, EDifficulty.Normal);
+                Singletons.saveGame.currentProgressionSlot.SetCheckpoint(ELevel.A1L02, 3, 0f);
+            });
+            NoxBlox noxBlox = Singletons.noxBlox;
+            List<string> unlocked = RecordUnlocks();
+            Assert.True(noxBlox.IsAnyBloxFeatureUnlocked());
+            Assert.False(noxBlox.HasUnlockedSocketRotation());
+
+            // The platform answers its input: spawned under the player in mid-air.
+            Blox blox = noxBlox.blox;
+            Assert.Equal(BloxControlMode.Nothing, blox.controlMode);
+            InputSource.Press("Jump");
+            world.Run(10, Frame);
+            InputSource.ReleaseAll();
+            InputSource.Press("SpawnBlox");
+            world.Run(1, Frame);
+            InputSource.ReleaseAll();
+            Assert.Equal(BloxControlMode.Platform, blox.controlMode);
+
+            // Level scripts unlock the rest; what progress already gave is not raised again.
+            foreach (BloxUnlocker.UnlockType type in Enum.GetValues(typeof(BloxUnlocker.UnlockType)))
+            {
+                BloxUnlocker unlocker = world.Add<BloxUnlocker>();
+                unlocker.unlock = type;
+                unlocker.Activate();
+            }
+            Assert.Equal(new[] { "Rotoblox", "something", "WallJump", "something", "SocketRotation", "something", "full" }, unlocked.ToArray());
+            Assert.True(noxBlox.HasUnlockedSocketRotation());
+        }
+
+        [Fact]
+        public void ASpeedrunStartsWithEveryBloxAbility()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L01, 0, true);
+            List<string> unlocked = RecordUnlocks();
+
+            Singletons.noxBlox.UnlockPlatform();
+            Singletons.noxBlox.UnlockFreeMove();
+            Singletons.noxBlox.UnlockRotoblox();
+            Singletons.noxBlox.UnlockSocketRotation();
+            Singletons.noxBlox.UnlockWallJump();
+            Assert.Empty(unlocked);
+            Assert.True(Singletons.noxBlox.HasUnlockedSocketRotation());
+        }
+
+        [Fact]
+        public void BloxInteractionsAreRaisedAndCountedInTheStats()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            LightFallStatsData.BloxStats stats = Singletons.saveGame.stats.GetBloxStats();
+            ulong interactions = stats.GetNumInteractions(), attacks = stats.GetNumTotalAttacks(), blocks = stats.GetNumShieldBlocks();
+            List<Blox.Interaction> raised = new List<Blox.Interaction>();
+            Blox.onInteraction += raised.Add;
+            object bat = new object();
+
+            Blox.NotifyOfInteraction(bat, EInteractionTarget.Enemy_Bat, EInteractionMode.Attack);
+            Blox.NotifyOfInteraction(bat, EInteractionTarget.Enemy_Bat, EInteractionMode.Block);
+            Blox.NotifyOfInteraction(bat, EInteractionTarget.None, EInteractionMode.Attack);
+            Blox.NotifyOfInteraction(null, EInteractionTarget.Enemy_Bat, EInteractionMode.Attack);
+
+            Assert.Equal(2, raised.Count);
+            Assert.Same(Singletons.noxBlox.blox, raised[0].blox);
+            Assert.Same(bat, raised[0].target);
+            Assert.Equal(EInteractionMode.Block, raised[1].interaction);
+            Assert.Equal(interactions + 2, stats.GetNumInteractions());
+            Assert.Equal(attacks + 1, stats.GetNumTotalAttacks());
+            Assert.Equal(blocks + 1, stats.GetNumShieldBlocks());
+        }
+
+        private static List<string> RecordUnlocks()
+        {
+            List<string> unlocked = new List<string>();
+            NoxBlox.onUnlockedPlatform += () => unlocked.Add("Platform");
+            NoxBlox.onUnlockedFreeMove += () => unlocked.Add("FreeMove");
+            NoxBlox.onUnlockedRotoblox += () => unlocked.Add("Rotoblox");
+            NoxBlox.onUnlockedWallJump += () => unlocked.Add("WallJump");
+            NoxBlox.onUnlockedSocketRotation += () => unlocked.Add("SocketRotation");
+            NoxBlox.onSomethingUnlocked += () => unlocked.Add("something");
+            NoxBlox.onFullBloxUnlock += () => unlocked.Add("full");
+            return unlocked;
+        }
+
+        #endregion
+
+        #region C4 Death, checkpoints and respawn
+
+        [Fact]
+        public void DeathFadesThenRespawnsAtTheActiveCheckpointWithTheLevelReset()
+        {
+            using var world = new TestWorld();
+            GameplayLevel level = GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxState nox = Singletons.noxState;
+            GameMode mode = Singletons.gameMode;
+            GameObject rock = new GameObject("FallingRock");
+            rock.AddComponent<BoxCollider2D>();
+            rock.AddComponent<ResetOnPlayerDeath>();
+            world.Run(1, Frame);
+            rock.transform.position = new Vector3(3f, -8f, 0f);
+
+            // The player reaches the next checkpoint: it becomes the respawn point and the progress is saved.
+            Checkpoint second = level.checkpoints[1];
+            Contact(second.gameObject, Singletons.noxController.cachedCollider);
+            world.Run(2, Frame);
+            Assert.True(nox.IsActiveCheckpoint(second));
+            ELevel savedLevel;
+            EDifficulty savedDifficulty;
+            int savedCheckpoint;
+            float savedTime;
+            StoryProgressionData slot = Singletons.saveGame.currentProgressionSlot;
+            slot.SetCheckpoint(ELevel.A1L02, 7, 0f);
+            Singletons.saveGame.progression.Load();
+            world.Run(2, Frame);
+            Singletons.saveGame.currentProgressionSlot.GetProgression(out savedLevel, out savedDifficulty, out savedCheckpoint, out savedTime);
+            Assert.Equal(ELevel.A1L02, savedLevel);
+            Assert.Equal(1, savedCheckpoint);
+
+            List<string> events = new List<string>();
+            nox.onDeath += () => events.Add("death");
+            nox.onDeathTeleport += () => events.Add("teleport");
+            nox.onSpawn += () => events.Add("spawn");
+            nox.onRespawn += () => events.Add("respawn");
+            int deaths = mode.deathCount;
+            Assert.True(mode.IsTimerRunning());
+
+            nox.Kill();
+            nox.Kill();
+            Assert.Equal(new[] { "death" }, events.ToArray());
+            Assert.True(nox.isDead);
+            Assert.Equal(deaths + 1, mode.deathCount);
+            Assert.False(mode.IsTimerRunning());
+            Assert.False(Singletons.noxController.CanControl());
+
+            // 1 s: fade to black; 2 s: moved to the checkpoint behind the black screen; 3.35 s: back.
+            world.Run(55, Frame);
+            Assert.True(Singletons.blackFade.isFading);
+            world.Run(50, Frame);
+            Assert.Equal(new[] { "death", "teleport" }, events.ToArray());
+            Assert.Equal(Vector3.zero, rock.transform.position);
+            world.Run(70, Frame);
+            Assert.Equal(new[] { "death", "teleport", "spawn", "respawn" }, events.ToArray());
+            Assert.False(nox.isDead);
+            Assert.True(mode.IsTimerRunning());
+            Assert.True(Singletons.noxController.CanControl());
+            Assert.Equal(second.respawnPosition.x, Singletons.noxController.transform.position.x, 3);
+        }
+
+        [Fact]
+        public void DelayDeathHoldsOffDeathAndDeathZonesKillOnContact()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxState nox = Singletons.noxState;
+            NoxCharacterController controller = Singletons.noxController;
+
+            DelayDeath delay = world.Add<DelayDeath>();
+            delay.startActive = true;
+            world.Run(1, Frame);
+            nox.Kill();
+            world.Run(10, Frame);
+            Assert.False(nox.isDead);
+            Assert.False(controller.CanControl());
+            delay.MakeInactivate();
+            Assert.True(nox.isDead);
+            RunUntil(world, () => nox.isSpawned && !nox.isDead, 300);
+            Assert.True(controller.CanControl());
+
+            // A navigation area tagged DeathZone kills the player who runs into it.
+            GameObject spikes = new GameObject("Spikes");
+            spikes.tag = "DeathZone";
+            spikes.transform.position = new Vector3(-5f, 0f, 0f);
+            spikes.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
+            spikes.AddComponent<DynamicNavigationArea>().activateOnStart = true;
+            world.Run(2, Frame);
+            InputSource.Set("MoveX", 1f);
+            RunUntil(world, () => nox.isDead, 100);
+            InputSource.ReleaseAll();
+            Assert.True(nox.isDead);
+            Assert.InRange(controller.transform.position.x, -7f, -5f);
+            RunUntil(world, () => !nox.isDead, 300);
+
+            // So does a DeathZone's trigger.
+            GameObject pit = new GameObject("Pit");
+            pit.AddComponent<DeathZone>();
+            Contact(pit, controller.cachedCollider);
+            Assert.True(nox.isDead);
+            RunUntil(world, () => !nox.isDead, 300);
+
+            // Past the level end nothing kills.
+            Singletons.levelManager.hasReachedTheEnd = true;
+            nox.Kill();
+            Assert.False(nox.isDead);
+        }
+
+        [Fact]
+        public void CheckpointsOnlyMoveTheRespawnPointForwardUnlessOneMayBeReactivated()
+        {
+            using var world = new TestWorld();
+            GameplayLevel level = GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxState nox = Singletons.noxState;
+            Checkpoint first = level.checkpoints[0], second = level.checkpoints[1], third = level.checkpoints[2];
+
+            third.TriggerActivationIfAppropriate();
+            Assert.True(nox.IsActiveCheckpoint(third));
+            second.TriggerActivationIfAppropriate();
+            Assert.True(nox.IsActiveCheckpoint(third));
+
+            first.canReactivate = true;
+            first.TriggerActivationIfAppropriate();
+            Assert.True(nox.IsActiveCheckpoint(first));
+            Assert.True(first.wasReactivated);
+            // After a reactivation, a checkpoint further along than it takes over again.
+            second.TriggerActivationIfAppropriate();
+            Assert.True(nox.IsActiveCheckpoint(second));
+        }
+
+        #endregion
+
+        #region C5 Collectibles
+
+        [Fact]
+        public void ACarriedCollectibleIsLostOnDeathAndUnlockedAtTheNextCheckpoint()
+        {
+            using var world = new TestWorld();
+            GameObject follower = Engine.CreatePrefab("OrbFollower");
+            follower.AddComponent<Animator>();
+            follower.AddComponent<TargetFollower>();
+            RegisterStory(follower, new StoryData.CollectibleData(5) { type = ECollectibleType.Lore, assignedLevel = ELevel.A1L02 });
+            GameplayLevel level = GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            Collectible orb = AddCollectible(world, 5, new Vector3(-6f, 1f, 0f));
+            List<int> unlocked = new List<int>();
+            Collectible.onUnlocked += c => unlocked.Add(c.id);
+
+            // Touched, a life orb is picked up and carried, following the player.
+            Contact(orb.gameObject, Singletons.noxController.cachedCollider);
+            world.Run(5, Frame);
+            Assert.True(orb.isPickedUp);
+            Assert.True(Singletons.saveGame.IsCarryingCollectibles());
+            TargetFollower carried = UnityEngine.Object.FindObjectOfType<TargetFollower>();
+            Assert.True(carried.isFollowing);
+            Assert.Same(Singletons.noxController.transform, carried.target);
+
+            // Dying drops it back in place, not unlocked.
+            Singletons.noxState.Kill();
+            RunUntil(world, () => Singletons.noxState.isSpawned && !Singletons.noxState.isDead, 300);
+            Assert.False(orb.isPickedUp);
+            Assert.False(orb.isUnlocked);
+            Assert.False(carried.isFollowing);
+            Assert.False(Singletons.saveGame.IsCarryingCollectibles());
+            Assert.False(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(5));
+            Assert.Empty(unlocked);
+
+            // Picked up again and carried to a checkpoint, it is turned in: unlocked and saved.
+            Contact(orb.gameObject, Singletons.noxController.cachedCollider);
+            world.Run(2, Frame);
+            Assert.True(orb.isPickedUp);
+            Contact(level.checkpoints[1].gameObject, Singletons.noxController.cachedCollider);
+            world.Run(2, Frame);
+            Assert.Equal(new[] { 5 }, unlocked.ToArray());
+            Assert.True(orb.isUnlocked);
+            Assert.False(Singletons.saveGame.IsCarryingCollectibles());
+            Singletons.saveGame.currentProgressionSlot.LockCollectible(5);
+            Singletons.saveGame.progression.Load();
+            world.Run(2, Frame);
+            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(5));
+        }
+
+        [Fact]
+        public void AKamloopUnlocksAtOnceAndAnUnlockedCollectibleStartsUnlocked()
+        {
+            using var world = new TestWorld();
+            RegisterStory(null,
+                new StoryData.CollectibleData(7) { type = ECollectibleType.SimplePickUp, assignedLevel = ELevel.A1L02 },
+                new StoryData.CollectibleData(8) { type = ECollectibleType.Lore, assignedLevel = ELevel.A1L02 });
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            Singletons.saveGame.currentProgressionSlot.UnlockCollectible(8);
+
+            Collectible kamloop = AddCollectible(world, 7, new Vector3(-6f, 1f, 0f));
+            Collectible known = AddCollectible(world, 8, new Vector3(-4f, 1f, 0f));
+            Assert.True(known.isUnlocked);
+            Assert.False(kamloop.isUnlocked);
+
+            Contact(kamloop.gameObject, Singletons.noxController.cachedCollider);
+            Assert.True(kamloop.isUnlocked);
+            Assert.False(Singletons.saveGame.IsCarryingCollectibles());
+            Singletons.saveGame.currentProgressionSlot.LockCollectible(7);
+            Singletons.saveGame.progression.Load();
+            world.Run(2, Frame);
+            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(7));
+        }
+
+        /// <summary>The story config (Config/Story) with the level's collectibles and the carried orb's follower.</summary>
+        private static void RegisterStory(GameObject orbFollowerPrefab, params StoryData.CollectibleData[] collectibles)
+        {
+            StoryData story = ScriptableObject.CreateInstance<StoryData>();
+            StoryGlobalDataContainer data = (StoryGlobalDataContainer)typeof(StoryData).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(story);
+            data.orbCollectibleFollowerPrefab = orbFollowerPrefab;
+            List<StoryData.CollectibleData> list = (List<StoryData.CollectibleData>)typeof(StoryData).GetField("collectibles", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(story);
+            list.AddRange(collectibles);
+            Resources.Register("Config/Story", story);
+        }
+
+        /// <summary>A collectible placed in the level: its animator on the root and the orb it shows.</summary>
+        private static Collectible AddCollectible(TestWorld world, int id, Vector3 position)
+        {
+            GameObject go = new GameObject("Collectible" + id);
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<Animator>();
+            Collectible collectible = go.AddComponent<Collectible>();
+            collectible.id = id;
+            GameObject orb = new GameObject("Orb");
+            orb.transform.SetParent(go.transform, false);
+            collectible.orb = orb.transform;
+            go.SetActive(true);
+            world.Run(2, Frame);
+            return collectible;
+        }
+
+        #endregion
+
+        #region Helpers
+
+        /// <summary>Reports a trigger contact to the object's scripts, as the physics engine does.</summary>
+        private static void Contact(GameObject receiver, Collider2D other)
+        {
+            foreach (MonoBehaviour script in receiver.GetComponents<MonoBehaviour>())
+            {
+                for (Type t = script.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    MethodInfo method = t.GetMethod("OnTriggerEnter2D", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(Collider2D) }, null);
+                    if (method != null)
+                    {
+                        method.Invoke(script, new object[] { other });
+                        break;
+                    }
+                }
+            }
+        }
+
+        private static void RunUntil(TestWorld world, Func<bool> condition, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames && !condition(); i++)
+            {
+                world.Run(1, Frame);
+            }
+        }
+
+        /// <summary>Runs until the player lands again; returns the highest point reached.</summary>
+        private static float Apex(TestWorld world)
+        {
+            NoxCharacterController nox = Singletons.noxController;
+            float apex = nox.transform.position.y;
+            do
+            {
+                world.Run(1, Frame);
+                apex = Mathf.Max(apex, nox.transform.position.y);
+            }
+            while (apex < 400f && (nox.isJumping || !nox.IsTouchingGround()));
+            InputSource.ReleaseAll();
+            return apex;
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// A level on the stand-in engine. The game boots as the start does (host/: the first scene, then the menu scene
+    /// with its Startup); the level scene, which is not written, is built here when the game loads it: a navigation
+    /// grid with a floor, checkpoints, the game camera and the level's Startup, whose player comes from the
+    /// character skin's prefabs (blank placeholders registered at their Resources paths).
+    /// </summary>
+    internal sealed class GameplayLevel
+    {
+        private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        /// <summary>The floor's top is y = 0, from x = -30 to 20, where a wall rises to y = 40.</summary>
+        public const float FloorRight = 20f;
+
+        /// <summary>A ledge floats above the floor's left end: its top is y = 5, from x = -30 to -22.</summary>
+        public const float LedgeRight = -22f;
+        public const float LedgeTop = 5f;
+
+        /// <summary>Where the checkpoints stand on the floor; their ids are their indices.</summary>
+        private static readonly float[] CheckpointXs = { -10f, 0f, 10f, 15f };
+
+        private const float FixedFrame = 0.02f;
+
+        public readonly List<Checkpoint> checkpoints = new List<Checkpoint>();
+        private Startup startup;
+
+        /// <summary>
+        /// Boots, sets the story or speedrun mode (Normal), lets beforeLoad prepare the save, starts the level at the
+        /// checkpoint as the game does (GameMode.StartGame) and runs frames until the player has spawned there (the
+        /// checkpoint's clap is its animation's event, raised here).
+        /// </summary>
+        public static GameplayLevel Enter(TestWorld world, ELevel level, int checkpointId, bool speedRun = false, Action beforeLoad = null)
+        {
+            Boot(world);
+            GameplayLevel built = new GameplayLevel();
+            RegisterCharacterPrefabs();
+            Action<string> hostBuilder = Engine.SceneBuilder;
+            Engine.SceneBuilder = name =>
+            {
+                if (name == level.ToString())
+                {
+                    built.Build();
+                }
+                else
+                {
+                    hostBuilder(name);
+                }
+            };
+            Singletons.gameMode.SetGameMode(EDifficulty.Normal, speedRun);
+            beforeLoad?.Invoke();
+            Singletons.gameMode.StartGame(new LoadLevelInfo(level, checkpointId), null);
+            for (int i = 0; i < 600 && (built.startup == null || Singletons.noxState == null || !Singletons.noxState.isSpawned); i++)
+            {
+                world.Run(1, FixedFrame);
+                if (built.startup != null && Singletons.noxState != null && !Singletons.noxState.isSpawned)
+                {
+                    Checkpoint first = Singletons.noxState.GetActiveCheckpoint();
+                    if (first != null && first.animator.GetBool("WasActivated"))
+                    {
+                        first.animEventProxy.TriggerEvent("Clap");
+                    }
+                }
+            }
+            Assert.True(Singletons.noxState.isSpawned);
+            world.Run(25, FixedFrame);
+            return built;
+        }
+
+        #region Level scene
+
+        private void Build()
+        {
+            GameObject navGo = new GameObject("NavigationData");
+            NavData nav = navGo.AddComponent<NavData>();
+            nav.worldOrigin = new Vector2(-40f, -20f);
+            nav.cellCountX = 80;
+            nav.cellCountY = 80;
+            nav.Init();
+
+            GameObject ground = new GameObject("Ground");
+            ground.AddComponent<PolygonCollider2D>().points = new[]
+            {
+                new Vector2(-30f, -4f), new Vector2(30f, -4f), new Vector2(30f, 40f),
+                new Vector2(FloorRight, 40f), new Vector2(FloorRight, 0f), new Vector2(-30f, 0f),
+            };
+            ground.AddComponent<DynamicNavigationArea>().activateOnStart = true;
+
+            GameObject ledge = new GameObject("Ledge");
+            ledge.AddComponent<PolygonCollider2D>().points = new[]
+            {
+                new Vector2(-30f, LedgeTop - 1f), new Vector2(LedgeRight, LedgeTop - 1f),
+                new Vector2(LedgeRight, LedgeTop), new Vector2(-30f, LedgeTop),
+            };
+            ledge.AddComponent<DynamicNavigationArea>().activateOnStart = true;
+
+            for (int i = 0; i < CheckpointXs.Length; i++)
+            {
+                GameObject go = new GameObject("Checkpoint" + i);
+                go.SetActive(false);
+                go.transform.position = new Vector3(CheckpointXs[i], 1.5f, 0f);
+                Checkpoint checkpoint = go.AddComponent<Checkpoint>();
+                checkpoint.id = i;
+                checkpoint.animator = Child(go, "Anim").AddComponent<Animator>();
+                checkpoint.animEventProxy = checkpoint.animator.gameObject.AddComponent<AnimationEventProxy>();
+                checkpoint.collectiblesSocket = Child(go, "CollectiblesSocket").transform;
+                go.SetActive(true);
+                checkpoints.Add(checkpoint);
+            }
+
+            GameObject cameraGo = new GameObject("GameCamera2D");
+            cameraGo.SetActive(false);
+            Child(cameraGo, "Camera").AddComponent<Camera>();
+            cameraGo.AddComponent<Camera2D.Vibration>();
+            cameraGo.AddComponent<Camera2D.SimpleCamera2D>();
+            cameraGo.SetActive(true);
+
+            // The level's Startup takes the same shared prefabs as the menu scene's.
+            Startup menuStartup = Singletons.startup;
+            GameObject startupGo = new GameObject("Startup");
+            startupGo.SetActive(false);
+            startup = startupGo.AddComponent<Startup>();
+            foreach (FieldInfo field in typeof(Startup).GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) && field.Name != "background" && field.Name != "spawnCheckpoint")
+                {
+                    field.SetValue(startup, field.GetValue(menuStartup));
+                }
+            }
+            startup.isMenuScene = false;
+            startup.spawnCheckpoint = checkpoints[0];
+            startup.welcomeMessage = string.Empty;
+            startup.spawnVO = string.Empty;
+            startup.globalAmbience = string.Empty;
+            GameObject tint = Child(startupGo, "LevelTint");
+            tint.AddComponent<SpriteRenderer>();
+            tint.AddComponent<Sprites_LevelTintWorkaround>();
+            startup.tintGameObject = tint;
+            startupGo.SetActive(true);
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        #endregion
+
+        #region Character prefabs
+
+        /// <summary>
+        /// The skin's three prefabs (Config/Skins point at Characters/...): the player with its state, controller,
+        /// animations and Blox input; the Blox anchor with the block and its asset; the particles handler.
+        /// </summary>
+        private static void RegisterCharacterPrefabs()
+        {
+            GameObject nox = Engine.CreatePrefab("Nox");
+            nox.tag = ETag.PLAYER;
+            nox.AddComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
+            NoxCharacterController controller = nox.AddComponent<NoxCharacterController>();
+            controller.config = new AreaNavigator.Config();
+            controller.gravityScale = 3f;
+            controller.wallFriction = AnimationCurve.Linear(0f, 1f, 1f, 1f);
+            controller.wallGravity = AnimationCurve.Linear(0f, 0.5f, 1f, 1f);
+            controller.slopeSlidingGravity = AnimationCurve.Linear(0f, 1f, 1f, 1f);
+            nox.AddComponent<Camera2D.Actor>();
+            nox.AddComponent<NoxState>();
+            NoxAnimations animations = nox.AddComponent<NoxAnimations>();
+            animations.noxController = controller;
+            animations.anim = Engine.CreatePrefab("Anim", nox.transform).AddComponent<Animator>();
+            animations.deathAnim = Engine.CreatePrefab("DeathAnim", nox.transform).AddComponent<Animator>();
+            NoxBlox noxBlox = nox.AddComponent<NoxBlox>();
+            noxBlox.bloxFXAnimMain = Engine.CreatePrefab("BloxFX", nox.transform).AddComponent<Animator>();
+            Fill(nox);
+            Resources.Register("Characters/Nox", nox);
+
+            GameObject anchor = Engine.CreatePrefab("BloxAnchor");
+            GameObject bloxGo = Engine.CreatePrefab("Blox", anchor.transform);
+            bloxGo.tag = "Blox";
+            bloxGo.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
+            bloxGo.AddComponent<Rigidbody2D>();
+            bloxGo.AddComponent<BloxDynamicArea>();
+            bloxGo.AddComponent<Camera2D.Actor>();
+            Blox blox = bloxGo.AddComponent<Blox>();
+            GameObject spin = Engine.CreatePrefab("BloxSpin");
+            spin.tag = "Blox";
+            spin.AddComponent<Animator>();
+            spin.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
+            spin.AddComponent<Rigidbody2D>();
+            spin.AddComponent<BloxSpinInstanceDynamicArea>();
+            typeof(Blox).GetField("spinPrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(blox, spin);
+            GameObject asset = Engine.CreatePrefab("NoxBloc", anchor.transform);
+            asset.AddComponent<Animator>();
+            asset.AddComponent<BloxAsset>();
+            Fill(anchor);
+            Fill(spin);
+            Resources.Register("Characters/BloxAnchor", anchor);
+
+            GameObject particles = Engine.CreatePrefab("NoxParticles");
+            NoxParticles noxParticles = particles.AddComponent<NoxParticles>();
+            noxParticles.sprintParticles = Engine.CreatePrefab("Sprint", particles.transform).AddComponent<ParticleSystem>();
+            noxParticles.landingParticles = Engine.CreatePrefab("Landing", particles.transform).AddComponent<ParticleSystem>();
+            noxParticles.wallJumpParticles = Engine.CreatePrefab("WallJump", particles.transform).AddComponent<ParticleSystem>();
+            Fill(particles);
+            Resources.Register("Characters/NoxParticles", particles);
+        }
+
+        /// <summary>The rest of a prefab's serialized fields as a blank placeholder has them (the start's filler).</summary>
+        private static void Fill(GameObject prefab)
+        {
+            Type builderType = typeof(Host.Program).Assembly.GetType("Host.PrefabBuilder");
+            object builder = Activator.CreateInstance(builderType, true);
+            // The areas are built from the object's own collider: no override is set.
+            builderType.GetMethod("LeaveNull").Invoke(builder, new object[] { typeof(DynamicNavigationArea), "overrideCollider" });
+            builderType.GetMethod("FillTree").Invoke(builder, new object[] { prefab });
+        }
+
+        #endregion
+
+        #region Boot
+
+        /// <summary>Boots as the start does, after putting back the project's static state that outlives Engine.Reset.</summary>
+        private static void Boot(TestWorld world)
+        {
+            ResetStatics();
+            TelmeTra.LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
+            Assembly host = typeof(Host.Program).Assembly;
+            object prefabs = Activator.CreateInstance(host.GetType("Host.GamePrefabs"), true);
+            prefabs.GetType().GetMethod("BuildAndRegister").Invoke(prefabs, null);
+            Action<string> log = s => { };
+            object scenes = Activator.CreateInstance(host.GetType("Host.Scenes"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { prefabs, log }, null);
+            Engine.SceneBuilder = (Action<string>)Delegate.CreateDelegate(typeof(Action<string>), scenes, "Build");
+            SceneManager.LoadScene("FirstScene");
+            world.Run(30);
+        }
+
+        private static void ResetStatics()
+        {
+            CrossPlatformUser main = CrossPlatformUser.MainUser;
+            if (main != null)
+            {
+                main.DisengagePlayer(false);
+            }
+            Type[] bootTypes =
+            {
+                typeof(Singletons), typeof(Startup), typeof(LandingScreen), typeof(CrossPlatformUser), typeof(SaveGame),
+                typeof(TelmeTra.SaveGameManager), typeof(GameUpdate), typeof(TelmeTra.InputController), typeof(EarlyUpdater),
+                typeof(LateUpdater), typeof(GameMode), typeof(LevelManager), typeof(MainMenu)
+            };
+            foreach (Type type in bootTypes)
+            {
+                foreach (FieldInfo field in type.GetFields(AnyStatic))
+                {
+                    if (field.IsLiteral || field.IsInitOnly)
+                    {
+                        continue;
+                    }
+                    object value = field.GetValue(null);
+                    if (field.FieldType.IsValueType)
+                    {
+                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
+                    }
+                    else if (value is Array array)
+                    {
+                        field.SetValue(null, Array.CreateInstance(field.FieldType.GetElementType(), array.Length));
+                    }
+                    else if (value is IEnumerable && !(value is string))
+                    {
+                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
+                    }
+                    else
+                    {
+                        field.SetValue(null, null);
+                    }
+                }
+            }
+
+            // Gameplay events and the checkpoints' per-level state, as a fresh process has them.
+            Type[] gameplayTypes =
+            {
+                typeof(Checkpoint), typeof(Collectible), typeof(NoxBlox), typeof(Blox), typeof(DelayDeath), typeof(EterniumWarlord),
+                typeof(SpeedRunProgression), typeof(NoxGhost), typeof(ApplicationData)
+            };
+            foreach (Type type in gameplayTypes)
+            {
+                foreach (FieldInfo field in type.GetFields(AnyStatic))
+                {
+                    if (!field.IsLiteral && !field.IsInitOnly && typeof(Delegate).IsAssignableFrom(field.FieldType))
+                    {
+                        field.SetValue(null, null);
+                    }
+                }
+            }
+            SetStatic(typeof(Checkpoint), "s_HighestCheckpointId", -1);
+            SetStatic(typeof(Checkpoint), "s_HeightFromGround", -2.5f);
+            SetStatic(typeof(Checkpoint), "s_CollectiblesForLevel", null);
+            SetStatic(typeof(Checkpoint), "s_Level", ELevel.NONE);
+            SetStatic(typeof(Checkpoint), "s_IsRegisteredToLevelUnloaded", false);
+            SetStatic(typeof(Checkpoint), "s_LastActivatedCheckpoint", null);
+            SetStatic(typeof(NoxGhost), "s_Instance", null);
+            SetStatic(typeof(StoryData), "s_Instance", null);
+            SetStatic(typeof(LoadLevelOnContact), "s_HasTriggered", false);
+            foreach (string flag in new[] { "s_IsRegisteredToEarlyUpdate", "s_IsRegisteredToLevelUnload", "s_IsDataValid" })
+            {
+                SetStatic(typeof(Laser), flag, false);
+            }
+            SetStatic(typeof(Laser), "s_NumLasersInRange", 0);
+            SetStatic(typeof(Laser), "s_NumLasersTouching", 0);
+            SetStatic(typeof(Laser), "s_IdleSound", null);
+            SetStatic(typeof(Laser), "s_TouchSound", null);
+        }
+
+        private static void SetStatic(Type type, string name, object value)
+        {
+            FieldInfo field = type.GetField(name, AnyStatic);
+            if (field != null)
+            {
+                field.SetValue(null, value);
+            }
+        }
+
+        #endregion
+    }
+}
