@@ -237,6 +237,12 @@ namespace Host
                         continue;
                     }
                     prefab = Menu(menuType, menuClass);
+                    if (menuType == EMenu.CheatMenu)
+                    {
+                        // Like the main menu, the cheat menu registers its own listeners first in its input order.
+                        AbstractMenu cheatMenu = prefab.GetComponent<AbstractMenu>();
+                        cheatMenu.data.customInputOrder = new MenuComponent[] { cheatMenu };
+                    }
                 }
                 Resources.Register(path, prefab);
             }

@@ -1,0 +1,392 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using Host;
+using Rewired;
+using TelmeTra;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>I1-I3: the developer cheat menu, the secret-code skins and the debug overlays.</summary>
+    public class CheatTests
+    {
+        private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        #region I1. Cheat menu
+
+        [Fact]
+        public void CheatMenuListsTheCheatsAndRunsTheChosenOne()
+        {
+            using var world = new TestWorld();
+            try
+            {
+                BootToMainMenu(world);
+                RegisterCheatMenu(true);
+
+                // What the main menu's cheat button would open.
+                CheatMenu menu = (CheatMenu)Singletons.menu.ShowMenu(EMenu.CheatMenu);
+                world.Run(2);
+                Assert.Equal(3, CheatManager.GetCheats().Count);
+                HashSet<string> names = new HashSet<string>();
+                for (int i = 0; i < 3; i++)
+                {
+                    names.Add(menu.cheatName.text);
+                    menu.DisplayNextCheat();
+                }
+                Assert.Equal(new HashSet<string> { "Test Cheat", "Push Leaderboard Score", "Set FPS Counter" }, names);
+
+                ShowCheat(menu, "Set FPS Counter");
+                Assert.True(menu.paramSlots[0].boolToggle.isSelected);
+                menu.paramSlots[0].boolToggle.Deselect();
+                menu.ExecuteCurrentCheat();
+                Assert.False(ApplicationData.GetInstance().showFpsCounter);
+
+                Tap(world, EInputMenu.CANCEL);
+                Assert.False(Singletons.menu.IsMenuShown(EMenu.CheatMenu));
+                Assert.True(Singletons.inputController.GetRawInputQuick().IsInMenuMode());
+            }
+            finally
+            {
+                ApplicationData.GetInstance().showFpsCounter = true;
+            }
+        }
+
+        [Fact]
+        public void CheatWithoutParameterSlotsRunsWithItsDefaultAndPlayModeComesBack()
+        {
+            using var world = new TestWorld();
+            BootToMainMenu(world);
+            RegisterCheatMenu(false);
+            ApplicationData.GetInstance().showFpsCounter = false;
+            InputPoller input = Singletons.inputController.GetRawInputQuick();
+            input.EnablePlayMode();
+
+            CheatMenu menu = (CheatMenu)Singletons.menu.ShowMenu(EMenu.CheatMenu);
+            world.Run(2);
+            Assert.True(input.IsInMenuMode());
+            ShowCheat(menu, "Set FPS Counter");
+            menu.ExecuteCurrentCheat();
+            Assert.True(ApplicationData.GetInstance().showFpsCounter);
+
+            Tap(world, EInputMenu.CANCEL);
+            Assert.False(Singletons.menu.IsMenuShown(EMenu.CheatMenu));
+            Assert.True(input.IsInPlayMode());
+        }
+
+        [Fact]
+        public void CheatButtonsAreHiddenOnTheMainAndPauseMenus()
+        {
+            using var world = new TestWorld();
+            MainMenu mainMenu = BootToMainMenu(world, () =>
+            {
+                MainMenu prefab = Resources.Load<MainMenu>(EMenu.MainMenu.GetPath());
+                prefab.cheatBtn = NewButton(prefab.gameObject, "CheatButton");
+                PauseMenu pausePrefab = Resources.Load<PauseMenu>(EMenu.PauseMenu.GetPath());
+                pausePrefab.cheatMenuButton = NewButton(pausePrefab.gameObject, "CheatButton");
+            });
+
+            Assert.False(mainMenu.cheatBtn.gameObject.activeSelf);
+            Assert.False(mainMenu.cheatBtn.isEnabled);
+
+            PauseMenu pause = (PauseMenu)Singletons.menu.ShowMenu(EMenu.PauseMenu);
+            world.Run(2);
+            Assert.False(pause.cheatMenuButton.gameObject.activeSelf);
+            Assert.False(pause.cheatMenuButton.isEnabled);
+        }
+
+        #endregion
+
+        #region I2. Secret-code skins
+
+        private static readonly string[] NoxCode = { EInputMenu.UP, EInputMenu.UP, EInputMenu.DOWN, EInputMenu.DOWN };
+        private static readonly string[] PetCode = { EInputMenu.DOWN, EInputMenu.UP, EInputMenu.DOWN, EInputMenu.UP };
+
+        [Fact]
+        public void SecretCodeOnTheMainMenuTogglesTheSkin()
+        {
+            using var world = new TestWorld();
+            BootToMainMenu(world, AddSecretSkins);
+            NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
+            Assert.Equal(0u, nox.GetSkinId());
+
+            Enter(world, NoxCode);
+            Assert.Equal(1u, nox.GetSkinId());
+
+            Enter(world, NoxCode);
+            Assert.Equal(0u, nox.GetSkinId());
+        }
+
+        [Fact]
+        public void SecretCodeMustBeEnteredWithinASecondPerInput()
+        {
+            using var world = new TestWorld();
+            BootToMainMenu(world, AddSecretSkins);
+            NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
+            PetFollowerSkinConfig pet = LightFallCharacterCustomization.GetPetSkinConfig();
+
+            Enter(world, NoxCode, 70);
+            Assert.Equal(0u, nox.GetSkinId());
+
+            Enter(world, PetCode);
+            Assert.Equal(1u, pet.GetSkinId());
+            Assert.Equal(0u, nox.GetSkinId());
+        }
+
+        #endregion
+
+        #region I3. Debug overlays
+
+        [Fact]
+        public void DrawToolKeepsLinesUntilTheyExpire()
+        {
+            using var world = new TestWorld();
+            Singletons.levelManager = world.Add<LevelManager>();
+            DrawTool tool = Singletons.drawTool;
+            Camera camera = world.Add<Camera>();
+            tool.drawCam = camera;
+            world.Run(1);
+            Assert.Same(tool, Singletons.drawTool);
+            Assert.False(tool.HasAnyRegisteredData());
+
+            // A line of no duration is drawn once; a timed one stays until its time is over.
+            tool.DrawLine(Vector3.zero, Vector3.one);
+            Camera.onPostRender(camera);
+            Assert.False(tool.HasAnyRegisteredData());
+            tool.DrawRect(new Rect(0, 0, 2, 1), Color.red, 0.5f);
+            Camera.onPostRender(camera);
+            Assert.True(tool.HasAnyRegisteredData());
+            world.Run(40);
+            Camera.onPostRender(camera);
+            Assert.False(tool.HasAnyRegisteredData());
+
+            // Continuous lines stay until removed.
+            List<DrawTool.ContinuousLineReference> circle = null;
+            tool.DrawContinuousCircle(Vector3.zero, 1f, ref circle);
+            Assert.Equal(32, circle.Count);
+            world.Run(40);
+            Camera.onPostRender(camera);
+            Assert.True(tool.HasAnyRegisteredData());
+            tool.RemoveContinuousLines(circle);
+            Assert.False(tool.HasAnyRegisteredData());
+        }
+
+        [Fact]
+        public void ReleaseLogToggleAndGhostLogDescribeTheRun()
+        {
+            using var world = new TestWorld();
+            BootToMainMenu(world);
+            // The log binds its toggle in its static constructor, once a process; the boot's reset of
+            // the input registry may have dropped it, so it is bound again as that constructor does.
+            Action<SingleButtonInputEvent> toggle = (Action<SingleButtonInputEvent>)Delegate.CreateDelegate(
+                typeof(Action<SingleButtonInputEvent>), typeof(ReleaseLogger).GetMethod("OnPrevTabInput", AnyStatic));
+            InputController.UnregisterFromSingleButtonEvent(toggle);
+            InputController.RegisterToSingleButtonEvent(EInputMenu.PREV_TAB, toggle, int.MaxValue, 0);
+
+            Tap(world, EInputMenu.PREV_TAB);
+            Assert.True(Singletons.menu.IsMenuShown(EMenu.ReleaseLogger));
+            Tap(world, EInputMenu.PREV_TAB);
+            Assert.False(Singletons.menu.IsMenuShown(EMenu.ReleaseLogger));
+
+            GhostDataWrapper ghost = new GhostDataWrapper(new GhostDataForLevel(CrossPlatformUser.MainUser, ELevel.A1L02, EDifficulty.Hard));
+            BishopString log = null;
+            ghost.GetLogCumulative(ref log, false);
+            Assert.Contains("Logging ghost for level A1L02 and difficulty Hard", log.ToString());
+            // A ghost with no recorded run has no bytes to upload.
+            Assert.Contains("Bytes are null", log.ToString());
+        }
+
+        #endregion
+
+        #region Helpers
+
+        /// <summary>
+        /// Boots the game as the start (host/) does, to the main menu: its placeholder prefabs, its scenes, the
+        /// landing screen. The project's launch-wide static state is put back to a fresh process's first; the saves
+        /// go to the test's folder and the news to a local port nobody answers on. editPrefabs runs on the
+        /// registered prefabs (and the config assets) before the first scene loads.
+        /// </summary>
+        private static MainMenu BootToMainMenu(TestWorld world, Action editPrefabs = null)
+        {
+            ResetLaunchStatics();
+            LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
+            GamePrefabs prefabs = new GamePrefabs();
+            prefabs.BuildAndRegister();
+            editPrefabs?.Invoke();
+            Scenes scenes = new Scenes(prefabs, name => { });
+            Engine.SceneBuilder = scenes.Build;
+            SceneManager.LoadScene(Scenes.FirstScene);
+            for (int i = 0; i < 120; i++)
+            {
+                world.Run(1);
+                if (Singletons.gameNews != null)
+                {
+                    Singletons.gameNews.newsServerUrl = "http://127.0.0.1:9/";
+                }
+                MainMenu shown = Singletons.menu != null ? Singletons.menu.FindShownMenu(EMenu.MainMenu) as MainMenu : null;
+                if (shown != null)
+                {
+                    world.Run(2);
+                    return shown;
+                }
+            }
+            throw new InvalidOperationException("the main menu was not shown");
+        }
+
+        /// <summary>Static state that one launch builds (bootstrap, users, saves, input registry) as a new process has it.</summary>
+        private static void ResetLaunchStatics()
+        {
+            Type[] types =
+            {
+                typeof(Singletons), typeof(Startup), typeof(LandingScreen), typeof(CrossPlatformUser), typeof(SaveGame),
+                typeof(SaveGameManager), typeof(GameUpdate), typeof(InputController), typeof(LevelManager),
+                typeof(GameMode), typeof(MainMenu), typeof(ReleaseLogger)
+            };
+            foreach (Type type in types)
+            {
+                foreach (FieldInfo field in type.GetFields(AnyStatic))
+                {
+                    if (field.IsLiteral || field.IsInitOnly)
+                    {
+                        continue;
+                    }
+                    object value = field.GetValue(null);
+                    if (field.FieldType.IsValueType)
+                    {
+                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
+                    }
+                    else if (value is Array array)
+                    {
+                        field.SetValue(null, Array.CreateInstance(field.FieldType.GetElementType(), array.Length));
+                    }
+                    else if (value is IEnumerable && !(value is string))
+                    {
+                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
+                    }
+                    else
+                    {
+                        field.SetValue(null, null);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The unlock sequences live only in the skin asset's data: skin 1 of the character and of the pet, each
+        /// loading what skin 0 loads, with a sequence of the test's.
+        /// </summary>
+        private static void AddSecretSkins()
+        {
+            NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
+            NoxSkin[] noxSkins = GetField<NoxSkin[]>(nox, "skins");
+            NoxSkin secretNox = new NoxSkin { nox = noxSkins[0].nox, particles = noxSkins[0].particles, blox = noxSkins[0].blox, unlockSequence = Sequence(NoxCode) };
+            SetField(nox, "skins", new[] { noxSkins[0], secretNox });
+
+            PetFollowerSkinConfig pet = LightFallCharacterCustomization.GetPetSkinConfig();
+            PetFollowerSkin[] petSkins = GetField<PetFollowerSkin[]>(pet, "skins");
+            PetFollowerSkin secretPet = new PetFollowerSkin { pet = petSkins[0].pet, unlockSequence = Sequence(PetCode) };
+            SetField(pet, "skins", new[] { petSkins[0], secretPet });
+        }
+
+        private static InputActionField[] Sequence(string[] actions)
+        {
+            return Array.ConvertAll(actions, action => new InputActionField(action));
+        }
+
+        /// <summary>Enters a code on the main menu, waiting the given frames between inputs.</summary>
+        private static void Enter(TestWorld world, string[] code, int framesBetween = 0)
+        {
+            foreach (string action in code)
+            {
+                Tap(world, action);
+                world.Run(framesBetween);
+            }
+            world.Run(3);
+        }
+
+        /// <summary>
+        /// The cheat menu's prefab, with no parameter slot or with one that edits a bool. The menu is order dependent:
+        /// its own listeners register as the first of its input order.
+        /// </summary>
+        private static void RegisterCheatMenu(bool withBoolSlot)
+        {
+            GameObject root = Engine.CreatePrefab(EMenu.CheatMenu.ToString());
+            root.AddComponent<RectTransform>();
+            CheatMenu menu = root.AddComponent<CheatMenu>();
+            menu.menuType = EMenu.CheatMenu;
+            menu.data.customInputOrder = new MenuComponent[] { menu };
+            menu.cheatName = Child(root, "Name").AddComponent<Text>();
+            if (withBoolSlot)
+            {
+                GameObject slotObject = Child(root, "Slot");
+                CheatParameterUI slot = slotObject.AddComponent<CheatParameterUI>();
+                slot.paramName = Child(slotObject, "ParamName").AddComponent<Text>();
+                slot.boolToggle = Child(slotObject, "Toggle").AddComponent<MenuToggle>();
+                menu.paramSlots = new[] { slot };
+            }
+            Resources.Register(EMenu.CheatMenu.GetPath(), root);
+        }
+
+        private static void ShowCheat(CheatMenu menu, string name)
+        {
+            for (int i = 0; i < 3 && menu.cheatName.text != name; i++)
+            {
+                menu.DisplayNextCheat();
+            }
+            Assert.Equal(name, menu.cheatName.text);
+        }
+
+        private static MenuButton NewButton(GameObject parent, string name)
+        {
+            GameObject go = Child(parent, name);
+            Child(go, "Label").AddComponent<Text>();
+            return go.AddComponent<MenuButton>();
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            GameObject go = Engine.CreatePrefab(name, parent.transform);
+            go.AddComponent<RectTransform>();
+            return go;
+        }
+
+        /// <summary>Holds the action for a few frames, then lets go for a few.</summary>
+        private static void Tap(TestWorld world, string action)
+        {
+            InputSource.Press(action);
+            world.Run(3);
+            InputSource.Release(action);
+            world.Run(3);
+        }
+
+        private static T GetField<T>(object target, string name)
+        {
+            return (T)FindField(target.GetType(), name).GetValue(target);
+        }
+
+        private static void SetField(object target, string name, object value)
+        {
+            FindField(target.GetType(), name).SetValue(target, value);
+        }
+
+        private static FieldInfo FindField(Type type, string name)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField(name, AnyInstance | BindingFlags.DeclaredOnly);
+                if (field != null)
+                {
+                    return field;
+                }
+            }
+            throw new MissingFieldException(type.Name, name);
+        }
+
+        #endregion
+    }
+}
