@@ -124,6 +124,10 @@ namespace Game.Tests
             List<string> events = new List<string>();
             Action<CrossPlatformUser> onEngaged = u => events.Add("engaged " + u.GetDisplayName());
             Action<CrossPlatformUser> onDisengaged = u => events.Add("disengaged");
+            if (CrossPlatformUser.MainUser != null)
+            {
+                CrossPlatformUser.MainUser.DisengagePlayer();
+            }
             CrossPlatformUser.onUserEngaged += onEngaged;
             CrossPlatformUser.onUserDisengaged += onDisengaged;
             CrossPlatformUser user = CrossPlatformUser.CreateLocalUser();
