@@ -1,0 +1,623 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Steamworks;
+using TelmeTra;
+using Rewired;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>F1-F4, F12: the run timer, run progression, finishing a run, the results screens and seasons.</summary>
+    public class SpeedrunTests
+    {
+        [Fact]
+        public void TimerRunsFromSpawnAndAHardSingleLevelDeathStartsItOver()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            NoxState nox = SpeedrunWorld.EnterLevel(world, ELevel.A1L01, EDifficulty.Hard, true);
+            GameMode mode = Singletons.gameMode;
+            world.Run(30);
+            Assert.Equal(0f, mode.currentRunTime);
+
+            nox.onSpawn();
+            world.Run(60);
+            Assert.InRange(mode.currentRunTime, 0.95f, 1.05f);
+            Assert.True(Singletons.hud.speedrunContainer.activeSelf);
+            Assert.Matches(@"^00:0[01]\.\d{3}$", Singletons.hud.timeLabel.text);
+
+            nox.onDeath();
+            world.Run(10);
+            Assert.False(mode.IsTimerRunning());
+            Assert.Equal(0f, mode.currentRunTime);
+            Assert.Equal(0, mode.deathCount);
+
+            nox.onSpawn();
+            world.Run(30);
+            Singletons.levelManager.hasReachedTheEnd = true;
+            world.Run(30);
+            Assert.False(mode.IsTimerRunning());
+            Assert.InRange(mode.currentRunTime, 0.45f, 0.55f);
+        }
+
+        [Fact]
+        public void ANormalDeathCountsAndTheTimeSpentDeadIsNotTimed()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            NoxState nox = SpeedrunWorld.EnterLevel(world, ELevel.A1L01, EDifficulty.Normal, true);
+            nox.onSpawn();
+            world.Run(60);
+            nox.onDeath();
+            world.Run(60);
+
+            Assert.Equal(1, Singletons.gameMode.deathCount);
+            Assert.InRange(Singletons.gameMode.currentRunTime, 0.95f, 1.05f);
+            nox.onSpawn();
+            world.Run(30);
+            Assert.InRange(Singletons.gameMode.currentRunTime, 1.45f, 1.55f);
+        }
+
+        [Fact]
+        public void AFullRunKeepsASplitPerLevelAndFinishesOnTheLastStoryLevel()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            List<float> runs = new List<float>();
+            GameMode.onGlobalRunFinished += (time, best) => runs.Add(time);
+            SpeedRunProgression progression = Singletons.speedRunProgression;
+            int levels = progression.GetNumSpeedRunStoryLevels();
+            Assert.Equal(14, levels);
+
+            float sum = 0f;
+            for (int i = 0; i < levels; i++)
+            {
+                NoxState nox = SpeedrunWorld.EnterLevel(world, progression.GetSpeedRunStoryLevelAtIndex(i).Level(), EDifficulty.Normal, false);
+                Assert.Equal(i, progression.GetNumTimesInGlobalRun());
+                Assert.Equal(sum, progression.GetCurrentGlobalRunTime());
+                nox.onSpawn();
+                world.Run(10 + i);
+                Singletons.levelManager.hasReachedTheEnd = true;
+                world.Run(1);
+                sum += progression.GetTimeAtGlobalRunIndex(i);
+            }
+
+            Assert.Equal(sum, progression.GetCurrentGlobalRunTime());
+            Assert.Equal(new[] { sum }, runs.ToArray());
+            Assert.True(progression.Is100PercentRun());
+            GhostDataWrapper last;
+            bool saved;
+            EGhostUploadState upload;
+            Assert.True(progression.GetLastGhost(out last, out saved, out upload));
+            Assert.True(last.isCollection);
+            Assert.Equal(sum, Singletons.saveGame.GetBestGlobalRunTime(EDifficulty.Normal, false));
+            Assert.Equal(progression.GetTimeAtGlobalRunIndex(3), last.GetCompletionTimeForLevel(progression.GetSpeedRunStoryLevelAtIndex(3).Level()));
+        }
+
+        [Fact]
+        public void AHardDeathTakesBackTheLevelsCollectiblesFromTheRun()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            List<StoryData.CollectibleData> story = StoryData.GetAllCollectibles();
+            StoryData.CollectibleData here = new StoryData.CollectibleData(201) { assignedLevel = ELevel.A1L01 };
+            StoryData.CollectibleData later = new StoryData.CollectibleData(202) { assignedLevel = ELevel.A1L02 };
+            story.Add(here);
+            story.Add(later);
+            try
+            {
+                SpeedRunProgression progression = Singletons.speedRunProgression;
+                NoxState nox = SpeedrunWorld.EnterLevel(world, ELevel.A1L01, EDifficulty.Hard, false);
+                Collectible collectible = new GameObject("Collectible").AddComponent<Collectible>();
+                collectible.id = new LevelCollectibleId { id = 201 };
+                world.Run(2);
+                nox.onSpawn();
+                collectible.Unlock();
+
+                Assert.True(progression.IsCurrentLevel100Percent());
+                Assert.Equal(0.5f, progression.GetRunProgressionPercentage());
+                Assert.True(progression.IsAnyPercentRun());
+
+                nox.onDeath();
+                Assert.False(progression.IsCurrentLevel100Percent());
+                Assert.Equal(0f, progression.GetRunProgressionPercentage());
+            }
+            finally
+            {
+                story.Remove(here);
+                story.Remove(later);
+            }
+        }
+
+        [Fact]
+        public void ALevelEndKeepsTheBestGhostAndUploadsTheScoreWithItForTheSeason()
+        {
+            using var world = new TestWorld();
+            SteamAPI.StandInEnabled = true;
+            SpeedrunWorld.Boot(world);
+            List<float> finished = new List<float>();
+            GameMode.onSpeedRunFinished += (level, time, best) => finished.Add(best);
+            NoxState nox = SpeedrunWorld.EnterLevel(world, ELevel.A1L01, EDifficulty.Normal, true);
+            nox.onSpawn();
+            world.Run(20);
+            Singletons.ghost.SyncPosition(new Vector2(3f, 1f));
+            world.Run(100);
+            Singletons.levelManager.hasReachedTheEnd = true;
+            world.Run(30);
+
+            float time = Singletons.gameMode.lastRunTime;
+            Assert.InRange(time, 1.9f, 2.1f);
+            Assert.Equal(new[] { 0f }, finished.ToArray());
+            GhostDataForLevel kept = Singletons.saveGame.GetGhostForLevel(ELevel.A1L01, EDifficulty.Normal, false);
+            Assert.Equal(time, kept.completionTime);
+            GhostDataWrapper last;
+            bool saved;
+            EGhostUploadState upload;
+            Assert.True(Singletons.speedRunProgression.GetLastGhost(out last, out saved, out upload));
+            Assert.True(saved);
+            Assert.Equal(EGhostUploadState.CanAttemptToUpload, upload);
+            LeaderboardManager.EResult scoreResult = LeaderboardManager.EResult.MiscFailure;
+            LeaderboardManager.EResult ghostResult = LeaderboardManager.EResult.MiscFailure;
+            Singletons.speedRunProgression.GetLastGhostUploadResult((score, ghost) => { scoreResult = score; ghostResult = ghost; });
+            Assert.Equal(LeaderboardManager.EResult.Success, scoreResult);
+            Assert.Equal(LeaderboardManager.EResult.Success, ghostResult);
+
+            // The board of this season holds the time in whole milliseconds, with the ghost attached.
+            List<LeaderboardEntry> board = null;
+            LeaderboardManager.GetInstance().FetchScoresForRanks(1, 10, ELeaderboardId.A1L01_Complete, 1, (result, entries) => board = entries);
+            world.Run(5);
+            Assert.Single(board);
+            Assert.Equal((int)(time * 1000) / 1000f, board[0].value);
+            byte[] attachment = null;
+            LeaderboardManager.GetInstance().DownloadAttachment(ELeaderboardId.A1L01_Complete, 1, board[0], (result, data) => attachment = (byte[])data, null);
+            world.Run(5);
+            GhostDataWrapper uploaded = new GhostDataWrapper(attachment);
+            Assert.Equal(ELevel.A1L01, uploaded.ghost.level);
+            Assert.Equal(time, uploaded.GetCompletionTime());
+        }
+
+        [Fact]
+        public void TheResultsScreenSetsMyRunAgainstTheRivalsAndTellsTheUploadOutcome()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            GhostReplaysManager.SetRival(SpeedrunWorld.Ghost("Rival", ELevel.A1L01, 3f));
+            NoxState nox = SpeedrunWorld.EnterLevel(world, ELevel.A1L01, EDifficulty.Normal, true);
+            nox.onSpawn();
+            world.Run(120);
+            Singletons.levelManager.hasReachedTheEnd = true;
+            world.Run(1);
+            float mine = Singletons.gameMode.lastRunTime;
+
+            // The level's end leaves a single-level run as the level's outro does.
+            Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(), true);
+            world.Run(150);
+
+            SpeedrunScoreScreen screen = UnityEngine.Object.FindObjectOfType<SpeedrunScoreScreen>();
+            Assert.NotNull(screen);
+            Assert.Equal(LightfallUtilities.FormatMs(mine), screen.myResult.time.text);
+            Assert.Equal(LightfallUtilities.FormatMs(mine - 3f, true, true), screen.myResult.timeDifference.text);
+            Assert.Equal(screen.myResult.positiveColor, screen.myResult.timeDifference.color);
+            Assert.Equal("00:03.000", screen.opponentResult.time.text);
+            Assert.False(screen.opponentResult.timeDifference.gameObject.activeSelf);
+            // No Steam: the local leaderboards take no score, so the upload is reported as failed.
+            Assert.Equal(LocalizationUtils.LocalizeString("SpeedRun_ScoreUploadFailed"), screen.infoText.text);
+        }
+
+        [Fact]
+        public void TheDetailedRunPanelColoursEachSplitAgainstTheRivals()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            Singletons.saveGame.settings.SetUseDetailedHud(true);
+            SpeedRunProgression progression = Singletons.speedRunProgression;
+            // The rival's splits: 1 s on the first level, 0.2 s on the second and third, 5 s on the rest.
+            float[] rivalSplits = { 1f, 0.2f, 0.2f };
+            GhostCollection rival = new GhostCollection(EDifficulty.Normal);
+            for (int i = 0; i < progression.GetNumSpeedRunStoryLevels(); i++)
+            {
+                rival.AddGhost(SpeedrunWorld.Ghost("Rival", progression.GetSpeedRunStoryLevelAtIndex(i).Level(), i < rivalSplits.Length ? rivalSplits[i] : 5f));
+            }
+            rival.SetCompletionTime(80f);
+            GhostReplaysManager.SetRivalsForFullSpeedRun(rival);
+
+            Host.PrefabBuilder b = new Host.PrefabBuilder();
+            GameObject prefab = b.Prefab("SpeedRunDetails", true, typeof(SpeedRunDetailsPanel));
+            for (int i = 0; i < 6; i++)
+            {
+                b.Child(prefab, "Row" + i, typeof(SpeedRunPanelEntry)).transform.localPosition = new Vector3(0f, -40f * i, 0f);
+            }
+            b.FillTree(prefab);
+            SpeedRunDetailsPanel.SpeedRunGradientColor colors = new SpeedRunDetailsPanel.SpeedRunGradientColor
+            {
+                incomplete = new GradientColors { defaultColor = Color.gray },
+                lowScore = new GradientColors { defaultColor = Color.red },
+                closeScore = new GradientColors { defaultColor = Color.yellow },
+                highScore = new GradientColors { defaultColor = Color.green }
+            };
+            Host.PrefabBuilder.Set(prefab.GetComponent<SpeedRunDetailsPanel>(), "colors", colors);
+            Host.PrefabBuilder.Set(prefab.GetComponent<SpeedRunDetailsPanel>(), "closeTimeThreshold", 0.5f);
+            // The panel is part of the HUD, which lives for the whole launch.
+            SpeedRunDetailsPanel panel = ((GameObject)UnityEngine.Object.Instantiate(prefab, Singletons.hud.transform)).GetComponent<SpeedRunDetailsPanel>();
+            world.Run(1);
+
+            // Faster than the rival, a little slower, much slower; then the fourth level starts.
+            int[] frames = { 36, 30, 60 };
+            for (int i = 0; i < frames.Length; i++)
+            {
+                NoxState nox = SpeedrunWorld.EnterLevel(world, progression.GetSpeedRunStoryLevelAtIndex(i).Level(), EDifficulty.Normal, false);
+                Assert.True(panel.gameObject.activeSelf);
+                nox.onSpawn();
+                world.Run(frames[i]);
+                Singletons.levelManager.hasReachedTheEnd = true;
+                world.Run(1);
+            }
+            SpeedrunWorld.EnterLevel(world, progression.GetSpeedRunStoryLevelAtIndex(3).Level(), EDifficulty.Normal, false);
+            world.Run(120);
+
+            Color[] expected = { Color.green, Color.yellow, Color.red };
+            SpeedRunPanelEntry[] rows = panel.GetComponentsInChildren<SpeedRunPanelEntry>(true);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                float split = progression.GetTimeAtGlobalRunIndex(i);
+                SpeedRunPanelEntry row = Array.Find(rows, r => r.currentTime.text == split.FormatMs());
+                Assert.NotNull(row);
+                Assert.Equal(expected[i], row.currentTime.color);
+                Assert.Equal(LightfallUtilities.FormatMs(split - rivalSplits[i], false, true), row.deltaTime.text);
+                Assert.Equal(expected[i], row.deltaTime.color);
+                Assert.Equal(rivalSplits[i].FormatMs(), row.bestTime.text);
+            }
+        }
+
+        [Fact]
+        public void TheBestTimeShowsItsTierAndTheCachedRank()
+        {
+            using var world = new TestWorld();
+            SteamAPI.StandInEnabled = true;
+            SpeedrunWorld.Boot(world);
+            SpeedRunConfigData config = SpeedRunConfig.GetData();
+            Sprite gold = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0, 0, 4, 4), Vector2.zero);
+            config.goldTierIcon = gold;
+            try
+            {
+                GhostDataForLevel best = SpeedrunWorld.Ghost("Player", ELevel.A1L01, 150f);
+                Singletons.saveGame.SetGhostForLevel(best, ELevel.A1L01, EDifficulty.Normal, true);
+                SteamUserStats.AddStandInScore("A1L01_V1", SpeedrunWorld.OtherSteamUser(6), 100000);
+                SteamUserStats.AddStandInScore("A1L01_V1", SteamUser.GetSteamID(), 150000);
+                SpeedRunBestTimeUI ui = new GameObject("BestTime").AddComponent<SpeedRunBestTimeUI>();
+                ui.setOnStart = false;
+                ui.tierIcon = ui.gameObject.AddComponent<Image>();
+                ui.rank = new GameObject("Rank").AddComponent<Text>();
+                ui.time = new GameObject("Time").AddComponent<Text>();
+                ui.timeForCurrentTier = new GameObject("Tier").AddComponent<Text>();
+                ui.timeForNextTier = new GameObject("NextTier").AddComponent<Text>();
+
+                ui.RefreshBestTimeForLevel(ELevel.A1L01, EDifficulty.Normal, true);
+                Assert.Equal(SpeedRunBestTimeUI.NO_RANK_LABEL, ui.rank.text);
+                world.Run(5);
+
+                Assert.Same(gold, ui.tierIcon.sprite);
+                Assert.Equal("02:30.000", ui.time.text);
+                Assert.Equal("03:00.000", ui.timeForCurrentTier.text);
+                Assert.Equal("02:00.000", ui.timeForNextTier.text);
+                Assert.Equal("2", ui.rank.text);
+            }
+            finally
+            {
+                config.goldTierIcon = null;
+            }
+        }
+
+        [Theory]
+        [InlineData(100f, ESpeedRunCompletionTier.Platinum, 120f, 0f)]
+        [InlineData(180f, ESpeedRunCompletionTier.Gold, 180f, 120f)]
+        [InlineData(299f, ESpeedRunCompletionTier.Bronze, 300f, 240f)]
+        [InlineData(301f, ESpeedRunCompletionTier.None, 0f, 300f)]
+        [InlineData(0f, ESpeedRunCompletionTier.None, 0f, 300f)]
+        public void ATimeEarnsTheBestTierItIsWithin(float time, ESpeedRunCompletionTier tier, float thisTier, float nextTier)
+        {
+            float forThisTier;
+            float forNextTier;
+            Assert.Equal(tier, ELevelsMap.GetData(ELevel.A1L01).GetSpeedRunPerformance(time, out forThisTier, out forNextTier));
+            Assert.Equal(thisTier, forThisTier);
+            Assert.Equal(nextTier, forNextTier);
+        }
+
+        [Fact]
+        public void ANewSeasonIsAnnouncedOnceAndRecordedAsSeen()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            ApplicationData application = ApplicationData.GetInstance();
+            int season = application.speedRunVersion;
+            application.speedRunVersion = 3;
+            try
+            {
+                Singletons.saveGame.settings.SetLastSpeedrunPlayed(2);
+                // The speedrun selector shows the notice when the season seen last is not the live one.
+                NewSeasonMenu menu = (NewSeasonMenu)Singletons.menu.ShowMenu(EMenu.NewSeasonMenu);
+                int closed = 0;
+                menu.onClose += m => closed++;
+                world.Run(2);
+                Assert.Contains("Season4Description", menu.description.text);
+
+                InputSource.Press("MenuOk");
+                world.Run(1);
+                InputSource.Release("MenuOk");
+                world.Run(2);
+
+                Assert.Equal(1, closed);
+                Assert.Equal(3, Singletons.saveGame.settings.GetLastSpeedrunPlayed());
+                Assert.False(Singletons.menu.IsMenuShown(EMenu.NewSeasonMenu));
+            }
+            finally
+            {
+                application.speedRunVersion = season;
+            }
+        }
+
+        [Fact]
+        public void StatsOfAnOlderSeasonLoseTheirGhostsButKeepTheirCompletions()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            ApplicationData application = ApplicationData.GetInstance();
+            int season = application.speedRunVersion;
+            try
+            {
+                LightFallStatsData stats = new LightFallStatsData(CrossPlatformUser.MainUser);
+                stats.ResetData();
+                LightFallStatsData.LevelSpecificStats level = stats.GetStatsForLevel("A1L01", EDifficulty.Normal);
+                level.SetGhost(SpeedrunWorld.Ghost("Player", ELevel.A1L01, 42f), true);
+                level.CompleteLevel(0, true);
+                byte[] saved = Write(stats, TelmeTra.SaveGameManager.VERSION);
+
+                LightFallStatsData sameSeason = Read(saved, TelmeTra.SaveGameManager.VERSION);
+                Assert.Equal(42f, sameSeason.GetStatsForLevel("A1L01", EDifficulty.Normal).GetBestSpeedRunTime(true));
+
+                application.speedRunVersion = season + 1;
+                LightFallStatsData nextSeason = Read(saved, TelmeTra.SaveGameManager.VERSION);
+                LightFallStatsData.LevelSpecificStats wiped = nextSeason.GetStatsForLevel("A1L01", EDifficulty.Normal);
+                Assert.Equal(0f, wiped.GetBestSpeedRunTime(true));
+                Assert.True(wiped.WasCompletedInStory());
+                Assert.True(wiped.WasCompletedDeathless());
+
+                // Data written before seasons existed counts as season 0, an older one.
+                LightFallStatsData beforeSeasons = Read(Write(sameSeason, 30), 30);
+                Assert.Equal(0f, beforeSeasons.GetStatsForLevel("A1L01", EDifficulty.Normal).GetBestSpeedRunTime(true));
+            }
+            finally
+            {
+                application.speedRunVersion = season;
+            }
+        }
+
+        private static byte[] Write(LightFallStatsData stats, int version)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                using (BinaryWriter writer = new BinaryWriter(stream))
+                {
+                    stats.Write(writer, version);
+                }
+                return stream.ToArray();
+            }
+        }
+
+        private static LightFallStatsData Read(byte[] data, int version)
+        {
+            LightFallStatsData stats = new LightFallStatsData(CrossPlatformUser.MainUser);
+            stats.ResetData();
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(data)))
+            {
+                stats.Read(reader, version);
+            }
+            return stats;
+        }
+
+        [Theory]
+        [InlineData(61.5f, false, "01:01.500")]
+        [InlineData(3725.25f, false, "01:02:05.250")]
+        [InlineData(-1.5f, true, "-00:01.500")]
+        [InlineData(-1.5f, false, "--:--.---")]
+        [InlineData(0f, false, "--:--.---")]
+        public void RunTimesShowMinutesSecondsAndMilliseconds(float seconds, bool allowNegative, string shown)
+        {
+            Assert.Equal(shown, LightfallUtilities.FormatMs(seconds, true, allowNegative));
+        }
+
+        [Theory]
+        [InlineData(125f, "02:05")]
+        [InlineData(3725.9f, "01:02:05")]
+        [InlineData(0f, "--:--")]
+        public void UploadLimitsShowWholeSeconds(float seconds, string shown)
+        {
+            Assert.Equal(shown, LightfallUtilities.FormatTime(seconds));
+        }
+    }
+
+    /// <summary>
+    /// Boots the game as the start does (host/: the first scene, then the menu scene with its Startup), after
+    /// putting back the project's static state that outlives Engine.Reset, and helps tests enter a speedrun level.
+    /// </summary>
+    internal static class SpeedrunWorld
+    {
+        private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        public static void Boot(TestWorld world)
+        {
+            // The project's finalizers reach into Singletons from the finalizer thread: they run here, while nothing
+            // else does, before and after the static state they read is put back.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            ResetStatics();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            TelmeTra.LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
+            Assembly host = typeof(Host.Program).Assembly;
+            object prefabs = Activator.CreateInstance(host.GetType("Host.GamePrefabs"), true);
+            prefabs.GetType().GetMethod("BuildAndRegister").Invoke(prefabs, null);
+            Action<string> log = s => { };
+            object scenes = Activator.CreateInstance(host.GetType("Host.Scenes"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { prefabs, log }, null);
+            Engine.SceneBuilder = (Action<string>)Delegate.CreateDelegate(typeof(Action<string>), scenes, "Build");
+            SceneManager.LoadScene("FirstScene");
+            world.Run(30);
+            // Later scenes load empty: level scenes are not written, and the start's menu scene would bring its
+            // launcher back, which opens the main menu over a results screen shown on the way back to it.
+            Engine.SceneBuilder = name => { };
+        }
+
+        /// <summary>
+        /// Enters a speedrun level as the level selector does (game mode set, then the game started on the level), and
+        /// waits for the level's scene. Level scenes are not written, so what the level's Startup would make is made
+        /// here: the level's bootstrap (a level, not a menu), the player's state (whose spawns and deaths the test
+        /// raises), the player's body (only its place is read, so it never wakes) and the speedrun ghost; then the
+        /// level manager is told the level is loaded, as Startup tells it.
+        /// </summary>
+        public static NoxState EnterLevel(TestWorld world, ELevel level, EDifficulty difficulty, bool singleLevel)
+        {
+            Singletons.gameMode.SetGameMode(difficulty, true, singleLevel);
+            Singletons.gameMode.StartGame(level, null);
+            // Every level load passes through the empty scene, even a reload of the same level.
+            bool unloaded = false;
+            for (int i = 0; i < 600 && !(unloaded && SceneManager.GetActiveScene().name == level.ToString()); i++)
+            {
+                world.Run(1);
+                unloaded |= SceneManager.GetActiveScene().name == LevelManager.EMPTY_SCENE;
+            }
+            Assert.Equal(level.ToString(), SceneManager.GetActiveScene().name);
+
+            GameObject levelRoot = new GameObject("LevelStartup");
+            levelRoot.SetActive(false);
+            Startup startup = levelRoot.AddComponent<Startup>();
+            startup.isMenuScene = false;
+            Singletons.startup = startup;
+            NoxState nox = new GameObject("Nox").AddComponent<NoxState>();
+            Singletons.noxState = nox;
+            GameObject body = new GameObject("NoxBody");
+            body.SetActive(false);
+            Singletons.noxController = body.AddComponent<NoxCharacterController>();
+            if (Singletons.ghost == null)
+            {
+                GameObject ghost = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Gameplay/NoxGhost"));
+                UnityEngine.Object.DontDestroyOnLoad(ghost);
+                Singletons.ghost = ghost.GetComponent<NoxGhost>();
+            }
+            world.Run(1);
+            Singletons.levelManager.LevelLoaded();
+            world.Run(1);
+            return nox;
+        }
+
+        private static uint s_OtherUsers;
+
+        /// <summary>
+        /// A finished run of a level by another player (a Steam user while the Steam stand-in runs), from (0,0) at the
+        /// start to (10,0) at its end, as read from a leaderboard or an imported file.
+        /// </summary>
+        public static GhostDataForLevel Ghost(string player, ELevel level, float time, EDifficulty difficulty = EDifficulty.Normal)
+        {
+            RemoteUserData data = new RemoteUserData { local = player, loadAvatar = false };
+            if (SteamManager.Initialized)
+            {
+                data.steam = OtherSteamUser(++s_OtherUsers);
+                SteamFriends.AddStandInUser(data.steam, player);
+            }
+            CrossPlatformUser user = CrossPlatformUser.CreateRemoteUser(data);
+            user.Refresh();
+            // A Steam user's name arrives through the client's callbacks.
+            SteamAPI.RunCallbacks();
+            GhostDataForLevel ghost = new GhostDataForLevel(user, level, difficulty);
+            ghost.AddPosition(0f, Vector2.zero);
+            ghost.AddPosition(time, new Vector2(10f, 0f));
+            ghost.SetCompletionTime(time);
+            return ghost;
+        }
+
+        /// <summary>Another Steam user than the signed-in one.</summary>
+        public static CSteamID OtherSteamUser(uint offset)
+        {
+            return new CSteamID(SteamUser.GetSteamID().m_SteamID + offset);
+        }
+
+        /// <summary>Static state of the project (one launch's worth) put back to a fresh process's.</summary>
+        private static void ResetStatics()
+        {
+            CrossPlatformUser main = CrossPlatformUser.MainUser;
+            if (main != null)
+            {
+                main.DisengagePlayer(false);
+            }
+            Type[] bootTypes =
+            {
+                typeof(Singletons), typeof(Startup), typeof(LandingScreen), typeof(CrossPlatformUser), typeof(SaveGame),
+                typeof(TelmeTra.SaveGameManager), typeof(GameUpdate), typeof(TelmeTra.InputController), typeof(EarlyUpdater),
+                typeof(LateUpdater), typeof(GameMode), typeof(LevelManager), typeof(MainMenu)
+            };
+            foreach (Type type in bootTypes)
+            {
+                foreach (FieldInfo field in type.GetFields(AnyStatic))
+                {
+                    if (field.IsLiteral || field.IsInitOnly)
+                    {
+                        continue;
+                    }
+                    object value = field.GetValue(null);
+                    if (field.FieldType.IsValueType)
+                    {
+                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
+                    }
+                    else if (value is Array array)
+                    {
+                        field.SetValue(null, Array.CreateInstance(field.FieldType.GetElementType(), array.Length));
+                    }
+                    else if (value is IEnumerable && !(value is string))
+                    {
+                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
+                    }
+                    else
+                    {
+                        field.SetValue(null, null);
+                    }
+                }
+            }
+
+            // The speedrun, ghost and leaderboard services: listeners, instances and caches cleared, flags lowered.
+            Type[] serviceTypes =
+            {
+                typeof(SpeedRunProgression), typeof(Collectible), typeof(NoxGhost), typeof(GhostReplaysManager),
+                typeof(LeaderboardCacher), typeof(TelmeTra.LeaderboardManager), typeof(ApplicationData)
+            };
+            string[] nulled = { "s_Instance", "s_Rival", "s_FullRunRivals", "s_CurrentOp" };
+            foreach (Type type in serviceTypes)
+            {
+                foreach (FieldInfo field in type.GetFields(AnyStatic))
+                {
+                    if (field.IsLiteral || field.IsInitOnly)
+                    {
+                        continue;
+                    }
+                    object value = field.GetValue(null);
+                    if (typeof(Delegate).IsAssignableFrom(field.FieldType) || Array.IndexOf(nulled, field.Name) >= 0)
+                    {
+                        field.SetValue(null, null);
+                    }
+                    else if (field.FieldType == typeof(bool))
+                    {
+                        field.SetValue(null, field.Name == "s_WantsGhost");
+                    }
+                    else if (value != null && value.GetType().GetMethod("Clear", Type.EmptyTypes) != null && value is IEnumerable)
+                    {
+                        value.GetType().GetMethod("Clear", Type.EmptyTypes).Invoke(value, null);
+                    }
+                }
+            }
+        }
+    }
+}
