@@ -22,6 +22,14 @@ namespace Host
         public const string SpeedrunPrefabPath = "Gameplay/HardModeLevelObjects";
         public const string NoxGhostPath = "Gameplay/NoxGhost";
         public const string VoiceOverDataPath = "VoiceOver/VoiceOverData";
+        // Resources paths the data files under Resources/ name (Config/VoiceOver's loader, Config/Story's prefabs).
+        public const string LevelVoiceOverPath = "VoiceOver/LevelVoiceOver";
+        public const string OrbCollectibleFollowerPath = "Collectibles/OrbCollectibleFollower";
+        public const string OrbCollectiblePath = "Collectibles/OrbCollectible";
+        public const string KamloopCollectiblePath = "Collectibles/KamloopCollectible";
+        public const string CheckpointCollectibleBackgroundPath = "Collectibles/CheckpointCollectibleBackground";
+        // The video player object the engine's video player wrapper instantiates (VideoPlayerWrapper's resource).
+        public const string VideoPlayerPath = "VideoUtils/VideoPlayer";
 
         // Buses the settings set volumes on (LightFallSettings' categories other than Master).
         private static readonly string[] Buses = { "Music", "SFX", "Ambience", "VoiceOver" };
@@ -138,6 +146,25 @@ namespace Host
             GameObject ghost = b.Prefab("NoxGhost", false, typeof(NoxGhost));
             b.FillTree(ghost);
             Resources.Register(NoxGhostPath, ghost);
+
+            // The level voice-over data Config/VoiceOver's loader points at, one blank set for every story level: only
+            // the sequence Config/Cinematic names for the outros, empty (no lines, no audio).
+            GameObject voiceOver = b.Prefab("LevelVoiceOver", false, typeof(VoiceOverData));
+            voiceOver.GetComponent<VoiceOverData>().sequencesData = new List<VoiceOverSequenceData>
+            {
+                new VoiceOverSequenceData { name = "Outro", audioID = string.Empty, texts = new List<VoiceOverInfo>() }
+            };
+            Resources.Register(LevelVoiceOverPath, voiceOver);
+
+            // Config/Story's collectible prefabs: the orb that follows the player once picked up, the orb and the
+            // pick-up shown in the readers and at checkpoints (their animators play the unlock), a checkpoint's backing.
+            Resources.Register(OrbCollectibleFollowerPath, b.Prefab("OrbCollectibleFollower", false, typeof(Animator), typeof(TargetFollower)));
+            Resources.Register(OrbCollectiblePath, b.Prefab("OrbCollectible", false, typeof(Animator)));
+            Resources.Register(KamloopCollectiblePath, b.Prefab("KamloopCollectible", false, typeof(Animator)));
+            Resources.Register(CheckpointCollectibleBackgroundPath, b.Prefab("CheckpointCollectibleBackground", false));
+
+            // The video player object, which plays the cinematics' clips.
+            Resources.Register(VideoPlayerPath, b.Prefab("VideoPlayer", false, typeof(UnityEngine.Video.VideoPlayer)));
 
             // The voice-over loader is named by Startup but not read (VoiceOverConfig has its own loaders): unregistered.
             VoiceOverDataLoader = Loader(VoiceOverDataPath);
@@ -457,7 +484,9 @@ namespace Host
             List<MenuButton> cinematicButtons = new List<MenuButton>();
             MainMenuButtonsList cinematicList = ButtonsList(cinematicsGo, "CinematicButtons");
             // One cinematic (the first level's, whose unlock the player's progress decides); Back is appended by the panel.
-            cinematicButtons.Add(Button<MainMenuCinematicButton>(cinematicList.gameObject, "Cinematic0", 0));
+            MainMenuCinematicButton cinematicButton = Button<MainMenuCinematicButton>(cinematicList.gameObject, "Cinematic0", 0);
+            cinematicButton.cinematicLevel = ELevel.A0Prologue;
+            cinematicButtons.Add(cinematicButton);
             FinishButtonsList(cinematicList, cinematicButtons);
             cinematics.buttonsList = cinematicList;
             cinematics.backButton = Button<MainMenuButton>(cinematicsGo, "CinematicsBack", 1);

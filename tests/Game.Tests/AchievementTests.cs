@@ -49,15 +49,15 @@ namespace Game.Tests
             }
             Assert.Equal(byUnlocker, unlocked);
             Assert.All(byUnlocker, a => Assert.True(OnSteam(a)));
-            Assert.Equal(new string[0], SaveBoot.Errors);
+            Assert.Equal(new string[0], GameBoot.Errors);
         }
 
         [Fact]
         public void WithoutSteamNothingUnlocks()
         {
-            SaveBoot.Boot(world);
+            GameBoot.StartMenuStartup(world);
             LockAll();
-            SaveBoot.EngageMainUser();
+            GameBoot.EngageMainUser();
             world.Run(2);
 
             Assert.Equal(33, Singletons.achievementsManager.GetAchievements().Count);
@@ -303,7 +303,7 @@ namespace Game.Tests
                 SteamUserStats.StoreStats();
                 SteamAPI.RunCallbacks();
             }
-            SaveBoot.Boot(world);
+            GameBoot.StartMenuStartup(world);
             LockAll();
             // A level scene's bootstrap, and the player's objects (placeholders that run no scripts of their own).
             Singletons.startup.isMenuScene = false;
@@ -311,7 +311,7 @@ namespace Game.Tests
             Singletons.noxController = Engine.CreatePrefab("NoxController").AddComponent<NoxCharacterController>();
             Singletons.noxBlox = Engine.CreatePrefab("NoxBlox").AddComponent<NoxBlox>();
             Singletons.noxBlox.blox = Engine.CreatePrefab("Blox").AddComponent<Blox>();
-            SaveBoot.EngageMainUser();
+            GameBoot.EngageMainUser();
             world.Run(6);
             Assert.True(Singletons.saveGame.isReady);
         }

@@ -15,7 +15,6 @@ namespace Game.Tests
     /// <summary>I1-I3: the developer cheat menu, the secret-code skins and the debug overlays.</summary>
     public class CheatTests
     {
-        private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
         #region I1. Cheat menu
@@ -26,7 +25,7 @@ namespace Game.Tests
             using var world = new TestWorld();
             try
             {
-                BootToMainMenu(world);
+                GameBoot.BootToMainMenu(world);
                 RegisterCheatMenu(true);
 
                 // What the main menu's cheat button would open.
@@ -47,7 +46,7 @@ namespace Game.Tests
                 menu.ExecuteCurrentCheat();
                 Assert.False(ApplicationData.GetInstance().showFpsCounter);
 
-                Tap(world, EInputMenu.CANCEL);
+                GameBoot.Tap(world, EInputMenu.CANCEL);
                 Assert.False(Singletons.menu.IsMenuShown(EMenu.CheatMenu));
                 Assert.True(Singletons.inputController.GetRawInputQuick().IsInMenuMode());
             }
@@ -61,7 +60,7 @@ namespace Game.Tests
         public void CheatWithoutParameterSlotsRunsWithItsDefaultAndPlayModeComesBack()
         {
             using var world = new TestWorld();
-            BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             RegisterCheatMenu(false);
             ApplicationData.GetInstance().showFpsCounter = false;
             InputPoller input = Singletons.inputController.GetRawInputQuick();
@@ -74,7 +73,7 @@ namespace Game.Tests
             menu.ExecuteCurrentCheat();
             Assert.True(ApplicationData.GetInstance().showFpsCounter);
 
-            Tap(world, EInputMenu.CANCEL);
+            GameBoot.Tap(world, EInputMenu.CANCEL);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.CheatMenu));
             Assert.True(input.IsInPlayMode());
         }
@@ -83,7 +82,7 @@ namespace Game.Tests
         public void CheatButtonsAreHiddenOnTheMainAndPauseMenus()
         {
             using var world = new TestWorld();
-            MainMenu mainMenu = BootToMainMenu(world, () =>
+            MainMenu mainMenu = GameBoot.BootToMainMenu(world, editPrefabs: () =>
             {
                 MainMenu prefab = Resources.Load<MainMenu>(EMenu.MainMenu.GetPath());
                 prefab.cheatBtn = NewButton(prefab.gameObject, "CheatButton");
@@ -111,7 +110,7 @@ namespace Game.Tests
         public void SecretCodeOnTheMainMenuTogglesTheSkin()
         {
             using var world = new TestWorld();
-            BootToMainMenu(world, AddSecretSkins);
+            GameBoot.BootToMainMenu(world, editPrefabs: AddSecretSkins);
             NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
             Assert.Equal(0u, nox.GetSkinId());
 
@@ -126,7 +125,7 @@ namespace Game.Tests
         public void SecretCodeMustBeEnteredWithinASecondPerInput()
         {
             using var world = new TestWorld();
-            BootToMainMenu(world, AddSecretSkins);
+            GameBoot.BootToMainMenu(world, editPrefabs: AddSecretSkins);
             NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
             PetFollowerSkinConfig pet = LightFallCharacterCustomization.GetPetSkinConfig();
 
@@ -180,7 +179,7 @@ namespace Game.Tests
         public void ReleaseLogToggleAndGhostLogDescribeTheRun()
         {
             using var world = new TestWorld();
-            BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             // The log binds its toggle in its static constructor, once a process; the boot's reset of
             // the input registry may have dropped it, so it is bound again as that constructor does.
             Action<SingleButtonInputEvent> toggle = (Action<SingleButtonInputEvent>)Delegate.CreateDelegate(
@@ -188,9 +187,9 @@ namespace Game.Tests
             InputController.UnregisterFromSingleButtonEvent(toggle);
             InputController.RegisterToSingleButtonEvent(EInputMenu.PREV_TAB, toggle, int.MaxValue, 0);
 
-            Tap(world, EInputMenu.PREV_TAB);
+            GameBoot.Tap(world, EInputMenu.PREV_TAB);
             Assert.True(Singletons.menu.IsMenuShown(EMenu.ReleaseLogger));
-            Tap(world, EInputMenu.PREV_TAB);
+            GameBoot.Tap(world, EInputMenu.PREV_TAB);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.ReleaseLogger));
 
             GhostDataWrapper ghost = new GhostDataWrapper(new GhostDataForLevel(CrossPlatformUser.MainUser, ELevel.A1L02, EDifficulty.Hard));
@@ -206,91 +205,20 @@ namespace Game.Tests
         #region Helpers
 
         /// <summary>
-        /// Boots the game as the start (host/) does, to the main menu: its placeholder prefabs, its scenes, the
-        /// landing screen. The project's launch-wide static state is put back to a fresh process's first; the saves
-        /// go to the test's folder and the news to a local port nobody answers on. editPrefabs runs on the
-        /// registered prefabs (and the config assets) before the first scene loads.
-        /// </summary>
-        private static MainMenu BootToMainMenu(TestWorld world, Action editPrefabs = null)
-        {
-            ResetLaunchStatics();
-            LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
-            GamePrefabs prefabs = new GamePrefabs();
-            prefabs.BuildAndRegister();
-            editPrefabs?.Invoke();
-            Scenes scenes = new Scenes(prefabs, name => { });
-            Engine.SceneBuilder = scenes.Build;
-            SceneManager.LoadScene(Scenes.FirstScene);
-            for (int i = 0; i < 120; i++)
-            {
-                world.Run(1);
-                if (Singletons.gameNews != null)
-                {
-                    Singletons.gameNews.newsServerUrl = "http://127.0.0.1:9/";
-                }
-                MainMenu shown = Singletons.menu != null ? Singletons.menu.FindShownMenu(EMenu.MainMenu) as MainMenu : null;
-                if (shown != null)
-                {
-                    world.Run(2);
-                    return shown;
-                }
-            }
-            throw new InvalidOperationException("the main menu was not shown");
-        }
-
-        /// <summary>Static state that one launch builds (bootstrap, users, saves, input registry) as a new process has it.</summary>
-        private static void ResetLaunchStatics()
-        {
-            Type[] types =
-            {
-                typeof(Singletons), typeof(Startup), typeof(LandingScreen), typeof(CrossPlatformUser), typeof(SaveGame),
-                typeof(SaveGameManager), typeof(GameUpdate), typeof(InputController), typeof(LevelManager),
-                typeof(GameMode), typeof(MainMenu), typeof(ReleaseLogger)
-            };
-            foreach (Type type in types)
-            {
-                foreach (FieldInfo field in type.GetFields(AnyStatic))
-                {
-                    if (field.IsLiteral || field.IsInitOnly)
-                    {
-                        continue;
-                    }
-                    object value = field.GetValue(null);
-                    if (field.FieldType.IsValueType)
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else if (value is Array array)
-                    {
-                        field.SetValue(null, Array.CreateInstance(field.FieldType.GetElementType(), array.Length));
-                    }
-                    else if (value is IEnumerable && !(value is string))
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else
-                    {
-                        field.SetValue(null, null);
-                    }
-                }
-            }
-        }
-
-        /// <summary>
         /// The unlock sequences live only in the skin asset's data: skin 1 of the character and of the pet, each
         /// loading what skin 0 loads, with a sequence of the test's.
         /// </summary>
         private static void AddSecretSkins()
         {
             NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
-            NoxSkin[] noxSkins = GetField<NoxSkin[]>(nox, "skins");
+            NoxSkin[] noxSkins = GameBoot.GetField<NoxSkin[]>(nox, "skins");
             NoxSkin secretNox = new NoxSkin { nox = noxSkins[0].nox, particles = noxSkins[0].particles, blox = noxSkins[0].blox, unlockSequence = Sequence(NoxCode) };
-            SetField(nox, "skins", new[] { noxSkins[0], secretNox });
+            GameBoot.SetField(nox, "skins", new[] { noxSkins[0], secretNox });
 
             PetFollowerSkinConfig pet = LightFallCharacterCustomization.GetPetSkinConfig();
-            PetFollowerSkin[] petSkins = GetField<PetFollowerSkin[]>(pet, "skins");
+            PetFollowerSkin[] petSkins = GameBoot.GetField<PetFollowerSkin[]>(pet, "skins");
             PetFollowerSkin secretPet = new PetFollowerSkin { pet = petSkins[0].pet, unlockSequence = Sequence(PetCode) };
-            SetField(pet, "skins", new[] { petSkins[0], secretPet });
+            GameBoot.SetField(pet, "skins", new[] { petSkins[0], secretPet });
         }
 
         private static InputActionField[] Sequence(string[] actions)
@@ -303,7 +231,7 @@ namespace Game.Tests
         {
             foreach (string action in code)
             {
-                Tap(world, action);
+                GameBoot.Tap(world, action);
                 world.Run(framesBetween);
             }
             world.Run(3);
@@ -320,13 +248,13 @@ namespace Game.Tests
             CheatMenu menu = root.AddComponent<CheatMenu>();
             menu.menuType = EMenu.CheatMenu;
             menu.data.customInputOrder = new MenuComponent[] { menu };
-            menu.cheatName = Child(root, "Name").AddComponent<Text>();
+            menu.cheatName = GameBoot.UiChild(root, "Name").AddComponent<Text>();
             if (withBoolSlot)
             {
-                GameObject slotObject = Child(root, "Slot");
+                GameObject slotObject = GameBoot.UiChild(root, "Slot");
                 CheatParameterUI slot = slotObject.AddComponent<CheatParameterUI>();
-                slot.paramName = Child(slotObject, "ParamName").AddComponent<Text>();
-                slot.boolToggle = Child(slotObject, "Toggle").AddComponent<MenuToggle>();
+                slot.paramName = GameBoot.UiChild(slotObject, "ParamName").AddComponent<Text>();
+                slot.boolToggle = GameBoot.UiChild(slotObject, "Toggle").AddComponent<MenuToggle>();
                 menu.paramSlots = new[] { slot };
             }
             Resources.Register(EMenu.CheatMenu.GetPath(), root);
@@ -343,48 +271,9 @@ namespace Game.Tests
 
         private static MenuButton NewButton(GameObject parent, string name)
         {
-            GameObject go = Child(parent, name);
-            Child(go, "Label").AddComponent<Text>();
+            GameObject go = GameBoot.UiChild(parent, name);
+            GameBoot.UiChild(go, "Label").AddComponent<Text>();
             return go.AddComponent<MenuButton>();
-        }
-
-        private static GameObject Child(GameObject parent, string name)
-        {
-            GameObject go = Engine.CreatePrefab(name, parent.transform);
-            go.AddComponent<RectTransform>();
-            return go;
-        }
-
-        /// <summary>Holds the action for a few frames, then lets go for a few.</summary>
-        private static void Tap(TestWorld world, string action)
-        {
-            InputSource.Press(action);
-            world.Run(3);
-            InputSource.Release(action);
-            world.Run(3);
-        }
-
-        private static T GetField<T>(object target, string name)
-        {
-            return (T)FindField(target.GetType(), name).GetValue(target);
-        }
-
-        private static void SetField(object target, string name, object value)
-        {
-            FindField(target.GetType(), name).SetValue(target, value);
-        }
-
-        private static FieldInfo FindField(Type type, string name)
-        {
-            for (Type t = type; t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, AnyInstance | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    return field;
-                }
-            }
-            throw new MissingFieldException(type.Name, name);
         }
 
         #endregion

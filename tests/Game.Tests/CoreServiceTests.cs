@@ -12,7 +12,7 @@ namespace Game.Tests
         /// <summary>Leaves no launch behind (the tests that follow start as a fresh process), and the saves folder at its default.</summary>
         public void Dispose()
         {
-            LaunchTests.ResetProjectStatics();
+            GameBoot.ResetProjectStatics();
             TelmeTra.LocalSaveGameManager.defaultSaveDirectory = null;
         }
 
@@ -22,7 +22,7 @@ namespace Game.Tests
         public void PauseStopsTimeAtOnceAndUnpauseRestoresTheScaleAfterATenthOfARealSecond()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             List<bool> changes = new List<bool>();
             Action<bool> onChange = changes.Add;
             GameMode.onPauseStateChanged += onChange;
@@ -52,7 +52,7 @@ namespace Game.Tests
         public void PausingAgainBeforeTheUnpauseLandsKeepsTheGamePausedAndPlayInputReturnsAfterTheScale()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             InputPoller input = Singletons.inputController.GetRawInputQuick();
             input.EnablePlayMode();
 
@@ -78,7 +78,7 @@ namespace Game.Tests
         public void GameModeKeepsTheRunFlagsAndUsesTheDetailedHudOnlyForFullSpeedruns()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             List<bool> hud = new List<bool>();
             Action<bool> onHud = hud.Add;
             GameMode.onChangeHUD += onHud;
@@ -110,7 +110,7 @@ namespace Game.Tests
         public void AutoTimerFiresOnceAfterItsDelayAndNeverWhenCancelledOrReplaced()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             int fired = 0, cancelled = 0, replaced = 0, replacement = 0;
             TimerWrapper timer = new TimerWrapper();
             TimerWrapper cancelledTimer = new TimerWrapper();
@@ -138,7 +138,7 @@ namespace Game.Tests
         public void GameTimeTimersStandStillWhilePausedButRealTimeTimersRun()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             int game = 0, real = 0, held = 0;
             new TimerWrapper().StartAutoTimer(0.5f, () => game++);
             new TimerWrapper().StartAutoTimer(0.5f, () => real++, true, GameUpdate.ETimerType.UnscaledTime);
@@ -166,7 +166,7 @@ namespace Game.Tests
         public void OperationsTimeOutWaitFramesAndInvalidationAndGameThreadCallbacks()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
 
             // A timed operation ends once: by its timeout, or by completing first.
             int ends = 0, otherEnds = 0;
@@ -215,7 +215,7 @@ namespace Game.Tests
         public void ShownMenusTakeFreeSlotsTwoThousandApartAndHidingFreesTheSlot()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             MenuSystem menus = Singletons.menu;
 
             AbstractMenu first = menus.ShowMenu(EMenu.InfoPopup);
@@ -248,7 +248,7 @@ namespace Game.Tests
         public void ThirtyTwoSlotsAtMostAMenuBeyondThemGetsNoSlotUntilOneIsFreed()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             MenuSystem menus = Singletons.menu;
             List<AbstractMenu> shown = new List<AbstractMenu>();
             HashSet<float> slotXs = new HashSet<float>();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C6, C7: enemies and bosses, in a level with the player (see GameplayLevel in PlayerTests.cs).</summary>
+    /// <summary>C6, C7: enemies and bosses, in a level with the player (see GameplayLevel in GameBoot.cs).</summary>
     public class EnemyTests
     {
         private const float Frame = 0.02f;
@@ -30,14 +30,14 @@ namespace Game.Tests
             go.transform.position = new Vector3(4f, 1f, 0f);
             go.AddComponent<BoxCollider2D>().size = new Vector2(2f, 2f);
             Rhino rhino = go.AddComponent<Rhino>();
-            Set(rhino, "leftPatrolPoint", left);
-            Set(rhino, "rightPatrolPoint", right);
+            GameBoot.SetField(rhino, "leftPatrolPoint", left);
+            GameBoot.SetField(rhino, "rightPatrolPoint", right);
             GameObject shot = new GameObject("Projectile");
             shot.transform.SetParent(go.transform, false);
             shot.SetActive(false);
             ReusableProjectile horn = shot.AddComponent<ReusableProjectile>();
-            Set(rhino, "projectiles", new[] { horn });
-            Set(rhino, "aggroCooldown", 10f);
+            GameBoot.SetField(rhino, "projectiles", new[] { horn });
+            GameBoot.SetField(rhino, "aggroCooldown", 10f);
             go.SetActive(true);
             world.Run(1, Frame);
             List<Rhino.RhinoState> states = RecordStates(rhino);
@@ -146,7 +146,7 @@ namespace Game.Tests
             EterniumWarlord.onComplete += w => completed.Add(w.phase);
 
             // The player walks in: phase 0, and after the delay between phases an attack sends out its target.
-            Contact(go, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(go, Singletons.noxController.cachedCollider);
             Assert.True(warlord.isActive);
             Assert.Equal(0, warlord.phase);
             world.Run(110, Frame);
@@ -182,7 +182,7 @@ namespace Game.Tests
             go.transform.position = position;
             go.AddComponent<BoxCollider2D>().isTrigger = true;
             BreakOnSpin crystal = go.AddComponent<BreakOnSpin>();
-            Set(crystal, "breakableObjects", new GameObject[0]);
+            GameBoot.SetField(crystal, "breakableObjects", new GameObject[0]);
             EterniumPincerBug bug = go.AddComponent<EterniumPincerBug>();
             go.SetActive(true);
             return bug;
@@ -204,37 +204,6 @@ namespace Game.Tests
 
         #region Helpers
 
-        private static void Set(object target, string field, object value)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo info = t.GetField(field, AnyInstance | BindingFlags.DeclaredOnly);
-                if (info != null)
-                {
-                    info.SetValue(target, value);
-                    return;
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
-
-        /// <summary>Reports a trigger contact to the object's scripts, as the physics engine does.</summary>
-        private static void Contact(GameObject receiver, Collider2D other)
-        {
-            foreach (MonoBehaviour script in receiver.GetComponents<MonoBehaviour>())
-            {
-                for (Type t = script.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    MethodInfo method = t.GetMethod("OnTriggerEnter2D", AnyInstance | BindingFlags.DeclaredOnly, null, new[] { typeof(Collider2D) }, null);
-                    if (method != null)
-                    {
-                        method.Invoke(script, new object[] { other });
-                        break;
-                    }
-                }
-            }
-        }
-
         /// <summary>
         /// One clockwise roto spin of the block into the target, as the player throws it: the spin instance's
         /// animator enters its spin state (the animation's part, played here), then the spinning block touches the
@@ -250,7 +219,7 @@ namespace Game.Tests
             Animator spinAnimator = spinCollider.GetComponent<Animator>();
             spinAnimator.Play(spinAnimator.GetLayerName(1) + ".Spin.NoxBlocSpinCW", 1);
             world.Run(2, Frame);
-            Contact(target, spinCollider);
+            GameBoot.Contact(target, spinCollider);
             for (int i = 0; i < 100 && blox.isSpinning; i++)
             {
                 world.Run(1, Frame);

@@ -18,7 +18,7 @@ namespace Game.Tests
         public void PressReachesListenersInPriorityOrderUntilConsumed()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world);
             InputPoller input = Singletons.inputController.GetRawInputQuick();
             input.EnableMenuMode();
 
@@ -36,12 +36,12 @@ namespace Game.Tests
             InputController.RegisterToSingleButtonEvent(EInputMenu.OK, first, 10);
             try
             {
-                Tap(world, EInputMenu.OK);
+                GameBoot.Tap(world, EInputMenu.OK);
                 Assert.Equal(new[] { "first" }, calls);
 
                 calls.Clear();
                 consume = false;
-                Tap(world, EInputMenu.OK);
+                GameBoot.Tap(world, EInputMenu.OK);
                 Assert.Equal(new[] { "first", "later" }, calls);
             }
             finally
@@ -55,7 +55,7 @@ namespace Game.Tests
         public void MapsAndBlockingDecideWhatIsRead()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world);
             InputPoller input = Singletons.inputController.GetRawInputQuick();
             input.EnablePlayMode();
 
@@ -90,7 +90,7 @@ namespace Game.Tests
         public void PriorityCapAndStopHoldListenersBack()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world);
             Singletons.inputController.GetRawInputQuick().EnableMenuMode();
 
             List<int> calls = new List<int>();
@@ -104,18 +104,18 @@ namespace Game.Tests
             {
                 // A menu on top caps the priority each frame: listeners past the cap hear nothing.
                 InputController.RegisterToPreInputUpdate(cap, 5);
-                Tap(world, EInputMenu.CANCEL);
+                GameBoot.Tap(world, EInputMenu.CANCEL);
                 Assert.Equal(new[] { 10 }, calls);
                 InputController.UnregisterFromPreInputUpdate(cap);
 
                 // Stop from the loop's start (a menu in transition) holds everything back.
                 calls.Clear();
                 InputController.onPreInputUpdateLoop += stop;
-                Tap(world, EInputMenu.CANCEL);
+                GameBoot.Tap(world, EInputMenu.CANCEL);
                 Assert.Empty(calls);
                 InputController.onPreInputUpdateLoop -= stop;
 
-                Tap(world, EInputMenu.CANCEL);
+                GameBoot.Tap(world, EInputMenu.CANCEL);
                 Assert.Equal(new[] { 10, 20 }, calls);
             }
             finally
@@ -135,19 +135,19 @@ namespace Game.Tests
         public void LastDeviceUsedSetsTheInputMode(string padName, EInputMode expected)
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world);
             InputPoller input = Singletons.inputController.GetRawInputQuick();
             int switches = 0;
             input.onUseController += () => switches++;
 
             int pad = InputSource.ConnectJoystick(padName);
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
             Assert.Equal(expected, input.inputMode);
             Assert.True(input.hasControllerConnected);
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
             Assert.Equal(1, switches);
 
-            Tap(world, EInput.JUMP);
+            GameBoot.Tap(world, EInput.JUMP);
             Assert.Equal(EInputMode.KeyboardMouse, input.inputMode);
         }
 
@@ -155,7 +155,7 @@ namespace Game.Tests
         public void HeldButtonRepeatsAfterItsDelay()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world);
             Singletons.inputController.GetRawInputQuick().EnableMenuMode();
             int moves = 0;
             IntervalInputAction repeat = new IntervalInputAction(() => moves++, 0.5f, 0.2f);
@@ -172,7 +172,7 @@ namespace Game.Tests
                 Assert.False(repeat.isHolding);
 
                 // A short tap moves once.
-                Tap(world, EInputMenu.DOWN);
+                GameBoot.Tap(world, EInputMenu.DOWN);
                 Assert.Equal(5, moves);
             }
             finally
@@ -189,7 +189,7 @@ namespace Game.Tests
         public void LayoutChoiceSwitchesMapsAndGlyphs()
         {
             using var world = new TestWorld();
-            using var core = new Core(world, withSave: true);
+            using var core = new GameServices(world, withSave: true);
             ButtonGlyphs glyphs = new ButtonGlyphs();
             LightFallSettings settings = Singletons.saveGame.settings;
             InputPoller input = Singletons.inputController.GetRawInputQuick();
@@ -206,7 +206,7 @@ namespace Game.Tests
             Assert.Same(glyphs.KeyboardAzerty, prompt.sprite);
 
             int pad = InputSource.ConnectJoystick("Xbox One Controller");
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
             Assert.Same(glyphs.Pad, prompt.sprite);
 
             settings.SetControllerLayout(EControllerLayoutSetting.Asian);
@@ -225,7 +225,7 @@ namespace Game.Tests
         public void SystemLayoutFollowsLanguagePlatformAndForcedData()
         {
             using var world = new TestWorld();
-            using var core = new Core(world, withSave: true);
+            using var core = new GameServices(world, withSave: true);
             LightFallSettings settings = Singletons.saveGame.settings;
             ApplicationData data = ApplicationData.GetInstance();
 
@@ -276,11 +276,11 @@ namespace Game.Tests
         public void UnpluggingThePadPausesUntilItComesBack()
         {
             using var world = new TestWorld();
-            using var core = new Core(world, withSave: true);
+            using var core = new GameServices(world, withSave: true);
             core.StartLevel(world);
             InputPoller input = Singletons.inputController.GetRawInputQuick();
             int pad = InputSource.ConnectJoystick("Xbox One Controller");
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
             Assert.Equal(EInputMode.MicrosoftController, input.inputMode);
 
             InputSource.DisconnectJoystick(pad);
@@ -307,10 +307,10 @@ namespace Game.Tests
         public void DisconnectPopupWaitsForGameplayAndCancelsItsCountdown()
         {
             using var world = new TestWorld();
-            using var core = new Core(world, withSave: true);
+            using var core = new GameServices(world, withSave: true);
             core.StartLevel(world);
             int pad = InputSource.ConnectJoystick("Xbox One Controller");
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
 
             // No popup in the menu scene.
             Singletons.startup.isMenuScene = true;
@@ -320,17 +320,17 @@ namespace Game.Tests
 
             Singletons.startup.isMenuScene = false;
             pad = InputSource.ConnectJoystick("Xbox One Controller");
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
             InputSource.DisconnectJoystick(pad);
             world.Run(2);
             ControllerDisconnectedPopup popup = (ControllerDisconnectedPopup)Singletons.menu.FindShownMenu(EMenu.ControllerDisconnectedPopup);
             Assert.NotNull(popup);
 
             // A key press starts the countdown; losing every pad again stops it.
-            Tap(world, EInput.JUMP);
+            GameBoot.Tap(world, EInput.JUMP);
             Assert.NotEqual(string.Empty, popup.countdown.text);
             pad = InputSource.ConnectJoystick("Xbox One Controller");
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
             InputSource.DisconnectJoystick(pad);
             world.Run(2);
             Assert.Equal(string.Empty, popup.countdown.text);
@@ -347,7 +347,7 @@ namespace Game.Tests
         public void VibrationRequestsReachNoEffectOnThisPlatform()
         {
             using var world = new TestWorld();
-            using var core = new Core(world, withSave: true);
+            using var core = new GameServices(world, withSave: true);
             RecordingEffect effect = ScriptableObject.CreateInstance<RecordingEffect>();
             JoystickVibrationScenario scenario = ScriptableObject.CreateInstance<JoystickVibrationScenario>();
             scenario.switchEffect = effect;
@@ -360,7 +360,7 @@ namespace Game.Tests
             // No pad: nothing to play on.
             vibration.Play(EJoystickVibrationScenario.MenuClick);
             int pad = InputSource.ConnectJoystick("Xbox One Controller");
-            Tap(world, EInput.JUMP, pad);
+            GameBoot.Tap(world, EInput.JUMP, joystickId: pad);
             // A vibrating pad, with the setting on and then off: the effects are the Switch's only.
             vibration.Play(EJoystickVibrationScenario.MenuClick);
             Singletons.saveGame.settings.SetVibration(scenario.vibrationType, 0f);
@@ -379,77 +379,15 @@ namespace Game.Tests
         #region Helpers
 
         /// <summary>
-        /// What input needs in the game: GameUpdate, the main user (a local one) and the input
-        /// controller; with withSave, the menu system and the user's save and settings too.
-        /// </summary>
-        private sealed class Core : IDisposable
-        {
-            public Core(TestWorld world, bool withSave = false)
-            {
-                LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
-                Singletons.gameUpdate = new GameObject("GameUpdate").AddComponent<GameUpdate>();
-                // The input controller is made once per launch and hooks the GameUpdate of its time.
-                typeof(Singletons).GetField("ictrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                Singletons.menu = world.Add<MenuSystem>();
-                CrossPlatformUser.CreateLocalUser().EngagePlayer(0);
-                if (withSave)
-                {
-                    Singletons.levelManager = world.Add<LevelManager>();
-                    Singletons.musicPlayer = NewMusicPlayer();
-                    Singletons.gameMode = new GameMode();
-                    Singletons.speedRunProgression = new SpeedRunProgression();
-                    Singletons.saveGame = world.Add<SaveGame>();
-                }
-                InputController controller = Singletons.inputController;
-                world.Run(5);
-                Assert.True(!withSave || Singletons.saveGame.isReady);
-            }
-
-            /// <summary>
-            /// A level past the landing screen: its Startup, the game mode and what pausing
-            /// reaches, and the disconnect popup's prefab.
-            /// </summary>
-            public void StartLevel(TestWorld world)
-            {
-                GameObject startupObject = new GameObject("Startup");
-                startupObject.SetActive(false);
-                Singletons.startup = startupObject.AddComponent<Startup>();
-                typeof(LandingScreen).GetField("s_WasLoaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-                Singletons.voiceOverPlayer = new VoiceOverPlayer();
-                Singletons.audio = world.Add<AudioController>();
-
-                GameObject prefab = Engine.CreatePrefab("ControllerDisconnectedPopup");
-                prefab.AddComponent<RectTransform>();
-                ControllerDisconnectedPopup popup = prefab.AddComponent<ControllerDisconnectedPopup>();
-                popup.menuType = EMenu.ControllerDisconnectedPopup;
-                GameObject countdown = Engine.CreatePrefab("Countdown", prefab.transform);
-                countdown.AddComponent<RectTransform>();
-                popup.countdown = countdown.AddComponent<Text>();
-                Resources.Register(EMenu.ControllerDisconnectedPopup.GetPath(), prefab);
-            }
-
-            public void Dispose()
-            {
-                typeof(LandingScreen).GetField("s_WasLoaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-                if (CrossPlatformUser.MainUser != null)
-                {
-                    CrossPlatformUser.MainUser.DisengagePlayer();
-                }
-                LocalSaveGameManager.defaultSaveDirectory = null;
-                Time.timeScale = 1f;
-            }
-        }
-
-        /// <summary>
         /// The button map asset with one button on MenuOk: a keyboard glyph with an Azerty variant
         /// and an Xbox glyph with an inverted-buttons variant.
         /// </summary>
         private sealed class ButtonGlyphs
         {
-            public readonly Sprite Keyboard = NewSprite("Key");
-            public readonly Sprite KeyboardAzerty = NewSprite("KeyAzerty");
-            public readonly Sprite Pad = NewSprite("Pad");
-            public readonly Sprite PadInverted = NewSprite("PadInverted");
+            public readonly Sprite Keyboard = GameBoot.NewSprite("Key");
+            public readonly Sprite KeyboardAzerty = GameBoot.NewSprite("KeyAzerty");
+            public readonly Sprite Pad = GameBoot.NewSprite("Pad");
+            public readonly Sprite PadInverted = GameBoot.NewSprite("PadInverted");
 
             public ButtonGlyphs()
             {
@@ -514,45 +452,6 @@ namespace Game.Tests
             {
                 Updates++;
             }
-        }
-
-        /// <summary>The music player the settings set the music volume on: two groups of two sources.</summary>
-        private static MusicPlayer NewMusicPlayer()
-        {
-            GameObject go = new GameObject("MusicPlayer");
-            go.SetActive(false);
-            MusicPlayer player = go.AddComponent<MusicPlayer>();
-            player.musics = new MusicPlayer.MusicData[0];
-            player.groupA = NewMusicGroup(go.transform);
-            player.groupB = NewMusicGroup(go.transform);
-            go.SetActive(true);
-            return player;
-        }
-
-        private static MusicPlayerGroup NewMusicGroup(Transform parent)
-        {
-            GameObject go = new GameObject("Group");
-            go.transform.SetParent(parent);
-            MusicPlayerGroup group = go.AddComponent<MusicPlayerGroup>();
-            group.sourceA = go.AddComponent<AudioSource>();
-            group.sourceB = go.AddComponent<AudioSource>();
-            return group;
-        }
-
-        /// <summary>Holds the action for a few frames, then lets go for a few.</summary>
-        private static void Tap(TestWorld world, string action, int joystickId = -1)
-        {
-            InputSource.Press(action, joystickId);
-            world.Run(3);
-            InputSource.Release(action);
-            world.Run(3);
-        }
-
-        private static Sprite NewSprite(string name)
-        {
-            Sprite sprite = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0, 0, 4, 4), Vector2.zero);
-            sprite.name = name;
-            return sprite;
         }
 
         #endregion

@@ -16,7 +16,7 @@ namespace Game.Tests
         /// <summary>Leaves no launch behind (the tests that follow start as a fresh process), and the saves folder at its default.</summary>
         public void Dispose()
         {
-            ResetProjectStatics();
+            GameBoot.ResetProjectStatics();
             TelmeTra.LocalSaveGameManager.defaultSaveDirectory = null;
         }
 
@@ -26,7 +26,7 @@ namespace Game.Tests
         public void FirstSceneLoaderHidesTheWarningAndLoadsTheSplashOnceOnItsThirdFrame()
         {
             using var world = new TestWorld();
-            List<string> scenes = Boot();
+            List<string> scenes = GameBoot.Start(world);
 
             world.Run(1);
             FirstSceneLoading loader = UnityEngine.Object.FindObjectOfType<FirstSceneLoading>();
@@ -50,7 +50,8 @@ namespace Game.Tests
         public void BootstrapBuildsThePersistentManagersOncePerLaunch()
         {
             using var world = new TestWorld();
-            List<string> scenes = BootToMainMenu(world);
+            List<string> scenes = GameBoot.Scenes;
+            GameBoot.BootToMainMenu(world);
             Startup first = Singletons.startup;
             MenuSystem menu = Singletons.menu;
             GameUpdate gameUpdate = Singletons.gameUpdate;
@@ -91,14 +92,14 @@ namespace Game.Tests
         public void LevelStartupSpawnsAtTheSavedCheckpointWelcomesThenPlaysTheLevelMusicOnItsSixthUpdate()
         {
             using var world = new TestWorld();
-            Boot();
-            MusicPlayer musicPlayer = s_Prefabs.MusicPlayerPrefab.GetComponent<MusicPlayer>();
+            GameBoot.Start(world);
+            MusicPlayer musicPlayer = GameBoot.Prefabs.MusicPlayerPrefab.GetComponent<MusicPlayer>();
             musicPlayer.musics = new[] { new MusicPlayer.MusicData { name = "Act1", clipsLoaders = new[] { ScriptableObject.CreateInstance<ResourcesItemLoader>(), ScriptableObject.CreateInstance<ResourcesItemLoader>() } } };
             typeof(LevelConfigData).GetField("music", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ELevelsMap.GetData(ELevel.A1L02), "Act1");
             world.Run(70);
-            AddLevelScene("A1L02", "Act1_Welcome");
+            GameBoot.AddLevelScene("A1L02", "Act1_Welcome");
 
-            LoadLevel(world, () => Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(ELevel.A1L02, 3), false));
+            GameBoot.LoadLevel(world, () => Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(ELevel.A1L02, 3), false));
 
             // Set up in Awake: the player at checkpoint 3 (saved) rather than the spawn checkpoint 0, the pet beside it.
             Assert.False(Singletons.startup.isMenuScene);
@@ -131,7 +132,7 @@ namespace Game.Tests
         public void LandingScreenEngagesALocalUserWithoutSteamAndCompletes()
         {
             using var world = new TestWorld();
-            Boot();
+            GameBoot.Start(world);
             List<LandingScreen.EResult> results = new List<LandingScreen.EResult>();
             LandingScreen.WaitForCompletion(results.Add);
             world.Run(10);
@@ -154,7 +155,7 @@ namespace Game.Tests
         {
             using var world = new TestWorld();
             SteamAPI.StandInEnabled = true;
-            BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             Assert.IsType<PCSteamUser>(LandingScreen.loadedUser);
             List<LandingScreen.EResult> results = new List<LandingScreen.EResult>();
 
@@ -177,7 +178,7 @@ namespace Game.Tests
         public void LandingScreenKeepsInputFromEverythingBelowWhileItIsUp()
         {
             using var world = new TestWorld();
-            BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             int oks = 0;
             Action<TelmeTra.SingleButtonInputEvent> onOk = e =>
             {
@@ -192,13 +193,13 @@ namespace Game.Tests
                 // Shown again over the main menu, it waits its first engagement delay before completing.
                 LandingScreen screen = (LandingScreen)Singletons.menu.ShowMenu(EMenu.LandingScreen, new LandingScreen.Info { goToSplash = false });
                 world.Run(2);
-                Press(world, "MenuOk");
+                GameBoot.Press(world, "MenuOk");
                 Assert.Equal(0, oks);
                 Assert.True(screen != null);
 
                 world.Run(40);
                 Assert.False(Singletons.menu.IsMenuShown(EMenu.LandingScreen));
-                Press(world, "MenuOk");
+                GameBoot.Press(world, "MenuOk");
                 Assert.Equal(1, oks);
             }
             finally
@@ -226,7 +227,7 @@ namespace Game.Tests
         public void LauncherShowsTheLandingScreenThenTheMainMenuOnceItCompletes()
         {
             using var world = new TestWorld();
-            Boot();
+            GameBoot.Start(world);
             Action<string> build = Engine.SceneBuilder;
             Engine.SceneBuilder = name =>
             {
@@ -253,7 +254,8 @@ namespace Game.Tests
         public void LoadNextLevelFadesShowsTheLoadingScreenAndLoadsTheLevelThroughTheEmptyScene()
         {
             using var world = new TestWorld();
-            List<string> scenes = BootToMainMenu(world);
+            List<string> scenes = GameBoot.Scenes;
+            GameBoot.BootToMainMenu(world);
             scenes.Clear();
             int faded = 0;
             Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(ELevel.A1L02, 3), false, () => faded++);
@@ -275,7 +277,7 @@ namespace Game.Tests
         public void SingleLevelSpeedrunShowsTheScoreScreenAndTheLevelEndIsRaisedOncePerLevel()
         {
             using var world = new TestWorld();
-            BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             int ends = 0;
             Action onEnd = () => ends++;
             LevelManager.onReachedLevelEnd += onEnd;
@@ -311,7 +313,7 @@ namespace Game.Tests
         public void PlatformAndAppConfigurationComeFromTheConfigAssets()
         {
             using var world = new TestWorld();
-            Boot();
+            GameBoot.Start(world);
             ApplicationData app = ApplicationData.GetInstance();
             app.fixedDeltaTime = 0.01f;
             app.maxDeltaTime = 0.05f;
@@ -340,194 +342,6 @@ namespace Game.Tests
             {
                 modifierIsUpToDate.SetValue(null, false);
                 Application.targetFrameRate = -1;
-            }
-        }
-
-        #endregion
-
-        #region Boot (also used by CoreServiceTests and PopupTests)
-
-        private static Host.GamePrefabs s_Prefabs;
-
-        /// <summary>
-        /// Level scenes are not written: makes the start build one for the level as a level scene holds it (its
-        /// Startup, not a menu scene, with the bootstrap's prefabs; checkpoints 0 and 3; the game camera; navigation
-        /// data; the level tint), and registers the character prefabs the skins load, all as the start's blank
-        /// placeholders. Checkpoint 3 stands at (40, 2).
-        /// </summary>
-        internal static void AddLevelScene(string levelName, string welcomeMessage)
-        {
-            Host.PrefabBuilder builder = new Host.PrefabBuilder();
-            Func<string, Type[], GameObject> prefab = (name, types) => builder.Prefab(name, false, types);
-            Func<GameObject, string, Type[], GameObject> child = (parent, name, types) => builder.Child(parent, name, types);
-            Action<GameObject> fill = builder.FillTree;
-
-            GameObject nox = prefab("Nox", new[] { typeof(BoxCollider2D), typeof(Rigidbody2D), typeof(Camera2D.Actor), typeof(NoxState), typeof(NoxCharacterController), typeof(NoxAnimations), typeof(NoxBlox) });
-            nox.GetComponent<NoxAnimations>().noxController = nox.GetComponent<NoxCharacterController>();
-            nox.GetComponent<NoxCharacterController>().physicsCollider = nox.GetComponent<BoxCollider2D>();
-            fill(nox);
-            Resources.Register("Characters/Nox", nox);
-            GameObject anchor = prefab("BloxAnchor", new Type[0]);
-            child(anchor, "Blox", new[] { typeof(BoxCollider2D), typeof(Rigidbody2D), typeof(BloxDynamicArea), typeof(Camera2D.Actor), typeof(Blox) });
-            child(anchor, "NoxBloc", new[] { typeof(BloxAsset) });
-            fill(anchor);
-            Resources.Register("Characters/BloxAnchor", anchor);
-            GameObject particles = prefab("NoxParticles", new[] { typeof(NoxParticles) });
-            fill(particles);
-            Resources.Register("Characters/NoxParticles", particles);
-            GameObject pet = prefab("Pet", new[] { typeof(TargetFollower) });
-            fill(pet);
-            Resources.Register("Characters/Pet", pet);
-
-            GameObject level = prefab(levelName, new Type[0]);
-            GameObject camera = child(level, "GameCamera2D", new[] { typeof(Camera2D.SimpleCamera2D) });
-            child(camera, "Camera", new[] { typeof(Camera) });
-            GameObject checkpoint0 = child(level, "Checkpoint0", new[] { typeof(Checkpoint) });
-            GameObject checkpoint3 = child(level, "Checkpoint3", new[] { typeof(Checkpoint) });
-            checkpoint3.GetComponent<Checkpoint>().id = 3;
-            checkpoint3.transform.position = new Vector3(40f, 2f, 0f);
-            GameObject navigation = child(level, "NavigationData", new[] { typeof(TelmeTra.CharacterNavigation.NavData) });
-            fill(level);
-            navigation.GetComponent<TelmeTra.CharacterNavigation.NavData>().Init();
-
-            Startup startup = child(level, "Startup", new Type[0]).AddComponent<Startup>();
-            startup.voiceOverDataLoader = s_Prefabs.VoiceOverDataLoader;
-            startup.speedrunPrefabLoader = s_Prefabs.SpeedrunPrefabLoader;
-            startup.masterMixerLoader = s_Prefabs.MasterMixerLoader;
-            startup.masterAudioLoader = s_Prefabs.MasterAudioLoader;
-            startup.inputManagerLoader = s_Prefabs.InputManagerLoader;
-            startup.noxGhostLoader = s_Prefabs.NoxGhostLoader;
-            startup.audioController = s_Prefabs.AudioControllerPrefab;
-            startup.sfxPlaylistController = s_Prefabs.SfxPlaylistControllerPrefab;
-            startup.musicPlayer = s_Prefabs.MusicPlayerPrefab;
-            startup.menuSystem = s_Prefabs.MenuSystemPrefab;
-            startup.background = s_Prefabs.BackgroundPrefab;
-            startup.saveGame = s_Prefabs.SaveGamePrefab;
-            startup.achievementsManager = s_Prefabs.AchievementsManagerPrefab;
-            startup.isMenuScene = false;
-            startup.welcomeMessage = welcomeMessage;
-            startup.spawnVO = string.Empty;
-            startup.globalAmbience = string.Empty;
-            startup.spawnCheckpoint = checkpoint0.GetComponent<Checkpoint>();
-            startup.tintGameObject = child(startup.gameObject, "LevelTint", new[] { typeof(SpriteRenderer), typeof(Sprites_LevelTintWorkaround) });
-
-            Action<string> build = Engine.SceneBuilder;
-            Engine.SceneBuilder = name =>
-            {
-                if (name != levelName)
-                {
-                    build(name);
-                    return;
-                }
-                foreach (Transform root in level.transform)
-                {
-                    UnityEngine.Object.Instantiate(root.gameObject).name = root.name;
-                }
-            };
-        }
-
-        /// <summary>Starts a level load and runs until the level's own Startup has woken.</summary>
-        internal static void LoadLevel(TestWorld world, Action load)
-        {
-            Startup before = Singletons.startup;
-            load();
-            for (int i = 0; i < 300 && Singletons.startup == before; i++)
-            {
-                world.Run(1);
-            }
-            Assert.NotSame(before, Singletons.startup);
-        }
-
-        /// <summary>Presses an action until the input has been polled (the game polls in fixed steps), then releases it.</summary>
-        internal static void Press(TestWorld world, string action)
-        {
-            float polledAt = Time.fixedTime;
-            InputSource.Press(action);
-            do
-            {
-                world.Run(1);
-            }
-            while (Time.fixedTime == polledAt);
-            InputSource.Release(action);
-            world.Run(2);
-        }
-
-        /// <summary>Boots and runs until the landing screen has given way to the main menu and the boot's fade is over.</summary>
-        internal static List<string> BootToMainMenu(TestWorld world)
-        {
-            List<string> scenes = Boot();
-            world.Run(70);
-            Assert.Equal(EMenu.MainMenu, Singletons.menu.currentMainMenu.menuType);
-            return scenes;
-        }
-
-        /// <summary>
-        /// Registers the start's placeholder prefabs and scene builder (host/), after resetting the project's static
-        /// state that outlives Engine.Reset, and loads the first scene. Returns the scenes built, in order.
-        /// </summary>
-        internal static List<string> Boot()
-        {
-            ResetProjectStatics();
-            // As the start does: the local saves go to the persistent data folder (the test's own).
-            TelmeTra.LocalSaveGameManager.defaultSaveDirectory = Application.persistentDataPath;
-            s_Prefabs = new Host.GamePrefabs();
-            s_Prefabs.BuildAndRegister();
-            Host.Scenes scenes = new Host.Scenes(s_Prefabs, text => { });
-            List<string> built = new List<string>();
-            Engine.SceneBuilder = name =>
-            {
-                built.Add(name);
-                scenes.Build(name);
-            };
-            SceneManager.LoadScene(Host.Scenes.FirstScene);
-            return built;
-        }
-
-        /// <summary>
-        /// Every earlier launch's objects, kept alive: many have finalizers that reach into Singletons (the launch running
-        /// by then, or none) from the collector's thread, which the game never meets since its launch lives until quit.
-        /// </summary>
-        private static readonly List<object> s_RetiredLaunches = new List<object>();
-
-        /// <summary>The project's static state (one launch's worth) put back to a fresh process's; the old one is retired.</summary>
-        internal static void ResetProjectStatics()
-        {
-            Type[] types =
-            {
-                typeof(Singletons), typeof(Startup), typeof(LandingScreen), typeof(CrossPlatformUser), typeof(SaveGame),
-                typeof(TelmeTra.SaveGameManager), typeof(GameUpdate), typeof(TelmeTra.InputController), typeof(EarlyUpdater),
-                typeof(LateUpdater), typeof(GameMode), typeof(LevelManager), typeof(MainMenu), typeof(UnhandledOperation)
-            };
-            foreach (Type type in types)
-            {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (field.IsLiteral || field.IsInitOnly)
-                    {
-                        continue;
-                    }
-                    object value = field.GetValue(null);
-                    if (value != null && !field.FieldType.IsValueType)
-                    {
-                        s_RetiredLaunches.Add(value);
-                    }
-                    if (field.FieldType.IsValueType)
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else if (value is Array array)
-                    {
-                        field.SetValue(null, Array.CreateInstance(field.FieldType.GetElementType(), array.Length));
-                    }
-                    else if (value is IEnumerable && !(value is string))
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else
-                    {
-                        field.SetValue(null, null);
-                    }
-                }
             }
         }
 

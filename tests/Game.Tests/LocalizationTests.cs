@@ -24,7 +24,7 @@ namespace Game.Tests
         public void ChosenLanguageIsAppliedToTextAndVoice()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
             LightFallSettings settings = Singletons.saveGame.settings;
 
             // Entry 2 of the options list: the first I2 language after the auto-detect entry.
@@ -61,7 +61,7 @@ namespace Game.Tests
         public void AutoDetectTakesTheSteamLanguage(string steamLanguage, string expected, bool subtitles)
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
             SteamAPI.StandInEnabled = true;
             new SteamPlatform().Init();
             SteamApps.StandInLanguage = steamLanguage;
@@ -153,7 +153,7 @@ namespace Game.Tests
         public void FontsAndTextFollowTheLanguage()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
             Font latin = RegisterFont("UI-Text");
             Font chinese = RegisterFont("UI-Text-zh");
             LanguageSource source = GlobalSource();
@@ -183,10 +183,10 @@ namespace Game.Tests
         public void ChineseGetsItsOwnImageAndLayout()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
             VeldeLioImageData data = ScriptableObject.CreateInstance<VeldeLioImageData>();
-            data.defaultImage = NewSprite("Logo");
-            data.chineseImage = NewSprite("Logo_zh");
+            data.defaultImage = GameBoot.NewSprite("Logo");
+            data.chineseImage = GameBoot.NewSprite("Logo_zh");
             RectTransform defaultLayout = NewRect("DefaultLayout", new Vector2(0.1f, 0.2f));
             RectTransform chineseLayout = NewRect("ChineseLayout", new Vector2(0.3f, 0.4f));
 
@@ -216,7 +216,7 @@ namespace Game.Tests
         public void NamesAndParametersAreLocalized()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
             LocalizationUtils.SetLanguage(LocalizationUtils.LOC_LANG_FRENCH);
 
             Assert.Equal("Difficile", LightFallLocalization.LocalizeDifficulty(EDifficulty.Hard));
@@ -243,7 +243,7 @@ namespace Game.Tests
         public void OnlineSheetIsMergedIntoTheTerms()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
             using var server = new LocalServer();
             server.Body = "{\"version\":7,\"spreadsheet\":\"Key,Type,Desc,English [en],French [fr]\\n"
                 + "Generic_Back,Text,,Go back,Revenir\\nTest_NewTerm,Text,,Fresh,Frais\"}";
@@ -253,10 +253,10 @@ namespace Game.Tests
 
             bool? result = null;
             LocalizationUtils.UpdateLoc(eSpreadsheetUpdateMode.Merge, success => result = success);
-            RunUntil(world, () => result.HasValue);
+            GameBoot.RunUntil(world, () => result.HasValue, sleepMs: 10);
 
             Assert.True(result);
-            Assert.StartsWith("/?key=sheet&action=GetLanguageSource", server.Requests[0]);
+            Assert.StartsWith("/?key=sheet&action=GetLanguageSource", server.Requests[0].RawUrl);
             Assert.Equal(7, source.Google_LastUpdatedVersion);
             Assert.Equal("Go back", LocalizationUtils.LocalizeString("Generic_Back"));
             Assert.Equal("Fresh", LocalizationUtils.LocalizeString("Test_NewTerm"));
@@ -271,7 +271,7 @@ namespace Game.Tests
         public void SheetAnswerDecidesTheRefreshResult(int status, string body, bool expected)
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
             using var server = new LocalServer { Status = status, Body = body };
             LanguageSource source = GlobalSource();
             source.Google_WebServiceURL = server.Url;
@@ -279,7 +279,7 @@ namespace Game.Tests
 
             bool? result = null;
             LocalizationUtils.UpdateLoc(eSpreadsheetUpdateMode.Merge, success => result = success);
-            RunUntil(world, () => result.HasValue);
+            GameBoot.RunUntil(world, () => result.HasValue, sleepMs: 10);
 
             // An up-to-date sheet counts as success.
             Assert.Equal(expected, result);
@@ -289,7 +289,7 @@ namespace Game.Tests
         public void RefreshWithoutSheetAddressFailsAndANewRefreshEndsTheOldOne()
         {
             using var world = new TestWorld();
-            using var core = new Core(world);
+            using var core = new GameServices(world, true);
 
             // The shipped source names no sheet: no request can start.
             bool? shipped = null;
@@ -305,7 +305,7 @@ namespace Game.Tests
             LocalizationUtils.UpdateLoc(eSpreadsheetUpdateMode.Merge, success => first = success);
             LocalizationUtils.UpdateLoc(eSpreadsheetUpdateMode.Merge, success => second = success);
             Assert.False(first);
-            RunUntil(world, () => second.HasValue);
+            GameBoot.RunUntil(world, () => second.HasValue, sleepMs: 10);
             Assert.True(second);
         }
 
@@ -313,133 +313,12 @@ namespace Game.Tests
 
         #region Helpers
 
-        /// <summary>
-        /// The services localization reaches in the game: GameUpdate, the menu system, the main
-        /// user (a local one) and its save with the settings.
-        /// </summary>
-        private sealed class Core : IDisposable
-        {
-            public Core(TestWorld world)
-            {
-                LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
-                Singletons.gameUpdate = new GameObject("GameUpdate").AddComponent<GameUpdate>();
-                // The input controller is made once per launch and hooks the GameUpdate of its time.
-                typeof(Singletons).GetField("ictrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                Singletons.menu = world.Add<MenuSystem>();
-                Singletons.levelManager = world.Add<LevelManager>();
-                Singletons.musicPlayer = NewMusicPlayer();
-                Singletons.gameMode = new GameMode();
-                Singletons.speedRunProgression = new SpeedRunProgression();
-                CrossPlatformUser.CreateLocalUser().EngagePlayer(0);
-                Singletons.saveGame = world.Add<SaveGame>();
-                world.Run(5);
-                Assert.True(Singletons.saveGame.isReady);
-            }
-
-            public void Dispose()
-            {
-                if (CrossPlatformUser.MainUser != null)
-                {
-                    CrossPlatformUser.MainUser.DisengagePlayer();
-                }
-                LocalSaveGameManager.defaultSaveDirectory = null;
-                Application.systemLanguage = SystemLanguage.English;
-                LocalizationManager.CurrentLanguage = LocalizationUtils.LOC_LANG_ENGLISH;
-            }
-        }
-
-        /// <summary>The music player the settings set the music volume on: two groups of two sources.</summary>
-        private static MusicPlayer NewMusicPlayer()
-        {
-            GameObject go = new GameObject("MusicPlayer");
-            go.SetActive(false);
-            MusicPlayer player = go.AddComponent<MusicPlayer>();
-            player.musics = new MusicPlayer.MusicData[0];
-            player.groupA = NewMusicGroup(go.transform);
-            player.groupB = NewMusicGroup(go.transform);
-            go.SetActive(true);
-            return player;
-        }
-
-        private static MusicPlayerGroup NewMusicGroup(Transform parent)
-        {
-            GameObject go = new GameObject("Group");
-            go.transform.SetParent(parent);
-            MusicPlayerGroup group = go.AddComponent<MusicPlayerGroup>();
-            group.sourceA = go.AddComponent<AudioSource>();
-            group.sourceB = go.AddComponent<AudioSource>();
-            return group;
-        }
-
         /// <summary>Gives the player's name to the "PLAYER" parameter.</summary>
         public class PlayerNameParameter : RegisterGlobalParameters
         {
             public override string GetParameterValue(string ParamName)
             {
                 return ParamName == "PLAYER" ? "Ada" : null;
-            }
-        }
-
-        /// <summary>A web service on 127.0.0.1 answering every request with Status and Body.</summary>
-        private sealed class LocalServer : IDisposable
-        {
-            private readonly HttpListener listener = new HttpListener();
-
-            public readonly string Url;
-            public readonly List<string> Requests = new List<string>();
-            public int Status = 200;
-            public string Body = string.Empty;
-
-            public LocalServer()
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Url = "http://127.0.0.1:" + port + "/";
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                listener.BeginGetContext(OnRequest, null);
-            }
-
-            private void OnRequest(IAsyncResult result)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = listener.EndGetContext(result);
-                    listener.BeginGetContext(OnRequest, null);
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                lock (Requests)
-                {
-                    Requests.Add(context.Request.RawUrl);
-                }
-                byte[] bytes = Encoding.UTF8.GetBytes(Body);
-                context.Response.StatusCode = Status;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
-
-            public void Dispose()
-            {
-                listener.Close();
-            }
-        }
-
-        /// <summary>
-        /// Runs frames until the condition holds, at most ten seconds of game time; each frame also lets some real
-        /// time pass, so a local answer comes in well before the game's request timeouts.
-        /// </summary>
-        private static void RunUntil(TestWorld world, Func<bool> done)
-        {
-            for (int i = 0; i < 600 && !done(); i++)
-            {
-                world.Run(1);
-                Thread.Sleep(10);
             }
         }
 
@@ -465,13 +344,6 @@ namespace Game.Tests
             Font font = new Font { name = name };
             Resources.Register(name, font);
             return font;
-        }
-
-        private static Sprite NewSprite(string name)
-        {
-            Sprite sprite = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0, 0, 4, 4), Vector2.zero);
-            sprite.name = name;
-            return sprite;
         }
 
         private static RectTransform NewRect(string name, Vector2 anchorMin)

@@ -17,14 +17,14 @@ namespace Game.Tests
         public void FreshSaveOpensTheNewGameButtonsAndOkOpensTheHighlightedPanel()
         {
             using var world = new TestWorld();
-            MainMenu menu = MenuBoot.BootToMainMenu(world);
+            MainMenu menu = GameBoot.BootToMainMenu(world);
 
             Assert.Equal(EMainMenuState.None, menu.state);
             Assert.True(menu.newGameButtonConfig.gameObject.activeSelf);
             Assert.False(menu.defaultButtonConfig.gameObject.activeSelf);
 
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuOk");
 
             Assert.Equal(EMainMenuState.LoadGame, menu.state);
             Assert.IsType<SaveSlotPanel>(menu.active);
@@ -34,28 +34,28 @@ namespace Game.Tests
         public void ASaveBeyondThePrologueGivesTheDefaultButtonsOnItsDifficultysBackgroundAndAnOpeningModeGoesToItsPanel()
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             MainMenu prefab = Resources.Load<MainMenu>(EMenu.MainMenu.GetPath());
             prefab.normalStaticSprite = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), Vector2.zero);
             prefab.hardStaticSprite = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), Vector2.zero);
             Singletons.saveGame.progression.GetSlot(2).StartLevel(ELevel.A1L02, EDifficulty.Hard);
 
-            MainMenu menu = MenuBoot.ReopenMainMenu(world);
+            MainMenu menu = GameBoot.ReopenMainMenu(world);
 
             Assert.True(menu.defaultButtonConfig.gameObject.activeSelf);
             Assert.False(menu.newGameButtonConfig.gameObject.activeSelf);
             Assert.Same(prefab.normalStaticSprite, menu.staticBackground.sprite);
             Singletons.saveGame.progression.SetActiveSlot(2);
-            menu = MenuBoot.ReopenMainMenu(world);
+            menu = GameBoot.ReopenMainMenu(world);
             Assert.Same(prefab.hardStaticSprite, menu.staticBackground.sprite);
 
-            menu = MenuBoot.ReopenMainMenu(world, new MainMenu.MainMenuOpenMode(MainMenu.EMainMenuOpenMode.Credits));
+            menu = GameBoot.ReopenMainMenu(world, new MainMenu.MainMenuOpenMode(MainMenu.EMainMenuOpenMode.Credits));
 
             Assert.Equal(EMainMenuState.Credits, menu.state);
             Assert.IsType<CreditsMainMenuPanel>(menu.active);
             Assert.False(menu.panels[8].activeSelf);
 
-            MenuBoot.Tap(world, "MenuCancel");
+            GameBoot.Tap(world, "MenuCancel");
 
             Assert.Equal(EMainMenuState.None, menu.state);
             Assert.Null(menu.active);
@@ -66,14 +66,14 @@ namespace Game.Tests
         public void ContinueResumesTheFurthestLevelCheckpointAndDifficultyOfTheActiveSlot()
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             StoryProgressionData slot = Singletons.saveGame.progression.GetSlot(1);
             slot.StartLevel(ELevel.A1L02, EDifficulty.Hard);
             slot.SetCheckpoint(ELevel.A1L02, 3, 42f);
             Singletons.saveGame.progression.SetActiveSlot(1);
-            MainMenu menu = MenuBoot.ReopenMainMenu(world);
+            MainMenu menu = GameBoot.ReopenMainMenu(world);
 
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             Assert.Equal(EMainMenuState.Continue, menu.state);
             world.Run(240);
 
@@ -81,7 +81,7 @@ namespace Game.Tests
             Assert.False(Singletons.gameMode.isSpeedRun);
             Assert.Equal(ELevel.A1L02, Singletons.levelManager.loadData.level);
             Assert.Equal(3, Singletons.levelManager.loadData.checkpointId);
-            Assert.Equal(new[] { "EmptyScene", "A1L02" }, MenuBoot.ScenesSinceBoot.ToArray());
+            Assert.Equal(new[] { "EmptyScene", "A1L02" }, GameBoot.ScenesSinceBoot.ToArray());
             Assert.False(Singletons.menu.IsMenuShown(EMenu.MainMenu));
         }
 
@@ -89,22 +89,22 @@ namespace Game.Tests
         public void NewGameOnAnEmptySlotAsksTheDifficultyThenSavesAndPlaysThePrologue()
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world);
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuOk");
-            MenuBoot.Tap(world, "MenuDown");
+            GameBoot.BootToMainMenu(world);
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuDown");
 
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             Assert.True(Singletons.menu.IsMenuShown(EMenu.DifficultyPopup));
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuOk");
             world.Run(240);
 
             Assert.False(Singletons.menu.IsMenuShown(EMenu.DifficultyPopup));
             Assert.Equal(1, Singletons.saveGame.progression.GetActiveSlot());
             Assert.Equal(EDifficulty.Hard, Singletons.gameMode.difficulty);
             Assert.Equal(ELevel.A0Prologue, Singletons.levelManager.loadData.level);
-            Assert.Contains("A0Prologue", MenuBoot.ScenesSinceBoot);
+            Assert.Contains("A0Prologue", GameBoot.ScenesSinceBoot);
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(world.DataPath, "Progression.dat")));
         }
 
@@ -112,33 +112,33 @@ namespace Game.Tests
         public void ErasingASlotAsksFirstThenRewritesItAsANewGameOnDisk()
         {
             using var world = new TestWorld();
-            MainMenu menu = MenuBoot.BootWithSlots(world, progression =>
+            MainMenu menu = GameBoot.BootWithSlots(world, progression =>
             {
                 progression.GetSlot(0).StartLevel(ELevel.A2L01_Sentinel, EDifficulty.Normal);
                 progression.GetSlot(1).StartLevel(ELevel.A1L03, EDifficulty.Normal);
             });
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuOk");
-            MenuBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuDown");
 
-            MenuBoot.Tap(world, "MenuExtraOption");
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuExtraOption");
+            GameBoot.Tap(world, "MenuOk");
             Assert.True(Singletons.menu.IsMenuShown(EMenu.YesNoPopup));
-            MenuBoot.Tap(world, "MenuCancel");
+            GameBoot.Tap(world, "MenuCancel");
             Assert.Equal(ELevel.A1L03, Singletons.saveGame.progression.GetSlot(1).maxLevel);
 
-            MenuBoot.Tap(world, "MenuOk");
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             world.Run(5);
 
             Assert.Equal(ELevel.A0Prologue, Singletons.saveGame.progression.GetSlot(1).maxLevel);
             Assert.Equal(EMainMenuState.LoadGame, menu.state);
-            AbstractSlotItem[] slots = MenuBoot.GetField<AbstractSlotItem[]>(menu.saveSlotPanel, "slots");
+            AbstractSlotItem[] slots = GameBoot.GetField<AbstractSlotItem[]>(menu.saveSlotPanel, "slots");
             Assert.IsType<SaveSlotItem>(slots[0]);
             Assert.IsType<NewGameSlotItem>(slots[1]);
 
             Engine.Reset();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
 
             Assert.Equal(ELevel.A2L01_Sentinel, Singletons.saveGame.progression.GetSlot(0).maxLevel);
             Assert.Equal(ELevel.A0Prologue, Singletons.saveGame.progression.GetSlot(1).maxLevel);
@@ -150,26 +150,26 @@ namespace Game.Tests
         public void LevelSelectorOpensOnTheLastPlayedUnlockedLevelAndOkLaunchesIt(int buttonRow, bool speedRun, ELevel launched)
         {
             using var world = new TestWorld();
-            MainMenu menu = MenuBoot.BootWithSlots(world, progression => progression.GetSlot(0).StartLevel(ELevel.A1L03, EDifficulty.Normal));
+            MainMenu menu = GameBoot.BootWithSlots(world, progression => progression.GetSlot(0).StartLevel(ELevel.A1L03, EDifficulty.Normal));
             for (int i = 0; i < buttonRow; i++)
             {
-                MenuBoot.Tap(world, "MenuDown");
+                GameBoot.Tap(world, "MenuDown");
             }
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             Assert.Equal(speedRun ? EMainMenuState.SpeedRun : EMainMenuState.LevelSelect, menu.state);
             if (speedRun)
             {
                 // A speedrun season the player has not seen yet is announced first.
                 Assert.True(Singletons.menu.IsMenuShown(EMenu.NewSeasonMenu));
-                MenuBoot.Tap(world, "MenuOk");
+                GameBoot.Tap(world, "MenuOk");
             }
 
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             world.Run(240);
 
             Assert.Equal(speedRun, Singletons.gameMode.isSpeedRun);
             Assert.Equal(speedRun, Singletons.gameMode.isSingleLevel);
-            Assert.Equal(new[] { "EmptyScene", launched.ToString() }, MenuBoot.ScenesSinceBoot.ToArray());
+            Assert.Equal(new[] { "EmptyScene", launched.ToString() }, GameBoot.ScenesSinceBoot.ToArray());
             Assert.False(Singletons.menu.IsMenuShown(EMenu.MainMenu));
         }
 
@@ -183,7 +183,7 @@ namespace Game.Tests
         public void StoryUnlocksUpToTheBestLevelAndSpeedrunOnlyBeforeItUnlessTheStoryIsDone(ELevel level, bool story, bool completedStory, bool unlocked)
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             StoryProgressionData slot = Singletons.saveGame.currentProgressionSlot;
             slot.StartLevel(completedStory ? ELevel.A4L04_CelestialPalace : ELevel.A1L03, EDifficulty.Normal);
             if (completedStory)
@@ -199,7 +199,7 @@ namespace Game.Tests
         public void WorldMapMovesToTheLevelWithinTheToleranceOfTheStickAndOkPlaysIt()
         {
             using var world = new TestWorld();
-            MainMenu menu = MenuBoot.BootWithSlots(world, progression => progression.GetSlot(0).StartLevel(ELevel.A1L03, EDifficulty.Normal));
+            MainMenu menu = GameBoot.BootWithSlots(world, progression => progression.GetSlot(0).StartLevel(ELevel.A1L03, EDifficulty.Normal));
             // No panel of the main menu holds the map: it is set up here as a panel of the menu would be.
             MapMainMenuPanel map = BuildMap(menu, (ELevel.A1L01, 0f, 0f), (ELevel.A1L02, 100f, 0f), (ELevel.A1L03, 100f, 100f));
             world.Run(2);
@@ -218,29 +218,30 @@ namespace Game.Tests
             Assert.Equal(ELevel.A1L03, map.current.level);
             Assert.True(map.current.isHighlighted);
 
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             world.Run(240);
 
             Assert.False(Singletons.gameMode.isSpeedRun);
-            Assert.Equal(new[] { "EmptyScene", "A1L03" }, MenuBoot.ScenesSinceBoot.ToArray());
+            Assert.Equal(new[] { "EmptyScene", "A1L03" }, GameBoot.ScenesSinceBoot.ToArray());
         }
 
         [Fact]
         public void ExtrasListsOnlyUnlockedCinematicsAndOpensTheCollectiblesGallery()
         {
             using var world = new TestWorld();
-            MainMenu menu = MenuBoot.BootToMainMenu(world, editMainMenu: prefab =>
+            MainMenu menu = GameBoot.BootToMainMenu(world, editPrefabs: () =>
             {
+                GameObject prefab = Resources.Load<MainMenu>(EMenu.MainMenu.GetPath()).gameObject;
                 foreach (MainMenuCinematicButton button in prefab.GetComponentsInChildren<MainMenuCinematicButton>(true))
                 {
                     button.cinematicLevel = ELevel.A1L02;
                 }
             });
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
 
-            MenuBoot.Tap(world, "MenuOk", 10);
+            GameBoot.Tap(world, "MenuOk", 10);
             MainMenuSideChildPanel extras = menu.newGameButtonConfig.childPanel;
             Assert.Equal(1f, extras.GetComponent<CanvasGroup>().alpha);
             Assert.Equal(0f, menu.newGameButtonConfig.mainButtonsList.GetComponent<CanvasGroup>().alpha);
@@ -249,16 +250,16 @@ namespace Game.Tests
             Assert.False(extras.cinematicsBtn.isEnabled);
             Assert.True(extras.soundtrackBtn.isHover);
 
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuOk");
             Assert.True(Singletons.menu.IsMenuShown(EMenu.Collectibles));
             Assert.Equal(0f, Time.timeScale);
-            MenuBoot.Tap(world, "MenuCancel", 30);
+            GameBoot.Tap(world, "MenuCancel", 30);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.Collectibles));
             Assert.Equal(1f, Time.timeScale);
 
-            MenuBoot.Tap(world, "MenuCancel", 10);
+            GameBoot.Tap(world, "MenuCancel", 10);
             Assert.Equal(0f, extras.GetComponent<CanvasGroup>().alpha);
             Assert.True(menu.newGameButtonConfig.mainButtonsList.buttons[3].isHover);
         }
@@ -267,10 +268,10 @@ namespace Game.Tests
         public void CreditsOpenOnceAfterTheEndingAndCancelGoesBackToTheButtons()
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             MainMenu.showCreditsOnNextShow = true;
 
-            MainMenu menu = MenuBoot.ReopenMainMenu(world);
+            MainMenu menu = GameBoot.ReopenMainMenu(world);
 
             Assert.Equal(EMainMenuState.Credits, menu.state);
             Assert.False(MainMenu.showCreditsOnNextShow);
@@ -278,7 +279,7 @@ namespace Game.Tests
             Action onClose = () => closed++;
             CreditsMainMenuPanel.onClose += onClose;
 
-            MenuBoot.Tap(world, "MenuCancel");
+            GameBoot.Tap(world, "MenuCancel");
             CreditsMainMenuPanel.onClose -= onClose;
 
             Assert.Equal(EMainMenuState.None, menu.state);
@@ -290,7 +291,7 @@ namespace Game.Tests
         public void QuitAsksFirstAndOnlyOkQuits()
         {
             using var world = new TestWorld();
-            MainMenu menu = MenuBoot.BootToMainMenu(world);
+            MainMenu menu = GameBoot.BootToMainMenu(world);
             int quits = 0;
             Action onQuit = () => quits++;
             Application.Quitting += onQuit;
@@ -298,18 +299,18 @@ namespace Game.Tests
             {
                 for (int i = 0; i < 5; i++)
                 {
-                    MenuBoot.Tap(world, "MenuDown");
+                    GameBoot.Tap(world, "MenuDown");
                 }
 
-                MenuBoot.Tap(world, "MenuOk");
+                GameBoot.Tap(world, "MenuOk");
                 Assert.Equal(EMainMenuState.Quit, menu.state);
                 Assert.True(Singletons.menu.IsMenuShown(EMenu.YesNoPopup));
-                MenuBoot.Tap(world, "MenuCancel");
+                GameBoot.Tap(world, "MenuCancel");
                 Assert.Equal(EMainMenuState.None, menu.state);
                 Assert.Equal(0, quits);
 
-                MenuBoot.Tap(world, "MenuOk");
-                MenuBoot.Tap(world, "MenuOk");
+                GameBoot.Tap(world, "MenuOk");
+                GameBoot.Tap(world, "MenuOk");
                 Assert.Equal(1, quits);
             }
             finally
@@ -340,14 +341,14 @@ namespace Game.Tests
             MapMainMenuPanel map = prefab.AddComponent<MapMainMenuPanel>();
             map.hasMainMenuFadeInAnim = false;
             map.hasMainMenuFadeOutAnim = false;
-            map.levelInfo = MenuBoot.UiChild(prefab, "LevelInfo").AddComponent<LevelInfoUI>();
+            map.levelInfo = GameBoot.UiChild(prefab, "LevelInfo").AddComponent<LevelInfoUI>();
             GameObject icon = Engine.CreatePrefab("LevelIcon");
             icon.AddComponent<RectTransform>();
             icon.AddComponent<LevelOnMap>().setOnStart = false;
             MapLevelContainerUI[] containers = new MapLevelContainerUI[levels.Length];
             for (int i = 0; i < levels.Length; i++)
             {
-                GameObject slot = MenuBoot.UiChild(prefab, levels[i].level.ToString());
+                GameObject slot = GameBoot.UiChild(prefab, levels[i].level.ToString());
                 slot.transform.localPosition = new Vector3(levels[i].x, levels[i].y, 0f);
                 containers[i] = slot.AddComponent<MapLevelContainerUI>();
                 containers[i].level = levels[i].level;
@@ -368,191 +369,8 @@ namespace Game.Tests
                 containers[i].navData = links.ToArray();
             }
             map.levelContainers = containers;
-            MenuBoot.FillBlank(prefab);
+            GameBoot.FillBlank(prefab);
             return ((GameObject)UnityEngine.Object.Instantiate(prefab, menu.transform, false)).GetComponent<MapMainMenuPanel>();
-        }
-    }
-
-    /// <summary>
-    /// Boots the game as the start does (host/): the start's placeholder prefabs and scene builder, the first scene,
-    /// the landing screen, then the main menu. The project's static state that outlives Engine.Reset is put back to a
-    /// fresh process's first.
-    /// </summary>
-    internal static class MenuBoot
-    {
-        private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-        private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-
-        /// <summary>
-        /// Boots to the main menu. The news are asked of newsServer, by default of a local port nobody listens on (so
-        /// they fail to load); beforeMainMenu runs once the bootstrap has built its managers; editMainMenu gets the
-        /// main menu prefab before anything is built from it.
-        /// </summary>
-        public static MainMenu BootToMainMenu(TestWorld world, Action beforeMainMenu = null, string newsServer = null, Action<GameObject> editMainMenu = null)
-        {
-            // Finalizers of the project's objects (GameMode's, the input poller's) reach into Singletons from the
-            // finalizer thread: the previous boot's ones run now, before this boot fills Singletons again.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            ResetProjectStatics();
-            Assembly host = typeof(Host.Program).Assembly;
-            object prefabs = Activator.CreateInstance(host.GetType("Host.GamePrefabs"), true);
-            prefabs.GetType().GetMethod("BuildAndRegister").Invoke(prefabs, null);
-            editMainMenu?.Invoke(Resources.Load<MainMenu>(EMenu.MainMenu.GetPath()).gameObject);
-            Action<string> log = s => { };
-            object scenes = Activator.CreateInstance(host.GetType("Host.Scenes"), AnyInstance, null, new object[] { prefabs, log }, null);
-            Action<string> build = (Action<string>)Delegate.CreateDelegate(typeof(Action<string>), scenes, "Build");
-            ScenesSinceBoot.Clear();
-            bool booted = false;
-            Engine.SceneBuilder = name =>
-            {
-                if (booted)
-                {
-                    ScenesSinceBoot.Add(name);
-                }
-                booted |= name == "SplashScreen";
-                build(name);
-                // A level scene is not written: its Startup's report that the level is running is made for it.
-                if (Enum.TryParse(name, out ELevel level) && level > ELevel.SplashScreen && level < ELevel.Max && Singletons.levelManager != null)
-                {
-                    Singletons.levelManager.LevelLoaded();
-                }
-            };
-            SceneManager.LoadScene("FirstScene");
-
-            bool prepared = false;
-            for (int i = 0; i < 120; i++)
-            {
-                world.Run(1);
-                if (!prepared && Singletons.gameNews != null)
-                {
-                    prepared = true;
-                    Singletons.gameNews.newsServerUrl = newsServer ?? "http://127.0.0.1:" + FreeLocalPort() + "/";
-                    beforeMainMenu?.Invoke();
-                }
-                MainMenu shown = Singletons.menu != null ? Singletons.menu.FindShownMenu(EMenu.MainMenu) as MainMenu : null;
-                if (shown != null)
-                {
-                    world.Run(2);
-                    return shown;
-                }
-            }
-            throw new InvalidOperationException("the main menu was not shown");
-        }
-
-        /// <summary>A local port free at the moment of the call.</summary>
-        public static int FreeLocalPort()
-        {
-            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        /// <summary>The scenes built since the last boot, in order (the boot's own two excluded).</summary>
-        public static readonly List<string> ScenesSinceBoot = new List<string>();
-
-        /// <summary>
-        /// Boots once to set the save slots up and save them, then boots again (a relaunch), so the main menu reads
-        /// them from the disk.
-        /// </summary>
-        public static MainMenu BootWithSlots(TestWorld world, Action<LightFallProgression> setUp)
-        {
-            BootToMainMenu(world);
-            setUp(Singletons.saveGame.progression);
-            Singletons.saveGame.progression.Save(null);
-            world.Run(2);
-            Engine.Reset();
-            InputSource.Reset();
-            return BootToMainMenu(world);
-        }
-
-        /// <summary>Shows the main menu again (as a return from a level does), so it reads the progression anew.</summary>
-        public static MainMenu ReopenMainMenu(TestWorld world, object info = null)
-        {
-            MainMenu menu = (MainMenu)Singletons.menu.ShowMainMenu(EMenu.MainMenu, info);
-            world.Run(3);
-            return menu;
-        }
-
-        /// <summary>
-        /// A press held for a few frames (the game polls its input on fixed steps, which a single frame may lack),
-        /// then a release, and a few frames for the menus to follow.
-        /// </summary>
-        public static void Tap(TestWorld world, string action, int settleFrames = 3)
-        {
-            InputSource.Press(action);
-            world.Run(4);
-            InputSource.Release(action);
-            world.Run(settleFrames);
-        }
-
-        /// <summary>A child UI object of a prefab.</summary>
-        public static GameObject UiChild(GameObject parent, string name)
-        {
-            GameObject go = Engine.CreatePrefab(name, parent.transform);
-            go.AddComponent<RectTransform>();
-            return go;
-        }
-
-        /// <summary>Fills the serialized fields left unset with blanks, as the start does for its placeholder prefabs.</summary>
-        public static void FillBlank(GameObject root)
-        {
-            Type builderType = typeof(Host.Program).Assembly.GetType("Host.PrefabBuilder");
-            object builder = Activator.CreateInstance(builderType, true);
-            builderType.GetMethod("FillTree").Invoke(builder, new object[] { root });
-        }
-
-        public static T GetField<T>(object target, string name)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, AnyInstance | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    return (T)field.GetValue(target);
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, name);
-        }
-
-        /// <summary>Static state of the project (one launch's worth) put back to a fresh process's.</summary>
-        private static void ResetProjectStatics()
-        {
-            Type[] types =
-            {
-                typeof(Singletons), typeof(Startup), typeof(LandingScreen), typeof(CrossPlatformUser), typeof(SaveGame),
-                typeof(SaveGameManager), typeof(GameUpdate), typeof(InputController), typeof(LevelManager),
-                typeof(GameMode), typeof(MainMenu), typeof(CreditsMainMenuPanel)
-            };
-            foreach (Type type in types)
-            {
-                foreach (FieldInfo field in type.GetFields(AnyStatic))
-                {
-                    if (field.IsLiteral || field.IsInitOnly)
-                    {
-                        continue;
-                    }
-                    object value = field.GetValue(null);
-                    if (field.FieldType.IsValueType)
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else if (value is Array array)
-                    {
-                        field.SetValue(null, Array.CreateInstance(field.FieldType.GetElementType(), array.Length));
-                    }
-                    else if (value is IEnumerable && !(value is string))
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else
-                    {
-                        field.SetValue(null, null);
-                    }
-                }
-            }
         }
     }
 }

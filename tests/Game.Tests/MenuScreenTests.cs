@@ -16,19 +16,19 @@ namespace Game.Tests
         public void NewsFromTheServerBecomeSlidesAndOkOnTheFocusedSlideOpensItsPage()
         {
             using var world = new TestWorld();
-            using var server = new NewsServer(
+            using var server = NewsServer(
                 "file-version,1\nid,img,txt,btn,url\nn1,0,t1,b1,http://news.test/one\nn2,1,t2,b2,http://news.test/two\nbroken,1\n",
                 "file-version,1\nid,en\nt1,First news\nt2,Second news\n");
-            MainMenu menu = MenuBoot.BootToMainMenu(world, newsServer: server.Url);
+            MainMenu menu = GameBoot.BootToMainMenu(world, newsServer: server.Url);
             MainMenuNewsPanel news = menu.panels[8].GetComponent<MainMenuNewsPanel>();
 
-            Assert.True(WaitFor(world, () => MenuBoot.GetField<bool>(news, "isLoaded")));
-            List<NewsSlide> slides = MenuBoot.GetField<List<NewsSlide>>(news, "newsSlides");
+            Assert.True(GameBoot.RunUntil(world, () => GameBoot.GetField<bool>(news, "isLoaded"), 2500, sleepMs: 2));
+            List<NewsSlide> slides = GameBoot.GetField<List<NewsSlide>>(news, "newsSlides");
             Assert.Equal(2, slides.Count);
             Assert.Contains(slides, s => s.text.text == "First news");
             Assert.Contains(slides, s => s.text.text == "Second news");
             Assert.All(slides, s => Assert.NotNull(s.image.sprite));
-            Assert.Equal(new[] { "/news/index", "/news/lang", "/news/atlas.png" }, server.Requests.ToArray());
+            Assert.Equal(new[] { "/news/index", "/news/lang", "/news/atlas.png" }, server.Requests.ConvertAll(r => r.Path).ToArray());
 
             List<string> opened = new List<string>();
             Action<string, LogType> onLog = (text, type) =>
@@ -41,8 +41,8 @@ namespace Game.Tests
             UnityEngine.Debug.Logged += onLog;
             try
             {
-                MenuBoot.Tap(world, "MenuLeft");
-                MenuBoot.Tap(world, "MenuOk");
+                GameBoot.Tap(world, "MenuLeft");
+                GameBoot.Tap(world, "MenuOk");
             }
             finally
             {
@@ -50,8 +50,8 @@ namespace Game.Tests
             }
 
             Assert.Equal(EMainMenuState.None, menu.state);
-            int current = MenuBoot.GetField<int>(news, "curNewsIndex");
-            Assert.Equal(new[] { MenuBoot.GetField<List<GameNews>>(news, "newsData")[current].url }, opened.ToArray());
+            int current = GameBoot.GetField<int>(news, "curNewsIndex");
+            Assert.Equal(new[] { GameBoot.GetField<List<GameNews>>(news, "newsData")[current].url }, opened.ToArray());
         }
 
         [Theory]
@@ -61,18 +61,17 @@ namespace Game.Tests
         public void ANewsIndexOfANewerVersionOrAnotherLayoutIsRefused(string index, GameNewsManager.EGameNewsLoadState expected)
         {
             using var world = new TestWorld();
-            using var server = new NewsServer(index, "file-version,1\nid,en\nt1,First news\n");
-            MainMenu menu = MenuBoot.BootToMainMenu(world, newsServer: server.Url);
+            using var server = NewsServer(index, "file-version,1\nid,en\nt1,First news\n");
             List<GameNewsManager.EGameNewsLoadState> states = new List<GameNewsManager.EGameNewsLoadState>();
-            Singletons.gameNews.onReceivedNews += (list, state) => states.Add(state);
+            MainMenu menu = GameBoot.BootToMainMenu(world, () => Singletons.gameNews.onReceivedNews += (list, state) => states.Add(state), server.Url);
 
-            Assert.True(WaitFor(world, () => states.Count > 0));
+            Assert.True(GameBoot.RunUntil(world, () => states.Count > 0, 2500, sleepMs: 2));
 
             Assert.Equal(new[] { expected }, states.ToArray());
-            Assert.Equal(new[] { "/news/index" }, server.Requests.ToArray());
+            Assert.Equal(new[] { "/news/index" }, server.Requests.ConvertAll(r => r.Path).ToArray());
             MainMenuNewsPanel news = menu.panels[8].GetComponent<MainMenuNewsPanel>();
-            Assert.False(MenuBoot.GetField<bool>(news, "isLoaded"));
-            MenuBoot.Tap(world, "MenuLeft");
+            Assert.False(GameBoot.GetField<bool>(news, "isLoaded"));
+            GameBoot.Tap(world, "MenuLeft");
             Assert.True(menu.newGameButtonConfig.mainButtonsList.buttons[0].isHover);
         }
 
@@ -80,28 +79,28 @@ namespace Game.Tests
         public void MusicVolumeSetInOptionsIsAppliedAndSavedOnLeaving()
         {
             using var world = new TestWorld();
-            MainMenu menu = MenuBoot.BootToMainMenu(world);
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuOk");
+            MainMenu menu = GameBoot.BootToMainMenu(world);
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuOk");
             Assert.Equal(EMainMenuState.Options, menu.state);
-            MenuBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
             AudioSlider slider = menu.GetComponentsInChildren<AudioSlider>()[1];
             Assert.True(slider.isHover);
             Assert.Equal(10, slider.GetValue());
 
             for (int i = 0; i < 5; i++)
             {
-                MenuBoot.Tap(world, "MenuLeft");
+                GameBoot.Tap(world, "MenuLeft");
             }
             Assert.Equal(5, slider.GetValue());
             Assert.Equal(0.5f, Singletons.saveGame.settings.GetVolume(LightFallSettings.MUSIC_VOLUME_CATEGORY));
-            MenuBoot.Tap(world, "MenuCancel", 10);
+            GameBoot.Tap(world, "MenuCancel", 10);
 
             Assert.Equal(EMainMenuState.None, menu.state);
             Assert.Equal(0.5f, DarkTonic.MasterAudio.MasterAudio.GrabBusByName("Music").volume, 3);
             Engine.Reset();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             Assert.Equal(0.5f, Singletons.saveGame.settings.GetVolume(LightFallSettings.MUSIC_VOLUME_CATEGORY));
         }
 
@@ -109,7 +108,7 @@ namespace Game.Tests
         public void AnUnconfirmedResolutionRevertsAfterItsTimerAndAConfirmedOneStays()
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             LightFallSettings settings = Singletons.saveGame.settings;
             Resolution original = Screen.currentResolution;
             List<Resolution> reported = new List<Resolution>();
@@ -135,7 +134,7 @@ namespace Game.Tests
                 settings.SetResolution(1600, 900);
                 settings.ApplyResolutionAndRevertIfNotConfirmed(original, MenuResolutionSelector.RESOLUTION_CHANGE_TIMEOUT, reported.Add);
                 world.Run(2);
-                MenuBoot.Tap(world, "MenuOk");
+                GameBoot.Tap(world, "MenuOk");
                 world.Run(10 * 60);
 
                 Assert.Equal(1600, Screen.width);
@@ -155,7 +154,7 @@ namespace Game.Tests
         public void RestartFromThePauseMenuReloadsTheLevelAndAFullSpeedrunKeepsItsTime(bool singleLevel, bool timeKept)
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             Singletons.gameMode.SetGameMode(EDifficulty.Normal, true, singleLevel, false);
             Singletons.gameMode.StartGame(ELevel.A1L02, null);
             world.Run(240);
@@ -167,12 +166,12 @@ namespace Game.Tests
             Assert.Equal(0f, Time.timeScale);
             float runTime = Singletons.gameMode.currentRunTime;
             Assert.True(runTime > 0.9f);
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuDown");
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuOk");
             world.Run(240);
 
-            Assert.Equal(new[] { "EmptyScene", "A1L02", "EmptyScene", "A1L02" }, MenuBoot.ScenesSinceBoot.ToArray());
+            Assert.Equal(new[] { "EmptyScene", "A1L02", "EmptyScene", "A1L02" }, GameBoot.ScenesSinceBoot.ToArray());
             Assert.Equal(ELevel.A1L02, Singletons.levelManager.currentLevel);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.PauseMenu));
             Assert.Equal(1f, Time.timeScale);
@@ -183,7 +182,7 @@ namespace Game.Tests
         public void GalleryShowsTheUnlockedLoreOfEachLevelAndOpensItsText()
         {
             using var world = new TestWorld();
-            MenuBoot.BootToMainMenu(world, beforeMainMenu: () =>
+            GameBoot.BootToMainMenu(world, beforeMainMenu: () =>
             {
                 RegisterStory((3, ELevel.A1L01), (7, ELevel.A1L01), (9, ELevel.A1L01), (12, ELevel.A2L01_Sentinel));
                 AddCollectiblesPanel();
@@ -197,15 +196,15 @@ namespace Game.Tests
 
             for (int i = 0; i < 3; i++)
             {
-                MenuBoot.Tap(world, "MenuDown");
+                GameBoot.Tap(world, "MenuDown");
             }
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             MainMenuSideChildPanel extras = ((MainMenu)Singletons.menu.currentMainMenu).newGameButtonConfig.childPanel;
             for (int i = 0; i < 5 && !extras.collectiblesBtn.isHover; i++)
             {
-                MenuBoot.Tap(world, "MenuDown");
+                GameBoot.Tap(world, "MenuDown");
             }
-            MenuBoot.Tap(world, "MenuOk", 10);
+            GameBoot.Tap(world, "MenuOk", 10);
 
             CollectiblesMenu gallery = (CollectiblesMenu)Singletons.menu.FindShownMenu(EMenu.Collectibles);
             CollectiblesActTile[] tiles = gallery.GetComponentsInChildren<CollectiblesActTile>();
@@ -215,7 +214,7 @@ namespace Game.Tests
             Assert.False(tiles[1].levels[0].collectibles[0].GetBool("IsUnlocked"));
             Assert.False(tiles[1].levels[0].collectibles[1].gameObject.activeSelf);
 
-            MenuBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
             Assert.Equal(3, gallery.panel.GetCurrentSelection().id);
             Assert.True(Singletons.menu.IsMenuShown(EMenu.LoreCollectiblePopup));
         }
@@ -226,7 +225,7 @@ namespace Game.Tests
         private static void RegisterStory(params (int id, ELevel level)[] lore)
         {
             StoryData story = ScriptableObject.CreateInstance<StoryData>();
-            List<StoryData.CollectibleData> list = MenuBoot.GetField<List<StoryData.CollectibleData>>(story, "collectibles");
+            List<StoryData.CollectibleData> list = GameBoot.GetField<List<StoryData.CollectibleData>>(story, "collectibles");
             foreach ((int id, ELevel level) in lore)
             {
                 list.Add(new StoryData.CollectibleData(id) { type = ECollectibleType.Lore, assignedLevel = level });
@@ -245,109 +244,48 @@ namespace Game.Tests
             panelGo.AddComponent<RectTransform>();
             CollectiblesPanel panel = panelGo.AddComponent<CollectiblesPanel>();
             panel.data = new OrderDependentComponentData(true, false) { customInputOrder = new MenuComponent[] { panel } };
-            panel.initialTileContainer = (RectTransform)MenuBoot.UiChild(panelGo, "Tiles").transform;
+            panel.initialTileContainer = (RectTransform)GameBoot.UiChild(panelGo, "Tiles").transform;
             GameObject tileGo = Engine.CreatePrefab("ActTile");
             tileGo.AddComponent<RectTransform>();
             CollectiblesActTile tile = tileGo.AddComponent<CollectiblesActTile>();
             tile.data = new OrderDependentComponentData();
             CollectiblesActTile.LevelData row = new CollectiblesActTile.LevelData();
-            row.level = MenuBoot.UiChild(tileGo, "Level").AddComponent<UnityEngine.UI.Text>();
+            row.level = GameBoot.UiChild(tileGo, "Level").AddComponent<UnityEngine.UI.Text>();
             row.collectibles = new Animator[3];
             for (int i = 0; i < row.collectibles.Length; i++)
             {
-                row.collectibles[i] = MenuBoot.UiChild(tileGo, "Collectible" + i).AddComponent<Animator>();
+                row.collectibles[i] = GameBoot.UiChild(tileGo, "Collectible" + i).AddComponent<Animator>();
             }
             tile.levels = new[] { row };
             panel.actTilePrefab = tileGo;
             menu.panelPrefab = panelGo;
         }
 
-        /// <summary>Runs frames, letting real time pass for the local server, until the condition holds.</summary>
-        private static bool WaitFor(TestWorld world, Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 5000)
-            {
-                world.Run(1);
-                if (condition())
-                {
-                    return true;
-                }
-                Thread.Sleep(2);
-            }
-            return false;
-        }
-
         /// <summary>
         /// A news server on 127.0.0.1 (a free port): the news index, the language table and a 636x344 atlas (two
-        /// images stacked; only its PNG header is read).
+        /// images stacked; only its PNG header is read); anything else is not found.
         /// </summary>
-        private sealed class NewsServer : IDisposable
+        private static LocalServer NewsServer(string index, string lang)
         {
-            private readonly HttpListener listener = new HttpListener();
-            private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
-            public readonly List<string> Requests = new List<string>();
-            public readonly string Url;
+            LocalServer server = new LocalServer("/news/") { Status = 404 };
+            server.Files["/news/index"] = Encoding.UTF8.GetBytes(index);
+            server.Files["/news/lang"] = Encoding.UTF8.GetBytes(lang);
+            server.Files["/news/atlas.png"] = PngHeader(636, 344);
+            return server;
+        }
 
-            public NewsServer(string index, string lang)
-            {
-                Url = "http://127.0.0.1:" + MenuBoot.FreeLocalPort() + "/news/";
-                files["/news/index"] = Encoding.UTF8.GetBytes(index);
-                files["/news/lang"] = Encoding.UTF8.GetBytes(lang);
-                files["/news/atlas.png"] = PngHeader(636, 344);
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                listener.BeginGetContext(OnRequest, null);
-            }
-
-            private void OnRequest(IAsyncResult result)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = listener.EndGetContext(result);
-                    listener.BeginGetContext(OnRequest, null);
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                string path = context.Request.Url.AbsolutePath;
-                lock (Requests)
-                {
-                    Requests.Add(path);
-                }
-                byte[] body;
-                if (files.TryGetValue(path, out body))
-                {
-                    context.Response.StatusCode = 200;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                }
-                else
-                {
-                    context.Response.StatusCode = 404;
-                }
-                context.Response.Close();
-            }
-
-            private static byte[] PngHeader(int width, int height)
-            {
-                byte[] bytes = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 0, 0, 0, 0, 0, 8, 6, 0, 0, 0 };
-                bytes[16] = (byte)(width >> 24);
-                bytes[17] = (byte)(width >> 16);
-                bytes[18] = (byte)(width >> 8);
-                bytes[19] = (byte)width;
-                bytes[20] = (byte)(height >> 24);
-                bytes[21] = (byte)(height >> 16);
-                bytes[22] = (byte)(height >> 8);
-                bytes[23] = (byte)height;
-                return bytes;
-            }
-
-            public void Dispose()
-            {
-                listener.Close();
-            }
+        private static byte[] PngHeader(int width, int height)
+        {
+            byte[] bytes = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 0, 0, 0, 0, 0, 8, 6, 0, 0, 0 };
+            bytes[16] = (byte)(width >> 24);
+            bytes[17] = (byte)(width >> 16);
+            bytes[18] = (byte)(width >> 8);
+            bytes[19] = (byte)width;
+            bytes[20] = (byte)(height >> 24);
+            bytes[21] = (byte)(height >> 16);
+            bytes[22] = (byte)(height >> 8);
+            bytes[23] = (byte)height;
+            return bytes;
         }
 
         #endregion

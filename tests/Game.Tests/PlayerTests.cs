@@ -93,7 +93,7 @@ namespace Game.Tests
             world.Run(2, Frame);
             Assert.False(nox.CanControl());
             Assert.True(nox.velocity.x < 0f);
-            RunUntil(world, nox.CanControl, 200);
+            GameBoot.RunUntil(world, nox.CanControl, 200, Frame);
             Assert.True(nox.CanControl());
             Assert.InRange(nox.transform.position.x, -15.5f, -14.9f);
         }
@@ -131,13 +131,13 @@ namespace Game.Tests
                 world.Run(20, Frame);
                 Assert.True(nox.IsTouchingGround());
                 InputSource.Set("MoveX", 1f);
-                RunUntil(world, () => !nox.IsTouchingGround(), 50);
+                GameBoot.RunUntil(world, () => !nox.IsTouchingGround(), 50, Frame);
                 world.Run(framesAfterLeaving, Frame);
                 InputSource.Press("Jump");
                 world.Run(1, Frame);
                 InputSource.ReleaseAll();
                 Assert.Equal(framesAfterLeaving == 3, nox.isJumping);
-                RunUntil(world, () => nox.IsTouchingGround() && !nox.isJumping, 300);
+                GameBoot.RunUntil(world, () => nox.IsTouchingGround() && !nox.isJumping, 300, Frame);
             }
 
             // Early: a press up to jumpInputBuffer before landing jumps on touchdown; an earlier one is dropped.
@@ -156,7 +156,7 @@ namespace Game.Tests
                 InputSource.ReleaseAll();
                 world.Run(framesBeforeLanding + 2, Frame);
                 Assert.Equal(framesBeforeLanding == 4, nox.isJumping && nox.velocity.y > 0f);
-                RunUntil(world, () => nox.IsTouchingGround() && !nox.isJumping, 300);
+                GameBoot.RunUntil(world, () => nox.IsTouchingGround() && !nox.isJumping, 300, Frame);
             }
         }
 
@@ -173,7 +173,7 @@ namespace Game.Tests
             InputSource.Press("Jump");
             world.Run(1, Frame);
             InputSource.Release("Jump");
-            RunUntil(world, () => nox.isGrabbingWall, 200);
+            GameBoot.RunUntil(world, () => nox.isGrabbingWall, 200, Frame);
             Assert.True(nox.isGrabbingWall);
             Assert.True(nox.IsTouchingWall());
             float grabY = nox.transform.position.y;
@@ -312,7 +312,7 @@ namespace Game.Tests
 
             // The player reaches the next checkpoint: it becomes the respawn point and the progress is saved.
             Checkpoint second = level.checkpoints[1];
-            Contact(second.gameObject, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(second.gameObject, Singletons.noxController.cachedCollider);
             world.Run(2, Frame);
             Assert.True(nox.IsActiveCheckpoint(second));
             ELevel savedLevel;
@@ -374,7 +374,7 @@ namespace Game.Tests
             Assert.False(controller.CanControl());
             delay.MakeInactivate();
             Assert.True(nox.isDead);
-            RunUntil(world, () => nox.isSpawned && !nox.isDead, 300);
+            GameBoot.RunUntil(world, () => nox.isSpawned && !nox.isDead, 300, Frame);
             Assert.True(controller.CanControl());
 
             // A navigation area tagged DeathZone kills the player who runs into it.
@@ -385,18 +385,18 @@ namespace Game.Tests
             spikes.AddComponent<DynamicNavigationArea>().activateOnStart = true;
             world.Run(2, Frame);
             InputSource.Set("MoveX", 1f);
-            RunUntil(world, () => nox.isDead, 100);
+            GameBoot.RunUntil(world, () => nox.isDead, 100, Frame);
             InputSource.ReleaseAll();
             Assert.True(nox.isDead);
             Assert.InRange(controller.transform.position.x, -7f, -5f);
-            RunUntil(world, () => !nox.isDead, 300);
+            GameBoot.RunUntil(world, () => !nox.isDead, 300, Frame);
 
             // So does a DeathZone's trigger.
             GameObject pit = new GameObject("Pit");
             pit.AddComponent<DeathZone>();
-            Contact(pit, controller.cachedCollider);
+            GameBoot.Contact(pit, controller.cachedCollider);
             Assert.True(nox.isDead);
-            RunUntil(world, () => !nox.isDead, 300);
+            GameBoot.RunUntil(world, () => !nox.isDead, 300, Frame);
 
             // Past the level end nothing kills.
             Singletons.levelManager.hasReachedTheEnd = true;
@@ -444,7 +444,7 @@ namespace Game.Tests
             Collectible.onUnlocked += c => unlocked.Add(c.id);
 
             // Touched, a life orb is picked up and carried, following the player.
-            Contact(orb.gameObject, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(orb.gameObject, Singletons.noxController.cachedCollider);
             world.Run(5, Frame);
             Assert.True(orb.isPickedUp);
             Assert.True(Singletons.saveGame.IsCarryingCollectibles());
@@ -454,7 +454,7 @@ namespace Game.Tests
 
             // Dying drops it back in place, not unlocked.
             Singletons.noxState.Kill();
-            RunUntil(world, () => Singletons.noxState.isSpawned && !Singletons.noxState.isDead, 300);
+            GameBoot.RunUntil(world, () => Singletons.noxState.isSpawned && !Singletons.noxState.isDead, 300, Frame);
             Assert.False(orb.isPickedUp);
             Assert.False(orb.isUnlocked);
             Assert.False(carried.isFollowing);
@@ -463,10 +463,10 @@ namespace Game.Tests
             Assert.Empty(unlocked);
 
             // Picked up again and carried to a checkpoint, it is turned in: unlocked and saved.
-            Contact(orb.gameObject, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(orb.gameObject, Singletons.noxController.cachedCollider);
             world.Run(2, Frame);
             Assert.True(orb.isPickedUp);
-            Contact(level.checkpoints[1].gameObject, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(level.checkpoints[1].gameObject, Singletons.noxController.cachedCollider);
             world.Run(2, Frame);
             Assert.Equal(new[] { 5 }, unlocked.ToArray());
             Assert.True(orb.isUnlocked);
@@ -492,7 +492,7 @@ namespace Game.Tests
             Assert.True(known.isUnlocked);
             Assert.False(kamloop.isUnlocked);
 
-            Contact(kamloop.gameObject, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(kamloop.gameObject, Singletons.noxController.cachedCollider);
             Assert.True(kamloop.isUnlocked);
             Assert.False(Singletons.saveGame.IsCarryingCollectibles());
             Singletons.saveGame.currentProgressionSlot.LockCollectible(7);
@@ -533,31 +533,6 @@ namespace Game.Tests
 
         #region Helpers
 
-        /// <summary>Reports a trigger contact to the object's scripts, as the physics engine does.</summary>
-        private static void Contact(GameObject receiver, Collider2D other)
-        {
-            foreach (MonoBehaviour script in receiver.GetComponents<MonoBehaviour>())
-            {
-                for (Type t = script.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    MethodInfo method = t.GetMethod("OnTriggerEnter2D", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(Collider2D) }, null);
-                    if (method != null)
-                    {
-                        method.Invoke(script, new object[] { other });
-                        break;
-                    }
-                }
-            }
-        }
-
-        private static void RunUntil(TestWorld world, Func<bool> condition, int maxFrames)
-        {
-            for (int i = 0; i < maxFrames && !condition(); i++)
-            {
-                world.Run(1, Frame);
-            }
-        }
-
         /// <summary>Runs until the player lands again; returns the highest point reached.</summary>
         private static float Apex(TestWorld world)
         {
@@ -571,330 +546,6 @@ namespace Game.Tests
             while (apex < 400f && (nox.isJumping || !nox.IsTouchingGround()));
             InputSource.ReleaseAll();
             return apex;
-        }
-
-        #endregion
-    }
-
-    /// <summary>
-    /// A level on the stand-in engine. The game boots as the start does (host/: the first scene, then the menu scene
-    /// with its Startup); the level scene, which is not written, is built here when the game loads it: a navigation
-    /// grid with a floor, checkpoints, the game camera and the level's Startup, whose player comes from the
-    /// character skin's prefabs (blank placeholders registered at their Resources paths).
-    /// </summary>
-    internal sealed class GameplayLevel
-    {
-        private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-
-        /// <summary>The floor's top is y = 0, from x = -30 to 20, where a wall rises to y = 40.</summary>
-        public const float FloorRight = 20f;
-
-        /// <summary>A ledge floats above the floor's left end: its top is y = 5, from x = -30 to -22.</summary>
-        public const float LedgeRight = -22f;
-        public const float LedgeTop = 5f;
-
-        /// <summary>Where the checkpoints stand on the floor; their ids are their indices.</summary>
-        private static readonly float[] CheckpointXs = { -10f, 0f, 10f, 15f };
-
-        private const float FixedFrame = 0.02f;
-
-        public readonly List<Checkpoint> checkpoints = new List<Checkpoint>();
-        private Startup startup;
-
-        /// <summary>
-        /// Boots, sets the story or speedrun mode (Normal), lets beforeLoad prepare the save, starts the level at the
-        /// checkpoint as the game does (GameMode.StartGame) and runs frames until the player has spawned there (the
-        /// checkpoint's clap is its animation's event, raised here).
-        /// </summary>
-        public static GameplayLevel Enter(TestWorld world, ELevel level, int checkpointId, bool speedRun = false, Action beforeLoad = null)
-        {
-            Boot(world);
-            GameplayLevel built = new GameplayLevel();
-            RegisterCharacterPrefabs();
-            Action<string> hostBuilder = Engine.SceneBuilder;
-            Engine.SceneBuilder = name =>
-            {
-                if (name == level.ToString())
-                {
-                    built.Build();
-                }
-                else
-                {
-                    hostBuilder(name);
-                }
-            };
-            Singletons.gameMode.SetGameMode(EDifficulty.Normal, speedRun);
-            beforeLoad?.Invoke();
-            Singletons.gameMode.StartGame(new LoadLevelInfo(level, checkpointId), null);
-            for (int i = 0; i < 600 && (built.startup == null || Singletons.noxState == null || !Singletons.noxState.isSpawned); i++)
-            {
-                world.Run(1, FixedFrame);
-                if (built.startup != null && Singletons.noxState != null && !Singletons.noxState.isSpawned)
-                {
-                    Checkpoint first = Singletons.noxState.GetActiveCheckpoint();
-                    if (first != null && first.animator.GetBool("WasActivated"))
-                    {
-                        first.animEventProxy.TriggerEvent("Clap");
-                    }
-                }
-            }
-            Assert.True(Singletons.noxState.isSpawned);
-            world.Run(25, FixedFrame);
-            return built;
-        }
-
-        #region Level scene
-
-        private void Build()
-        {
-            GameObject navGo = new GameObject("NavigationData");
-            NavData nav = navGo.AddComponent<NavData>();
-            nav.worldOrigin = new Vector2(-40f, -20f);
-            nav.cellCountX = 80;
-            nav.cellCountY = 80;
-            nav.Init();
-
-            GameObject ground = new GameObject("Ground");
-            ground.AddComponent<PolygonCollider2D>().points = new[]
-            {
-                new Vector2(-30f, -4f), new Vector2(30f, -4f), new Vector2(30f, 40f),
-                new Vector2(FloorRight, 40f), new Vector2(FloorRight, 0f), new Vector2(-30f, 0f),
-            };
-            ground.AddComponent<DynamicNavigationArea>().activateOnStart = true;
-
-            GameObject ledge = new GameObject("Ledge");
-            ledge.AddComponent<PolygonCollider2D>().points = new[]
-            {
-                new Vector2(-30f, LedgeTop - 1f), new Vector2(LedgeRight, LedgeTop - 1f),
-                new Vector2(LedgeRight, LedgeTop), new Vector2(-30f, LedgeTop),
-            };
-            ledge.AddComponent<DynamicNavigationArea>().activateOnStart = true;
-
-            for (int i = 0; i < CheckpointXs.Length; i++)
-            {
-                GameObject go = new GameObject("Checkpoint" + i);
-                go.SetActive(false);
-                go.transform.position = new Vector3(CheckpointXs[i], 1.5f, 0f);
-                Checkpoint checkpoint = go.AddComponent<Checkpoint>();
-                checkpoint.id = i;
-                checkpoint.animator = Child(go, "Anim").AddComponent<Animator>();
-                checkpoint.animEventProxy = checkpoint.animator.gameObject.AddComponent<AnimationEventProxy>();
-                checkpoint.collectiblesSocket = Child(go, "CollectiblesSocket").transform;
-                go.SetActive(true);
-                checkpoints.Add(checkpoint);
-            }
-
-            GameObject cameraGo = new GameObject("GameCamera2D");
-            cameraGo.SetActive(false);
-            Child(cameraGo, "Camera").AddComponent<Camera>();
-            cameraGo.AddComponent<Camera2D.Vibration>();
-            cameraGo.AddComponent<Camera2D.SimpleCamera2D>();
-            cameraGo.SetActive(true);
-
-            // The level's Startup takes the same shared prefabs as the menu scene's.
-            Startup menuStartup = Singletons.startup;
-            GameObject startupGo = new GameObject("Startup");
-            startupGo.SetActive(false);
-            startup = startupGo.AddComponent<Startup>();
-            foreach (FieldInfo field in typeof(Startup).GetFields(BindingFlags.Instance | BindingFlags.Public))
-            {
-                if (typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) && field.Name != "background" && field.Name != "spawnCheckpoint")
-                {
-                    field.SetValue(startup, field.GetValue(menuStartup));
-                }
-            }
-            startup.isMenuScene = false;
-            startup.spawnCheckpoint = checkpoints[0];
-            startup.welcomeMessage = string.Empty;
-            startup.spawnVO = string.Empty;
-            startup.globalAmbience = string.Empty;
-            GameObject tint = Child(startupGo, "LevelTint");
-            tint.AddComponent<SpriteRenderer>();
-            tint.AddComponent<Sprites_LevelTintWorkaround>();
-            startup.tintGameObject = tint;
-            startupGo.SetActive(true);
-        }
-
-        private static GameObject Child(GameObject parent, string name)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
-
-        #endregion
-
-        #region Character prefabs
-
-        /// <summary>
-        /// The skin's three prefabs (Config/Skins point at Characters/...): the player with its state, controller,
-        /// animations and Blox input; the Blox anchor with the block and its asset; the particles handler.
-        /// </summary>
-        private static void RegisterCharacterPrefabs()
-        {
-            GameObject nox = Engine.CreatePrefab("Nox");
-            nox.tag = ETag.PLAYER;
-            nox.AddComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
-            NoxCharacterController controller = nox.AddComponent<NoxCharacterController>();
-            controller.config = new AreaNavigator.Config();
-            controller.gravityScale = 3f;
-            controller.wallFriction = AnimationCurve.Linear(0f, 1f, 1f, 1f);
-            controller.wallGravity = AnimationCurve.Linear(0f, 0.5f, 1f, 1f);
-            controller.slopeSlidingGravity = AnimationCurve.Linear(0f, 1f, 1f, 1f);
-            nox.AddComponent<Camera2D.Actor>();
-            nox.AddComponent<NoxState>();
-            NoxAnimations animations = nox.AddComponent<NoxAnimations>();
-            animations.noxController = controller;
-            animations.anim = Engine.CreatePrefab("Anim", nox.transform).AddComponent<Animator>();
-            animations.deathAnim = Engine.CreatePrefab("DeathAnim", nox.transform).AddComponent<Animator>();
-            NoxBlox noxBlox = nox.AddComponent<NoxBlox>();
-            noxBlox.bloxFXAnimMain = Engine.CreatePrefab("BloxFX", nox.transform).AddComponent<Animator>();
-            Fill(nox);
-            Resources.Register("Characters/Nox", nox);
-
-            GameObject anchor = Engine.CreatePrefab("BloxAnchor");
-            GameObject bloxGo = Engine.CreatePrefab("Blox", anchor.transform);
-            bloxGo.tag = "Blox";
-            bloxGo.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
-            bloxGo.AddComponent<Rigidbody2D>();
-            bloxGo.AddComponent<BloxDynamicArea>();
-            bloxGo.AddComponent<Camera2D.Actor>();
-            Blox blox = bloxGo.AddComponent<Blox>();
-            GameObject spin = Engine.CreatePrefab("BloxSpin");
-            spin.tag = "Blox";
-            spin.AddComponent<Animator>();
-            spin.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
-            spin.AddComponent<Rigidbody2D>();
-            spin.AddComponent<BloxSpinInstanceDynamicArea>();
-            typeof(Blox).GetField("spinPrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(blox, spin);
-            GameObject asset = Engine.CreatePrefab("NoxBloc", anchor.transform);
-            asset.AddComponent<Animator>();
-            asset.AddComponent<BloxAsset>();
-            Fill(anchor);
-            Fill(spin);
-            Resources.Register("Characters/BloxAnchor", anchor);
-
-            GameObject particles = Engine.CreatePrefab("NoxParticles");
-            NoxParticles noxParticles = particles.AddComponent<NoxParticles>();
-            noxParticles.sprintParticles = Engine.CreatePrefab("Sprint", particles.transform).AddComponent<ParticleSystem>();
-            noxParticles.landingParticles = Engine.CreatePrefab("Landing", particles.transform).AddComponent<ParticleSystem>();
-            noxParticles.wallJumpParticles = Engine.CreatePrefab("WallJump", particles.transform).AddComponent<ParticleSystem>();
-            Fill(particles);
-            Resources.Register("Characters/NoxParticles", particles);
-        }
-
-        /// <summary>The rest of a prefab's serialized fields as a blank placeholder has them (the start's filler).</summary>
-        private static void Fill(GameObject prefab)
-        {
-            Type builderType = typeof(Host.Program).Assembly.GetType("Host.PrefabBuilder");
-            object builder = Activator.CreateInstance(builderType, true);
-            // The areas are built from the object's own collider: no override is set.
-            builderType.GetMethod("LeaveNull").Invoke(builder, new object[] { typeof(DynamicNavigationArea), "overrideCollider" });
-            builderType.GetMethod("FillTree").Invoke(builder, new object[] { prefab });
-        }
-
-        #endregion
-
-        #region Boot
-
-        /// <summary>Boots as the start does, after putting back the project's static state that outlives Engine.Reset.</summary>
-        private static void Boot(TestWorld world)
-        {
-            ResetStatics();
-            TelmeTra.LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
-            Assembly host = typeof(Host.Program).Assembly;
-            object prefabs = Activator.CreateInstance(host.GetType("Host.GamePrefabs"), true);
-            prefabs.GetType().GetMethod("BuildAndRegister").Invoke(prefabs, null);
-            Action<string> log = s => { };
-            object scenes = Activator.CreateInstance(host.GetType("Host.Scenes"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { prefabs, log }, null);
-            Engine.SceneBuilder = (Action<string>)Delegate.CreateDelegate(typeof(Action<string>), scenes, "Build");
-            SceneManager.LoadScene("FirstScene");
-            world.Run(30);
-        }
-
-        private static void ResetStatics()
-        {
-            CrossPlatformUser main = CrossPlatformUser.MainUser;
-            if (main != null)
-            {
-                main.DisengagePlayer(false);
-            }
-            Type[] bootTypes =
-            {
-                typeof(Singletons), typeof(Startup), typeof(LandingScreen), typeof(CrossPlatformUser), typeof(SaveGame),
-                typeof(TelmeTra.SaveGameManager), typeof(GameUpdate), typeof(TelmeTra.InputController), typeof(EarlyUpdater),
-                typeof(LateUpdater), typeof(GameMode), typeof(LevelManager), typeof(MainMenu)
-            };
-            foreach (Type type in bootTypes)
-            {
-                foreach (FieldInfo field in type.GetFields(AnyStatic))
-                {
-                    if (field.IsLiteral || field.IsInitOnly)
-                    {
-                        continue;
-                    }
-                    object value = field.GetValue(null);
-                    if (field.FieldType.IsValueType)
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else if (value is Array array)
-                    {
-                        field.SetValue(null, Array.CreateInstance(field.FieldType.GetElementType(), array.Length));
-                    }
-                    else if (value is IEnumerable && !(value is string))
-                    {
-                        field.SetValue(null, Activator.CreateInstance(field.FieldType));
-                    }
-                    else
-                    {
-                        field.SetValue(null, null);
-                    }
-                }
-            }
-
-            // Gameplay events and the checkpoints' per-level state, as a fresh process has them.
-            Type[] gameplayTypes =
-            {
-                typeof(Checkpoint), typeof(Collectible), typeof(NoxBlox), typeof(Blox), typeof(DelayDeath), typeof(EterniumWarlord),
-                typeof(SpeedRunProgression), typeof(NoxGhost), typeof(ApplicationData)
-            };
-            foreach (Type type in gameplayTypes)
-            {
-                foreach (FieldInfo field in type.GetFields(AnyStatic))
-                {
-                    if (!field.IsLiteral && !field.IsInitOnly && typeof(Delegate).IsAssignableFrom(field.FieldType))
-                    {
-                        field.SetValue(null, null);
-                    }
-                }
-            }
-            SetStatic(typeof(Checkpoint), "s_HighestCheckpointId", -1);
-            SetStatic(typeof(Checkpoint), "s_HeightFromGround", -2.5f);
-            SetStatic(typeof(Checkpoint), "s_CollectiblesForLevel", null);
-            SetStatic(typeof(Checkpoint), "s_Level", ELevel.NONE);
-            SetStatic(typeof(Checkpoint), "s_IsRegisteredToLevelUnloaded", false);
-            SetStatic(typeof(Checkpoint), "s_LastActivatedCheckpoint", null);
-            SetStatic(typeof(NoxGhost), "s_Instance", null);
-            SetStatic(typeof(StoryData), "s_Instance", null);
-            SetStatic(typeof(LoadLevelOnContact), "s_HasTriggered", false);
-            foreach (string flag in new[] { "s_IsRegisteredToEarlyUpdate", "s_IsRegisteredToLevelUnload", "s_IsDataValid" })
-            {
-                SetStatic(typeof(Laser), flag, false);
-            }
-            SetStatic(typeof(Laser), "s_NumLasersInRange", 0);
-            SetStatic(typeof(Laser), "s_NumLasersTouching", 0);
-            SetStatic(typeof(Laser), "s_IdleSound", null);
-            SetStatic(typeof(Laser), "s_TouchSound", null);
-        }
-
-        private static void SetStatic(Type type, string name, object value)
-        {
-            FieldInfo field = type.GetField(name, AnyStatic);
-            if (field != null)
-            {
-                field.SetValue(null, value);
-            }
         }
 
         #endregion

@@ -13,7 +13,7 @@ namespace Game.Tests
         /// <summary>Leaves no launch behind (the tests that follow start as a fresh process), and the saves folder at its default.</summary>
         public void Dispose()
         {
-            LaunchTests.ResetProjectStatics();
+            GameBoot.ResetProjectStatics();
             TelmeTra.LocalSaveGameManager.defaultSaveDirectory = null;
         }
 
@@ -23,7 +23,7 @@ namespace Game.Tests
         public void YesNoPopupAnswersOnceWithOkAndKeepsThePressFromTheMenuBelow()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             int below = 0;
             Action<TelmeTra.SingleButtonInputEvent> onBelow = e =>
             {
@@ -39,8 +39,8 @@ namespace Game.Tests
                 List<bool> answers = new List<bool>();
                 YesNoPopup popup = (YesNoPopup)Singletons.menu.ShowMenu(EMenu.YesNoPopup, new YesNoPopup.Info { callback = answers.Add });
                 world.Run(1);
-                LaunchTests.Press(world, "MenuOk");
-                LaunchTests.Press(world, "MenuOk");
+                GameBoot.Press(world, "MenuOk");
+                GameBoot.Press(world, "MenuOk");
 
                 Assert.Equal(new[] { true }, answers.ToArray());
                 Assert.False(Singletons.menu.IsMenuShown(EMenu.YesNoPopup));
@@ -57,11 +57,11 @@ namespace Game.Tests
         public void YesNoPopupAnswersNoOnCancelOrCloseAndNeverTwice()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             List<bool> answers = new List<bool>();
             Singletons.menu.ShowMenu(EMenu.YesNoPopup, new YesNoPopup.Info { callback = answers.Add });
             world.Run(1);
-            LaunchTests.Press(world, "MenuCancel");
+            GameBoot.Press(world, "MenuCancel");
             Assert.Equal(new[] { false }, answers.ToArray());
 
             YesNoPopup popup = (YesNoPopup)Singletons.menu.ShowMenu(EMenu.YesNoPopup, new YesNoPopup.Info { callback = answers.Add });
@@ -78,7 +78,7 @@ namespace Game.Tests
         public void ListSelectionPopupReturnsTheChosenIndexOrMinusOneOnCancel()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             GiveListPopupButtons(3);
             List<int> picks = new List<int>();
 
@@ -90,8 +90,8 @@ namespace Game.Tests
             Assert.Equal("Race a ghost", buttons[1].text);
             Assert.False(buttons[2].gameObject.activeSelf);
             world.Run(1);
-            LaunchTests.Press(world, "MenuCancel");
-            LaunchTests.Press(world, "MenuCancel");
+            GameBoot.Press(world, "MenuCancel");
+            GameBoot.Press(world, "MenuCancel");
             Assert.Equal(new[] { -1 }, picks.ToArray());
             Assert.False(Singletons.menu.IsMenuShown(EMenu.ListSelectionPopup));
 
@@ -100,7 +100,7 @@ namespace Game.Tests
             info.items.Add(new ListSelectionPopup.Item("Export a ghost"));
             Singletons.menu.ShowMenu(EMenu.ListSelectionPopup, info);
             world.Run(1);
-            LaunchTests.Press(world, "MenuOk");
+            GameBoot.Press(world, "MenuOk");
             Assert.Equal(new[] { -1, 0 }, picks.ToArray());
 
             // Nothing to list: it closes at once with -1.
@@ -112,12 +112,12 @@ namespace Game.Tests
         public void InfoSpinnerAndDownloadPopupsDismissBlockAndCloseThemselves()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             int dismissed = 0;
             Singletons.menu.ShowMenu(EMenu.InfoPopup, new InfoPopup.Info { text = "Saved", callback = () => dismissed++ });
             world.Run(1);
-            LaunchTests.Press(world, "MenuOk");
-            LaunchTests.Press(world, "MenuCancel");
+            GameBoot.Press(world, "MenuOk");
+            GameBoot.Press(world, "MenuCancel");
             Assert.Equal(1, dismissed);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.InfoPopup));
 
@@ -126,11 +126,11 @@ namespace Game.Tests
             world.Run(1);
             AbstractMenu spinner = Singletons.menu.ShowMenu(EMenu.SpinnerPopup);
             world.Run(1);
-            LaunchTests.Press(world, "MenuOk");
+            GameBoot.Press(world, "MenuOk");
             Assert.Equal(1, dismissed);
             Singletons.menu.HideMenu(spinner);
             world.Run(1);
-            LaunchTests.Press(world, "MenuOk");
+            GameBoot.Press(world, "MenuOk");
             Assert.Equal(2, dismissed);
 
             // With no download to follow, the download popup closes itself.
@@ -143,7 +143,7 @@ namespace Game.Tests
         public void OverlaysFadeAndHideThemselvesOnTime()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
 
             // The black fade reports once when opaque, and at once when already there.
             int opaque = 0, transparent = 0;
@@ -189,10 +189,10 @@ namespace Game.Tests
         public void LevelCircleFadeDarkensWithThePlayersDepthBetweenItsPoints()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             ((GameObject)Resources.Load(EMenu.CircleFadeMenu_Level41.GetPath())).GetComponent<CircleFadeMenu_Level41>().clearestFade = 1f;
-            LaunchTests.AddLevelScene("A4L01_Giant_Mouth", string.Empty);
-            LaunchTests.LoadLevel(world, () => Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(ELevel.A4L01_Giant_Mouth, 3), false));
+            GameBoot.AddLevelScene("A4L01_Giant_Mouth", string.Empty);
+            GameBoot.LoadLevel(world, () => Singletons.levelManager.LoadNextLevel(new LoadLevelInfo(ELevel.A4L01_Giant_Mouth, 3), false));
 
             // The player stands at y 5.5 (checkpoint 3), 45% of the way down from the top point to the bottom one.
             CircleFadeMenuSpawner spawner = world.Add<CircleFadeMenuSpawner>();
@@ -243,13 +243,13 @@ namespace Game.Tests
         public void HudShowsTheRunTimerAndTheSelfGhostLabelInASpeedrunLevel()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             HUD hud = Singletons.hud;
             Assert.False(hud.speedrunContainer.activeSelf);
-            LaunchTests.AddLevelScene("A1L02", string.Empty);
+            GameBoot.AddLevelScene("A1L02", string.Empty);
 
             Singletons.gameMode.SetGameMode(EDifficulty.Normal, true, true);
-            LaunchTests.LoadLevel(world, () => Singletons.gameMode.StartGame(ELevel.A1L02, null));
+            GameBoot.LoadLevel(world, () => Singletons.gameMode.StartGame(ELevel.A1L02, null));
 
             Assert.False(Singletons.startup.isMenuScene);
             Assert.True(hud.speedrunContainer.activeSelf);
@@ -277,7 +277,7 @@ namespace Game.Tests
         public void HudNotificationsAreCountedOffAndAHeldPromptFiresOnce()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             HUD hud = Singletons.hud;
             int opened = 0;
 
@@ -315,7 +315,7 @@ namespace Game.Tests
         public void SpeedrunEndScreenNamesANewBestAndAnyButtonReturnsToTheMainMenu()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             Singletons.gameMode.SetGameMode(EDifficulty.Normal, true, true);
             GameMode.FinishSpeedRunLevel(ELevel.A1L02, 61.5f, 70f);
 
@@ -329,7 +329,7 @@ namespace Game.Tests
             SpeedrunEndMenu slower = (SpeedrunEndMenu)Singletons.menu.ShowMainMenu(EMenu.SpeedRunEnd);
             Assert.Equal("Your time: 01:15.000", slower.endScreenTitle.text);
             world.Run(1);
-            LaunchTests.Press(world, "MenuDown");
+            GameBoot.Press(world, "MenuDown");
             world.Run(10);
             Assert.Equal(EMenu.MainMenu, Singletons.menu.currentMainMenu.menuType);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.SpeedRunEnd));
@@ -339,11 +339,11 @@ namespace Game.Tests
         public void StoryEndScreenReturnsToTheMainMenuOnAnyButtonWhetherMainOrNot()
         {
             using var world = new TestWorld();
-            LaunchTests.BootToMainMenu(world);
+            GameBoot.BootToMainMenu(world);
             Singletons.menu.ShowMainMenu(EMenu.StoryEnd);
             world.Run(1);
-            LaunchTests.Press(world, "Jump");
-            LaunchTests.Press(world, "MenuOk");
+            GameBoot.Press(world, "Jump");
+            GameBoot.Press(world, "MenuOk");
             world.Run(10);
             Assert.Equal(EMenu.MainMenu, Singletons.menu.currentMainMenu.menuType);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.StoryEnd));
@@ -352,7 +352,7 @@ namespace Game.Tests
             // Shown over the main menu instead, it closes itself as well.
             Singletons.menu.ShowMenu(EMenu.StoryEnd);
             world.Run(1);
-            LaunchTests.Press(world, "MenuCancel");
+            GameBoot.Press(world, "MenuCancel");
             world.Run(10);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.StoryEnd));
             Assert.Equal(EMenu.MainMenu, Singletons.menu.currentMainMenu.menuType);

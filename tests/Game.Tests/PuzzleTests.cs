@@ -9,11 +9,10 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C8, C9: puzzles, moving platforms and traversal, in a level with the player (see GameplayLevel in PlayerTests.cs).</summary>
+    /// <summary>C8, C9: puzzles, moving platforms and traversal, in a level with the player (see GameplayLevel in GameBoot.cs).</summary>
     public class PuzzleTests
     {
         private const float Frame = 0.02f;
-        private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         #region C8 Puzzles
 
@@ -35,14 +34,14 @@ namespace Game.Tests
             GameObject go = new GameObject("FirasEnigma");
             go.SetActive(false);
             FirasEnigma enigma = go.AddComponent<FirasEnigma>();
-            Set(enigma, "image", new GameObject("Glyph").AddComponent<Image>());
-            Set(enigma, "riddleZone", zone.GetComponent<CollisionProxy>());
+            GameBoot.SetField(enigma, "image", new GameObject("Glyph").AddComponent<Image>());
+            GameBoot.SetField(enigma, "riddleZone", zone.GetComponent<CollisionProxy>());
             FirasEnigma.TextAndStatuePair[] pairs = new FirasEnigma.TextAndStatuePair[statues.Length];
             for (int i = 0; i < pairs.Length; i++)
             {
                 pairs[i] = new FirasEnigma.TextAndStatuePair { voSequence = "Riddle" + i, statue = statues[i] };
             }
-            Set(enigma, "pairs", pairs);
+            GameBoot.SetField(enigma, "pairs", pairs);
             go.SetActive(true);
             world.Run(2, Frame);
             List<string> events = new List<string>();
@@ -50,7 +49,7 @@ namespace Game.Tests
             FirasEnigma.onEnigmaFailed += () => events.Add("fail");
             FirasEnigma.onEnigmaCompleted += () => events.Add("done");
 
-            Contact(zone, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(zone, Singletons.noxController.cachedCollider);
             Answer(world, statues[0]);
             Answer(world, statues[2]);
             Assert.Equal(new[] { "step", "step", "fail", "step" }, events.ToArray());
@@ -104,7 +103,7 @@ namespace Game.Tests
                 world.Run(1, Frame);
             }
             Assert.False(altars[0].wasGemPickedUp);
-            Contact(go, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(go, Singletons.noxController.cachedCollider);
             Assert.Equal(new[] { 0 }, turnedIn.ToArray());
 
             // All but one turned in: the lock stays shut.
@@ -112,14 +111,14 @@ namespace Game.Tests
             {
                 Answer(world, altars[i]);
             }
-            Contact(go, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(go, Singletons.noxController.cachedCollider);
             Assert.Equal(new[] { 0, altars.Count - 1 }, turnedIn.ToArray());
             Assert.True(altars[0].wasGemTurnedIn);
             Assert.False(DivinityGemsLock.wasDone);
 
             // The last divinity opens it; its targets are freed once the door has played.
             Answer(world, altars[altars.Count - 1]);
-            Contact(go, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(go, Singletons.noxController.cachedCollider);
             Assert.Equal(new[] { 0, altars.Count - 1, 1 }, turnedIn.ToArray());
             Assert.True(DivinityGemsLock.wasDone);
             Assert.False(Singletons.noxController.CanControl());
@@ -197,12 +196,12 @@ namespace Game.Tests
             world.Run(2, Frame);
 
             // Switched off, it does nothing.
-            Contact(go, nox.cachedCollider);
+            GameBoot.Contact(go, nox.cachedCollider);
             world.Run(2, Frame);
             Assert.True(nox.IsTouchingGround());
 
             pad.Activate();
-            Contact(go, nox.cachedCollider);
+            GameBoot.Contact(go, nox.cachedCollider);
             world.Run(2, Frame);
             Assert.False(nox.IsTouchingGround());
             Assert.True(nox.velocity.y > 20f);
@@ -215,11 +214,11 @@ namespace Game.Tests
             Assert.True(apex > 8f);
 
             // Landed back on it within the cooldown: no second launch; after it, a launch again.
-            Contact(go, nox.cachedCollider);
+            GameBoot.Contact(go, nox.cachedCollider);
             world.Run(2, Frame);
             Assert.True(nox.IsTouchingGround());
             world.Run(150, Frame);
-            Contact(go, nox.cachedCollider);
+            GameBoot.Contact(go, nox.cachedCollider);
             world.Run(2, Frame);
             Assert.False(nox.IsTouchingGround());
         }
@@ -228,41 +227,10 @@ namespace Game.Tests
 
         #region Helpers
 
-        private static void Set(object target, string field, object value)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo info = t.GetField(field, AnyInstance | BindingFlags.DeclaredOnly);
-                if (info != null)
-                {
-                    info.SetValue(target, value);
-                    return;
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
-
-        /// <summary>Reports a trigger contact to the object's scripts, as the physics engine does.</summary>
-        private static void Contact(GameObject receiver, Collider2D other)
-        {
-            foreach (MonoBehaviour script in receiver.GetComponents<MonoBehaviour>())
-            {
-                for (Type t = script.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    MethodInfo method = t.GetMethod("OnTriggerEnter2D", AnyInstance | BindingFlags.DeclaredOnly, null, new[] { typeof(Collider2D) }, null);
-                    if (method != null)
-                    {
-                        method.Invoke(script, new object[] { other });
-                        break;
-                    }
-                }
-            }
-        }
-
         /// <summary>The player steps onto an input trigger and holds its button (RotoBlox) past the hold time.</summary>
         private static void Answer(TestWorld world, InputTrigger trigger)
         {
-            Contact(trigger.gameObject, Singletons.noxController.cachedCollider);
+            GameBoot.Contact(trigger.gameObject, Singletons.noxController.cachedCollider);
             InputSource.Press("RotoBlox");
             world.Run(25, Frame);
             InputSource.ReleaseAll();

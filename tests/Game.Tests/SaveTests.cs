@@ -23,11 +23,11 @@ namespace Game.Tests
         public void LocalSaveFileHoldsHeaderTableAndDataAndReadsBack()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            CrossPlatformUser user = SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            CrossPlatformUser user = GameBoot.EngageMainUser();
             OneInt unit = new OneInt(user) { value = 42 };
 
-            Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb)));
+            Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb)));
 
             using (BinaryReader reader = new BinaryReader(File.OpenRead(Path.Combine(world.DataPath, "Unit.dat"))))
             {
@@ -47,7 +47,7 @@ namespace Game.Tests
             Assert.False(File.Exists(Path.Combine(world.DataPath, SaveGameManager.TMP_FILE)));
 
             unit.value = 0;
-            Assert.Equal(ELoadResult.Success, SaveBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
+            Assert.Equal(ELoadResult.Success, GameBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
             Assert.Equal(42, unit.value);
         }
 
@@ -56,42 +56,42 @@ namespace Game.Tests
         {
             using var world = new TestWorld();
             SteamAPI.StandInEnabled = true;
-            SaveBoot.Boot(world);
-            CrossPlatformUser user = SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            CrossPlatformUser user = GameBoot.EngageMainUser();
             Assert.IsType<PCSteamUser>(user);
             OneInt unit = new OneInt(user) { value = 5 };
             string remote = Path.Combine(world.DataPath, "steam_remote", SteamUser.GetSteamID().m_SteamID.ToString(), "unit.dat");
 
             // Cloud on: an asynchronous write and read, answered through Steam's callbacks.
-            Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb)));
+            Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb)));
             Assert.True(File.Exists(remote));
             unit.value = 0;
-            Assert.Equal(ELoadResult.Success, SaveBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
+            Assert.Equal(ELoadResult.Success, GameBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
             Assert.Equal(5, unit.value);
 
             // Cloud off for the game: the local remote-storage file is written and read at once.
             SteamRemoteStorage.StandInCloudEnabledForApp = false;
             unit.value = 6;
-            Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb)));
+            Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb)));
             byte[] bytes = File.ReadAllBytes(remote);
             Assert.Equal(6, BitConverter.ToInt32(bytes, bytes.Length - 4));
             unit.value = 0;
-            Assert.Equal(ELoadResult.Success, SaveBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
+            Assert.Equal(ELoadResult.Success, GameBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
             Assert.Equal(6, unit.value);
-            Assert.Equal(new string[0], SaveBoot.Errors);
+            Assert.Equal(new string[0], GameBoot.Errors);
         }
 
         [Fact]
         public void MissingOrDamagedFilesAreReportedAndLeaveTheDataAlone()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            CrossPlatformUser user = SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            CrossPlatformUser user = GameBoot.EngageMainUser();
             OneInt unit = new OneInt(user) { value = 3 };
-            SaveBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb));
+            GameBoot.Await<ESaveResult>(world, cb => SaveGameManager.SaveBufferForUser(user, OneInt.BUFFER, cb));
             string path = Path.Combine(world.DataPath, "Unit.dat");
             byte[] good = File.ReadAllBytes(path);
-            Func<ELoadResult> reload = () => SaveBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb));
+            Func<ELoadResult> reload = () => GameBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb));
 
             File.Delete(path);
             Assert.Equal(ELoadResult.FileNotFound, reload());
@@ -127,7 +127,7 @@ namespace Game.Tests
             int vSync = QualitySettings.vSyncCount;
             try
             {
-                SaveBoot.Boot(world);
+                GameBoot.StartMenuStartup(world);
                 SaveGame save = Singletons.saveGame;
                 QualitySettings.vSyncCount = 3;
                 int calls = 0;
@@ -141,7 +141,7 @@ namespace Game.Tests
                 try
                 {
                     Assert.False(save.isReady);
-                    user = SaveBoot.EngageMainUser();
+                    user = GameBoot.EngageMainUser();
                     world.Run(3);
                 }
                 finally
@@ -180,8 +180,8 @@ namespace Game.Tests
         public void LevelStartAndEndKeepProgressionAndStatsInStep()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            GameBoot.EngageMainUser();
             world.Run(2);
             SaveGame save = Singletons.saveGame;
             LevelManager levels = Singletons.levelManager;
@@ -210,7 +210,7 @@ namespace Game.Tests
             levels.LoadNextLevel(new LoadLevelInfo(ELevel.A1L03));
             world.Run(120);
             Assert.True(File.Exists(Path.Combine(world.DataPath, "Stats.dat")));
-            Assert.Equal(new string[0], SaveBoot.Errors);
+            Assert.Equal(new string[0], GameBoot.Errors);
         }
 
         #endregion
@@ -221,8 +221,8 @@ namespace Game.Tests
         public void StoryProgressFollowsLevelsCheckpointsAndTheLastLevel()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            GameBoot.EngageMainUser();
             world.Run(2);
             StoryProgressionData slot = Singletons.saveGame.currentProgressionSlot;
 
@@ -260,8 +260,8 @@ namespace Game.Tests
         public void SlotsAreKeptApartAndAnErasedSlotStaysErased()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            GameBoot.EngageMainUser();
             world.Run(2);
             LightFallProgression progression = Singletons.saveGame.progression;
 
@@ -272,14 +272,14 @@ namespace Game.Tests
             Assert.Equal(1, progression.GetActiveSlot());
             Singletons.saveGame.currentProgressionSlot.StartLevel(ELevel.A3L01_The_Ghostfields, EDifficulty.Hard);
             Singletons.saveGame.currentProgressionSlot.UnlockCollectible(13);
-            Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => progression.Save(cb)));
+            Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => progression.Save(cb)));
 
             // Erasing the active slot, as the save slot menu does.
             Singletons.saveGame.currentProgressionSlot.ResetData();
-            Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => progression.Save(cb)));
+            Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => progression.Save(cb)));
 
-            SaveBoot.Relaunch(world);
-            SaveBoot.EngageMainUser();
+            GameBoot.Relaunch(world);
+            GameBoot.EngageMainUser();
             world.Run(2);
             progression = Singletons.saveGame.progression;
             Assert.Equal(LightFallProgression.NUM_SLOTS, progression.GetNumSlots());
@@ -297,7 +297,7 @@ namespace Game.Tests
         public void ProgressionOfAnOlderVersionIsRead()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
+            GameBoot.StartMenuStartup(world);
             // Version 20: checkpoint times and difficulties, four unused ints per slot, no completed-story flag.
             const int version = 20;
             MemoryStream payload = new MemoryStream();
@@ -321,9 +321,9 @@ namespace Game.Tests
                 data.Write(11);
                 data.Write(0);
             }
-            SaveBoot.WriteBufferFile(Path.Combine(world.DataPath, "Progression.dat"), "Progression", version, SaveGame.PROGRESSION_SAVABLE_ID, payload.ToArray());
+            WriteBufferFile(Path.Combine(world.DataPath, "Progression.dat"), "Progression", version, SaveGame.PROGRESSION_SAVABLE_ID, payload.ToArray());
 
-            SaveBoot.EngageMainUser();
+            GameBoot.EngageMainUser();
             world.Run(2);
             LightFallProgression progression = Singletons.saveGame.progression;
             Assert.Equal(2, progression.GetActiveSlot());
@@ -347,8 +347,8 @@ namespace Game.Tests
             int vSync = QualitySettings.vSyncCount;
             try
             {
-                SaveBoot.Boot(world);
-                SaveBoot.EngageMainUser();
+                GameBoot.StartMenuStartup(world);
+                GameBoot.EngageMainUser();
                 world.Run(2);
                 LightFallSettings settings = Singletons.saveGame.settings;
                 settings.SetValue(ELightFallSetting.VolumeMusic, 0.25f);
@@ -357,10 +357,10 @@ namespace Game.Tests
                 settings.SetValue(ELightFallSetting.Resolution, settings.ResolutionToBitMask(1280, 720));
                 settings.SetValue(ELightFallSetting.RefreshRate, 75);
                 settings.SetValue(ELightFallSetting.WindowedMode, 1);
-                Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => settings.Save(cb)));
+                Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => settings.Save(cb)));
 
-                SaveBoot.Relaunch(world);
-                SaveBoot.EngageMainUser();
+                GameBoot.Relaunch(world);
+                GameBoot.EngageMainUser();
                 world.Run(10);
                 Assert.Equal(2, QualitySettings.vSyncCount);
                 Assert.Equal(0.25f, MasterAudio.GrabBusByName(LightFallSettings.MUSIC_VOLUME_CATEGORY).volume);
@@ -369,7 +369,7 @@ namespace Game.Tests
                 Assert.Equal(720, Screen.height);
                 Assert.Equal(75, Screen.currentResolution.refreshRate);
                 Assert.False(Screen.fullScreen);
-                Assert.Equal(new string[0], SaveBoot.Errors);
+                Assert.Equal(new string[0], GameBoot.Errors);
             }
             finally
             {
@@ -382,8 +382,8 @@ namespace Game.Tests
         public void EverySettingRoundTripsAtTheCurrentVersion()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            GameBoot.EngageMainUser();
             world.Run(2);
             LightFallSettings settings = Singletons.saveGame.settings;
 
@@ -457,8 +457,8 @@ namespace Game.Tests
         public void StatsKeepCompletionsAndCountersAndANewSeasonWipesTheGhosts()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            CrossPlatformUser user = SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            CrossPlatformUser user = GameBoot.EngageMainUser();
             world.Run(2);
             LightFallStatsData stats = Singletons.saveGame.stats;
             int entries = stats.GetAllStats().Count;
@@ -479,10 +479,10 @@ namespace Game.Tests
             stats.GetBloxStats().AddWallJump();
 
             ApplicationData.GetInstance().speedRunVersion = 2;
-            Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => stats.Save(cb)));
+            Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => stats.Save(cb)));
             Func<LightFallStatsData.LevelSpecificStats> reload = () =>
             {
-                Assert.Equal(ELoadResult.Success, SaveBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, SaveGame.STATS_BUFFER_NAME, true, cb)));
+                Assert.Equal(ELoadResult.Success, GameBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, SaveGame.STATS_BUFFER_NAME, true, cb)));
                 return stats.GetStatsForLevel("A1L01", EDifficulty.Hard);
             };
 
@@ -514,32 +514,32 @@ namespace Game.Tests
         public void StatsCarryAChecksumAndAlteredStatsAreRefused()
         {
             using var world = new TestWorld();
-            SaveBoot.Boot(world);
-            SaveBoot.EngageMainUser();
+            GameBoot.StartMenuStartup(world);
+            GameBoot.EngageMainUser();
             world.Run(2);
             LightFallStatsData stats = Singletons.saveGame.stats;
             stats.GetStatsForLevel("A2L01_Sentinel", EDifficulty.Normal).CompleteLevel(0, true);
             stats.GetBloxStats().AddFreeControlTime(12.5f);
-            Assert.Equal(ESaveResult.Success, SaveBoot.Await<ESaveResult>(world, cb => stats.Save(cb)));
+            Assert.Equal(ESaveResult.Success, GameBoot.Await<ESaveResult>(world, cb => stats.Save(cb)));
 
             // The stats' bytes are followed by four more: the checksum.
             string path = Path.Combine(world.DataPath, "Stats.dat");
             byte[] good = File.ReadAllBytes(path);
             long start, count;
-            SaveBoot.FindEntry(good, SaveGame.STATS_SAVABLE_ID, out start, out count);
+            FindEntry(good, SaveGame.STATS_SAVABLE_ID, out start, out count);
             MemoryStream plain = new MemoryStream();
             stats.Write(new BinaryWriter(plain), SaveGameManager.VERSION);
             Assert.Equal(plain.Length + 4, count);
 
             Func<ELoadResult> relaunch = () =>
             {
-                SaveBoot.Relaunch(world);
+                GameBoot.Relaunch(world);
                 ELoadResult result = ELoadResult.BadBufferData;
                 Action<ELoadResult> onStats = r => result = r;
                 SaveGame.onStatsLoaded += onStats;
                 try
                 {
-                    SaveBoot.EngageMainUser();
+                    GameBoot.EngageMainUser();
                     world.Run(2);
                 }
                 finally
@@ -571,8 +571,8 @@ namespace Game.Tests
             try
             {
                 Analytics.sentEvents.Clear();
-                SaveBoot.Boot(world);
-                SaveBoot.EngageMainUser();
+                GameBoot.StartMenuStartup(world);
+                GameBoot.EngageMainUser();
                 world.Run(2);
                 SaveGame save = Singletons.saveGame;
                 Singletons.startup.isMenuScene = false;
@@ -609,11 +609,12 @@ namespace Game.Tests
         public void SaveGameDemoSavesItsSlots()
         {
             using var world = new TestWorld();
-            SaveBoot.Reset(world);
+            GameBoot.ResetProjectStatics();
+            TelmeTra.LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
             SaveGameDemo demo = world.Add<SaveGameDemo>();
             world.Run(3);
-            Assert.True((bool)SaveBoot.Get(demo, "isReady"));
-            Array slots = (Array)SaveBoot.Get(demo, "slots");
+            Assert.True((bool)Get(demo, "isReady"));
+            Array slots = (Array)Get(demo, "slots");
             Assert.Equal(5, slots.Length);
             slots.GetValue(2).GetType().GetField("progression").SetValue(slots.GetValue(2), 7);
 
@@ -624,7 +625,7 @@ namespace Game.Tests
             for (ulong id = 100; id < 105; ++id)
             {
                 long start, count;
-                SaveBoot.FindEntry(file, id, out start, out count);
+                FindEntry(file, id, out start, out count);
                 Assert.Equal(4L, count);
                 Assert.Equal(id == 102 ? 7 : 0, BitConverter.ToInt32(file, (int)start));
             }
@@ -684,110 +685,11 @@ namespace Game.Tests
                 value = 0;
             }
         }
-    }
 
-    /// <summary>
-    /// Boots the game's Startup bootstrap as a menu scene with blank placeholder prefabs, as the start does, and
-    /// clears the static state the save and achievement code keeps from one launch to the next.
-    /// </summary>
-    internal static class SaveBoot
-    {
-        private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-
-        /// <summary>Errors and exceptions the game logged since the last boot.</summary>
-        public static readonly List<string> Errors = new List<string>();
-
-        public static Startup Boot(TestWorld world)
-        {
-            Reset(world);
-            Errors.Clear();
-            Debug.Logged -= OnLogged;
-            Debug.Logged += OnLogged;
-
-            GameObject startupPrefab = Engine.CreatePrefab("Startup");
-            Startup startup = startupPrefab.AddComponent<Startup>();
-            startup.isMenuScene = true;
-            startup.welcomeMessage = string.Empty;
-            startup.spawnVO = string.Empty;
-            startup.inputManagerLoader = Loader("Managers/RewiredInputManager", Engine.CreatePrefab("RewiredInputManager"));
-            startup.masterMixerLoader = Loader("Audio/MasterMixer", (AudioMixer)Activator.CreateInstance(typeof(AudioMixer), true));
-            GameObject masterAudio = Prefab("MasterAudio", typeof(MasterAudio));
-            foreach (string bus in new[] { "Music", "SFX", "Ambience", "VoiceOver" })
-            {
-                masterAudio.GetComponent<MasterAudio>().groupBuses.Add(new GroupBus { busName = bus });
-            }
-            startup.masterAudioLoader = Loader("Audio/MasterAudio", masterAudio);
-            startup.sfxPlaylistController = Prefab("SFXPlaylistController", typeof(PlaylistController));
-            startup.musicPlayer = Prefab("MusicPlayer", typeof(MusicPlayer));
-            startup.audioController = Prefab("AudioController", typeof(AudioController));
-            startup.menuSystem = Prefab("MenuSystem", typeof(MenuSystem));
-            startup.saveGame = Prefab("SaveGame", typeof(SaveGame));
-            startup.achievementsManager = Prefab("AchievementsManager", typeof(LightFallAchievements));
-            foreach (EMenu menu in new[] { EMenu.BlackFade, EMenu.HUD, EMenu.Subtitles, EMenu.LoadingScreen })
-            {
-                Resources.Register(menu.GetPath(), Menu(menu));
-            }
-            GameObject tint = Engine.CreatePrefab("LevelTint", startupPrefab.transform);
-            tint.AddComponent<SpriteRenderer>();
-            tint.AddComponent<Sprites_LevelTintWorkaround>();
-            startup.tintGameObject = tint;
-
-            Startup live = ((GameObject)UnityEngine.Object.Instantiate(startupPrefab)).GetComponent<Startup>();
-            world.Run(1);
-            return live;
-        }
-
-        /// <summary>The next launch: every object goes, the files stay.</summary>
-        public static Startup Relaunch(TestWorld world)
-        {
-            Engine.Reset();
-            return Boot(world);
-        }
-
-        /// <summary>Engages a local user (a Steam one while the Steam stand-in runs) as the main user.</summary>
-        public static CrossPlatformUser EngageMainUser()
-        {
-            CrossPlatformUser user = CrossPlatformUser.CreateLocalUser();
-            user.EngagePlayer(0);
-            return user;
-        }
-
-        /// <summary>Clears what the game keeps in static fields between launches; saves go to the world's folder.</summary>
-        public static void Reset(TestWorld world)
-        {
-            CrossPlatformUser main = CrossPlatformUser.MainUser;
-            if (main != null)
-            {
-                main.DisengagePlayer(false);
-            }
-            typeof(Startup).GetField("isGameInitOnce", AnyStatic).SetValue(null, false);
-            typeof(SaveGameManager).GetField("s_Instance", AnyStatic).SetValue(null, null);
-            typeof(SaveGameManager).GetField("onBecomeAvailable", AnyStatic).SetValue(null, null);
-            typeof(SaveGame).GetField("onReady", AnyStatic).SetValue(null, null);
-            LocalSaveGameManager.defaultSaveDirectory = world.DataPath;
-        }
-
-        /// <summary>Starts an operation with a callback and runs frames until it answers.</summary>
-        public static T Await<T>(TestWorld world, Action<Action<T>> start)
-        {
-            bool done = false;
-            T result = default(T);
-            start(r =>
-            {
-                result = r;
-                done = true;
-            });
-            for (int i = 0; i < 60 && !done; ++i)
-            {
-                world.Run(1);
-            }
-            Assert.True(done, "no answer");
-            return result;
-        }
+        #region Helpers
 
         /// <summary>Writes a save file as the save-file engine lays it out, with one savable's bytes.</summary>
-        public static void WriteBufferFile(string path, string name, int version, ulong id, byte[] payload)
+        private static void WriteBufferFile(string path, string name, int version, ulong id, byte[] payload)
         {
             using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
             {
@@ -807,7 +709,7 @@ namespace Game.Tests
         }
 
         /// <summary>Finds a savable's entry in a save file's table.</summary>
-        public static void FindEntry(byte[] file, ulong id, out long start, out long count)
+        private static void FindEntry(byte[] file, ulong id, out long start, out long count)
         {
             BinaryReader reader = new BinaryReader(new MemoryStream(file));
             reader.ReadString();
@@ -831,112 +733,11 @@ namespace Game.Tests
             throw new InvalidDataException("no entry " + id);
         }
 
-        public static object Get(object target, string field)
+        private static object Get(object target, string field)
         {
-            return target.GetType().GetField(field, AnyInstance).GetValue(target);
+            return target.GetType().GetField(field, GameBoot.AnyInstance).GetValue(target);
         }
 
-        private static void OnLogged(string text, LogType type)
-        {
-            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-            {
-                Errors.Add(text);
-            }
-        }
-
-        private static ResourcesItemLoader Loader(string path, UnityEngine.Object asset)
-        {
-            Resources.Register(path, asset);
-            ResourcesItemLoader loader = ScriptableObject.CreateInstance<ResourcesItemLoader>();
-            loader.resourcesPath = path;
-            return loader;
-        }
-
-        private static GameObject Prefab(string name, params Type[] components)
-        {
-            GameObject go = Engine.CreatePrefab(name);
-            foreach (Type type in components)
-            {
-                Fill(go.AddComponent(type), 0);
-            }
-            return go;
-        }
-
-        private static GameObject Menu(EMenu menuType)
-        {
-            GameObject go = Engine.CreatePrefab(menuType.ToString());
-            go.AddComponent<RectTransform>();
-            Type type = menuType == EMenu.Subtitles ? typeof(SubtitlesUI) : Type.GetType(menuType.ToString() + ", Game");
-            AbstractMenu menu = (AbstractMenu)go.AddComponent(type);
-            menu.menuType = menuType;
-            Fill(menu, 0);
-            return go;
-        }
-
-        /// <summary>
-        /// Fills the serialized fields as Unity leaves a prefab without art: strings, arrays and lists empty,
-        /// [Serializable] classes made, and a field that references a component or GameObject given a blank child.
-        /// </summary>
-        private static void Fill(object target, int depth)
-        {
-            Component owner = target as Component;
-            for (Type t = target.GetType(); t != null && t.Namespace != "UnityEngine" && t != typeof(object); t = t.BaseType)
-            {
-                foreach (FieldInfo field in t.GetFields(AnyInstance | BindingFlags.DeclaredOnly))
-                {
-                    if (field.IsInitOnly || (field.Attributes & FieldAttributes.NotSerialized) != 0
-                        || (!field.IsPublic && !field.IsDefined(typeof(SerializeField)))
-                        || field.GetValue(target) != null || typeof(Delegate).IsAssignableFrom(field.FieldType))
-                    {
-                        continue;
-                    }
-                    object made = Make(field.FieldType, field.Name, owner, depth);
-                    if (made != null)
-                    {
-                        field.SetValue(target, made);
-                    }
-                }
-            }
-        }
-
-        private static object Make(Type type, string name, Component owner, int depth)
-        {
-            if (type == typeof(string))
-            {
-                return string.Empty;
-            }
-            if (type.IsArray)
-            {
-                return Array.CreateInstance(type.GetElementType(), 0);
-            }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                return Activator.CreateInstance(type);
-            }
-            if (depth >= 3 || owner == null)
-            {
-                return null;
-            }
-            if (type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false)
-                && !typeof(UnityEngine.Object).IsAssignableFrom(type) && !typeof(IEnumerable).IsAssignableFrom(type)
-                && type.GetConstructor(AnyInstance, null, Type.EmptyTypes, null) != null)
-            {
-                object made = Activator.CreateInstance(type, true);
-                Fill(made, depth + 1);
-                return made;
-            }
-            if (type == typeof(GameObject))
-            {
-                return Engine.CreatePrefab(name, owner.transform);
-            }
-            if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
-            {
-                GameObject child = Engine.CreatePrefab(name, owner.transform);
-                Component made = type == typeof(Transform) ? child.transform : child.GetComponent(type) ?? child.AddComponent(type);
-                Fill(made, depth + 1);
-                return made;
-            }
-            return null;
-        }
+        #endregion
     }
 }

@@ -86,7 +86,7 @@ namespace Game.Tests
                 // One login at a time: a second one fails at once.
                 TwitchAPI.Login("ada", "secret", success => second = success);
                 Assert.False(second);
-                RunUntil(world, () => first.HasValue);
+                GameBoot.RunUntil(world, () => first.HasValue, sleepMs: 10);
 
                 Assert.True(first);
                 Assert.Equal(string.Empty, loggedIn);
@@ -102,7 +102,7 @@ namespace Game.Tests
                 loggedIn = null;
                 bool? refused = null;
                 TwitchAPI.Login("ada", "wrong", success => refused = success);
-                RunUntil(world, () => refused.HasValue);
+                GameBoot.RunUntil(world, () => refused.HasValue, sleepMs: 10);
                 Assert.False(refused);
                 Assert.Null(loggedIn);
             }
@@ -211,7 +211,7 @@ namespace Game.Tests
 
                 bool? refreshed = null;
                 user.Refresh(success => refreshed = success);
-                RunUntil(world, () => refreshed.HasValue);
+                GameBoot.RunUntil(world, () => refreshed.HasValue, sleepMs: 10);
                 Assert.True(refreshed);
                 Assert.NotNull(user.GetGamerPicture());
 
@@ -227,7 +227,7 @@ namespace Game.Tests
                 Assert.Equal(PCSteamUser.USER_NAME_LOADING, rival.GetDisplayName());
                 bool? rivalRefreshed = null;
                 rival.Refresh(success => rivalRefreshed = success);
-                RunUntil(world, () => rivalRefreshed.HasValue);
+                GameBoot.RunUntil(world, () => rivalRefreshed.HasValue, sleepMs: 10);
                 Assert.True(rivalRefreshed);
                 Assert.Equal("Rival", rival.GetDisplayName());
             }
@@ -370,80 +370,6 @@ namespace Game.Tests
             GameObject go = new GameObject("UserName");
             go.AddComponent<Text>();
             return go.AddComponent<UserNameUI>();
-        }
-
-        /// <summary>
-        /// Runs frames until the condition holds, at most ten seconds of game time; each frame also lets some real
-        /// time pass, so a local answer comes in well before the game's request timeouts.
-        /// </summary>
-        private static void RunUntil(TestWorld world, Func<bool> done)
-        {
-            for (int i = 0; i < 600 && !done(); i++)
-            {
-                world.Run(1);
-                Thread.Sleep(10);
-            }
-        }
-
-        /// <summary>A web service on 127.0.0.1 answering every request with Status and Body, keeping what it was sent.</summary>
-        private sealed class LocalServer : IDisposable
-        {
-            public sealed class Request
-            {
-                public string Method;
-                public string Path;
-                public string Body;
-            }
-
-            private readonly HttpListener listener = new HttpListener();
-
-            public readonly string Url;
-            public readonly List<Request> Requests = new List<Request>();
-            public int Status = 200;
-            public string Body = string.Empty;
-
-            public LocalServer()
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Url = "http://127.0.0.1:" + port + "/";
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                listener.BeginGetContext(OnRequest, null);
-            }
-
-            private void OnRequest(IAsyncResult result)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = listener.EndGetContext(result);
-                    listener.BeginGetContext(OnRequest, null);
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                {
-                    Request request = new Request { Method = context.Request.HttpMethod, Path = context.Request.Url.AbsolutePath, Body = reader.ReadToEnd() };
-                    lock (Requests)
-                    {
-                        Requests.Add(request);
-                    }
-                }
-                byte[] bytes = Encoding.UTF8.GetBytes(Body);
-                context.Response.StatusCode = Status;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
-
-            public void Dispose()
-            {
-                listener.Close();
-            }
         }
 
         #endregion
