@@ -45,8 +45,8 @@ public abstract class BaseLevelStartOrEndAchievement : BaseAchievement
 
         for (int a = 0; a < ELevelsMap.s_AllLevels.Length; a++)
         {
-            // Relies on enum order, so the A1L01 to LAST_STORY_LEVEL range includes every value declared
-            // between them.
+            // Relies on enum order, so the A1L01 to LAST_STORY_LEVEL range includes every value
+            // declared between them.
             if (ELevelsMap.s_AllLevels[a] >= ELevel.A1L01 && ELevelsMap.s_AllLevels[a] <= LightFallProgression.LAST_STORY_LEVEL) // Only 20 to 40. No bonus worlds
             {
                 s_AllLevelNames.Add(ELevelsMap.s_AllLevels[a].ToString());

@@ -28,7 +28,7 @@ public class JoystickVibrationManager
 	/// </summary>
 	~JoystickVibrationManager()
 	{
-		if (Singletons.gameUpdate != null) Singletons.gameUpdate.onUpdate -= OnUpdate;
+		Singletons.gameUpdate.onUpdate -= OnUpdate;
 		LevelManager.onReachedLevelEnd -= OnLevelEnd;
 	}
 

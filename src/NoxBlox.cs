@@ -123,8 +123,8 @@ public class NoxBlox : MonoBehaviour
 			slot.GetProgression(out level, out diff, out checkpoint, out time);
 
 			// Progress unlocks each ability by level and checkpoint, and speed run mode unlocks
-			// all of them. For example, level A1L02 at checkpoint 3 unlocks the platform and free
-			// move, but not rotoblox, which needs checkpoint 4, nor socket rotation, which needs a later level.
+			// all of them. For example, level A1L02 at checkpoint 3 unlocks the platform, free
+			// move and socket rotation, but not rotoblox, which needs checkpoint 4.
 			isPlatformUnlocked = level > ELevel.A1L01 || (level == ELevel.A1L01 && checkpoint >= 3) || Singletons.gameMode.isSpeedRun;
 			isFreeMoveUnlocked = level > ELevel.A1L02 || (level == ELevel.A1L02 && checkpoint >= 2) || Singletons.gameMode.isSpeedRun;
 			isRotobloxUnlocked = level > ELevel.A1L02 || (level == ELevel.A1L02 && checkpoint >= 4) || Singletons.gameMode.isSpeedRun;

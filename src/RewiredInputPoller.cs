@@ -49,7 +49,7 @@ public class RewiredInputPoller : InputPoller
 
     ~RewiredInputPoller()
     {
-        if (Singletons.gameUpdate != null) Singletons.gameUpdate.onUpdate -= OnUpdate;
+        Singletons.gameUpdate.onUpdate -= OnUpdate;
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ public class VoiceOverPlayer
     }
 
     /// <summary>
-    /// Needs SetVoiceOverData to have been called, because the table is null until then.
+    /// Gives null until SetVoiceOverData has filled the table with the sequence.
     /// </summary>
     public VoiceOverSequenceData GetSequence(string sequence)
     {
