@@ -10,14 +10,9 @@ namespace UnityEngine
     /// </summary>
     public class Collider2D : Behaviour
     {
-        private bool trigger;
         private Vector2 shapeOffset;
 
-        public bool isTrigger
-        {
-            get { return trigger; }
-            set { trigger = value; }
-        }
+        public bool isTrigger { get; set; }
 
         /// <summary>The shape's centre in the collider's local space.</summary>
         public Vector2 offset

@@ -287,13 +287,8 @@ namespace UnityEngine
     {
         public const int AllLayers = -1;
 
-        private static Vector2 worldGravity = new Vector2(0f, -9.81f);
 
-        public static Vector2 gravity
-        {
-            get { return worldGravity; }
-            set { worldGravity = value; }
-        }
+        public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance)
         {

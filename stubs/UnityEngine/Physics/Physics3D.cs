@@ -22,16 +22,11 @@ namespace UnityEngine
     /// </summary>
     public class Rigidbody : Component
     {
-        private Vector3 linearVelocity;
         private Vector3 angularSpeed;
         private float maxAngularSpeed = 7f;
         private float bodyMass = 1f;
 
-        public Vector3 velocity
-        {
-            get { return linearVelocity; }
-            set { linearVelocity = value; }
-        }
+        public Vector3 velocity { get; set; }
 
         /// <summary>Radians per second, in world space.</summary>
         public Vector3 angularVelocity

@@ -53,13 +53,8 @@ namespace UnityEngine
 
     public static class Gizmos
     {
-        private static Color currentColor = UnityEngine.Color.white;
 
-        public static Color color
-        {
-            get { return currentColor; }
-            set { currentColor = value; }
-        }
+        public static Color color { get; set; } = UnityEngine.Color.white;
 
         public static void DrawLine(Vector3 from, Vector3 to)
         {

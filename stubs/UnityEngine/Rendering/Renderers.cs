@@ -8,15 +8,10 @@ namespace UnityEngine
     /// </summary>
     public class Renderer : Component
     {
-        private bool isEnabled = true;
         private Material shared;
         private Material instance;
 
-        public bool enabled
-        {
-            get { return isEnabled; }
-            set { isEnabled = value; }
-        }
+        public bool enabled { get; set; } = true;
 
         public Material sharedMaterial
         {
@@ -87,7 +82,6 @@ namespace UnityEngine
         private static Material defaultSpriteMaterial;
 
         private Sprite spriteValue;
-        private Color colorValue = Color.white;
 
         public SpriteRenderer()
         {
@@ -100,11 +94,7 @@ namespace UnityEngine
             set { spriteValue = value; }
         }
 
-        public Color color
-        {
-            get { return colorValue; }
-            set { colorValue = value; }
-        }
+        public Color color { get; set; } = Color.white;
 
         private static Material DefaultSpriteMaterial
         {
