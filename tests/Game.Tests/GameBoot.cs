@@ -63,7 +63,8 @@ namespace Game.Tests
         /// <summary>
         /// The project's static state (one launch's worth) put back to a fresh process's; the old launch is retired. The
         /// project's finalizers reach into Singletons from the finalizer thread (an exception there aborts the run): they
-        /// run here, while nothing else does, before and after the state they read is put back.
+        /// run here, while nothing else does, before the state they read is put back; the launch types' old values
+        /// are retired (kept alive), so resetting them leaves no finalizer to run.
         /// </summary>
         public static void ResetProjectStatics()
         {
@@ -166,9 +167,6 @@ namespace Game.Tests
                     }
                 }
             }
-
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
 
         #endregion
