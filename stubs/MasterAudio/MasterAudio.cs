@@ -27,10 +27,7 @@ namespace DarkTonic.MasterAudio
         private sealed class GroupFade
         {
             public MasterAudioGroup group;
-            public float from;
-            public float to;
-            public float duration;
-            public float elapsed;
+            public VolumeFade fade;
         }
 
         private static MasterAudio instance;
@@ -76,11 +73,9 @@ namespace DarkTonic.MasterAudio
             for (int i = groupFades.Count - 1; i >= 0; i--)
             {
                 GroupFade fade = groupFades[i];
-                fade.elapsed += dt;
-                float t = fade.duration > 0f ? Mathf.Clamp01(fade.elapsed / fade.duration) : 1f;
-                fade.group.groupMasterVolume = Mathf.Lerp(fade.from, fade.to, t);
+                fade.group.groupMasterVolume = fade.fade.Step(dt);
                 fade.group.RefreshVolumes();
-                if (t >= 1f)
+                if (fade.fade.Done)
                 {
                     groupFades.RemoveAt(i);
                 }
@@ -341,7 +336,7 @@ namespace DarkTonic.MasterAudio
             }
             List<GroupFade> fades = SafeInstance.groupFades;
             fades.RemoveAll(f => f.group == group);
-            fades.Add(new GroupFade { group = group, from = group.groupMasterVolume, to = newVolume, duration = fadeTime });
+            fades.Add(new GroupFade { group = group, fade = new VolumeFade(group.groupMasterVolume, newVolume, fadeTime) });
         }
 
         /// <summary>Every variation of the group becomes available again to the next plays, from the top.</summary>

@@ -29,11 +29,7 @@ namespace DarkTonic.MasterAudio
         private float position;
         private bool isPaused;
 
-        private bool isFading;
-        private float fadeFrom;
-        private float fadeTo;
-        private float fadeDuration;
-        private float fadeElapsed;
+        private VolumeFade fade;
 
         private void Awake()
         {
@@ -44,7 +40,7 @@ namespace DarkTonic.MasterAudio
             }
             currentPlaylist = null;
             isPaused = false;
-            isFading = false;
+            fade = null;
             instances.Add(this);
             ApplyVolume();
         }
@@ -62,7 +58,7 @@ namespace DarkTonic.MasterAudio
             get { return playlistVolume; }
             set
             {
-                isFading = false;
+                fade = null;
                 playlistVolume = value;
                 ApplyVolume();
             }
@@ -129,11 +125,7 @@ namespace DarkTonic.MasterAudio
                 PlaylistVolume = targetVolume;
                 return;
             }
-            isFading = true;
-            fadeFrom = playlistVolume;
-            fadeTo = targetVolume;
-            fadeDuration = fadeTime;
-            fadeElapsed = 0f;
+            fade = new VolumeFade(playlistVolume, targetVolume, fadeTime);
         }
 
         private void PlaySong(int index)
@@ -166,15 +158,13 @@ namespace DarkTonic.MasterAudio
         {
             float dt = Time.unscaledDeltaTime;
 
-            if (isFading)
+            if (fade != null)
             {
-                fadeElapsed += dt;
-                float t = Mathf.Clamp01(fadeElapsed / fadeDuration);
-                playlistVolume = Mathf.Lerp(fadeFrom, fadeTo, t);
+                playlistVolume = fade.Step(dt);
                 ApplyVolume();
-                if (t >= 1f)
+                if (fade.Done)
                 {
-                    isFading = false;
+                    fade = null;
                 }
             }
 

@@ -115,11 +115,7 @@ namespace DarkTonic.MasterAudio
         private bool isPaused;
         private bool isActive;
 
-        private bool isFading;
-        private float fadeFrom;
-        private float fadeTo;
-        private float fadeDuration;
-        private float fadeElapsed;
+        private VolumeFade fade;
         private bool stopAfterFade;
 
         private void Awake()
@@ -169,7 +165,7 @@ namespace DarkTonic.MasterAudio
             volumePercentage = volume;
             position = 0f;
             isPaused = false;
-            isFading = false;
+            fade = null;
             isActive = true;
             ApplyVolume();
             updater.enabled = true;
@@ -231,7 +227,7 @@ namespace DarkTonic.MasterAudio
             bool wasActive = isActive;
             isActive = false;
             isPaused = false;
-            isFading = false;
+            fade = null;
             pendingDelay = 0f;
             if (updater != null)
             {
@@ -250,7 +246,7 @@ namespace DarkTonic.MasterAudio
         /// <summary>Sets the variation's own level (a fraction of the group/bus/master volume).</summary>
         public void AdjustVolume(float volumePercentage)
         {
-            isFading = false;
+            fade = null;
             this.volumePercentage = volumePercentage;
             ApplyVolume();
         }
@@ -277,11 +273,7 @@ namespace DarkTonic.MasterAudio
                 }
                 return;
             }
-            isFading = true;
-            fadeFrom = volumePercentage;
-            fadeTo = target;
-            fadeDuration = duration;
-            fadeElapsed = 0f;
+            fade = new VolumeFade(volumePercentage, target, duration);
             stopAfterFade = stopAtEnd;
         }
 
@@ -335,15 +327,13 @@ namespace DarkTonic.MasterAudio
                 return;
             }
 
-            if (isFading)
+            if (fade != null)
             {
-                fadeElapsed += dt;
-                float t = Mathf.Clamp01(fadeElapsed / fadeDuration);
-                volumePercentage = Mathf.Lerp(fadeFrom, fadeTo, t);
+                volumePercentage = fade.Step(dt);
                 ApplyVolume();
-                if (t >= 1f)
+                if (fade.Done)
                 {
-                    isFading = false;
+                    fade = null;
                     if (stopAfterFade)
                     {
                         Stop();
