@@ -41,8 +41,8 @@ public class LightFallCSVFile
         // split with "\r\n", '\r' or '\n' just to be safe
         string[] lines = text.Split(NEW_LINES, System.StringSplitOptions.RemoveEmptyEntries);
 
-        // No lines, invalid file
-        if(lines == null || lines.Length < 1)
+        // Missing version or header line, invalid file
+        if(lines == null || lines.Length < METADATA_LINES)
         {
             // Every early return leaves collumns, rows and rowsById null; check isValid first.
             isValid = false;
@@ -63,7 +63,6 @@ public class LightFallCSVFile
         // Sanity check columns labels
         if (collumns[0] != ID_LABEL)
         {
-            // With only one line, lines[1] above throws before this check runs.
             isValid = false;
             return;
         }

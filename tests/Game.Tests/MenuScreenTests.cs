@@ -58,6 +58,7 @@ namespace Game.Tests
         [InlineData("file-version,2\nid,img,txt,btn,url\nn1,0,t1,b1,http://x\n", GameNewsManager.EGameNewsLoadState.ErrorClientOutdated)]
         [InlineData("version,1\nid,img,txt,btn,url\nn1,0,t1,b1,http://x\n", GameNewsManager.EGameNewsLoadState.ErrorGeneric)]
         [InlineData("file-version,1\nkey,img,txt,btn,url\nn1,0,t1,b1,http://x\n", GameNewsManager.EGameNewsLoadState.ErrorGeneric)]
+        [InlineData("file-version,1\n", GameNewsManager.EGameNewsLoadState.ErrorGeneric)]
         public void ANewsIndexOfANewerVersionOrAnotherLayoutIsRefused(string index, GameNewsManager.EGameNewsLoadState expected)
         {
             using var world = new TestWorld();
