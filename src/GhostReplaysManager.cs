@@ -741,10 +741,10 @@ public abstract class GhostReplaysManager
 		// If discovery already in progress, we stop there ;
 		if (IsDiscovering()) { return; }
 
-		s_IsDiscovering = true;
-
 		// Clear cached data to allow a fresh new discovery ;
 		ClearAllGhosts();
+
+		s_IsDiscovering = true;
 
 		///////////////
 
@@ -987,6 +987,7 @@ public abstract class GhostReplaysManager
 		{
 			s_HasDiscoveredOnce = false;
 			s_GhostsPerLevel.Clear();
+			s_FullSpeedRunCollections.Clear();
 		});
 	}
 	/// <summary>

@@ -291,6 +291,34 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EachDiscoveryListsTheFullRunsOfTheImportFolderOnce()
+        {
+            using var world = new TestWorld();
+            SpeedrunWorld.Boot(world);
+            SpeedRunProgression progression = Singletons.speedRunProgression;
+            GhostCollection run = new GhostCollection(EDifficulty.Normal);
+            for (int i = 0; i < progression.GetNumSpeedRunStoryLevels(); i++)
+            {
+                run.AddGhost(SpeedrunWorld.Ghost("Rival", progression.GetSpeedRunStoryLevelAtIndex(i).Level(), 5f));
+            }
+            run.SetCompletionTime(80f);
+            string imports = Path.Combine(world.DataPath, "GhostReplays", "Imports");
+            Directory.CreateDirectory(imports);
+            File.WriteAllBytes(Path.Combine(imports, "run.dat"), new GhostDataWrapper(run, false).GetBytes());
+
+            List<GhostCollection> listed = null;
+            for (int pass = 0; pass < 3; pass++)
+            {
+                if (pass == 2) { GhostReplaysManager.EmptyImportFolder(); }
+                GhostReplaysManager.DiscoverAllGhosts(null);
+                world.Run(2);
+                Assert.True(GhostReplaysManager.HasDiscoveredOnce());
+                GhostReplaysManager.GetFullSpeedRunCollections(ref listed, null);
+                Assert.Equal(pass < 2 ? 1 : 0, listed.Count);
+            }
+        }
+
+        [Fact]
         public void GhostBundleRangesMergeWhenTheyTouchOrOverlap()
         {
             GhostReplaysManager.GhostBundle.Range range = new GhostReplaysManager.GhostBundle.Range(ELeaderboardId.A1L02, ELeaderboardId.A1L03);
