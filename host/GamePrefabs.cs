@@ -574,7 +574,8 @@ namespace Host
             GameObject go = b.Child(parent, "LevelSelectorPanel");
             LevelSelectorPanel panel = go.AddComponent<LevelSelectorPanel>();
             panel.actsContainer = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "Acts"));
-            panel.filters = b.Child(go, "Filters", typeof(Animator)).AddComponent<LevelSelectorFilters>();
+            panel.filters = BuildFilters(go);
+            panel.leaderboardPanel = BuildLeaderboardPanel(go);
 
             GameObject card = b.Prefab("LevelCard", true, typeof(LevelSelectorLevelComponent));
             LevelSelectorLevelComponent cardComponent = card.GetComponent<LevelSelectorLevelComponent>();
@@ -627,6 +628,45 @@ namespace Host
             panel.acts = acts.ToArray();
             panel.actsAnchor = actAnchors.ToArray();
             return go;
+        }
+
+        /// <summary>
+        /// The speedrun selector's filters: the completion list (any%, 100%) above the difficulty list (Normal, Hard),
+        /// each in the order of the indices the filters read.
+        /// </summary>
+        private LevelSelectorFilters BuildFilters(GameObject parent)
+        {
+            GameObject go = b.Child(parent, "Filters", typeof(Animator));
+            LevelSelectorFilters filters = go.AddComponent<LevelSelectorFilters>();
+            filters.difficultyFilter = b.Child(go, "DifficultyFilter").AddComponent<LevelSelectorFilterDifficulty>();
+            filters.difficultyFilter.items = new[] { LightFallLocalization.KEY_DIFFICULTY_NORMAL, LightFallLocalization.KEY_DIFFICULTY_HARD };
+            filters.completionFilter = b.Child(go, "CompletionFilter").AddComponent<LevelSelectorFilterPercent>();
+            filters.completionFilter.items = new[] { LightFallLocalization.KEY_DIFFICULTY_ANY_PCT, LightFallLocalization.KEY_DIFFICULTY_100_PCT };
+            // The completion list, which has the focus as the filters open, above the difficulty list.
+            LinkColumn(new MenuButton[] { filters.completionFilter, filters.difficultyFilter });
+            return filters;
+        }
+
+        /// <summary>
+        /// The speedrun selector's leaderboard panel and the board prefab it makes for each season: its rows (a run slot,
+        /// also the player's own, and a load-more slot) and its rank filter, whose keys follow the filter's indices
+        /// (Self, Friends, Global). The filter and the error toast animate.
+        /// </summary>
+        private LeaderboardPanel BuildLeaderboardPanel(GameObject parent)
+        {
+            GameObject board = b.Prefab("Leaderboard", true, typeof(Leaderboard));
+            Leaderboard leaderboard = board.GetComponent<Leaderboard>();
+            leaderboard.runSlotPrefab = SlotPrefab("LeaderboardRunSlot", typeof(LeaderboardRunSlot));
+            leaderboard.loadMorePrefab = SlotPrefab("LeaderboardLoadMoreSlot", typeof(LeaderboardLoadMoreSlot));
+            leaderboard.rankFilter = b.Child(board, "RankFilter", typeof(Animator)).AddComponent<LeaderboardRankFilterAsset>();
+            leaderboard.rankFilter.locKeys = new[] { "Leaderboard_Self", "Leaderboard_Friends", "Leaderboard_Global" };
+            b.FillTree(board);
+
+            GameObject go = b.Child(parent, "LeaderboardPanel");
+            LeaderboardPanel panel = go.AddComponent<LeaderboardPanel>();
+            panel.leaderboardPrefab = board;
+            panel.errorToast = b.Child(go, "ErrorToast", typeof(Animator)).AddComponent<LeaderboardErrorToast>();
+            return panel;
         }
 
         /// <summary>The news carousel, with its slide and dot prefabs.</summary>

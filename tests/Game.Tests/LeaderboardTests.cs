@@ -174,7 +174,7 @@ namespace Game.Tests
         {
             using var world = new TestWorld();
             SteamAPI.StandInEnabled = true;
-            SpeedrunWorld.Boot(world);
+            OpenSpeedrunSelector(world);
             // 55 runs on this season's board; the best carries its ghost, published on the workshop.
             string content = Path.Combine(world.DataPath, "content");
             Directory.CreateDirectory(content);
@@ -186,14 +186,11 @@ namespace Game.Tests
                 SteamFriends.AddStandInUser(SpeedrunWorld.OtherSteamUser(i), "Runner" + i);
                 SteamUserStats.AddStandInScore("A1L01_V1", SpeedrunWorld.OtherSteamUser(i), 9000 + 1000 * (int)i, details);
             }
-            LevelSelectorFilters filters;
-            LeaderboardPanel panel = LeaderboardScreen(out filters);
-            filters.SetValues(EDifficulty.Normal, true);
 
-            panel.Show(ELevel.A1L01, filters);
-            world.Run(10);
+            GameBoot.Tap(world, "MenuLeft");
+            GameBoot.Tap(world, "MenuExtraOption", 10);
 
-            Leaderboard board = panel.GetComponentInChildren<Leaderboard>();
+            Leaderboard board = UnityEngine.Object.FindObjectOfType<Leaderboard>();
             List<LeaderboardRunSlot> runs = new List<LeaderboardRunSlot>(board.scrollingContent.GetComponentsInChildren<LeaderboardRunSlot>());
             Assert.Equal(50, runs.Count);
             Assert.Equal("1", runs[0].rank.text);
@@ -203,8 +200,7 @@ namespace Game.Tests
             Assert.False(board.errorContainer.gameObject.activeSelf);
 
             // Picking the first run downloads its ghost, which becomes the rival of a new run of the level.
-            board.OkInput();
-            world.Run(120);
+            GameBoot.Tap(world, "MenuOk", 120);
             GhostDataForLevel rival;
             Assert.True(GhostReplaysManager.GetRival(out rival));
             Assert.Equal("Best", rival.userName);
@@ -217,15 +213,18 @@ namespace Game.Tests
         public void TheLeaderboardScreenTellsWhenTheBoardCannotBeRead()
         {
             using var world = new TestWorld();
-            SpeedrunWorld.Boot(world);
-            LevelSelectorFilters filters;
-            LeaderboardPanel panel = LeaderboardScreen(out filters);
-            filters.SetValues(EDifficulty.Hard, false);
+            OpenSpeedrunSelector(world);
+            // The filters: 100% on the completion list, which has the focus, then Hard on the difficulty list below.
+            GameBoot.Tap(world, "MenuExtraAction");
+            GameBoot.Tap(world, "MenuRight");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuRight");
+            GameBoot.Tap(world, "MenuOk");
 
-            panel.Show(ELevel.A1L02, filters);
-            world.Run(5);
+            GameBoot.Tap(world, "MenuExtraOption", 5);
 
-            Leaderboard board = panel.GetComponentInChildren<Leaderboard>();
+            Leaderboard board = UnityEngine.Object.FindObjectOfType<Leaderboard>();
+            Assert.Equal(LightFallLocalization.LocalizeLevel(ELevel.A1L02) + " - " + LightFallLocalization.LocalizeDifficulty(EDifficulty.Hard) + " - " + LightFallLocalization.LocalizeAnyPercent(false), board.levelText.text);
             Assert.True(board.errorContainer.gameObject.activeSelf);
             Assert.Equal(LocalizationUtils.LocalizeString(Leaderboard.LOC_KEY_LEADERBOARD_UNAVAILABLE), board.errorMessage.text);
             Assert.Empty(board.scrollingContent.GetComponentsInChildren<LeaderboardRunSlot>());
@@ -291,36 +290,18 @@ namespace Game.Tests
         }
 
         /// <summary>
-        /// The speedrun selector's leaderboard panel and filters, as their prefabs hold them: blank placeholders made
-        /// by the start's prefab builder, with the rows (a run slot and a load-more slot) and the choices of the rank,
-        /// difficulty and percentage filters that the code reads.
+        /// Boots with a game saved on A1L03 and opens the speedrun selector from the main menu as a player does (the
+        /// season's notice closed), on A1L02, the last level before the best one.
         /// </summary>
-        private static LeaderboardPanel LeaderboardScreen(out LevelSelectorFilters filters)
+        private static void OpenSpeedrunSelector(TestWorld world)
         {
-            Host.PrefabBuilder b = new Host.PrefabBuilder();
-            GameObject run = b.Prefab("RunSlot", true, typeof(Animator), typeof(LeaderboardRunSlot));
-            b.FillTree(run);
-            GameObject more = b.Prefab("LoadMoreSlot", true, typeof(Animator), typeof(LeaderboardLoadMoreSlot));
-            b.FillTree(more);
-            GameObject boardPrefab = b.Prefab("Leaderboard", true, typeof(Leaderboard));
-            Leaderboard board = boardPrefab.GetComponent<Leaderboard>();
-            board.runSlotPrefab = run;
-            board.loadMorePrefab = more;
-            b.FillTree(boardPrefab);
-            board.rankFilter.locKeys = new[] { "Leaderboard_Self", "Leaderboard_Friends", "Leaderboard_Global" };
-            GameObject panelPrefab = b.Prefab("LeaderboardPanel", true, typeof(LeaderboardPanel));
-            panelPrefab.GetComponent<LeaderboardPanel>().leaderboardPrefab = boardPrefab;
-            b.FillTree(panelPrefab);
-            GameObject filtersPrefab = b.Prefab("Filters", true, typeof(Animator), typeof(LevelSelectorFilters));
-            b.FillTree(filtersPrefab);
-            LevelSelectorFilters filterChoices = filtersPrefab.GetComponent<LevelSelectorFilters>();
-            filterChoices.difficultyFilter.items = new[] { "Difficulty_Normal", "Difficulty_Hard" };
-            filterChoices.completionFilter.items = new[] { "Difficulty_AnyPct", "Difficulty_100Pct" };
-
-            filters = ((GameObject)UnityEngine.Object.Instantiate(filtersPrefab)).GetComponent<LevelSelectorFilters>();
-            LeaderboardPanel panel = ((GameObject)UnityEngine.Object.Instantiate(panelPrefab)).GetComponent<LeaderboardPanel>();
-            Engine.Tick(TestWorld.FrameTime);
-            return panel;
+            GameBoot.BootWithSlots(world, progression => progression.GetSlot(0).StartLevel(ELevel.A1L03, EDifficulty.Normal));
+            for (int i = 0; i < 7; i++)
+            {
+                GameBoot.Tap(world, "MenuDown");
+            }
+            GameBoot.Tap(world, "MenuOk");
+            GameBoot.Tap(world, "MenuOk");
         }
 
         /// <summary>A signed-in user whose platform refuses it the leaderboards (as a console account may be).</summary>

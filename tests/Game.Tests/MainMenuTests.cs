@@ -163,10 +163,14 @@ namespace Game.Tests
                 Assert.True(Singletons.menu.IsMenuShown(EMenu.NewSeasonMenu));
                 GameBoot.Tap(world, "MenuOk");
             }
+            // The next tab turns the story selector to Hard; the speedrun selector leaves it to its filters.
+            GameBoot.Tap(world, "MenuNextTab");
+            Assert.Equal(!speedRun, menu.panels[2].GetComponent<LevelSelectorPanel>().difficultyAnim.GetBool("isHard"));
 
             GameBoot.Tap(world, "MenuOk");
             world.Run(240);
 
+            Assert.Equal(speedRun ? EDifficulty.Normal : EDifficulty.Hard, Singletons.gameMode.difficulty);
             Assert.Equal(speedRun, Singletons.gameMode.isSpeedRun);
             Assert.Equal(speedRun, Singletons.gameMode.isSingleLevel);
             Assert.Equal(new[] { "EmptyScene", launched.ToString() }, GameBoot.ScenesSinceBoot.ToArray());
