@@ -8,7 +8,7 @@ namespace Host
     /// <summary>
     /// Reports what a player would see change on screen, by looking after each frame: the menus MenuSystem has
     /// open (it raises no event, so its list is compared frame to frame), the main menu's state, the button that
-    /// has the highlight, and the save slot that is selected.
+    /// has the highlight, the save slot that is selected, and the level selector's filters and leaderboard.
     /// </summary>
     public sealed class MenuWatcher
     {
@@ -33,6 +33,7 @@ namespace Host
             PollMainMenuState();
             PollHover();
             PollSlots();
+            PollLevelSelector();
             PollSliders();
             PollDifficulty();
         }
@@ -56,6 +57,37 @@ namespace Host
                 report("difficulty: " + now);
             }
             difficulty = now;
+        }
+
+        private string levelFilters;
+        private string leaderboard;
+
+        /// <summary>
+        /// The level selector's filters as they change (their first values, set as it opens, are not reported), and its
+        /// leaderboard while shown: the board's title and its rows, or its error.
+        /// </summary>
+        private void PollLevelSelector()
+        {
+            LevelSelectorFilters filters = UnityEngine.Object.FindObjectOfType<LevelSelectorFilters>();
+            string now = filters != null ? filters.difficulty + ", " + (filters.isAnyPercent ? "any%" : "100%") : null;
+            if (levelFilters != null && now != null && now != levelFilters)
+            {
+                report("level filters: " + now);
+            }
+            levelFilters = now;
+
+            Leaderboard board = UnityEngine.Object.FindObjectOfType<Leaderboard>();
+            now = null;
+            if (board != null && board.isActiveAndEnabled && !board.isLoading)
+            {
+                now = board.levelText.text + ": " + (board.errorContainer.gameObject.activeSelf ? board.errorMessage.text
+                    : board.scrollingContent.GetComponentsInChildren<LeaderboardRunSlot>().Length + " runs");
+            }
+            if (now != leaderboard)
+            {
+                report(now != null ? "leaderboard: " + now : "leaderboard hidden");
+            }
+            leaderboard = now;
         }
 
         private readonly Dictionary<MenuSlider, int> sliderValues = new Dictionary<MenuSlider, int>();
