@@ -525,9 +525,19 @@ namespace Host
         // The audio tab's volume sliders and the buses they drive (LightFallSettings' categories).
         private static readonly string[] VolumeSliders = { "Master", "Music", "SFX", "Ambience", "VoiceOver" };
 
+        // The language list: entry 0 the system's language, then the I2 languages in their order (LightFallSettings'
+        // language index).
+        private static readonly string[] LanguageItems =
+        {
+            LocalizationUtils.KEY_LANG_SYSTEM, LocalizationUtils.KEY_LANG_ENGLISH, LocalizationUtils.KEY_LANG_FRENCH,
+            LocalizationUtils.KEY_LANG_JAPANESE, LocalizationUtils.KEY_LANG_SPANISH, LocalizationUtils.KEY_LANG_PORTUGUESE,
+            LocalizationUtils.KEY_LANG_RUSSIAN, LocalizationUtils.KEY_LANG_CHINESE, LocalizationUtils.KEY_LANG_KOREAN
+        };
+
         /// <summary>
-        /// The options panel host and the options prefab it instantiates in its container: one tab, Audio, with a
-        /// volume slider per category, linked up and down.
+        /// The options panel host and the options prefab it instantiates in its container: the tabs in the order
+        /// MenuNextTab reaches them (Audio, General, Graphics, Controls), each a column of the controls that bind the
+        /// settings, linked up and down.
         /// </summary>
         private GameObject BuildOptionsPanel(GameObject parent)
         {
@@ -536,32 +546,115 @@ namespace Host
             panel.container = PrefabBuilder.AddOrGet<RectTransform>(b.Child(go, "Container"));
 
             GameObject options = b.Prefab("Options", true, typeof(OptionsPanel));
-            GameObject tabGo = b.Child(options, "AudioTab");
-            OptionsTab tab = tabGo.AddComponent<OptionsTab>();
-            tab.tabName = "Options_Audio";
-            tab.tabContents = b.Child(tabGo, "AudioContents");
-            List<MenuSlider> sliders = new List<MenuSlider>();
+            OptionsTab audio = Tab<OptionsTab>(options, "Audio");
             foreach (string bus in VolumeSliders)
             {
-                GameObject sliderGo = b.Child(tab.tabContents, bus + "Volume");
-                sliderGo.transform.localPosition = new Vector3(0f, -40f * sliders.Count, 0f);
-                AudioSlider slider = sliderGo.AddComponent<AudioSlider>();
-                PrefabBuilder.Set(slider, "bus", bus);
-                slider.label = b.Child<Text>(sliderGo, "Label");
-                slider.label.text = bus;
-                // A horizontal bar: the slider takes its direction from the longer side of its background.
-                slider.background = PrefabBuilder.AddOrGet<RectTransform>(b.Child(sliderGo, "Background"));
-                slider.background.sizeDelta = new Vector2(200f, 20f);
-                slider.fill = PrefabBuilder.AddOrGet<RectTransform>(b.Child(slider.background.gameObject, "Fill"));
-                slider.handle = PrefabBuilder.AddOrGet<RectTransform>(b.Child(slider.background.gameObject, "Handle"));
-                sliders.Add(slider);
+                PrefabBuilder.Set(Slider<AudioSlider>(audio, bus + "Volume"), "bus", bus);
             }
-            LinkColumn(sliders.ToArray());
+
+            // The language, and the sprint inversion; the speedrun HUD and ghost rows only show in a speedrun.
+            OptionsTab general = Tab<OptionsTab>(options, "General");
+            SettingList(general, "Language", ELightFallSetting.Language, true, LanguageItems);
+            Row<MenuSettingToggle>(general, "InvertSprint").setting = ELightFallSetting.InvertSprint;
+            MenuSettingToggle detailedHud = Row<MenuSettingToggle>(general, "DetailedHud");
+            detailedHud.setting = ELightFallSetting.UseDetailedHud;
+            detailedHud.gameObject.AddComponent<SpeedrunOption>();
+            MenuSettingToggle displayGhost = Row<MenuSettingToggle>(general, "DisplayGhost");
+            displayGhost.setting = ELightFallSetting.DisplayGhost;
+            displayGhost.gameObject.AddComponent<SpeedrunOption>();
+
+            GraphicsTab graphics = Tab<GraphicsTab>(options, "Graphics");
+            ListRow<MenuResolutionSelector>(graphics, "Resolution").doLocalizeItems = false;
+            Row<MenuSettingToggle>(graphics, "WindowedMode").setting = ELightFallSetting.WindowedMode;
+            graphics.vsync = Row<GraphicsToggle>(graphics, "VSync").gameObject;
+            graphics.scaleSlider = Slider<MenuScaleSlider>(graphics, "MenuScale");
+            // The smallest scale the settings take (0.5) is the slider's lowest step.
+            graphics.scaleSlider.values = new MinMaxInt(5, 10);
+            Row<GraphicsToggle>(graphics, "Subtitles").option = GraphicsToggle.GraphicsOption.Subtitles;
+
+            // The layouts, then the vibration strengths through each of the controls the code has for them.
+            InputTab input = Tab<InputTab>(options, "Controls");
+            input.defaultFirstActive = SettingList(input, "KeyboardLayout", ELightFallSetting.KeyboardLayout, false, "QWERTY", "AZERTY");
+            input.defaultFirstActiveSwitch = SettingList(input, "ControllerLayout", ELightFallSetting.ControllerLayout, true,
+                LightFallLocalization.KEY_CTRL_LAYOUT_SYSTEM, LightFallLocalization.KEY_CTRL_LAYOUT_DEFAULT, LightFallLocalization.KEY_CTRL_LAYOUT_ASIAN);
+            Slider<VibrationSlider>(input, "ShadowCoreVibration").setting = EVibrationSetting.ShadowCore;
+            Slider<VibrationSlider>(input, "CinematicsVibration").setting = EVibrationSetting.Cinematics;
+            MenuSettingFloatSlider events = Slider<MenuSettingFloatSlider>(input, "EventsVibration");
+            events.setting = ELightFallSetting.VibrationEvents;
+            events.values = new MinMax(0f, 1f);
+            events.incrementSize = 0.1f;
+            Row<VibrationToggle>(input, "OthersVibration").setting = EVibrationSetting.Others;
+
             OptionsPanel optionsPanel = options.GetComponent<OptionsPanel>();
-            optionsPanel.sliders = sliders.ToArray();
+            // The panel registers its own listeners (the tab switches) in its input order.
+            optionsPanel.data.customInputOrder = new MenuComponent[] { optionsPanel };
+            foreach (OptionsTab tab in options.GetComponentsInChildren<OptionsTab>(true))
+            {
+                LinkColumn(tab.tabContents.GetComponentsInChildren<MenuButton>(true));
+            }
+            optionsPanel.sliders = options.GetComponentsInChildren<MenuSlider>(true);
+            optionsPanel.fSliders = options.GetComponentsInChildren<MenuFloatSlider>(true);
+            optionsPanel.toggles = options.GetComponentsInChildren<MenuToggle>(true);
+            optionsPanel.listSelectors = options.GetComponentsInChildren<MenuListSelector>(true);
             b.FillTree(options);
             panel.optionsPrefab = options;
             return go;
+        }
+
+        /// <summary>An options tab with its title and its contents, shown while it is the active tab.</summary>
+        private T Tab<T>(GameObject options, string name) where T : OptionsTab
+        {
+            GameObject go = b.Child(options, name + "Tab");
+            T tab = go.AddComponent<T>();
+            tab.tabName = "Options_" + name;
+            tab.tabTitle = b.Child<Text>(go, "Title");
+            tab.tabTitle.text = name;
+            tab.tabContents = b.Child(go, name + "Contents");
+            return tab;
+        }
+
+        /// <summary>A control on the next row of a tab, with its name in its label.</summary>
+        private T Row<T>(OptionsTab tab, string name) where T : MenuButton
+        {
+            T control = Button<T>(tab.tabContents, name, tab.tabContents.transform.childCount);
+            PrefabBuilder.Set(control, "label", control.GetComponentInChildren<Text>(true));
+            return control;
+        }
+
+        /// <summary>A slider row: a horizontal bar (a slider takes its direction from the longer side of its background).</summary>
+        private T Slider<T>(OptionsTab tab, string name) where T : MenuButton
+        {
+            T slider = Row<T>(tab, name);
+            RectTransform background = PrefabBuilder.AddOrGet<RectTransform>(b.Child(slider.gameObject, "Background"));
+            background.sizeDelta = new Vector2(200f, 20f);
+            PrefabBuilder.Set(slider, "background", background);
+            PrefabBuilder.Set(slider, "fill", PrefabBuilder.AddOrGet<RectTransform>(b.Child(background.gameObject, "Fill")));
+            PrefabBuilder.Set(slider, "handle", PrefabBuilder.AddOrGet<RectTransform>(b.Child(background.gameObject, "Handle")));
+            return slider;
+        }
+
+        /// <summary>A list row: its name in the static label, the entry it shows in a label of its own.</summary>
+        private T ListRow<T>(OptionsTab tab, string name) where T : MenuListSelector
+        {
+            T list = Row<T>(tab, name);
+            list.staticLabel = list.label;
+            list.label = b.Child<Text>(list.gameObject, "Value");
+            return list;
+        }
+
+        /// <summary>A list row of a setting: entry i sets it to i (items are loc keys when localize is set).</summary>
+        private MenuSettingListSelector SettingList(OptionsTab tab, string name, ELightFallSetting setting, bool localize, params string[] items)
+        {
+            MenuSettingListSelector list = ListRow<MenuSettingListSelector>(tab, name);
+            list.affectedSetting = setting;
+            list.doLocalizeItems = localize;
+            list.items = items;
+            list.metaData = new MenuSettingListSelector.SettingItemMetaData[items.Length];
+            for (int i = 0; i < items.Length; i++)
+            {
+                list.metaData[i] = new MenuSettingListSelector.SettingItemMetaData { useInt = true, settingIntValue = i };
+            }
+            return list;
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace Host
     /// <summary>
     /// Reports what a player would see change on screen, by looking after each frame: the menus MenuSystem has
     /// open (it raises no event, so its list is compared frame to frame), the main menu's state, the button that
-    /// has the highlight, and the save slot that is selected.
+    /// has the highlight, the save slot that is selected, and the values the options' controls show.
     /// </summary>
     public sealed class MenuWatcher
     {
@@ -34,6 +34,7 @@ namespace Host
             PollHover();
             PollSlots();
             PollSliders();
+            PollListsAndToggles();
             PollDifficulty();
         }
 
@@ -72,6 +73,36 @@ namespace Host
                     report("slider " + slider.name + ": " + value);
                 }
                 sliderValues[slider] = value;
+            }
+        }
+
+        private readonly Dictionary<MenuListSelector, string> listTexts = new Dictionary<MenuListSelector, string>();
+        private readonly Dictionary<MenuToggle, bool> toggleStates = new Dictionary<MenuToggle, bool>();
+
+        /// <summary>
+        /// The entry a list shows, as it comes into view and as it changes (a new language rewrites it), and an option
+        /// toggle's state as the player flips it (its first state, set as it opens, is not reported).
+        /// </summary>
+        private void PollListsAndToggles()
+        {
+            foreach (MenuListSelector list in UnityEngine.Object.FindObjectsOfType<MenuListSelector>())
+            {
+                string before;
+                string text = list.label != null ? list.label.text : string.Empty;
+                if (text.Length > 0 && (!listTexts.TryGetValue(list, out before) || before != text))
+                {
+                    report("list " + list.name + ": " + text);
+                    listTexts[list] = text;
+                }
+            }
+            foreach (MenuToggle toggle in UnityEngine.Object.FindObjectsOfType<MenuToggle>())
+            {
+                bool before;
+                if (toggle.GetComponentInParent<OptionsTab>() != null && toggleStates.TryGetValue(toggle, out before) && before != toggle.isSelected)
+                {
+                    report("toggle " + toggle.name + ": " + (toggle.isSelected ? "on" : "off"));
+                }
+                toggleStates[toggle] = toggle.isSelected;
             }
         }
 

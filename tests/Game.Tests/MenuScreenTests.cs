@@ -76,7 +76,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void MusicVolumeSetInOptionsIsAppliedAndSavedOnLeaving()
+        public void VolumeLanguageAndLayoutSetInOptionsAreAppliedAndSavedOnLeaving()
         {
             using var world = new TestWorld();
             MainMenu menu = GameBoot.BootToMainMenu(world);
@@ -95,13 +95,36 @@ namespace Game.Tests
             }
             Assert.Equal(5, slider.GetValue());
             Assert.Equal(0.5f, Singletons.saveGame.settings.GetVolume(LightFallSettings.MUSIC_VOLUME_CATEGORY));
+
+            // The next tab opens on the language list: its entry 2 is French.
+            GameBoot.Tap(world, "MenuNextTab");
+            GameBoot.Tap(world, "MenuRight");
+            GameBoot.Tap(world, "MenuRight");
+            // Two tabs on, the controller layout is the second row: its entry 2 is the Asian layout.
+            GameBoot.Tap(world, "MenuNextTab");
+            GameBoot.Tap(world, "MenuNextTab");
+            GameBoot.Tap(world, "MenuDown");
+            GameBoot.Tap(world, "MenuRight");
+            GameBoot.Tap(world, "MenuRight");
+            MenuListSelector controllerLayout = menu.GetComponentInChildren<OptionsPanel>().GetComponentsInChildren<MenuListSelector>()[1];
+            Assert.Equal("Asian", controllerLayout.label.text);
+            Assert.Equal(LocalizationUtils.LOC_LANG_ENGLISH, LocalizationUtils.GetLanguage());
             GameBoot.Tap(world, "MenuCancel", 10);
 
             Assert.Equal(EMainMenuState.None, menu.state);
             Assert.Equal(0.5f, DarkTonic.MasterAudio.MasterAudio.GrabBusByName("Music").volume, 3);
+            Assert.Equal(LocalizationUtils.LOC_LANG_FRENCH, LocalizationUtils.GetLanguage());
+            Assert.Equal("Asiatique", controllerLayout.label.text);
+            Assert.Equal(TelmeTra.EJoystickInputLayout.InvertedButtons, Singletons.inputController.GetRawInputQuick().currentJoystickLayout);
+
+            // A new launch starts in English, then takes the saved settings.
+            I2.Loc.LocalizationManager.CurrentLanguage = LocalizationUtils.LOC_LANG_ENGLISH;
             Engine.Reset();
             GameBoot.BootToMainMenu(world);
             Assert.Equal(0.5f, Singletons.saveGame.settings.GetVolume(LightFallSettings.MUSIC_VOLUME_CATEGORY));
+            Assert.Equal(LocalizationUtils.LOC_LANG_FRENCH, LocalizationUtils.GetLanguage());
+            Assert.Equal(TelmeTra.EJoystickInputLayout.InvertedButtons, Singletons.saveGame.settings.GetControllerLayout());
+            I2.Loc.LocalizationManager.CurrentLanguage = LocalizationUtils.LOC_LANG_ENGLISH;
         }
 
         [Fact]
