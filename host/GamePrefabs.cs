@@ -270,9 +270,33 @@ namespace Host
                         AbstractMenu cheatMenu = prefab.GetComponent<AbstractMenu>();
                         cheatMenu.data.customInputOrder = new MenuComponent[] { cheatMenu };
                     }
+                    else if (menuType == EMenu.ListSelectionPopup)
+                    {
+                        AddListEntries(prefab);
+                    }
                 }
                 Resources.Register(path, prefab);
             }
+        }
+
+        #endregion
+
+        #region List popup
+
+        // The most entries a list shows: the map's speedrun list (run, race, imports, export, exports, folders).
+        private const int ListEntries = 6;
+
+        /// <summary>The list popup's entry buttons under its buttonsParent, in a column, each with the label its entry's name goes in.</summary>
+        private void AddListEntries(GameObject popup)
+        {
+            MenuButtonGroup group = (MenuButtonGroup)PrefabBuilder.Get(popup.GetComponent<ListSelectionPopup>(), "buttonsParent");
+            MenuButton[] entries = new MenuButton[ListEntries];
+            for (int i = 0; i < entries.Length; i++)
+            {
+                entries[i] = Button<ListSelectionButton>(group.gameObject, "Entry" + i, i);
+            }
+            LinkColumn(entries);
+            b.FillTree(popup);
         }
 
         #endregion

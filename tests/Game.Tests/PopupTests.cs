@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -79,7 +77,6 @@ namespace Game.Tests
         {
             using var world = new TestWorld();
             GameBoot.BootToMainMenu(world);
-            GiveListPopupButtons(3);
             List<int> picks = new List<int>();
 
             ListSelectionPopup.Info info = new ListSelectionPopup.Info { callback = picks.Add };
@@ -215,24 +212,6 @@ namespace Game.Tests
             UnityEngine.Object.Destroy(spawner.gameObject);
             world.Run(1);
             Assert.False(Singletons.menu.IsMenuShown(EMenu.CircleFadeMenu_Level41));
-        }
-
-        /// <summary>
-        /// The start's list popup is a blank placeholder with no entry buttons: gives it some, as the real prefab has.
-        /// </summary>
-        private static void GiveListPopupButtons(int count)
-        {
-            ListSelectionPopup prefab = Resources.Load<ListSelectionPopup>(EMenu.ListSelectionPopup.GetPath());
-            MenuButtonGroup group = (MenuButtonGroup)typeof(ListSelectionPopup).GetField("buttonsParent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(prefab);
-            for (int i = 0; i < count; i++)
-            {
-                GameObject button = Engine.CreatePrefab("Entry" + i, group.transform);
-                button.AddComponent<RectTransform>();
-                GameObject label = Engine.CreatePrefab("Label", button.transform);
-                label.AddComponent<RectTransform>();
-                label.AddComponent<Text>();
-                button.AddComponent<ListSelectionButton>();
-            }
         }
 
         #endregion
