@@ -81,7 +81,6 @@ namespace I2.Loc
 
         public string Google_WebServiceURL;
         public string Google_SpreadsheetKey;
-        public string Google_SpreadsheetName;
         public int Google_LastUpdatedVersion;
 
         Dictionary<string, TermData> mDictionary;

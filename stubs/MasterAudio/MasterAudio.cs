@@ -370,28 +370,6 @@ namespace DarkTonic.MasterAudio
             customEventReceivers.Remove(receiver);
         }
 
-        /// <summary>Hands the event to every registered receiver that subscribes to it.</summary>
-        public static void FireCustomEvent(string customEventName, Transform originObject)
-        {
-            if (!CustomEventExists(customEventName))
-            {
-                Debug.LogError("MasterAudio: custom event '" + customEventName + "' does not exist.");
-                return;
-            }
-            Vector3 origin = originObject != null ? originObject.position : Vector3.zero;
-            foreach (ICustomEventReceiver receiver in customEventReceivers.ToArray())
-            {
-                if (receiver is UnityEngine.Object unityObject && unityObject == null)
-                {
-                    continue;
-                }
-                if (receiver.SubscribesToEvent(customEventName))
-                {
-                    receiver.ReceiveEvent(customEventName, origin);
-                }
-            }
-        }
-
         #endregion
     }
 

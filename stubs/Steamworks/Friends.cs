@@ -38,7 +38,6 @@ namespace Steamworks
         private static string s_PersonaName = DefaultPersonaName;
         private static readonly Dictionary<ulong, string> s_Users = new Dictionary<ulong, string>();
         private static readonly HashSet<ulong> s_Cached = new HashSet<ulong>();
-        private static readonly Dictionary<ulong, string> s_Nicknames = new Dictionary<ulong, string>();
         private static readonly Dictionary<ulong, Avatar> s_Avatars = new Dictionary<ulong, Avatar>();
 
         static SteamFriends()
@@ -69,24 +68,6 @@ namespace Steamworks
             s_Users[user.m_SteamID] = personaName ?? string.Empty;
         }
 
-        /// <summary>Stand-in only: the nickname the signed-in user gave someone; null removes it. Posts
-        /// PersonaStateChange_t (nickname) while running.</summary>
-        public static void SetStandInNickname(CSteamID user, string nickname)
-        {
-            if (nickname == null)
-            {
-                s_Nicknames.Remove(user.m_SteamID);
-            }
-            else
-            {
-                s_Nicknames[user.m_SteamID] = nickname;
-            }
-            if (StandInState.Running)
-            {
-                PostChange(user.m_SteamID, EPersonaChange.k_EPersonaChangeNickname);
-            }
-        }
-
         public static string GetPersonaName()
         {
             return StandInState.Running ? s_PersonaName : string.Empty;
@@ -111,13 +92,9 @@ namespace Steamworks
             return string.Empty;
         }
 
+        /// <summary>The user has given no one a nickname here.</summary>
         public static string GetPlayerNickname(CSteamID steamIDPlayer)
         {
-            string nickname;
-            if (StandInState.Running && s_Nicknames.TryGetValue(steamIDPlayer.m_SteamID, out nickname))
-            {
-                return nickname;
-            }
             return null;
         }
 
@@ -196,7 +173,6 @@ namespace Steamworks
             s_PersonaName = DefaultPersonaName;
             s_Users.Clear();
             s_Cached.Clear();
-            s_Nicknames.Clear();
             s_Avatars.Clear();
         }
     }

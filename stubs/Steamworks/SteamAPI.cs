@@ -9,7 +9,6 @@
 //   SteamUser.StandInSteamID                     the signed-in user (default an individual account, number 1)
 //   SteamFriends.StandInPersonaName              its persona name (default "Player"; a change while running
 //                                                posts PersonaStateChange_t)
-//   SteamFriends.SetStandInNickname(id, name)    nickname the user gave someone (null clears)
 //   SteamFriends.AddStandInUser(id, name)        another Steam user with a persona name
 //   SteamApps.StandInLanguage                    the client language (default "english")
 //   SteamRemoteStorage.StandInCloudEnabledForAccount / StandInCloudEnabledForApp   (default true)

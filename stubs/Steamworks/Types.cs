@@ -386,7 +386,6 @@ namespace Steamworks
 
     public enum ELeaderboardUploadScoreMethod
     {
-        k_ELeaderboardUploadScoreMethodKeepBest = 1,
         k_ELeaderboardUploadScoreMethodForceUpdate = 2,
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's Bounds: an axis-aligned box (center and extents) with Unity's
-// Encapsulate, Contains (edges included), Intersects, Expand and ClosestPoint.
+// Encapsulate, Contains (edges included), Intersects and Expand.
 using System;
 using System.Globalization;
 
@@ -83,16 +83,6 @@ namespace UnityEngine
             return point.x >= lo.x && point.x <= hi.x
                 && point.y >= lo.y && point.y <= hi.y
                 && point.z >= lo.z && point.z <= hi.z;
-        }
-
-        /// <summary>The point of the box nearest to point (point itself when inside).</summary>
-        public Vector3 ClosestPoint(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return new Vector3(
-                Mathf.Clamp(point.x, lo.x, hi.x),
-                Mathf.Clamp(point.y, lo.y, hi.y),
-                Mathf.Clamp(point.z, lo.z, hi.z));
         }
 
         #endregion

@@ -23,11 +23,6 @@ namespace UnityEngine
         // Whether messages are also written to the console (tests may turn it off).
         public static bool WriteToConsole { get; set; } = true;
 
-        public static bool isDebugBuild
-        {
-            get { return false; }
-        }
-
         public static void Log(object message)
         {
             Write(LogType.Log, message);
@@ -36,11 +31,6 @@ namespace UnityEngine
         public static void Log(object message, Object context)
         {
             Write(LogType.Log, message);
-        }
-
-        public static void LogFormat(string format, params object[] args)
-        {
-            Write(LogType.Log, string.Format(format, args));
         }
 
         public static void LogWarning(object message)

@@ -14,7 +14,6 @@ namespace UnityEngine
             public MonoBehaviour Owner;
             public string MethodName;
             public float Due;
-            public float Rate;
             public int Frame;
             public bool Cancelled;
         }
@@ -227,14 +226,13 @@ namespace UnityEngine
             }
         }
 
-        internal static void AddInvoke(MonoBehaviour owner, string methodName, float time, float repeatRate)
+        internal static void AddInvoke(MonoBehaviour owner, string methodName, float time)
         {
             s_Invokes.Add(new InvokeEntry
             {
                 Owner = owner,
                 MethodName = methodName,
                 Due = Time.time + Math.Max(0f, time),
-                Rate = repeatRate,
                 Frame = Time.frameCount
             });
         }
@@ -279,14 +277,7 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (entry.Rate > 0f)
-                {
-                    entry.Due += entry.Rate;
-                }
-                else
-                {
-                    entry.Cancelled = true;
-                }
+                entry.Cancelled = true;
                 MethodInfo method = MessageTable.Find(entry.Owner.GetType(), entry.MethodName);
                 if (method == null)
                 {

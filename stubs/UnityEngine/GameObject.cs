@@ -414,11 +414,6 @@ namespace UnityEngine
             return !fromRoot || t == null;
         }
 
-        public static GameObject FindWithTag(string tag)
-        {
-            return FindGameObjectWithTag(tag);
-        }
-
         public static GameObject FindGameObjectWithTag(string tag)
         {
             foreach (GameObject go in Engine.LiveGameObjects())
@@ -429,19 +424,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> result = new List<GameObject>();
-            foreach (GameObject go in Engine.LiveGameObjects())
-            {
-                if (go.activeInHierarchy && go.CompareTag(tag))
-                {
-                    result.Add(go);
-                }
-            }
-            return result.ToArray();
         }
 
         #endregion

@@ -10,27 +10,7 @@ namespace UnityEngine
             get { return Vector3.zero; }
         }
 
-        public static bool anyKey
-        {
-            get { return false; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return false; }
-        }
-
-        public static int touchCount
-        {
-            get { return 0; }
-        }
-
         public static bool GetKey(KeyCode key)
-        {
-            return false;
-        }
-
-        public static bool GetKeyDown(KeyCode key)
         {
             return false;
         }
@@ -55,34 +35,9 @@ namespace UnityEngine
             return false;
         }
 
-        public static float GetAxis(string axisName)
-        {
-            return 0f;
-        }
-
         public static float GetAxisRaw(string axisName)
         {
             return 0f;
-        }
-
-        public static bool GetMouseButton(int button)
-        {
-            return false;
-        }
-
-        public static bool GetMouseButtonDown(int button)
-        {
-            return false;
-        }
-
-        public static bool GetMouseButtonUp(int button)
-        {
-            return false;
-        }
-
-        public static string[] GetJoystickNames()
-        {
-            return new string[0];
         }
     }
 
@@ -212,11 +167,6 @@ namespace UnityEngine
         }
 
         public static bool fullScreen { get; set; } = true;
-
-        public static float dpi
-        {
-            get { return 96f; }
-        }
 
         public static Resolution currentResolution
         {

@@ -43,35 +43,6 @@ namespace UnityEngine
             return -1;
         }
 
-        /// <summary>The name of the layer number, or an empty string for an unnamed layer.</summary>
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= LayerNames.Length)
-            {
-                return string.Empty;
-            }
-            return LayerNames[layer] ?? string.Empty;
-        }
-
-        /// <summary>The mask with the bits of the named layers set (unknown names are skipped).</summary>
-        public static int GetMask(params string[] layerNames)
-        {
-            if (layerNames == null)
-            {
-                throw new ArgumentNullException("layerNames");
-            }
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer != -1)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
-        }
-
         private static string[] BuildLayerNames()
         {
             string[] names = new string[32];

@@ -32,7 +32,6 @@ namespace UnityEngine
         public static float Log(float f, float p) { return (float)Math.Log(f, p); }
         public static float Log(float f) { return (float)Math.Log(f); }
         public static float Log10(float f) { return (float)Math.Log10(f); }
-        public static float Ceil(float f) { return (float)Math.Ceiling(f); }
         public static float Floor(float f) { return (float)Math.Floor(f); }
 
         /// <summary>Rounds to the nearest integer; halves go to the even neighbour.</summary>
@@ -183,27 +182,6 @@ namespace UnityEngine
             return a + (b - a) * t;
         }
 
-        /// <summary>Lerp between angles in degrees along the shorter way round.</summary>
-        public static float LerpAngle(float a, float b, float t)
-        {
-            float delta = Repeat(b - a, 360f);
-            if (delta > 180f)
-            {
-                delta -= 360f;
-            }
-            return a + delta * Clamp01(t);
-        }
-
-        /// <summary>Where value lies between a and b, clamped to 0..1 (0 when a equals b).</summary>
-        public static float InverseLerp(float a, float b, float value)
-        {
-            if (a != b)
-            {
-                return Clamp01((value - a) / (b - a));
-            }
-            return 0f;
-        }
-
         public static float MoveTowards(float current, float target, float maxDelta)
         {
             if (Math.Abs(target - current) <= maxDelta)
@@ -211,17 +189,6 @@ namespace UnityEngine
                 return target;
             }
             return current + Sign(target - current) * maxDelta;
-        }
-
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float deltaAngle = DeltaAngle(current, target);
-            if (-maxDelta < deltaAngle && deltaAngle < maxDelta)
-            {
-                return target;
-            }
-            target = current + deltaAngle;
-            return MoveTowards(current, target, maxDelta);
         }
 
         /// <summary>Shortest difference between two angles in degrees, in (-180, 180].</summary>
@@ -233,14 +200,6 @@ namespace UnityEngine
                 delta -= 360f;
             }
             return delta;
-        }
-
-        /// <summary>Hermite interpolation between from and to with zero slope at both ends.</summary>
-        public static float SmoothStep(float from, float to, float t)
-        {
-            t = Clamp01(t);
-            t = -2f * t * t * t + 3f * t * t;
-            return to * t + from * (1f - t);
         }
 
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
@@ -303,13 +262,6 @@ namespace UnityEngine
             return Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
         }
 
-        /// <summary>t bounced back and forth between 0 and length.</summary>
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Math.Abs(t - length);
-        }
-
         /// <summary>Equal within a millionth of the larger magnitude (or eight float epsilons).</summary>
         public static bool Approximately(float a, float b)
         {
@@ -341,95 +293,6 @@ namespace UnityEngine
                 return prevPower;
             }
             return nextPower;
-        }
-
-        public static bool IsPowerOfTwo(int value)
-        {
-            return (value & (value - 1)) == 0;
-        }
-
-        #endregion
-
-        #region Perlin noise
-
-        private static readonly int[] PerlinPermutation = BuildPermutation();
-
-        /// <summary>2D gradient noise, about 0..1, smooth, repeating every 256 units.</summary>
-        public static float PerlinNoise(float x, float y)
-        {
-            double fx = Math.Floor(x);
-            double fy = Math.Floor(y);
-            int xi = (int)((long)fx & 255);
-            int yi = (int)((long)fy & 255);
-            double xf = x - fx;
-            double yf = y - fy;
-            double u = Fade(xf);
-            double v = Fade(yf);
-
-            int[] p = PerlinPermutation;
-            int aa = p[p[xi] + yi];
-            int ab = p[p[xi] + yi + 1];
-            int ba = p[p[xi + 1] + yi];
-            int bb = p[p[xi + 1] + yi + 1];
-
-            double x1 = LerpD(Gradient(aa, xf, yf), Gradient(ba, xf - 1.0, yf), u);
-            double x2 = LerpD(Gradient(ab, xf, yf - 1.0), Gradient(bb, xf - 1.0, yf - 1.0), u);
-            double n = LerpD(x1, x2, v);
-            // The gradients below give a range of about +-1; map it to about 0..1.
-            return (float)((n + 1.0) * 0.5);
-        }
-
-        private static double Fade(double t)
-        {
-            return t * t * t * (t * (t * 6.0 - 15.0) + 10.0);
-        }
-
-        private static double LerpD(double a, double b, double t)
-        {
-            return a + (b - a) * t;
-        }
-
-        private static double Gradient(int hash, double x, double y)
-        {
-            // Eight gradient directions: the axes and the diagonals.
-            switch (hash & 7)
-            {
-                case 0: return x + y;
-                case 1: return -x + y;
-                case 2: return x - y;
-                case 3: return -x - y;
-                case 4: return x;
-                case 5: return -x;
-                case 6: return y;
-                default: return -y;
-            }
-        }
-
-        private static int[] BuildPermutation()
-        {
-            // A fixed shuffle of 0..255 (deterministic), repeated once so lookups need no wrap.
-            int[] perm = new int[256];
-            for (int i = 0; i < 256; i++)
-            {
-                perm[i] = i;
-            }
-            uint state = 0x9E3779B9u;
-            for (int i = 255; i > 0; i--)
-            {
-                state ^= state << 13;
-                state ^= state >> 17;
-                state ^= state << 5;
-                int j = (int)(state % (uint)(i + 1));
-                int tmp = perm[i];
-                perm[i] = perm[j];
-                perm[j] = tmp;
-            }
-            int[] p = new int[512];
-            for (int i = 0; i < 512; i++)
-            {
-                p[i] = perm[i & 255];
-            }
-            return p;
         }
 
         #endregion

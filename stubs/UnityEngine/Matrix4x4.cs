@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's Matrix4x4: a 4x4 float matrix (mRowColumn fields, column-major index)
-// with TRS construction, general inverse, products and point/vector transforms as Unity.
+// with TRS construction, general inverse, products and point transforms as Unity.
 using System;
 using System.Globalization;
 
@@ -174,39 +174,6 @@ namespace UnityEngine
 
         #region Properties
 
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 t;
-                t.m00 = m00; t.m01 = m10; t.m02 = m20; t.m03 = m30;
-                t.m10 = m01; t.m11 = m11; t.m12 = m21; t.m13 = m31;
-                t.m20 = m02; t.m21 = m12; t.m22 = m22; t.m23 = m32;
-                t.m30 = m03; t.m31 = m13; t.m32 = m23; t.m33 = m33;
-                return t;
-            }
-        }
-
-        public float determinant
-        {
-            get
-            {
-                double s0 = (double)m00 * m11 - (double)m10 * m01;
-                double s1 = (double)m00 * m12 - (double)m10 * m02;
-                double s2 = (double)m00 * m13 - (double)m10 * m03;
-                double s3 = (double)m01 * m12 - (double)m11 * m02;
-                double s4 = (double)m01 * m13 - (double)m11 * m03;
-                double s5 = (double)m02 * m13 - (double)m12 * m03;
-                double c5 = (double)m22 * m33 - (double)m32 * m23;
-                double c4 = (double)m21 * m33 - (double)m31 * m23;
-                double c3 = (double)m21 * m32 - (double)m31 * m22;
-                double c2 = (double)m20 * m33 - (double)m30 * m23;
-                double c1 = (double)m20 * m32 - (double)m30 * m22;
-                double c0 = (double)m20 * m31 - (double)m30 * m21;
-                return (float)(s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0);
-            }
-        }
-
         /// <summary>The general inverse; a singular matrix gives the zero matrix.</summary>
         public Matrix4x4 inverse
         {
@@ -263,8 +230,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isIdentity { get { return this == identity; } }
-
         #endregion
 
         #region Rows and columns
@@ -281,52 +246,9 @@ namespace UnityEngine
             }
         }
 
-        public Vector4 GetRow(int index)
-        {
-            switch (index)
-            {
-                case 0: return new Vector4(m00, m01, m02, m03);
-                case 1: return new Vector4(m10, m11, m12, m13);
-                case 2: return new Vector4(m20, m21, m22, m23);
-                case 3: return new Vector4(m30, m31, m32, m33);
-                default: throw new IndexOutOfRangeException("Invalid row index!");
-            }
-        }
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
         #endregion
 
         #region Transforms
-
-        /// <summary>Transforms a position with the full matrix, dividing by the resulting w.</summary>
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            Vector3 res;
-            res.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            res.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            res.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            w = 1f / w;
-            res.x *= w;
-            res.y *= w;
-            res.z *= w;
-            return res;
-        }
 
         /// <summary>Transforms a position with the affine part only (no projective divide).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 point)
@@ -335,16 +257,6 @@ namespace UnityEngine
             res.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
             res.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
             res.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            return res;
-        }
-
-        /// <summary>Transforms a direction (no translation).</summary>
-        public Vector3 MultiplyVector(Vector3 vector)
-        {
-            Vector3 res;
-            res.x = m00 * vector.x + m01 * vector.y + m02 * vector.z;
-            res.y = m10 * vector.x + m11 * vector.y + m12 * vector.z;
-            res.z = m20 * vector.x + m21 * vector.y + m22 * vector.z;
             return res;
         }
 

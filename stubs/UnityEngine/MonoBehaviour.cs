@@ -167,23 +167,13 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines()
-        {
-            Engine.StopCoroutines(this, null);
-        }
-
         #endregion
 
         #region Invoke
 
         public void Invoke(string methodName, float time)
         {
-            Engine.AddInvoke(this, methodName, time, -1f);
-        }
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            Engine.AddInvoke(this, methodName, time, repeatRate);
+            Engine.AddInvoke(this, methodName, time);
         }
 
         public void CancelInvoke()

@@ -217,11 +217,6 @@ namespace UnityEngine
             return IsEqualUsingDot(dot) ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
 
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            return SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        }
-
         /// <summary>Spherical interpolation along the shorter arc; t outside 0..1 extrapolates.</summary>
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {

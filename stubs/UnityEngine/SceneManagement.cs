@@ -175,7 +175,6 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
             {
                 s_Active = scene;
-                Time.s_LevelLoadTime = Time.s_Time;
             }
 
             if (Engine.SceneBuilder == null)

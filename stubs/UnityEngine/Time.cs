@@ -17,7 +17,6 @@ namespace UnityEngine
         internal static float s_TimeScale = 1f;
         internal static float s_MaximumDeltaTime = DefaultMaximumDeltaTime;
         internal static double s_RealtimeSinceStartup;
-        internal static double s_LevelLoadTime;
         internal static int s_FrameCount;
         internal static bool s_InFixedStep;
 
@@ -83,11 +82,6 @@ namespace UnityEngine
             get { return (float)s_RealtimeSinceStartup; }
         }
 
-        public static float timeSinceLevelLoad
-        {
-            get { return (float)((s_InFixedStep ? s_FixedTime : s_Time) - s_LevelLoadTime); }
-        }
-
         internal static void ResetClock()
         {
             s_Time = 0f;
@@ -99,7 +93,6 @@ namespace UnityEngine
             s_TimeScale = 1f;
             s_MaximumDeltaTime = DefaultMaximumDeltaTime;
             s_RealtimeSinceStartup = 0f;
-            s_LevelLoadTime = 0f;
             s_FrameCount = 0;
             s_InFixedStep = false;
         }

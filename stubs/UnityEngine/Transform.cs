@@ -176,11 +176,6 @@ namespace UnityEngine
             return current;
         }
 
-        public int GetSiblingIndex()
-        {
-            return m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
-        }
-
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null)
@@ -190,24 +185,6 @@ namespace UnityEngine
             List<Transform> siblings = m_Parent.m_Children;
             siblings.Remove(this);
             siblings.Insert(Math.Max(0, Math.Min(index, siblings.Count)), this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_Children.ToArray())
-            {
-                child.SetParent(null, true);
-            }
         }
 
         public IEnumerator GetEnumerator()
@@ -235,12 +212,6 @@ namespace UnityEngine
         {
             get { return m_LocalScale; }
             set { m_LocalScale = value; }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return m_LocalRotation.eulerAngles; }
-            set { m_LocalRotation = Quaternion.Euler(value); }
         }
 
         #endregion
@@ -341,20 +312,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(float x, float y, float z)
         {
             return TransformDirection(new Vector3(x, y, z));
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 direction)
-        {
-            return Quaternion.Inverse(rotation) * direction;
-        }
-
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            for (Transform t = this; t != null; t = t.m_Parent)
-            {
-                vector = t.m_LocalRotation * Vector3.Scale(t.m_LocalScale, vector);
-            }
-            return vector;
         }
 
         public void Translate(Vector3 translation)

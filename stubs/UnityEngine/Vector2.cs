@@ -150,12 +150,6 @@ namespace UnityEngine
             return new Vector2(factor * inNormal.x + inDirection.x, factor * inNormal.y + inDirection.y);
         }
 
-        /// <summary>The vector rotated 90 degrees counter-clockwise.</summary>
-        public static Vector2 Perpendicular(Vector2 inDirection)
-        {
-            return new Vector2(-inDirection.y, inDirection.x);
-        }
-
         public static Vector2 ClampMagnitude(Vector2 vector, float maxLength)
         {
             float sqrMag = vector.sqrMagnitude;

@@ -106,11 +106,6 @@ namespace UnityEngine
             return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
 
-        public static float Magnitude(Vector3 vector)
-        {
-            return vector.magnitude;
-        }
-
         public static float SqrMagnitude(Vector3 vector)
         {
             return vector.sqrMagnitude;
@@ -190,20 +185,6 @@ namespace UnityEngine
             }
             float dot = Dot(vector, onNormal);
             return new Vector3(onNormal.x * dot / sqrMag, onNormal.y * dot / sqrMag, onNormal.z * dot / sqrMag);
-        }
-
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-        {
-            float sqrMag = Dot(planeNormal, planeNormal);
-            if (sqrMag < Mathf.Epsilon)
-            {
-                return vector;
-            }
-            float dot = Dot(vector, planeNormal);
-            return new Vector3(
-                vector.x - planeNormal.x * dot / sqrMag,
-                vector.y - planeNormal.y * dot / sqrMag,
-                vector.z - planeNormal.z * dot / sqrMag);
         }
 
         public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)

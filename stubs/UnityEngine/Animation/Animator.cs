@@ -43,7 +43,6 @@ namespace UnityEngine
     public struct AnimatorClipInfo
     {
         internal AnimationClip m_Clip;
-        internal float m_Weight;
 
         public AnimationClip clip => m_Clip;
     }

@@ -1,5 +1,5 @@
-// Stand-in for Unity namespaces that the game's files import but take nothing from (Assertions, Playables,
-// Rendering, Scripting): one plain Unity type each, so that the namespaces exist.
+// Stand-in for Unity namespaces that the game's files import (Assertions, Playables, Rendering, Scripting): the
+// Unity types taken from them, and an empty declaration of the namespaces nothing is taken from, so that they exist.
 using System;
 
 namespace UnityEngine.Assertions
@@ -16,24 +16,10 @@ namespace UnityEngine.Assertions
 
 namespace UnityEngine.Playables
 {
-    /// <summary>Whether a playable is playing.</summary>
-    public enum PlayState
-    {
-        Paused = 0,
-        Playing = 1
-    }
 }
 
 namespace UnityEngine.Rendering
 {
-    /// <summary>How a renderer casts shadows.</summary>
-    public enum ShadowCastingMode
-    {
-        Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
-    }
 }
 
 namespace UnityEngine.Scripting

@@ -1,6 +1,5 @@
 // Stand-in for Unity's UnityEngine.Networking.UnityWebRequest: sends a real HTTP request with System.Net.Http on a
 // background task and keeps the answer (status, body, error); the frame loop polls isDone.
-// UnityWebRequest.messageHandler lets the start or a test put another HTTP transport in place (a stub server).
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -16,7 +15,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbPOST = "POST";
 
         private static readonly object clientLock = new object();
-        private static HttpMessageHandler s_MessageHandler;
         private static HttpClient s_Client;
 
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
@@ -31,23 +29,6 @@ namespace UnityEngine.Networking
             this.method = method;
         }
 
-        /// <summary>
-        /// The HTTP transport every request goes through (stand-in hook; null means the machine's own network).
-        /// Set it before sending, for example to a handler that answers like a stub server.
-        /// </summary>
-        public static HttpMessageHandler messageHandler
-        {
-            get { return s_MessageHandler; }
-            set
-            {
-                lock (clientLock)
-                {
-                    s_MessageHandler = value;
-                    s_Client = null;
-                }
-            }
-        }
-
         public string url { get; set; }
 
         public string method { get; set; }
@@ -60,8 +41,6 @@ namespace UnityEngine.Networking
 
         /// <summary>Null while running and on success; the reason of a network failure or of an HTTP error status.</summary>
         public string error => m_IsDone ? m_Error : null;
-
-        public long responseCode => m_IsDone ? m_ResponseCode : 0;
 
         public static UnityWebRequest Get(string uri)
         {
@@ -192,7 +171,7 @@ namespace UnityEngine.Networking
             {
                 if (s_Client == null)
                 {
-                    s_Client = s_MessageHandler != null ? new HttpClient(s_MessageHandler, false) : new HttpClient();
+                    s_Client = new HttpClient();
                     s_Client.Timeout = Timeout.InfiniteTimeSpan;
                 }
                 return s_Client;

@@ -71,15 +71,6 @@ namespace UnityEngine
             get { return (Vector2[])uvArray.Clone(); }
             set { uvArray = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         }
-
-        /// <summary>A copy of this mesh, as MeshFilter.mesh makes on first access.</summary>
-        internal Mesh Copy()
-        {
-            Mesh copy = new Mesh();
-            copy.name = name + " Instance";
-            copy.uvArray = (Vector2[])uvArray.Clone();
-            return copy;
-        }
     }
 
     /// <summary>A font asset: only its name is held, no glyphs are rasterised.</summary>

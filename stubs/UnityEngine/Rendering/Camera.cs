@@ -3,11 +3,10 @@
 namespace UnityEngine
 {
     /// <summary>
-    /// A camera looks down its transform's forward axis and draws to the whole screen.
-    /// Orthographic: the view is 2 * orthographicSize high and aspect times that wide. Perspective:
-    /// a pinhole with a vertical field of view of <see cref="fieldOfView"/> degrees. Screen points
-    /// are pixels from the bottom-left of the screen; their z is the distance along the camera's
-    /// forward axis. Cameras start orthographic, as every camera of this 2D game is.
+    /// A camera looks down its transform's forward axis and draws to the whole screen. It is
+    /// orthographic, as every camera of this 2D game is: the view is 2 * orthographicSize high and
+    /// aspect times that wide. Screen points are pixels from the bottom-left of the screen; their z
+    /// is the distance along the camera's forward axis.
     /// </summary>
     public class Camera : Behaviour
     {
@@ -16,9 +15,7 @@ namespace UnityEngine
         /// <summary>Raised after a camera renders; nothing renders here, so it is never raised.</summary>
         public static CameraCallback onPostRender;
 
-        private bool isOrthographic = true;
         private float orthoSize = 5f;
-        private float fov = 60f;
 
         /// <summary>The first enabled camera tagged "MainCamera", else the first enabled camera.</summary>
         public static Camera main
@@ -47,22 +44,10 @@ namespace UnityEngine
             }
         }
 
-        public bool orthographic
-        {
-            get { return isOrthographic; }
-            set { isOrthographic = value; }
-        }
-
         public float orthographicSize
         {
             get { return orthoSize; }
             set { orthoSize = value; }
-        }
-
-        public float fieldOfView
-        {
-            get { return fov; }
-            set { fov = value; }
         }
 
         /// <summary>Width over height of the screen the camera draws to.</summary>
@@ -74,13 +59,13 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            Vector2 half = HalfExtentsAt(local.z);
+            Vector2 half = HalfExtents();
             return new Vector3(local.x / half.x * 0.5f + 0.5f, local.y / half.y * 0.5f + 0.5f, local.z);
         }
 
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
-            Vector2 half = HalfExtentsAt(position.z);
+            Vector2 half = HalfExtents();
             Vector3 local = new Vector3((position.x * 2f - 1f) * half.x, (position.y * 2f - 1f) * half.y, position.z);
             return transform.position + transform.rotation * local;
         }
@@ -107,22 +92,10 @@ namespace UnityEngine
             return new Vector3(x, y, position.z);
         }
 
-        /// <summary>Half the view's width and height, in world units, at the given depth.</summary>
-        private Vector2 HalfExtentsAt(float depth)
+        /// <summary>Half the view's width and height, in world units.</summary>
+        private Vector2 HalfExtents()
         {
-            float halfHeight;
-            if (isOrthographic)
-            {
-                halfHeight = orthoSize;
-            }
-            else
-            {
-                if (Mathf.Abs(depth) < 1e-6f)
-                {
-                    depth = depth < 0f ? -1e-6f : 1e-6f;
-                }
-                halfHeight = depth * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
-            }
+            float halfHeight = orthoSize;
             if (halfHeight == 0f)
             {
                 halfHeight = 1e-6f;

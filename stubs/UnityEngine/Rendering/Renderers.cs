@@ -115,40 +115,23 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// Holds the mesh a renderer shows. <see cref="mesh"/> copies the shared mesh on first access so
-    /// edits stay on this object, as in Unity.
-    /// </summary>
+    /// <summary>Holds the mesh a renderer shows; a new empty one on first access when none is set.</summary>
     public class MeshFilter : Component
     {
-        private Mesh shared;
         private Mesh instance;
-
-        public Mesh sharedMesh
-        {
-            get { return shared; }
-            set { shared = value; }
-        }
 
         public Mesh mesh
         {
             get
             {
-                if (shared == null)
+                if (instance == null)
                 {
-                    shared = new Mesh();
-                    instance = shared;
-                }
-                else if (!ReferenceEquals(shared, instance))
-                {
-                    instance = shared.Copy();
-                    shared = instance;
+                    instance = new Mesh();
                 }
                 return instance;
             }
             set
             {
-                shared = value;
                 instance = value;
             }
         }
