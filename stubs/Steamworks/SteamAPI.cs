@@ -30,12 +30,6 @@ namespace Steamworks
             return StandInState.Running;
         }
 
-        /// <summary>The game is always taken as started through Steam, so no restart is asked.</summary>
-        public static bool RestartAppIfNecessary(AppId_t unOwnAppID)
-        {
-            return false;
-        }
-
         /// <summary>Stops the client; results not yet delivered are dropped. Stored data stays.</summary>
         public static void Shutdown()
         {

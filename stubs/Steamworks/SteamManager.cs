@@ -26,12 +26,6 @@ public class SteamManager : MonoBehaviour
         s_Instance = this;
         DontDestroyOnLoad(gameObject);
 
-        if (SteamAPI.RestartAppIfNecessary(new AppId_t(StandInState.AppId)))
-        {
-            Application.Quit();
-            return;
-        }
-
         m_bInitialized = SteamAPI.Init();
     }
 
