@@ -61,7 +61,7 @@ public static class LightfallUtilities
         return IsApproxEqual(lhs, rhs, EPSILON);
     }
 
-    public static bool IsApproxEqual(this Vector3 lhs, Vector3 rhs, float tolerance)
+    public static bool IsApproxEqual(Vector3 lhs, Vector3 rhs, float tolerance)
     {
         return IsApproxEqual(lhs.x, rhs.x, tolerance) && IsApproxEqual(lhs.y, rhs.y, tolerance) && IsApproxEqual(lhs.z, rhs.z, tolerance);
     }
