@@ -81,7 +81,7 @@ public class AnimateOnBloxContact : AnimateOnContact {
 
     #region Interaction
     private void OnDoAnimate() {
-        // Notifies only when both enums are set to something other than INVALID.
+        // Notifies only when both enums are set to something other than None.
         if(bloxInteractionMode != EInteractionMode.None && objectType != EInteractionTarget.None) {
             Blox.NotifyOfInteraction(this, objectType, bloxInteractionMode);
         }

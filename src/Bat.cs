@@ -207,7 +207,7 @@ public class Bat : MonoBehaviour
 		if (isDead || Singletons.noxState.isDead) return;
 		if (!col.CompareTag("Blox")) return;
 		
-		// A spinning Blox counts as a dash and a still one as a bump.
+		// A spinning Blox counts as an Attack and a still one as a Destroy.
 		Blox.NotifyOfInteraction(this, EInteractionTarget.Enemy_Bat, Singletons.noxBlox.blox.IsBloxInstanceSpinning(col) ? EInteractionMode.Attack : EInteractionMode.Destroy);
 
 		isDead = true;

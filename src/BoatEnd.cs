@@ -31,7 +31,7 @@ public class BoatEnd : MonoBehaviour {
         if (!boat.isAfloat || boat.hasCrashed) return;
 
         if (!Singletons.gameMode.isSpeedRun && checkpointToActivate != null) {
-            // Carrying collectibles uses OnLand activation instead of Full.
+            // Carrying collectibles uses Collect activation instead of Default.
             checkpointToActivate.Activate(Singletons.saveGame.IsCarryingCollectibles()
                 ? Checkpoint.EActivationMode.Collect
                 : Checkpoint.EActivationMode.Default);

@@ -97,7 +97,7 @@ public class NoxGatePlatform : MonoBehaviour
             return;
         }
 
-        // While the helper object is in Model mode it never materialises platforms.
+        // While the helper object is in Nothing mode it never materialises platforms.
         if (Singletons.noxBlox.blox.controlMode == BloxControlMode.Nothing)
         {
             isBloxInRange = false;
