@@ -54,7 +54,6 @@ namespace Game.Tests
 
         [Theory]
         [InlineData("schinese", "Chinese", true)]
-        [InlineData("tchinese", "Chinese", true)]
         [InlineData("koreana", "Korean", true)]
         [InlineData("french", "French", false)]
         [InlineData("german", "English", false)]

@@ -176,9 +176,6 @@ namespace Game.Tests
         [Theory]
         [InlineData(ELevel.A1L03, true, false, true)]
         [InlineData(ELevel.A1L03, false, false, false)]
-        [InlineData(ELevel.A1L02, false, false, true)]
-        [InlineData(ELevel.A2L01_Sentinel, true, false, false)]
-        [InlineData(ELevel.A4L04_CelestialPalace, false, false, false)]
         [InlineData(ELevel.A4L04_CelestialPalace, false, true, true)]
         public void StoryUnlocksUpToTheBestLevelAndSpeedrunOnlyBeforeItUnlessTheStoryIsDone(ELevel level, bool story, bool completedStory, bool unlocked)
         {

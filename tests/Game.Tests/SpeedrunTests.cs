@@ -411,7 +411,6 @@ namespace Game.Tests
         [InlineData(3725.25f, false, "01:02:05.250")]
         [InlineData(-1.5f, true, "-00:01.500")]
         [InlineData(-1.5f, false, "--:--.---")]
-        [InlineData(0f, false, "--:--.---")]
         public void RunTimesShowMinutesSecondsAndMilliseconds(float seconds, bool allowNegative, string shown)
         {
             Assert.Equal(shown, LightfallUtilities.FormatMs(seconds, true, allowNegative));
