@@ -163,12 +163,8 @@ namespace DarkTonic.MasterAudio
             }
             set
             {
-                MasterAudio ma = SafeInstance;
-                if (ma == null)
-                {
-                    Debug.LogWarning("MasterAudio: no MasterAudio in the scene; the master volume is not set.");
-                    return;
-                }
+                MasterAudio ma = InstanceToSet("master volume");
+                if (ma == null) return;
                 ma.masterAudioVolume = value;
                 foreach (MasterAudioGroup group in ma.groupsByName.Values)
                 {
@@ -186,15 +182,22 @@ namespace DarkTonic.MasterAudio
             }
             set
             {
-                MasterAudio ma = SafeInstance;
-                if (ma == null)
-                {
-                    Debug.LogWarning("MasterAudio: no MasterAudio in the scene; the playlist master volume is not set.");
-                    return;
-                }
+                MasterAudio ma = InstanceToSet("playlist master volume");
+                if (ma == null) return;
                 ma.masterPlaylistVolume = value;
                 PlaylistController.RefreshAllVolumes();
             }
+        }
+
+        /// <summary>The live MasterAudio, or null after a warning that the named volume is not set.</summary>
+        private static MasterAudio InstanceToSet(string volumeName)
+        {
+            MasterAudio ma = SafeInstance;
+            if (ma == null)
+            {
+                Debug.LogWarning("MasterAudio: no MasterAudio in the scene; the " + volumeName + " is not set.");
+            }
+            return ma;
         }
 
         #endregion

@@ -87,9 +87,7 @@ namespace Steamworks
                 return SteamAPICall_t.Invalid;
             }
             EResult result = WriteFile(path, pvData, (int)cubData) ? EResult.k_EResultOK : EResult.k_EResultIOFailure;
-            SteamAPICall_t call = StandInState.NewCall();
-            StandInState.PostCallResult(call, new RemoteStorageFileWriteAsyncComplete_t { m_eResult = result });
-            return call;
+            return StandInState.AnswerNewCall(new RemoteStorageFileWriteAsyncComplete_t { m_eResult = result });
         }
 
         /// <summary>

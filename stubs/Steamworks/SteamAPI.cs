@@ -81,6 +81,14 @@ namespace Steamworks
             return new SteamAPICall_t(s_NextCall++);
         }
 
+        /// <summary>A new call whose CallResult&lt;T&gt; listeners get data on the next RunCallbacks.</summary>
+        public static SteamAPICall_t AnswerNewCall<T>(T data)
+        {
+            SteamAPICall_t call = NewCall();
+            PostCallResult(call, data);
+            return call;
+        }
+
         /// <summary>Queues a result for Callback&lt;T&gt; listeners; beforeDelivery runs just before them.</summary>
         public static void PostCallback<T>(T data, Action beforeDelivery = null)
         {

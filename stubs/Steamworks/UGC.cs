@@ -191,14 +191,11 @@ namespace Steamworks
             {
                 item.subscribed = true;
             }
-            RemoteStorageSubscribePublishedFileResult_t result = new RemoteStorageSubscribePublishedFileResult_t
+            return StandInState.AnswerNewCall(new RemoteStorageSubscribePublishedFileResult_t
             {
                 m_eResult = item != null ? EResult.k_EResultOK : EResult.k_EResultFileNotFound,
                 m_nPublishedFileId = nPublishedFileID
-            };
-            SteamAPICall_t call = StandInState.NewCall();
-            StandInState.PostCallResult(call, result);
-            return call;
+            });
         }
 
         /// <summary>Makes a new empty item of this game and answers CreateItemResult_t with its id.</summary>
@@ -209,15 +206,12 @@ namespace Steamworks
                 return SteamAPICall_t.Invalid;
             }
             Item item = NewItem();
-            CreateItemResult_t result = new CreateItemResult_t
+            return StandInState.AnswerNewCall(new CreateItemResult_t
             {
                 m_eResult = EResult.k_EResultOK,
                 m_nPublishedFileId = item.id,
                 m_bUserNeedsToAcceptWorkshopLegalAgreement = false
-            };
-            SteamAPICall_t call = StandInState.NewCall();
-            StandInState.PostCallResult(call, result);
-            return call;
+            });
         }
 
         public static UGCUpdateHandle_t StartItemUpdate(AppId_t nConsumerAppId, PublishedFileId_t nPublishedFileID)
@@ -287,15 +281,12 @@ namespace Steamworks
                 item.timestamp = Now();
             }
 
-            SubmitItemUpdateResult_t submitted = new SubmitItemUpdateResult_t
+            return StandInState.AnswerNewCall(new SubmitItemUpdateResult_t
             {
                 m_eResult = result,
                 m_bUserNeedsToAcceptWorkshopLegalAgreement = false,
                 m_nPublishedFileId = update.item
-            };
-            SteamAPICall_t call = StandInState.NewCall();
-            StandInState.PostCallResult(call, submitted);
-            return call;
+            });
         }
 
         private static Item NewItem()

@@ -150,9 +150,7 @@ namespace Steamworks
                 return SteamAPICall_t.Invalid;
             }
             Board board = GetOrCreateBoard(pchLeaderboardName);
-            SteamAPICall_t call = StandInState.NewCall();
-            StandInState.PostCallResult(call, new LeaderboardFindResult_t { m_hSteamLeaderboard = board.handle, m_bLeaderboardFound = 1 });
-            return call;
+            return StandInState.AnswerNewCall(new LeaderboardFindResult_t { m_hSteamLeaderboard = board.handle, m_bLeaderboardFound = 1 });
         }
 
         public static int GetLeaderboardEntryCount(SteamLeaderboard_t hSteamLeaderboard)
@@ -187,7 +185,7 @@ namespace Steamworks
                 SetScore(board, user, nScore, pScoreDetails, cScoreDetailsCount);
             }
 
-            LeaderboardScoreUploaded_t uploaded = new LeaderboardScoreUploaded_t
+            return StandInState.AnswerNewCall(new LeaderboardScoreUploaded_t
             {
                 m_bSuccess = 1,
                 m_hSteamLeaderboard = board.handle,
@@ -195,10 +193,7 @@ namespace Steamworks
                 m_bScoreChanged = (byte)(changed ? 1 : 0),
                 m_nGlobalRankNew = RankOf(board, user),
                 m_nGlobalRankPrevious = previousRank
-            };
-            SteamAPICall_t call = StandInState.NewCall();
-            StandInState.PostCallResult(call, uploaded);
-            return call;
+            });
         }
 
         /// <summary>

@@ -54,26 +54,6 @@ namespace UnityEngine
         public float width { get { return m_Width; } set { m_Width = value; } }
         public float height { get { return m_Height; } set { m_Height = value; } }
 
-        public Vector2 position
-        {
-            get { return new Vector2(m_XMin, m_YMin); }
-            set
-            {
-                m_XMin = value.x;
-                m_YMin = value.y;
-            }
-        }
-
-        public Vector2 size
-        {
-            get { return new Vector2(m_Width, m_Height); }
-            set
-            {
-                m_Width = value.x;
-                m_Height = value.y;
-            }
-        }
-
         /// <summary>Centre of the rectangle; setting it moves the rectangle and keeps its size.</summary>
         public Vector2 center
         {
@@ -110,23 +90,13 @@ namespace UnityEngine
         public float xMin
         {
             get { return m_XMin; }
-            set
-            {
-                float oldXMax = xMax;
-                m_XMin = value;
-                m_Width = oldXMax - m_XMin;
-            }
+            set { m_Width = xMax - value; m_XMin = value; }
         }
 
         public float yMin
         {
             get { return m_YMin; }
-            set
-            {
-                float oldYMax = yMax;
-                m_YMin = value;
-                m_Height = oldYMax - m_YMin;
-            }
+            set { m_Height = yMax - value; m_YMin = value; }
         }
 
         public float xMax

@@ -171,65 +171,6 @@ namespace UnityEngine
             return new Vector2(Math.Max(lhs.x, rhs.x), Math.Max(lhs.y, rhs.y));
         }
 
-        public static Vector2 SmoothDamp(Vector2 current, Vector2 target, ref Vector2 currentVelocity, float smoothTime)
-        {
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
-        }
-
-        public static Vector2 SmoothDamp(Vector2 current, Vector2 target, ref Vector2 currentVelocity, float smoothTime, float maxSpeed)
-        {
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-        }
-
-        /// <summary>Critically damped spring towards target (Unity's SmoothDamp), never overshooting.</summary>
-        public static Vector2 SmoothDamp(Vector2 current, Vector2 target, ref Vector2 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            smoothTime = Math.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime;
-            float x = omega * deltaTime;
-            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-
-            float changeX = current.x - target.x;
-            float changeY = current.y - target.y;
-            Vector2 originalTo = target;
-
-            float maxChange = maxSpeed * smoothTime;
-            float maxChangeSq = maxChange * maxChange;
-            float sqDist = changeX * changeX + changeY * changeY;
-            if (sqDist > maxChangeSq)
-            {
-                float mag = (float)Math.Sqrt(sqDist);
-                changeX = changeX / mag * maxChange;
-                changeY = changeY / mag * maxChange;
-            }
-
-            target.x = current.x - changeX;
-            target.y = current.y - changeY;
-
-            float tempX = (currentVelocity.x + omega * changeX) * deltaTime;
-            float tempY = (currentVelocity.y + omega * changeY) * deltaTime;
-
-            currentVelocity.x = (currentVelocity.x - omega * tempX) * exp;
-            currentVelocity.y = (currentVelocity.y - omega * tempY) * exp;
-
-            float outputX = target.x + (changeX + tempX) * exp;
-            float outputY = target.y + (changeY + tempY) * exp;
-
-            // Do not overshoot the original target.
-            float origMinusCurrentX = originalTo.x - current.x;
-            float origMinusCurrentY = originalTo.y - current.y;
-            float outMinusOrigX = outputX - originalTo.x;
-            float outMinusOrigY = outputY - originalTo.y;
-            if (origMinusCurrentX * outMinusOrigX + origMinusCurrentY * outMinusOrigY > 0f)
-            {
-                outputX = originalTo.x;
-                outputY = originalTo.y;
-                currentVelocity.x = (outputX - originalTo.x) / deltaTime;
-                currentVelocity.y = (outputY - originalTo.y) / deltaTime;
-            }
-            return new Vector2(outputX, outputY);
-        }
-
         #endregion
 
         #region Operators and conversions

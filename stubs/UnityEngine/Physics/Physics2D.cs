@@ -170,87 +170,49 @@ namespace UnityEngine
     /// </summary>
     public struct RaycastHit2D
     {
-        private Collider2D hitCollider;
-        private Vector2 hitPoint;
-        private Vector2 hitNormal;
-        private float hitDistance;
-        private float hitFraction;
-
         public RaycastHit2D(Collider2D collider, Vector2 point, Vector2 normal, float distance, float fraction)
         {
-            hitCollider = collider;
-            hitPoint = point;
-            hitNormal = normal;
-            hitDistance = distance;
-            hitFraction = fraction;
+            this.collider = collider;
+            this.point = point;
+            this.normal = normal;
+            this.distance = distance;
+            this.fraction = fraction;
         }
 
-        public Collider2D collider
-        {
-            get { return hitCollider; }
-        }
-
-        public Vector2 point
-        {
-            get { return hitPoint; }
-        }
-
-        public Vector2 normal
-        {
-            get { return hitNormal; }
-        }
-
-        public float distance
-        {
-            get { return hitDistance; }
-        }
+        public Collider2D collider { get; }
+        public Vector2 point { get; }
+        public Vector2 normal { get; }
+        public float distance { get; }
 
         /// <summary>The hit's distance as a fraction of the cast's length.</summary>
-        public float fraction
-        {
-            get { return hitFraction; }
-        }
+        public float fraction { get; }
 
         public Transform transform
         {
-            get { return hitCollider != null ? hitCollider.transform : null; }
+            get { return collider != null ? collider.transform : null; }
         }
 
         public static implicit operator bool(RaycastHit2D hit)
         {
-            return hit.hitCollider != null;
+            return hit.collider != null;
         }
     }
 
     /// <summary>One point of a 2D contact.</summary>
     public struct ContactPoint2D
     {
-        private Vector2 contactPoint;
-        private Vector2 contactNormal;
-        private Collider2D contactCollider;
-
         public ContactPoint2D(Vector2 point, Vector2 normal, Collider2D collider)
         {
-            contactPoint = point;
-            contactNormal = normal;
-            contactCollider = collider;
+            this.point = point;
+            this.normal = normal;
+            this.collider = collider;
         }
 
-        public Vector2 point
-        {
-            get { return contactPoint; }
-        }
-
-        public Vector2 normal
-        {
-            get { return contactNormal; }
-        }
+        public Vector2 point { get; }
+        public Vector2 normal { get; }
 
         /// <summary>The incoming collider (the one the receiving object touched).</summary>
-        public Collider2D collider
-        {
-            get { return contactCollider; }
-        }
+        public Collider2D collider { get; }
     }
 
     /// <summary>
