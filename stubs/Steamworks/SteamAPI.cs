@@ -9,7 +9,6 @@
 //   SteamUser.StandInSteamID                     the signed-in user (default an individual account, number 1)
 //   SteamFriends.StandInPersonaName              its persona name (default "Player"; a change while running
 //                                                posts PersonaStateChange_t)
-//   SteamFriends.SetStandInNickname(id, name)    nickname the user gave someone (null clears)
 //   SteamFriends.AddStandInUser(id, name)        another Steam user with a persona name
 //   SteamApps.StandInLanguage                    the client language (default "english")
 //   SteamRemoteStorage.StandInCloudEnabledForAccount / StandInCloudEnabledForApp   (default true)
@@ -29,12 +28,6 @@ namespace Steamworks
         {
             StandInState.Running = StandInEnabled;
             return StandInState.Running;
-        }
-
-        /// <summary>The game is always taken as started through Steam, so no restart is asked.</summary>
-        public static bool RestartAppIfNecessary(AppId_t unOwnAppID)
-        {
-            return false;
         }
 
         /// <summary>Stops the client; results not yet delivered are dropped. Stored data stays.</summary>
@@ -86,6 +79,14 @@ namespace Steamworks
         public static SteamAPICall_t NewCall()
         {
             return new SteamAPICall_t(s_NextCall++);
+        }
+
+        /// <summary>A new call whose CallResult&lt;T&gt; listeners get data on the next RunCallbacks.</summary>
+        public static SteamAPICall_t AnswerNewCall<T>(T data)
+        {
+            SteamAPICall_t call = NewCall();
+            PostCallResult(call, data);
+            return call;
         }
 
         /// <summary>Queues a result for Callback&lt;T&gt; listeners; beforeDelivery runs just before them.</summary>

@@ -39,11 +39,6 @@ namespace UnityEngine
 
         public static Rect zero { get { return new Rect(0f, 0f, 0f, 0f); } }
 
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
-        {
-            return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-        }
-
         public void Set(float x, float y, float width, float height)
         {
             m_XMin = x;
@@ -58,26 +53,6 @@ namespace UnityEngine
         public float y { get { return m_YMin; } set { m_YMin = value; } }
         public float width { get { return m_Width; } set { m_Width = value; } }
         public float height { get { return m_Height; } set { m_Height = value; } }
-
-        public Vector2 position
-        {
-            get { return new Vector2(m_XMin, m_YMin); }
-            set
-            {
-                m_XMin = value.x;
-                m_YMin = value.y;
-            }
-        }
-
-        public Vector2 size
-        {
-            get { return new Vector2(m_Width, m_Height); }
-            set
-            {
-                m_Width = value.x;
-                m_Height = value.y;
-            }
-        }
 
         /// <summary>Centre of the rectangle; setting it moves the rectangle and keeps its size.</summary>
         public Vector2 center
@@ -115,23 +90,13 @@ namespace UnityEngine
         public float xMin
         {
             get { return m_XMin; }
-            set
-            {
-                float oldXMax = xMax;
-                m_XMin = value;
-                m_Width = oldXMax - m_XMin;
-            }
+            set { m_Width = xMax - value; m_XMin = value; }
         }
 
         public float yMin
         {
             get { return m_YMin; }
-            set
-            {
-                float oldYMax = yMax;
-                m_YMin = value;
-                m_Height = oldYMax - m_YMin;
-            }
+            set { m_Height = yMax - value; m_YMin = value; }
         }
 
         public float xMax

@@ -106,11 +106,6 @@ namespace UnityEngine
             return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
 
-        public static float Magnitude(Vector3 vector)
-        {
-            return vector.magnitude;
-        }
-
         public static float SqrMagnitude(Vector3 vector)
         {
             return vector.sqrMagnitude;
@@ -192,20 +187,6 @@ namespace UnityEngine
             return new Vector3(onNormal.x * dot / sqrMag, onNormal.y * dot / sqrMag, onNormal.z * dot / sqrMag);
         }
 
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-        {
-            float sqrMag = Dot(planeNormal, planeNormal);
-            if (sqrMag < Mathf.Epsilon)
-            {
-                return vector;
-            }
-            float dot = Dot(vector, planeNormal);
-            return new Vector3(
-                vector.x - planeNormal.x * dot / sqrMag,
-                vector.y - planeNormal.y * dot / sqrMag,
-                vector.z - planeNormal.z * dot / sqrMag);
-        }
-
         public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
         {
             float sqrMag = vector.sqrMagnitude;
@@ -230,11 +211,6 @@ namespace UnityEngine
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
         {
             return SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
-        }
-
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed)
-        {
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
         }
 
         /// <summary>Critically damped spring towards target (Unity's SmoothDamp), never overshooting.</summary>
