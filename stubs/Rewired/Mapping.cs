@@ -57,13 +57,14 @@ namespace Rewired
 
     /// <summary>
     /// The configuration data. It mirrors what the game declares: the axis and button actions of
-    /// LightFallInputController per EInputMapCategory, and the layouts of EKeyboardInputLayout and
-    /// EJoystickInputLayout (RewiredExtensions matches them by name). Ids follow declaration order.
+    /// LightFallInputController per EInputMapCategory (with TeleportLeft, the play control ReleaseLogger binds),
+    /// and the layouts of EKeyboardInputLayout and EJoystickInputLayout (RewiredExtensions matches them by name).
+    /// Ids follow declaration order.
     /// </summary>
     internal static class InputConfiguration
     {
         private static readonly string[] DefaultAxes = { "MoveX", "MoveY" };
-        private static readonly string[] DefaultButtons = { "FreeControl", "Jump", "PauseMenu", "RotoBlox", "Shield", "SpawnBlox", "Sprint" };
+        private static readonly string[] DefaultButtons = { "FreeControl", "Jump", "PauseMenu", "RotoBlox", "Shield", "SpawnBlox", "Sprint", "TeleportLeft" };
         private static readonly string[] MenuAxes = { "MenuAxisX", "MenuAxisY" };
         private static readonly string[] MenuButtons =
         {
