@@ -105,6 +105,7 @@ namespace Host
             BuildLoaderPrefabs();
             BuildStartupPrefabs();
             RegisterMenus();
+            RegisterCharacterPrefabs();
         }
 
         #endregion
@@ -201,6 +202,71 @@ namespace Host
 
             AchievementsManagerPrefab = b.Prefab("AchievementsManager", false, typeof(LightFallAchievements));
             b.FillTree(AchievementsManagerPrefab);
+        }
+
+        #endregion
+
+        #region Character prefabs (Config/Skins)
+
+        // Resources paths the skins' loaders under Config/Skins name.
+        public const string NoxPath = "Characters/Nox";
+        public const string BloxAnchorPath = "Characters/BloxAnchor";
+        public const string NoxParticlesPath = "Characters/NoxParticles";
+        public const string PetPath = "Characters/Pet";
+
+        /// <summary>
+        /// The skins' prefabs: the player with its state, controller, animations and Blox input; the Blox anchor with
+        /// the block, its spin and its asset; the particles handler; the pet that follows the player.
+        /// </summary>
+        private void RegisterCharacterPrefabs()
+        {
+            // The navigation areas are built from their object's own collider: no override is set.
+            PrefabBuilder c = new PrefabBuilder();
+            c.LeaveNull(typeof(TelmeTra.CharacterNavigation.DynamicNavigationArea), "overrideCollider");
+
+            GameObject nox = c.Prefab("Nox", false, typeof(BoxCollider2D));
+            nox.tag = ETag.PLAYER;
+            nox.GetComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
+            NoxCharacterController controller = nox.AddComponent<NoxCharacterController>();
+            controller.config = new TelmeTra.CharacterNavigation.AreaNavigator.Config();
+            controller.gravityScale = 3f;
+            controller.wallFriction = AnimationCurve.Linear(0f, 1f, 1f, 1f);
+            controller.wallGravity = AnimationCurve.Linear(0f, 0.5f, 1f, 1f);
+            controller.slopeSlidingGravity = AnimationCurve.Linear(0f, 1f, 1f, 1f);
+            nox.AddComponent<Camera2D.Actor>();
+            nox.AddComponent<NoxState>();
+            NoxAnimations animations = nox.AddComponent<NoxAnimations>();
+            animations.noxController = controller;
+            animations.anim = c.Child(nox, "Anim", typeof(Animator)).GetComponent<Animator>();
+            animations.deathAnim = c.Child(nox, "DeathAnim", typeof(Animator)).GetComponent<Animator>();
+            nox.AddComponent<NoxBlox>().bloxFXAnimMain = c.Child(nox, "BloxFX", typeof(Animator)).GetComponent<Animator>();
+            c.FillTree(nox);
+            Resources.Register(NoxPath, nox);
+
+            GameObject anchor = c.Prefab("BloxAnchor", false);
+            GameObject blox = c.Child(anchor, "Blox", typeof(BoxCollider2D), typeof(Rigidbody2D), typeof(BloxDynamicArea), typeof(Camera2D.Actor), typeof(Blox));
+            blox.tag = "Blox";
+            blox.GetComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
+            GameObject spin = c.Prefab("BloxSpin", false, typeof(Animator), typeof(BoxCollider2D), typeof(Rigidbody2D), typeof(BloxSpinInstanceDynamicArea));
+            spin.tag = "Blox";
+            spin.GetComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
+            PrefabBuilder.Set(blox.GetComponent<Blox>(), "spinPrefab", spin);
+            c.Child(anchor, "NoxBloc", typeof(Animator), typeof(BloxAsset));
+            c.FillTree(anchor);
+            c.FillTree(spin);
+            Resources.Register(BloxAnchorPath, anchor);
+
+            GameObject particles = c.Prefab("NoxParticles", false);
+            NoxParticles noxParticles = particles.AddComponent<NoxParticles>();
+            noxParticles.sprintParticles = c.Child<ParticleSystem>(particles, "Sprint");
+            noxParticles.landingParticles = c.Child<ParticleSystem>(particles, "Landing");
+            noxParticles.wallJumpParticles = c.Child<ParticleSystem>(particles, "WallJump");
+            c.FillTree(particles);
+            Resources.Register(NoxParticlesPath, particles);
+
+            GameObject pet = c.Prefab("Pet", false, typeof(TargetFollower));
+            c.FillTree(pet);
+            Resources.Register(PetPath, pet);
         }
 
         #endregion

@@ -381,12 +381,11 @@ namespace Game.Tests
         /// <summary>
         /// Level scenes are not written: makes the start build one for the level as a level scene holds it (its
         /// Startup, not a menu scene, with the bootstrap's prefabs; checkpoints 0 and 3; the game camera; navigation
-        /// data; the level tint), and registers the character prefabs the skins load. Checkpoint 3 stands at (40, 2).
+        /// data; the level tint); the player comes from the start's character prefabs. Checkpoint 3 stands at (40, 2).
         /// </summary>
         public static void AddLevelScene(string levelName, string welcomeMessage)
         {
             Host.PrefabBuilder builder = new Host.PrefabBuilder();
-            RegisterCharacterPrefabs(true);
 
             GameObject level = builder.Prefab(levelName, false);
             GameObject camera = builder.Child(level, "GameCamera2D", typeof(Camera2D.SimpleCamera2D));
@@ -445,72 +444,6 @@ namespace Game.Tests
                 world.Run(1);
             }
             Assert.NotSame(before, Singletons.startup);
-        }
-
-        /// <summary>
-        /// The skin's prefabs (Config/Skins point at Characters/...): the player with its state, controller, animations
-        /// and Blox input; the Blox anchor with the block, its spin and its asset; the particles handler; with withPet, the pet.
-        /// </summary>
-        public static void RegisterCharacterPrefabs(bool withPet = false)
-        {
-            GameObject nox = Engine.CreatePrefab("Nox");
-            nox.tag = ETag.PLAYER;
-            nox.AddComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
-            NoxCharacterController controller = nox.AddComponent<NoxCharacterController>();
-            controller.config = new AreaNavigator.Config();
-            controller.gravityScale = 3f;
-            controller.wallFriction = AnimationCurve.Linear(0f, 1f, 1f, 1f);
-            controller.wallGravity = AnimationCurve.Linear(0f, 0.5f, 1f, 1f);
-            controller.slopeSlidingGravity = AnimationCurve.Linear(0f, 1f, 1f, 1f);
-            nox.AddComponent<Camera2D.Actor>();
-            nox.AddComponent<NoxState>();
-            NoxAnimations animations = nox.AddComponent<NoxAnimations>();
-            animations.noxController = controller;
-            animations.anim = Engine.CreatePrefab("Anim", nox.transform).AddComponent<Animator>();
-            animations.deathAnim = Engine.CreatePrefab("DeathAnim", nox.transform).AddComponent<Animator>();
-            NoxBlox noxBlox = nox.AddComponent<NoxBlox>();
-            noxBlox.bloxFXAnimMain = Engine.CreatePrefab("BloxFX", nox.transform).AddComponent<Animator>();
-            FillBlank(nox);
-            Resources.Register("Characters/Nox", nox);
-
-            GameObject anchor = Engine.CreatePrefab("BloxAnchor");
-            GameObject bloxGo = Engine.CreatePrefab("Blox", anchor.transform);
-            bloxGo.tag = "Blox";
-            bloxGo.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
-            bloxGo.AddComponent<Rigidbody2D>();
-            bloxGo.AddComponent<BloxDynamicArea>();
-            bloxGo.AddComponent<Camera2D.Actor>();
-            Blox blox = bloxGo.AddComponent<Blox>();
-            GameObject spin = Engine.CreatePrefab("BloxSpin");
-            spin.tag = "Blox";
-            spin.AddComponent<Animator>();
-            spin.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
-            spin.AddComponent<Rigidbody2D>();
-            spin.AddComponent<BloxSpinInstanceDynamicArea>();
-            SetField(blox, "spinPrefab", spin);
-            GameObject asset = Engine.CreatePrefab("NoxBloc", anchor.transform);
-            asset.AddComponent<Animator>();
-            asset.AddComponent<BloxAsset>();
-            FillBlank(anchor);
-            FillBlank(spin);
-            Resources.Register("Characters/BloxAnchor", anchor);
-
-            GameObject particles = Engine.CreatePrefab("NoxParticles");
-            NoxParticles noxParticles = particles.AddComponent<NoxParticles>();
-            noxParticles.sprintParticles = Engine.CreatePrefab("Sprint", particles.transform).AddComponent<ParticleSystem>();
-            noxParticles.landingParticles = Engine.CreatePrefab("Landing", particles.transform).AddComponent<ParticleSystem>();
-            noxParticles.wallJumpParticles = Engine.CreatePrefab("WallJump", particles.transform).AddComponent<ParticleSystem>();
-            FillBlank(particles);
-            Resources.Register("Characters/NoxParticles", particles);
-
-            if (!withPet)
-            {
-                return;
-            }
-            GameObject pet = Engine.CreatePrefab("Pet");
-            pet.AddComponent<TargetFollower>();
-            FillBlank(pet);
-            Resources.Register("Characters/Pet", pet);
         }
 
         /// <summary>
@@ -835,7 +768,7 @@ namespace Game.Tests
     /// A level on the stand-in engine. The game boots as the start does (host/: the first scene, then the menu scene
     /// with its Startup); the level scene, which is not written, is built here when the game loads it: a navigation
     /// grid with a floor, checkpoints, the game camera and the level's Startup, whose player comes from the
-    /// character skin's prefabs (blank placeholders registered at their Resources paths).
+    /// character skin's prefabs (the start's blank placeholders at their Resources paths).
     /// </summary>
     internal sealed class GameplayLevel
     {
@@ -864,7 +797,6 @@ namespace Game.Tests
             GameBoot.Start(world);
             world.Run(30);
             GameplayLevel built = new GameplayLevel();
-            GameBoot.RegisterCharacterPrefabs();
             Action<string> hostBuilder = Engine.SceneBuilder;
             Engine.SceneBuilder = name =>
             {

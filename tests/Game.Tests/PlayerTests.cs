@@ -448,7 +448,7 @@ namespace Game.Tests
             world.Run(5, Frame);
             Assert.True(orb.isPickedUp);
             Assert.True(Singletons.saveGame.IsCarryingCollectibles());
-            TargetFollower carried = UnityEngine.Object.FindObjectOfType<TargetFollower>();
+            TargetFollower carried = GameBoot.GetField<TargetFollower>(orb, "pickedUpInstance");
             Assert.True(carried.isFollowing);
             Assert.Same(Singletons.noxController.transform, carried.target);
 
