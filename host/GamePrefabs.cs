@@ -106,6 +106,7 @@ namespace Host
             BuildStartupPrefabs();
             RegisterMenus();
             RegisterCharacterPrefabs();
+            AddCollectiblesPanel();
         }
 
         #endregion
@@ -267,6 +268,43 @@ namespace Host
             GameObject pet = c.Prefab("Pet", false, typeof(TargetFollower));
             c.FillTree(pet);
             Resources.Register(PetPath, pet);
+        }
+
+        #endregion
+
+        #region Collectibles gallery
+
+        /// <summary>
+        /// The gallery's panel, which the collectibles menu instantiates in its container: a tile per act, each with a
+        /// level row per level of the longest act and three collectible slots a row.
+        /// </summary>
+        private void AddCollectiblesPanel()
+        {
+            GameObject panelGo = b.Prefab("CollectiblesPanel", true);
+            CollectiblesPanel panel = panelGo.AddComponent<CollectiblesPanel>();
+            panel.data = new OrderDependentComponentData(true, false) { customInputOrder = new MenuComponent[] { panel } };
+            panel.initialTileContainer = PrefabBuilder.AddOrGet<RectTransform>(b.Child(panelGo, "Tiles"));
+
+            GameObject tileGo = b.Prefab("ActTile", true);
+            CollectiblesActTile tile = tileGo.AddComponent<CollectiblesActTile>();
+            tile.act = b.Child<Text>(tileGo, "Act");
+            tile.levels = new CollectiblesActTile.LevelData[4];
+            for (int i = 0; i < tile.levels.Length; i++)
+            {
+                GameObject rowGo = b.Child(tileGo, "Level" + i);
+                CollectiblesActTile.LevelData row = new CollectiblesActTile.LevelData();
+                row.level = b.Child<Text>(rowGo, "Name");
+                row.collectibles = new Animator[3];
+                for (int j = 0; j < row.collectibles.Length; j++)
+                {
+                    row.collectibles[j] = b.Child<Animator>(rowGo, "Collectible" + j);
+                }
+                tile.levels[i] = row;
+            }
+            b.FillTree(tileGo);
+            panel.actTilePrefab = tileGo;
+            b.FillTree(panelGo);
+            Resources.Load<CollectiblesMenu>(EMenu.Collectibles.GetPath()).panelPrefab = panelGo;
         }
 
         #endregion

@@ -14,6 +14,7 @@ namespace Host
     {
         private static readonly FieldInfo ShownMenusField = typeof(MenuSystem).GetField("shownMenus", BindingFlags.Instance | BindingFlags.NonPublic);
         private static readonly FieldInfo SlotSelectedField = typeof(AbstractSlotItem).GetField("isSelected", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo GalleryLoadedField = typeof(CollectiblesPanel).GetField("isLoadingDone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private readonly Action<string> report;
         private readonly List<AbstractMenu> shown = new List<AbstractMenu>();
@@ -35,6 +36,52 @@ namespace Host
             PollSlots();
             PollSliders();
             PollDifficulty();
+            PollGallery();
+        }
+
+        private string gallery;
+
+        /// <summary>
+        /// The collectibles gallery once its tiles are built: each act's title, then each level row's name with its lit
+        /// slots over its shown ones.
+        /// </summary>
+        private void PollGallery()
+        {
+            List<string> acts = new List<string>();
+            CollectiblesMenu menu = shown.Find(m => m is CollectiblesMenu) as CollectiblesMenu;
+            if (menu == null || menu.panel == null || !(bool)GalleryLoadedField.GetValue(menu.panel))
+            {
+                gallery = null;
+                return;
+            }
+            foreach (CollectiblesActTile tile in menu.panel.GetComponentsInChildren<CollectiblesActTile>())
+            {
+                List<string> rows = new List<string>();
+                foreach (CollectiblesActTile.LevelData row in tile.levels)
+                {
+                    int visible = 0;
+                    int lit = 0;
+                    foreach (Animator slot in row.collectibles)
+                    {
+                        if (slot.gameObject.activeSelf)
+                        {
+                            visible++;
+                            lit += slot.GetBool("IsUnlocked") ? 1 : 0;
+                        }
+                    }
+                    if (row.level.gameObject.activeSelf)
+                    {
+                        rows.Add(row.level.text + " " + lit + "/" + visible);
+                    }
+                }
+                acts.Add(tile.act.text + ": " + string.Join(", ", rows));
+            }
+            string now = string.Join(" | ", acts);
+            if (now != gallery)
+            {
+                report("gallery: " + now);
+            }
+            gallery = now;
         }
 
         private string difficulty;

@@ -79,9 +79,8 @@ namespace Game.Tests
         public void LevelEndsUnlockTheStoryAndSpeedRunAchievementsInTheirMode()
         {
             BootWithSteam();
-            StoryData.GetAllCollectibles().Add(new StoryData.CollectibleData(900) { assignedLevel = ELevel.A1L02 });
 
-            // Speed runs: a level left with a collectible is not at 100%; Hard is needed for the hardcore one.
+            // Speed runs: a level left with a collectible (A1L02's) is not at 100%; Hard is needed for the hardcore one.
             Singletons.gameMode.SetGameMode(EDifficulty.Normal, true, true);
             EndLevel(ELevel.A1L02);
             Assert.Equal(new[] { EAchievement.ASpeedrunnerIsBorn }, unlocked);
@@ -206,25 +205,24 @@ namespace Game.Tests
         public void CollectiblesUnlockTheFirstAndTheAllAchievements()
         {
             BootWithSteam();
-            Collectible[] collectibles = new Collectible[4];
-            for (int i = 0; i < collectibles.Length; ++i)
+            // The story's collectibles in its order: lore 1, pick-up 2, lore 3..., the last lore 8 before the last pick-up 9.
+            List<Collectible> collectibles = new List<Collectible>();
+            foreach (StoryData.CollectibleData data in StoryData.GetAllCollectibles())
             {
-                StoryData.GetAllCollectibles().Add(new StoryData.CollectibleData(901 + i)
-                {
-                    type = i < 2 ? ECollectibleType.Lore : ECollectibleType.SimplePickUp,
-                    assignedLevel = ELevel.A1L01
-                });
-                collectibles[i] = world.Add<Collectible>();
-                collectibles[i].id = 901 + i;
+                Collectible collectible = world.Add<Collectible>();
+                collectible.id = data.id;
+                collectibles.Add(collectible);
             }
             world.Run(2);
 
             collectibles[0].Unlock();
-            collectibles[2].Unlock();
-            Assert.Equal(new[] { EAchievement.ADistantMemory, EAchievement.ARescuedVillager }, unlocked);
             collectibles[1].Unlock();
-            collectibles[3].Unlock();
-            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(904));
+            Assert.Equal(new[] { EAchievement.ADistantMemory, EAchievement.ARescuedVillager }, unlocked);
+            for (int i = 2; i < collectibles.Count; ++i)
+            {
+                collectibles[i].Unlock();
+            }
+            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(9));
             Assert.Equal(new[] { EAchievement.ADistantMemory, EAchievement.ARescuedVillager, EAchievement.CoolStoryBro, EAchievement.Liberator }, unlocked);
             Assert.True(OnSteam(EAchievement.Liberator));
         }

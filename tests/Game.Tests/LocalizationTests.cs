@@ -82,6 +82,9 @@ namespace Game.Tests
 
             Assert.Equal(LocalizationUtils.LANG_AUTO_DETECT, LocalizationUtils.LanguageIndexToLanguage(0));
             Assert.Equal(LocalizationUtils.LOC_LANG_ENGLISH, LocalizationUtils.LanguageIndexToLanguage(1));
+            // The last language of the source is the scroller's "Auto Select" entry, left out of the list.
+            Assert.Equal(LocalizationUtils.LOC_LANG_KOREAN, LocalizationUtils.LanguageIndexToLanguage(8));
+            Assert.Equal(LocalizationUtils.LANG_AUTO_DETECT, LocalizationUtils.LanguageIndexToLanguage(9));
             Assert.Equal(LocalizationUtils.LANG_AUTO_DETECT, LocalizationUtils.LanguageIndexToLanguage(-4));
             Assert.Equal(LocalizationUtils.LANG_AUTO_DETECT, LocalizationUtils.LanguageIndexToLanguage(40));
 

@@ -182,17 +182,15 @@ namespace Game.Tests
         public void GalleryShowsTheUnlockedLoreOfEachLevelAndOpensItsText()
         {
             using var world = new TestWorld();
-            GameBoot.BootToMainMenu(world, beforeMainMenu: () =>
-            {
-                RegisterStory((3, ELevel.A1L01), (7, ELevel.A1L01), (9, ELevel.A1L01), (12, ELevel.A2L01_Sentinel));
-                AddCollectiblesPanel();
-            });
+            GameBoot.BootToMainMenu(world);
             StoryProgressionData slot = Singletons.saveGame.currentProgressionSlot;
-            slot.UnlockCollectible(3);
-            slot.UnlockCollectible(7);
+            slot.UnlockCollectible(1);
+            slot.UnlockCollectible(4);
 
-            Assert.Equal("2 / 4", Singletons.saveGame.GetCollectibleProgressString(ECollectibleType.Lore));
-            Assert.Equal("2 / 3", Singletons.saveGame.GetCollectibleProgressString(ECollectibleType.Lore, ELevel.A1L01));
+            // The story's lore: 1 and 3 in act 1's second level, then one in the second level of each later act.
+            Assert.Equal("2 / 5", Singletons.saveGame.GetCollectibleProgressString(ECollectibleType.Lore));
+            Assert.Equal("1 / 2", Singletons.saveGame.GetCollectibleProgressString(ECollectibleType.Lore, ELevel.A1L02));
+            Assert.Equal("0 / 4", Singletons.saveGame.GetCollectibleProgressString(ECollectibleType.SimplePickUp));
 
             for (int i = 0; i < 3; i++)
             {
@@ -208,58 +206,22 @@ namespace Game.Tests
 
             CollectiblesMenu gallery = (CollectiblesMenu)Singletons.menu.FindShownMenu(EMenu.Collectibles);
             CollectiblesActTile[] tiles = gallery.GetComponentsInChildren<CollectiblesActTile>();
-            Assert.Equal(2, tiles.Length);
+            Assert.Equal(4, tiles.Length);
+            Assert.Equal("Act 1 - First Act", tiles[0].act.text);
+            Assert.Equal("Act 1 - Level 2", tiles[0].levels[0].level.text);
+            Assert.False(tiles[0].levels[1].level.gameObject.activeSelf);
             Animator[] firstAct = tiles[0].levels[0].collectibles;
-            Assert.Equal(new[] { true, true, false }, Array.ConvertAll(firstAct, a => a.GetBool("IsUnlocked")));
-            Assert.False(tiles[1].levels[0].collectibles[0].GetBool("IsUnlocked"));
-            Assert.False(tiles[1].levels[0].collectibles[1].gameObject.activeSelf);
+            Assert.Equal(new[] { true, false, false }, Array.ConvertAll(firstAct, a => a.GetBool("IsUnlocked")));
+            Assert.False(firstAct[2].gameObject.activeSelf);
+            Assert.True(tiles[1].levels[0].collectibles[0].GetBool("IsUnlocked"));
+            Assert.False(tiles[2].levels[0].collectibles[0].GetBool("IsUnlocked"));
 
             GameBoot.Tap(world, "MenuOk");
-            Assert.Equal(3, gallery.panel.GetCurrentSelection().id);
+            Assert.Equal(1, gallery.panel.GetCurrentSelection().id);
             Assert.True(Singletons.menu.IsMenuShown(EMenu.LoreCollectiblePopup));
         }
 
         #region Helpers
-
-        /// <summary>The story's collectibles (lore ones, each with its level), as the Config/Story asset lists them.</summary>
-        private static void RegisterStory(params (int id, ELevel level)[] lore)
-        {
-            StoryData story = ScriptableObject.CreateInstance<StoryData>();
-            List<StoryData.CollectibleData> list = GameBoot.GetField<List<StoryData.CollectibleData>>(story, "collectibles");
-            foreach ((int id, ELevel level) in lore)
-            {
-                list.Add(new StoryData.CollectibleData(id) { type = ECollectibleType.Lore, assignedLevel = level });
-            }
-            Resources.Register("Config/Story", story);
-        }
-
-        /// <summary>
-        /// The gallery's panel, which the start's placeholder lacks: a tile per act, each with one level row of
-        /// three collectible slots.
-        /// </summary>
-        private static void AddCollectiblesPanel()
-        {
-            CollectiblesMenu menu = Resources.Load<CollectiblesMenu>(EMenu.Collectibles.GetPath());
-            GameObject panelGo = Engine.CreatePrefab("CollectiblesPanel");
-            panelGo.AddComponent<RectTransform>();
-            CollectiblesPanel panel = panelGo.AddComponent<CollectiblesPanel>();
-            panel.data = new OrderDependentComponentData(true, false) { customInputOrder = new MenuComponent[] { panel } };
-            panel.initialTileContainer = (RectTransform)GameBoot.UiChild(panelGo, "Tiles").transform;
-            GameObject tileGo = Engine.CreatePrefab("ActTile");
-            tileGo.AddComponent<RectTransform>();
-            CollectiblesActTile tile = tileGo.AddComponent<CollectiblesActTile>();
-            tile.data = new OrderDependentComponentData();
-            CollectiblesActTile.LevelData row = new CollectiblesActTile.LevelData();
-            row.level = GameBoot.UiChild(tileGo, "Level").AddComponent<UnityEngine.UI.Text>();
-            row.collectibles = new Animator[3];
-            for (int i = 0; i < row.collectibles.Length; i++)
-            {
-                row.collectibles[i] = GameBoot.UiChild(tileGo, "Collectible" + i).AddComponent<Animator>();
-            }
-            tile.levels = new[] { row };
-            panel.actTilePrefab = tileGo;
-            menu.panelPrefab = panelGo;
-        }
 
         /// <summary>
         /// A news server on 127.0.0.1 (a free port): the news index, the language table and a 636x344 atlas (two

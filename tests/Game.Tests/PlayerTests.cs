@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using Rewired;
 using TelmeTra.CharacterNavigation;
 using UnityEngine;
@@ -434,12 +433,9 @@ namespace Game.Tests
         public void ACarriedCollectibleIsLostOnDeathAndUnlockedAtTheNextCheckpoint()
         {
             using var world = new TestWorld();
-            GameObject follower = Engine.CreatePrefab("OrbFollower");
-            follower.AddComponent<Animator>();
-            follower.AddComponent<TargetFollower>();
-            RegisterStory(follower, new StoryData.CollectibleData(5) { type = ECollectibleType.Lore, assignedLevel = ELevel.A1L02 });
+            // Lore 1 of the story, in this level.
             GameplayLevel level = GameplayLevel.Enter(world, ELevel.A1L02, 0);
-            Collectible orb = AddCollectible(world, 5, new Vector3(-6f, 1f, 0f));
+            Collectible orb = AddCollectible(world, 1, new Vector3(-6f, 1f, 0f));
             List<int> unlocked = new List<int>();
             Collectible.onUnlocked += c => unlocked.Add(c.id);
 
@@ -459,7 +455,7 @@ namespace Game.Tests
             Assert.False(orb.isUnlocked);
             Assert.False(carried.isFollowing);
             Assert.False(Singletons.saveGame.IsCarryingCollectibles());
-            Assert.False(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(5));
+            Assert.False(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(1));
             Assert.Empty(unlocked);
 
             // Picked up again and carried to a checkpoint, it is turned in: unlocked and saved.
@@ -468,48 +464,35 @@ namespace Game.Tests
             Assert.True(orb.isPickedUp);
             GameBoot.Contact(level.checkpoints[1].gameObject, Singletons.noxController.cachedCollider);
             world.Run(2, Frame);
-            Assert.Equal(new[] { 5 }, unlocked.ToArray());
+            Assert.Equal(new[] { 1 }, unlocked.ToArray());
             Assert.True(orb.isUnlocked);
             Assert.False(Singletons.saveGame.IsCarryingCollectibles());
-            Singletons.saveGame.currentProgressionSlot.LockCollectible(5);
+            Singletons.saveGame.currentProgressionSlot.LockCollectible(1);
             Singletons.saveGame.progression.Load();
             world.Run(2, Frame);
-            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(5));
+            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(1));
         }
 
         [Fact]
         public void AKamloopUnlocksAtOnceAndAnUnlockedCollectibleStartsUnlocked()
         {
             using var world = new TestWorld();
-            RegisterStory(null,
-                new StoryData.CollectibleData(7) { type = ECollectibleType.SimplePickUp, assignedLevel = ELevel.A1L02 },
-                new StoryData.CollectibleData(8) { type = ECollectibleType.Lore, assignedLevel = ELevel.A1L02 });
+            // The story's pick-up 2 and lore 3, in this level.
             GameplayLevel.Enter(world, ELevel.A1L02, 0);
-            Singletons.saveGame.currentProgressionSlot.UnlockCollectible(8);
+            Singletons.saveGame.currentProgressionSlot.UnlockCollectible(3);
 
-            Collectible kamloop = AddCollectible(world, 7, new Vector3(-6f, 1f, 0f));
-            Collectible known = AddCollectible(world, 8, new Vector3(-4f, 1f, 0f));
+            Collectible kamloop = AddCollectible(world, 2, new Vector3(-6f, 1f, 0f));
+            Collectible known = AddCollectible(world, 3, new Vector3(-4f, 1f, 0f));
             Assert.True(known.isUnlocked);
             Assert.False(kamloop.isUnlocked);
 
             GameBoot.Contact(kamloop.gameObject, Singletons.noxController.cachedCollider);
             Assert.True(kamloop.isUnlocked);
             Assert.False(Singletons.saveGame.IsCarryingCollectibles());
-            Singletons.saveGame.currentProgressionSlot.LockCollectible(7);
+            Singletons.saveGame.currentProgressionSlot.LockCollectible(2);
             Singletons.saveGame.progression.Load();
             world.Run(2, Frame);
-            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(7));
-        }
-
-        /// <summary>The story config (Config/Story) with the level's collectibles and the carried orb's follower.</summary>
-        private static void RegisterStory(GameObject orbFollowerPrefab, params StoryData.CollectibleData[] collectibles)
-        {
-            StoryData story = ScriptableObject.CreateInstance<StoryData>();
-            StoryGlobalDataContainer data = (StoryGlobalDataContainer)typeof(StoryData).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(story);
-            data.orbCollectibleFollowerPrefab = orbFollowerPrefab;
-            List<StoryData.CollectibleData> list = (List<StoryData.CollectibleData>)typeof(StoryData).GetField("collectibles", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(story);
-            list.AddRange(collectibles);
-            Resources.Register("Config/Story", story);
+            Assert.True(Singletons.saveGame.currentProgressionSlot.IsCollectibleUnlocked(2));
         }
 
         /// <summary>A collectible placed in the level: its animator on the root and the orb it shows.</summary>

@@ -81,8 +81,11 @@ namespace Game.Tests
                 NoxState nox = SpeedrunWorld.EnterLevel(world, progression.GetSpeedRunStoryLevelAtIndex(i).Level(), EDifficulty.Normal, false);
                 Assert.Equal(i, progression.GetNumTimesInGlobalRun());
                 Assert.Equal(sum, progression.GetCurrentGlobalRunTime());
+                // Every collectible of the story is taken on the way: the run ends at 100%.
+                List<Collectible> taken = PlaceCollectibles(progression.GetSpeedRunStoryLevelAtIndex(i).Level());
                 nox.onSpawn();
                 world.Run(10 + i);
+                taken.ForEach(collectible => collectible.Unlock());
                 Singletons.levelManager.hasReachedTheEnd = true;
                 world.Run(1);
                 sum += progression.GetTimeAtGlobalRunIndex(i);
@@ -105,34 +108,25 @@ namespace Game.Tests
         {
             using var world = new TestWorld();
             SpeedrunWorld.Boot(world);
-            List<StoryData.CollectibleData> story = StoryData.GetAllCollectibles();
-            StoryData.CollectibleData here = new StoryData.CollectibleData(201) { assignedLevel = ELevel.A1L01 };
-            StoryData.CollectibleData later = new StoryData.CollectibleData(202) { assignedLevel = ELevel.A1L02 };
-            story.Add(here);
-            story.Add(later);
-            try
-            {
-                SpeedRunProgression progression = Singletons.speedRunProgression;
-                NoxState nox = SpeedrunWorld.EnterLevel(world, ELevel.A1L01, EDifficulty.Hard, false);
-                Collectible collectible = new GameObject("Collectible").AddComponent<Collectible>();
-                collectible.id = new LevelCollectibleId { id = 201 };
-                world.Run(2);
-                nox.onSpawn();
-                collectible.Unlock();
+            SpeedRunProgression progression = Singletons.speedRunProgression;
+            // The run starts on the first level, then goes on to A1L02.
+            SpeedrunWorld.EnterLevel(world, ELevel.A1L01, EDifficulty.Hard, false).onSpawn();
+            Singletons.levelManager.hasReachedTheEnd = true;
+            world.Run(1);
+            NoxState nox = SpeedrunWorld.EnterLevel(world, ELevel.A1L02, EDifficulty.Hard, false);
+            List<Collectible> taken = PlaceCollectibles(ELevel.A1L02);
+            world.Run(2);
+            nox.onSpawn();
+            taken.ForEach(collectible => collectible.Unlock());
 
-                Assert.True(progression.IsCurrentLevel100Percent());
-                Assert.Equal(0.5f, progression.GetRunProgressionPercentage());
-                Assert.True(progression.IsAnyPercentRun());
+            // The level's three of the story's nine.
+            Assert.True(progression.IsCurrentLevel100Percent());
+            Assert.Equal(3f / 9f, progression.GetRunProgressionPercentage());
+            Assert.True(progression.IsAnyPercentRun());
 
-                nox.onDeath();
-                Assert.False(progression.IsCurrentLevel100Percent());
-                Assert.Equal(0f, progression.GetRunProgressionPercentage());
-            }
-            finally
-            {
-                story.Remove(here);
-                story.Remove(later);
-            }
+            nox.onDeath();
+            Assert.False(progression.IsCurrentLevel100Percent());
+            Assert.Equal(0f, progression.GetRunProgressionPercentage());
         }
 
         [Fact]
@@ -207,7 +201,7 @@ namespace Game.Tests
             Assert.Equal("00:03.000", screen.opponentResult.time.text);
             Assert.False(screen.opponentResult.timeDifference.gameObject.activeSelf);
             // No Steam: the local leaderboards take no score, so the upload is reported as failed.
-            Assert.Equal(LocalizationUtils.LocalizeString("SpeedRun_ScoreUploadFailed"), screen.infoText.text);
+            Assert.Equal("The score could not be uploaded.", screen.infoText.text);
         }
 
         [Fact]
@@ -319,32 +313,24 @@ namespace Game.Tests
         {
             using var world = new TestWorld();
             SpeedrunWorld.Boot(world);
-            ApplicationData application = ApplicationData.GetInstance();
-            int season = application.speedRunVersion;
-            application.speedRunVersion = 3;
-            try
-            {
-                Singletons.saveGame.settings.SetLastSpeedrunPlayed(2);
-                // The speedrun selector shows the notice when the season seen last is not the live one.
-                NewSeasonMenu menu = (NewSeasonMenu)Singletons.menu.ShowMenu(EMenu.NewSeasonMenu);
-                int closed = 0;
-                menu.onClose += m => closed++;
-                world.Run(2);
-                Assert.Contains("Season4Description", menu.description.text);
+            // The live season of the shipped data is speedRunVersion 1, shown as season 2.
+            Singletons.saveGame.settings.SetLastSpeedrunPlayed(0);
+            // The speedrun selector shows the notice when the season seen last is not the live one.
+            NewSeasonMenu menu = (NewSeasonMenu)Singletons.menu.ShowMenu(EMenu.NewSeasonMenu);
+            int closed = 0;
+            menu.onClose += m => closed++;
+            world.Run(2);
+            Assert.Equal("Season 2", menu.title.text);
+            Assert.Equal("A new speedrun season has begun: the leaderboards start again from zero.", menu.description.text);
 
-                InputSource.Press("MenuOk");
-                world.Run(1);
-                InputSource.Release("MenuOk");
-                world.Run(2);
+            InputSource.Press("MenuOk");
+            world.Run(1);
+            InputSource.Release("MenuOk");
+            world.Run(2);
 
-                Assert.Equal(1, closed);
-                Assert.Equal(3, Singletons.saveGame.settings.GetLastSpeedrunPlayed());
-                Assert.False(Singletons.menu.IsMenuShown(EMenu.NewSeasonMenu));
-            }
-            finally
-            {
-                application.speedRunVersion = season;
-            }
+            Assert.Equal(1, closed);
+            Assert.Equal(1, Singletons.saveGame.settings.GetLastSpeedrunPlayed());
+            Assert.False(Singletons.menu.IsMenuShown(EMenu.NewSeasonMenu));
         }
 
         [Fact]
@@ -381,6 +367,19 @@ namespace Game.Tests
             {
                 application.speedRunVersion = season;
             }
+        }
+
+        /// <summary>The level's collectibles of the story, placed in it (they read their data as they start).</summary>
+        private static List<Collectible> PlaceCollectibles(ELevel level)
+        {
+            List<StoryData.CollectibleData> inLevel = null;
+            StoryData.GetCollectibles(level, ref inLevel);
+            return inLevel.ConvertAll(data =>
+            {
+                Collectible collectible = new GameObject("Collectible" + data.id).AddComponent<Collectible>();
+                collectible.id = new LevelCollectibleId { id = data.id };
+                return collectible;
+            });
         }
 
         private static byte[] Write(LightFallStatsData stats, int version)
