@@ -37,6 +37,22 @@ namespace Host
             PollSliders();
             PollDifficulty();
             PollGallery();
+            PollSkins();
+        }
+
+        private string skins;
+
+        /// <summary>The skins the next spawn takes (a secret code on the main menu toggles one).</summary>
+        private void PollSkins()
+        {
+            NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
+            PetFollowerSkinConfig pet = LightFallCharacterCustomization.GetPetSkinConfig();
+            string now = "character " + nox.GetSkinId() + ", pet " + pet.GetSkinId();
+            if (skins != null && now != skins)
+            {
+                report("skins: " + now);
+            }
+            skins = now;
         }
 
         private string gallery;

@@ -103,14 +103,15 @@ namespace Game.Tests
 
         #region I2. Secret-code skins
 
-        private static readonly string[] NoxCode = { EInputMenu.UP, EInputMenu.UP, EInputMenu.DOWN, EInputMenu.DOWN };
-        private static readonly string[] PetCode = { EInputMenu.DOWN, EInputMenu.UP, EInputMenu.DOWN, EInputMenu.UP };
+        // The sequences of the character's and the pet's skin 1 in Config/CharacterCustomization.
+        private static readonly string[] NoxCode = { EInputMenu.EXTRA_OPTION, EInputMenu.UP, EInputMenu.UP, EInputMenu.DOWN, EInputMenu.DOWN };
+        private static readonly string[] PetCode = { EInputMenu.EXTRA_ACTION, EInputMenu.DOWN, EInputMenu.UP, EInputMenu.DOWN, EInputMenu.UP };
 
         [Fact]
         public void SecretCodeOnTheMainMenuTogglesTheSkin()
         {
             using var world = new TestWorld();
-            GameBoot.BootToMainMenu(world, editPrefabs: AddSecretSkins);
+            GameBoot.BootToMainMenu(world);
             NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
             Assert.Equal(0u, nox.GetSkinId());
 
@@ -125,7 +126,7 @@ namespace Game.Tests
         public void SecretCodeMustBeEnteredWithinASecondPerInput()
         {
             using var world = new TestWorld();
-            GameBoot.BootToMainMenu(world, editPrefabs: AddSecretSkins);
+            GameBoot.BootToMainMenu(world);
             NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
             PetFollowerSkinConfig pet = LightFallCharacterCustomization.GetPetSkinConfig();
 
@@ -203,28 +204,6 @@ namespace Game.Tests
         #endregion
 
         #region Helpers
-
-        /// <summary>
-        /// The unlock sequences live only in the skin asset's data: skin 1 of the character and of the pet, each
-        /// loading what skin 0 loads, with a sequence of the test's.
-        /// </summary>
-        private static void AddSecretSkins()
-        {
-            NoxSkinConfig nox = LightFallCharacterCustomization.GetNoxSkinConfig();
-            NoxSkin[] noxSkins = GameBoot.GetField<NoxSkin[]>(nox, "skins");
-            NoxSkin secretNox = new NoxSkin { nox = noxSkins[0].nox, particles = noxSkins[0].particles, blox = noxSkins[0].blox, unlockSequence = Sequence(NoxCode) };
-            GameBoot.SetField(nox, "skins", new[] { noxSkins[0], secretNox });
-
-            PetFollowerSkinConfig pet = LightFallCharacterCustomization.GetPetSkinConfig();
-            PetFollowerSkin[] petSkins = GameBoot.GetField<PetFollowerSkin[]>(pet, "skins");
-            PetFollowerSkin secretPet = new PetFollowerSkin { pet = petSkins[0].pet, unlockSequence = Sequence(PetCode) };
-            GameBoot.SetField(pet, "skins", new[] { petSkins[0], secretPet });
-        }
-
-        private static InputActionField[] Sequence(string[] actions)
-        {
-            return Array.ConvertAll(actions, action => new InputActionField(action));
-        }
 
         /// <summary>Enters a code on the main menu, waiting the given frames between inputs.</summary>
         private static void Enter(TestWorld world, string[] code, int framesBetween = 0)
