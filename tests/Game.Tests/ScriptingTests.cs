@@ -269,28 +269,7 @@ namespace Game.Tests
             using var world = new TestWorld();
             GameplayStage.Core();
             GameplayStage.Input();
-            Sprite key = GameplayStage.Named<Sprite>("Key_Space");
-            Sprite azerty = GameplayStage.Named<Sprite>("Key_Space_Azerty");
-            Sprite pad = GameplayStage.Named<Sprite>("Pad_A");
-            GameplayStage.ButtonsMap(new ButtonData
-            {
-                buttonName = "Jump",
-                playInput = new List<InputActionField> { new InputActionField("Jump") },
-                menuInput = new List<InputActionField>(),
-                display = new List<ButtonDisplayData>
-                {
-                    new ButtonDisplayData
-                    {
-                        controlType = EInputMode.KeyboardMouse, sprite = key, jsModifiers = new List<ButtonDisplayJoystickLayoutModifier>(),
-                        kbModifiers = new List<ButtonDisplayKeyboardLayoutModifier> { new ButtonDisplayKeyboardLayoutModifier { layout = EKeyboardInputLayout.Azerty, sprite = azerty } }
-                    },
-                    new ButtonDisplayData
-                    {
-                        controlType = EInputMode.MicrosoftController, sprite = pad,
-                        kbModifiers = new List<ButtonDisplayKeyboardLayoutModifier>(), jsModifiers = new List<ButtonDisplayJoystickLayoutModifier>()
-                    },
-                }
-            });
+            // The shipped buttons map (Config/Buttons): a blank glyph per device, no layout variant.
             GameObject promptGo = new GameObject("JumpPrompt", typeof(SpriteRenderer));
             promptGo.SetActive(false);
             InputSpriteSwapper prompt = promptGo.AddComponent<InputSpriteSwapper>();
@@ -298,15 +277,15 @@ namespace Game.Tests
             promptGo.SetActive(true);
             SpriteRenderer sprite = promptGo.GetComponent<SpriteRenderer>();
             world.Run(1);
-            Assert.Same(key, sprite.sprite);
+            Assert.Equal("Keyboard", sprite.sprite.name);
 
             int joystick = InputSource.ConnectJoystick("Xbox One Controller");
             GameplayStage.Tap("Jump", joystick, world);
-            Assert.Same(pad, sprite.sprite);
+            Assert.Equal("Xbox", sprite.sprite.name);
 
             GameplayStage.Tap("Jump", -1, world);
             Singletons.inputController.SetInputLayout(EKeyboardInputLayout.Azerty);
-            Assert.Same(azerty, sprite.sprite);
+            Assert.Equal("Keyboard", sprite.sprite.name);
         }
 
         #endregion
@@ -1078,15 +1057,6 @@ namespace Game.Tests
             setup(component);
             go.SetActive(true);
             return component;
-        }
-
-        /// <summary>The buttons map asset with the given buttons (the config asset Buttons).</summary>
-        public static EButtonsMap ButtonsMap(params ButtonData[] buttons)
-        {
-            EButtonsMap map = ScriptableObject.CreateInstance<EButtonsMap>();
-            typeof(EButtonsMap).GetField("buttons", AnyInstance).SetValue(map, new List<ButtonData>(buttons));
-            Resources.Register("Config/Buttons", map);
-            return map;
         }
 
         /// <summary>A follower of the target with no wobble, so its position is the follow rule alone.</summary>
