@@ -305,8 +305,6 @@ namespace Game.Tests
             GameObject update = new GameObject("GameUpdate");
             Singletons.gameUpdate = update.AddComponent<GameUpdate>();
             UnityEngine.Object.DontDestroyOnLoad(update);
-            VideoClip clip = new VideoClip { name = "TestVid01" };
-            Resources.Register("Video/TestVid01", clip);
             GameObject playerPrefab = Engine.CreatePrefab("VideoPlayer");
             playerPrefab.AddComponent<VideoPlayer>();
             Resources.Register("VideoUtils/VideoPlayer", playerPrefab);
@@ -317,7 +315,7 @@ namespace Game.Tests
             // The wrapper goes through the empty scene to the video scene, then plays.
             Assert.Equal("VideoPlayer", SceneManager.GetActiveScene().name);
             VideoPlayer player = UnityEngine.Object.FindObjectOfType<VideoPlayer>();
-            Assert.Same(clip, player.clip);
+            Assert.Equal("TestVid01", player.clip.name);
             Assert.True(player.isLooping);
             Assert.True(player.isPlaying);
 
