@@ -889,7 +889,7 @@ namespace Host
             leaderboard.runSlotPrefab = SlotPrefab("LeaderboardRunSlot", typeof(LeaderboardRunSlot));
             leaderboard.loadMorePrefab = SlotPrefab("LeaderboardLoadMoreSlot", typeof(LeaderboardLoadMoreSlot));
             leaderboard.rankFilter = b.Child(board, "RankFilter", typeof(Animator)).AddComponent<LeaderboardRankFilterAsset>();
-            leaderboard.rankFilter.locKeys = new[] { "Leaderboard_Self", "Leaderboard_Friends", "Leaderboard_Global" };
+            leaderboard.rankFilter.locKeys = new[] { LeaderboardPopup.LOC_KEY_FILTER_SELF, LeaderboardPopup.LOC_KEY_FILTER_FRIENDS, LeaderboardPopup.LOC_KEY_FILTER_GLOBAL };
             b.FillTree(board);
 
             GameObject go = b.Child(parent, "LeaderboardPanel");
