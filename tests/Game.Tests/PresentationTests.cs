@@ -120,7 +120,7 @@ namespace Game.Tests
             GameplayStage.Voice();
             GameplayStage.Menus();
             GameplayStage.Mode(EDifficulty.Normal, false);
-            GameplayStage.Terms(("Narrator_Stryx", "Stryx: "), ("VO_Line_1", "Follow me."), ("VO_Line_2", "Hurry!"));
+            GameplayStage.Terms(("VO_Line_1", "Follow me."), ("VO_Line_2", "Hurry!"));
             SaveGame save = GameplayStage.Save(world);
             VoiceOverSequenceData sequence = GameplayStage.Sequence("Meeting", ("VO_Line_1", 2, 1f), ("VO_Line_2", 0, 1f));
             sequence.texts[0].audioID = "VO_Stryx_1";
