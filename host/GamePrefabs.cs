@@ -109,7 +109,6 @@ namespace Host
             BuildStartupPrefabs();
             RegisterMenus();
             RegisterCharacterPrefabs();
-            AddCollectiblesPanel();
         }
 
         #endregion
@@ -281,7 +280,7 @@ namespace Host
         /// The gallery's panel, which the collectibles menu instantiates in its container: a tile per act, each with a
         /// level row per level of the longest act and three collectible slots a row.
         /// </summary>
-        private void AddCollectiblesPanel()
+        private void AddCollectiblesPanel(GameObject menu)
         {
             GameObject panelGo = b.Prefab("CollectiblesPanel", true);
             CollectiblesPanel panel = panelGo.AddComponent<CollectiblesPanel>();
@@ -307,7 +306,7 @@ namespace Host
             b.FillTree(tileGo);
             panel.actTilePrefab = tileGo;
             b.FillTree(panelGo);
-            Resources.Load<CollectiblesMenu>(EMenu.Collectibles.GetPath()).panelPrefab = panelGo;
+            menu.GetComponent<CollectiblesMenu>().panelPrefab = panelGo;
         }
 
         #endregion
@@ -381,6 +380,10 @@ namespace Host
                     {
                         // The pause menu's options show the main menu's options prefab (built before, MainMenu < OptionsMenu).
                         prefab.GetComponent<OptionsMenu>().optionsPrefab = optionsPrefab;
+                    }
+                    else if (menuType == EMenu.Collectibles)
+                    {
+                        AddCollectiblesPanel(prefab);
                     }
                     else if (menuType == EMenu.ListSelectionPopup)
                     {
