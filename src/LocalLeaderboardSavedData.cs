@@ -32,8 +32,8 @@ public class LocalLeaderboardSavedData : TelmeTra.Savable
         return data.GetValuesSafe(leaderboard);
     }
     /// <summary>
-    /// rank is offset by MinRank to get a list index, and the page stops at the end of the stored
-    /// list. Returns false only when the leaderboard has no entry.
+    /// rank is offset by MinRank to get a list index, and rank..rank+count-1 must lie inside the
+    /// stored list. Returns false only when the leaderboard has no entry.
     /// </summary>
     public bool GetScores(ELeaderboardId leaderboard, int rank, int count, ref List<LocalLeaderboardScore> scores, bool cumulative = false)
     {
@@ -52,7 +52,7 @@ public class LocalLeaderboardSavedData : TelmeTra.Savable
         if (leaderboardScores != null)
         {
             int index = rank - TelmeTra.LeaderboardManager.MinRank();
-            for (int i = index; i < index + count && i < leaderboardScores.Count; i++)
+            for (int i = index; i < index + count; i++)
             {
                 scores.Add(leaderboardScores[i]);
             }

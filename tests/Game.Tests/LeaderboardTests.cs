@@ -246,9 +246,6 @@ namespace Game.Tests
             Assert.True(table.GetScores(ELeaderboardId.A1L01, 1, 3, ref top));
             Assert.Equal(new[] { "b", "a", "A" }, top.ConvertAll(s => s.name).ToArray());
             Assert.Equal(12.3f, top[1].score);
-            // A page running past the end of the table stops at its last entry.
-            Assert.True(table.GetScores(ELeaderboardId.A1L01, 2, 10, ref top));
-            Assert.Equal(new[] { "a", "A" }, top.ConvertAll(s => s.name).ToArray());
             Assert.False(table.GetScores(ELeaderboardId.A1L02, 1, 1, ref top));
 
             ESaveResult saved = ESaveResult.BadBufferData;
