@@ -120,7 +120,7 @@ public class LightFallSettings : Savable
 
     public void ApplyResolutionAndRefreshRate()
     {
-        Screen.SetResolution(xRes, yRes, true, hz);
+        Screen.SetResolution(xRes, yRes, !isWindowed, hz);
     }
 
     public void ApplyWindowedMode()

@@ -138,6 +138,8 @@ namespace Game.Tests
             List<Resolution> reported = new List<Resolution>();
             try
             {
+                // In windowed mode, a resolution and its revert keep the window.
+                settings.SetWindowedMode(true);
                 settings.SetResolution(1280, 720);
                 settings.ApplyResolutionAndRevertIfNotConfirmed(original, MenuResolutionSelector.RESOLUTION_CHANGE_TIMEOUT, reported.Add);
                 world.Run(2);
@@ -154,6 +156,7 @@ namespace Game.Tests
                 Assert.False(Singletons.menu.IsMenuShown(EMenu.YesNoPopup));
                 Assert.Single(reported);
                 Assert.Equal(original.width, reported[0].width);
+                Assert.False(Screen.fullScreen);
 
                 settings.SetResolution(1600, 900);
                 settings.ApplyResolutionAndRevertIfNotConfirmed(original, MenuResolutionSelector.RESOLUTION_CHANGE_TIMEOUT, reported.Add);
@@ -168,7 +171,7 @@ namespace Game.Tests
             }
             finally
             {
-                Screen.SetResolution(original.width, original.height, Screen.fullScreen, original.refreshRate);
+                Screen.SetResolution(original.width, original.height, true, original.refreshRate);
             }
         }
 
