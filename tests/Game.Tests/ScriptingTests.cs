@@ -858,12 +858,10 @@ namespace Game.Tests
             Resources.Register(path, clip);
         }
 
-        /// <summary>The prefabs the engine's video player wrapper loads: the player object and an audio track.</summary>
+        /// <summary>The prefabs the engine's video player wrapper loads: the start's player object, and an audio track.</summary>
         public static void VideoUtils()
         {
-            GameObject player = Engine.CreatePrefab("VideoPlayer");
-            player.AddComponent<UnityEngine.Video.VideoPlayer>();
-            Resources.Register("VideoUtils/VideoPlayer", player);
+            new Host.GamePrefabs().BuildAndRegister();
             GameObject track = Engine.CreatePrefab("AudioTrack");
             track.AddComponent<AudioSource>();
             track.AddComponent<AudioSourceSyncer>();

@@ -305,9 +305,7 @@ namespace Game.Tests
             GameObject update = new GameObject("GameUpdate");
             Singletons.gameUpdate = update.AddComponent<GameUpdate>();
             UnityEngine.Object.DontDestroyOnLoad(update);
-            GameObject playerPrefab = Engine.CreatePrefab("VideoPlayer");
-            playerPrefab.AddComponent<VideoPlayer>();
-            Resources.Register("VideoUtils/VideoPlayer", playerPrefab);
+            new Host.GamePrefabs().BuildAndRegister();
 
             VideoPlayerWrapperSample sample = world.Add<VideoPlayerWrapperSample>();
             world.Run(60);
