@@ -166,6 +166,11 @@ namespace Game.Tests
             // The next tab turns the story selector to Hard; the speedrun selector leaves it to its filters.
             GameBoot.Tap(world, "MenuNextTab");
             Assert.Equal(!speedRun, menu.panels[2].GetComponent<LevelSelectorPanel>().difficultyAnim.GetBool("isHard"));
+            // On Hard, a level not yet completed in the story shows its greyscale thumbnail.
+            LevelSelectorLevelAsset card = Array.Find(UnityEngine.Object.FindObjectsOfType<LevelSelectorLevelAsset>(), c => c.level == launched && c.isActiveAndEnabled);
+            Sprite thumbnail = Resources.Load<Sprite>("Menu/Thumbnails/263x148" + (speedRun ? "/1.2" : "-Greyscale/1.3"));
+            Assert.NotNull(thumbnail);
+            Assert.Same(thumbnail, card.thumbnailImage.sprite);
 
             GameBoot.Tap(world, "MenuOk");
             world.Run(240);
