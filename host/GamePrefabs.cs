@@ -389,6 +389,11 @@ namespace Host
                     {
                         AddListEntries(prefab);
                     }
+                    else if (menuType == EMenu.HUD)
+                    {
+                        // The notification's prompt: the Image its swapper sets.
+                        PrefabBuilder.AddOrGet<Image>(prefab.GetComponent<HUD>().notifInput.gameObject);
+                    }
                 }
                 Resources.Register(path, prefab);
             }

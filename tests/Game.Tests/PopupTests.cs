@@ -273,6 +273,7 @@ namespace Game.Tests
             Singletons.inputController.GetRawInputQuick().EnablePlayMode();
             hud.AllowSkippingAnimation(() => opened++);
             Assert.True(hud.notifAnim.GetBool("IsVisible"));
+            Assert.Equal("Keyboard", hud.notifInput.GetComponent<UnityEngine.UI.Image>().sprite.name);
             Rewired.InputSource.Press(EInput.ROTOBLOX);
             world.Run(90);
             Rewired.InputSource.Release(EInput.ROTOBLOX);
