@@ -129,7 +129,7 @@ namespace Host
 
         /// <summary>
         /// The level selector's filters as they change (their first values, set as it opens, are not reported), and its
-        /// leaderboard while shown: the board's title and its rows, or its error.
+        /// leaderboard while shown: the board's title and its rows (rank, name and time, as each slot shows them), or its error.
         /// </summary>
         private void PollLevelSelector()
         {
@@ -145,8 +145,9 @@ namespace Host
             now = null;
             if (board != null && board.isActiveAndEnabled && !board.isLoading)
             {
+                LeaderboardRunSlot[] runs = board.scrollingContent.GetComponentsInChildren<LeaderboardRunSlot>();
                 now = board.levelText.text + ": " + (board.errorContainer.gameObject.activeSelf ? board.errorMessage.text
-                    : board.scrollingContent.GetComponentsInChildren<LeaderboardRunSlot>().Length + " runs");
+                    : runs.Length + " runs" + string.Concat(Array.ConvertAll(runs, r => ", " + r.rank.text + " " + r.playerName.text + " " + r.time.text)));
             }
             if (now != leaderboard)
             {
