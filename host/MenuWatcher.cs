@@ -16,6 +16,9 @@ namespace Host
         private static readonly FieldInfo ShownMenusField = typeof(MenuSystem).GetField("shownMenus", BindingFlags.Instance | BindingFlags.NonPublic);
         private static readonly FieldInfo SlotSelectedField = typeof(AbstractSlotItem).GetField("isSelected", BindingFlags.Instance | BindingFlags.NonPublic);
         private static readonly FieldInfo GalleryLoadedField = typeof(CollectiblesPanel).GetField("isLoadingDone", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo InputControllerField = typeof(Singletons).GetField("ictrl", BindingFlags.Static | BindingFlags.NonPublic);
+        private static readonly FieldInfo ButtonsField = typeof(EButtonsMap).GetField("buttons", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly MethodInfo ButtonsMapInstance = typeof(EButtonsMap).GetMethod("GetInstance", BindingFlags.Static | BindingFlags.NonPublic);
 
         private readonly Action<string> report;
         private readonly List<AbstractMenu> shown = new List<AbstractMenu>();
@@ -41,6 +44,49 @@ namespace Host
             PollDifficulty();
             PollGallery();
             PollSkins();
+            PollInput();
+        }
+
+        private string inputMode;
+        private readonly Dictionary<string, string> glyphs = new Dictionary<string, string>();
+
+        /// <summary>
+        /// Once the landing screen has engaged player 0: the input mode as the game switches it, and the glyphs that the
+        /// buttons map (Config/Buttons) gives each button's prompt for that mode and the chosen layouts, those that
+        /// change in one line (the first ones are not reported).
+        /// </summary>
+        private void PollInput()
+        {
+            LightFallInputController controller = (LightFallInputController)InputControllerField.GetValue(null);
+            InputPoller poller = null;
+            TelmeTra.AxisInputEvent axes;
+            TelmeTra.ButtonInputEvent buttons;
+            if (controller == null || !controller.GetRawData(LightFallInputController.PLAYER_ID, out poller, out axes, out buttons))
+            {
+                return;
+            }
+            string now = poller.inputMode.ToString();
+            if (inputMode != null && now != inputMode)
+            {
+                report("input mode: " + now);
+            }
+            inputMode = now;
+
+            List<string> changed = new List<string>();
+            foreach (ButtonData button in (List<ButtonData>)ButtonsField.GetValue(ButtonsMapInstance.Invoke(null, null)))
+            {
+                string before;
+                string glyph = button.GetDisplay().GetSprite().name;
+                if (glyphs.TryGetValue(button.buttonName, out before) && before != glyph)
+                {
+                    changed.Add(button.buttonName + " " + glyph);
+                }
+                glyphs[button.buttonName] = glyph;
+            }
+            if (changed.Count > 0)
+            {
+                report("glyphs: " + string.Join(", ", changed));
+            }
         }
 
         private string skins;

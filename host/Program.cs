@@ -16,8 +16,11 @@ namespace Host
     ///   wait N          run N frames
     ///   Action          press the action of the game's input map for one frame, then release it (MenuOk, Jump...)
     ///   Action value    hold the action at that value until set again (MoveX 1, MoveX 0)
+    ///   connect NAME    plug in a controller named NAME (Xbox One Controller, DualShock 4...) that sends the actions
+    ///                   typed after it
+    ///   disconnect      unplug that controller; the actions typed after it come from the keyboard again
     /// Output: the game's log, the scenes loaded, each menu shown or hidden, the main menu's state, the highlighted
-    /// button and the selected save slot, each line with the frame it happened in.
+    /// button, the selected save slot and the input mode, each line with the frame it happened in.
     /// The program ends at the end of its input (after letting the game settle) or when the game quits.
     ///
     /// Options: --steam starts the Steam stand-in's client (the game takes its Steam paths);
@@ -33,6 +36,8 @@ namespace Host
         private static bool quitRequested;
         private static MenuWatcher watcher;
         private static string newsServer;
+        // The controller that sends the typed actions (connect NAME), or -1 for the keyboard.
+        private static int joystick = -1;
 
         public static int Main(string[] args)
         {
@@ -130,6 +135,25 @@ namespace Host
                     continue;
                 }
 
+                if (parts[0] == "connect" && parts.Length > 1)
+                {
+                    joystick = InputSource.ConnectJoystick(line.Substring(parts[0].Length).Trim());
+                    Run(1);
+                    continue;
+                }
+                if (parts[0] == "disconnect")
+                {
+                    if (joystick < 0)
+                    {
+                        Report("no controller is connected (connect NAME plugs one in)");
+                        continue;
+                    }
+                    InputSource.DisconnectJoystick(joystick);
+                    joystick = -1;
+                    Run(1);
+                    continue;
+                }
+
                 string action = parts[0];
                 if (ReInput.mapping.GetAction(action) == null)
                 {
@@ -144,7 +168,7 @@ namespace Host
                         Report("not a value: " + parts[1]);
                         continue;
                     }
-                    InputSource.Set(action, value);
+                    InputSource.Set(action, value, joystick);
                     Run(1);
                 }
                 else
@@ -161,7 +185,7 @@ namespace Host
         /// </summary>
         private static void Tap(string action)
         {
-            InputSource.Press(action);
+            InputSource.Press(action, joystick);
             RunUntilPolled();
             InputSource.Release(action);
             RunUntilPolled();

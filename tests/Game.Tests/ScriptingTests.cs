@@ -269,7 +269,7 @@ namespace Game.Tests
             using var world = new TestWorld();
             GameplayStage.Core();
             GameplayStage.Input();
-            // The shipped buttons map (Config/Buttons): a blank glyph per device, no layout variant.
+            // The shipped buttons map (Config/Buttons): a blank glyph per device, and one per layout that changes it.
             GameObject promptGo = new GameObject("JumpPrompt", typeof(SpriteRenderer));
             promptGo.SetActive(false);
             InputSpriteSwapper prompt = promptGo.AddComponent<InputSpriteSwapper>();
@@ -285,7 +285,13 @@ namespace Game.Tests
 
             GameplayStage.Tap("Jump", -1, world);
             Singletons.inputController.SetInputLayout(EKeyboardInputLayout.Azerty);
-            Assert.Equal("Keyboard", sprite.sprite.name);
+            Assert.Equal("KeyboardAzerty", sprite.sprite.name);
+
+            // On a pad, the Asian layout changes the Ok glyph and leaves Jump's.
+            Singletons.inputController.SetInputLayout(EJoystickInputLayout.InvertedButtons);
+            GameplayStage.Tap("Jump", joystick, world);
+            Assert.Equal("Xbox", sprite.sprite.name);
+            Assert.Equal("XboxInvertedButtons", EButtonsMap.GetData("MenuOk").GetDisplay().GetSprite().name);
         }
 
         #endregion
