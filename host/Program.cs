@@ -20,7 +20,7 @@ namespace Host
     ///                   typed after it
     ///   disconnect      unplug that controller; the actions typed after it come from the keyboard again
     /// Output: the game's log, the scenes loaded, each menu shown or hidden, the main menu's state, the highlighted
-    /// button, the selected save slot and the input mode, each line with the frame it happened in.
+    /// button, the selected save slot, the input mode and the button glyphs, each line with the frame it happened in.
     /// The program ends at the end of its input (after letting the game settle) or when the game quits.
     ///
     /// Options: --steam starts the Steam stand-in's client (the game takes its Steam paths);
