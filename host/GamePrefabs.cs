@@ -123,6 +123,12 @@ namespace Host
             return loader;
         }
 
+        /// <summary>The video player object, which plays the cinematics' clips.</summary>
+        public void RegisterVideoPlayer()
+        {
+            Resources.Register(VideoPlayerPath, b.Prefab("VideoPlayer", false, typeof(UnityEngine.Video.VideoPlayer)));
+        }
+
         private void BuildLoaderPrefabs()
         {
             // The Rewired input manager: Rewired's stand-in is static, so the prefab is a named blank object.
@@ -167,8 +173,7 @@ namespace Host
             Resources.Register(KamloopCollectiblePath, b.Prefab("KamloopCollectible", false, typeof(Animator)));
             Resources.Register(CheckpointCollectibleBackgroundPath, b.Prefab("CheckpointCollectibleBackground", false));
 
-            // The video player object, which plays the cinematics' clips.
-            Resources.Register(VideoPlayerPath, b.Prefab("VideoPlayer", false, typeof(UnityEngine.Video.VideoPlayer)));
+            RegisterVideoPlayer();
 
             // The voice-over loader is named by Startup but not read (VoiceOverConfig has its own loaders): unregistered.
             VoiceOverDataLoader = Loader(VoiceOverDataPath);

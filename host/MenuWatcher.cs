@@ -58,7 +58,7 @@ namespace Host
         private void PollInput()
         {
             LightFallInputController controller = (LightFallInputController)InputControllerField.GetValue(null);
-            InputPoller poller = null;
+            InputPoller poller;
             TelmeTra.AxisInputEvent axes;
             TelmeTra.ButtonInputEvent buttons;
             if (controller == null || !controller.GetRawData(LightFallInputController.PLAYER_ID, out poller, out axes, out buttons))

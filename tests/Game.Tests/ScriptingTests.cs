@@ -867,7 +867,7 @@ namespace Game.Tests
         /// <summary>The prefabs the engine's video player wrapper loads: the start's player object, and an audio track.</summary>
         public static void VideoUtils()
         {
-            new Host.GamePrefabs().BuildAndRegister();
+            new Host.GamePrefabs().RegisterVideoPlayer();
             GameObject track = Engine.CreatePrefab("AudioTrack");
             track.AddComponent<AudioSource>();
             track.AddComponent<AudioSourceSyncer>();

@@ -305,7 +305,7 @@ namespace Game.Tests
             GameObject update = new GameObject("GameUpdate");
             Singletons.gameUpdate = update.AddComponent<GameUpdate>();
             UnityEngine.Object.DontDestroyOnLoad(update);
-            new Host.GamePrefabs().BuildAndRegister();
+            new Host.GamePrefabs().RegisterVideoPlayer();
 
             VideoPlayerWrapperSample sample = world.Add<VideoPlayerWrapperSample>();
             world.Run(60);
