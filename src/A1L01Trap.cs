@@ -53,6 +53,7 @@ public class A1L01Trap : MonoBehaviour
 
     void ResetOnDeath()
     {
+        animWaitOp.SafeCancel();
         StopEarthquake();
         blockPathAnim.Play("BlockPathIdle");
         roofCrystalsAnim.Play("FallingRoofIdle");
