@@ -56,6 +56,8 @@ public class A4BossPillar : MonoBehaviour
 	public void Spawn(bool isSoldier, float warningTime, float lifetime)
 	{
 		// Cancel anything in progress
+		warningAnimWaitOp.SafeCancel();
+		pillarAnimWaitOp.SafeCancel();
 		HidePillar_Internal();
 
 		// Save the isSoldier value first, because ShowPillar uses it
