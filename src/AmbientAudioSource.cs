@@ -171,11 +171,21 @@ public class AmbientAudioSource : InteractibleToggle {
             if (Singletons.gameUpdate != null) {
                 // Deferred to end of frame, giving zones entered on load a chance to call
                 // StopGlobalAmbience first.
-                Singletons.gameUpdate.DoAtEndOfFrame(PlayGlobalAmbience);
+                Singletons.gameUpdate.DoAtEndOfFrame(PlayGlobalAmbienceOnLevelLoaded);
             }
             else {
                 PlayGlobalAmbience();
             }
+        }
+    }
+
+    static void PlayGlobalAmbienceOnLevelLoaded() {
+        if (!WasGlobalAmbienceInit() || s_BlockerCount > 0u) {
+            return;
+        }
+
+        if (!s_GlobalPSR.IsPlaysingSafe() && !string.IsNullOrEmpty(s_GlobalAmbience)) {
+            s_GlobalPSR = Singletons.audio.PlaySound(s_GlobalAmbience);
         }
     }
 
