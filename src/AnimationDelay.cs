@@ -261,6 +261,7 @@ public class AnimationDelay : MonoBehaviour
             {
                 // The phase clock restarts here so later resyncs count from this reset.
                 initTime = GetTime(anim.updateMode);
+                anim.speed = animSpeed;
                 anim.Play(startAnimHash, layer, 0f);
             }
 
