@@ -70,8 +70,8 @@ public class AnimusWave : MonoBehaviour
 		if (current != null)
 		{
 			Singletons.gameUpdate.onFixedUpdate -= OnPositionUpdate;
-			animWaitOp.SafeCancel();
 		}
+		animWaitOp.SafeCancel();
 
 		// Enabled before the animator is set, since a disabled Animator would not take the
 		// parameter.
@@ -79,6 +79,8 @@ public class AnimusWave : MonoBehaviour
 
 		current = data;
 		current.td.SetFromTransform(data.startPosition, false, false, false);
+		current.td.ApplyToTransform(transform);
+		transform.localScale = data.localScale;
 
 		activationShake.Start();
 		if (cachedAnimator != null)
