@@ -78,9 +78,9 @@ public struct ApproxFloat {
 	}
 
 	public override int GetHashCode() {
-		// Values that Equals treats as equal, within 0.001, can differ here when their steps
-		// differ, e.g. at precision 0.0001.
-		return val;
+		// Equals uses a 0.001 tolerance that is not transitive, so only a constant hash stays
+		// consistent with it for every precision.
+		return 0;
 	}
 	public override bool Equals(object obj) {
 		if(obj is ApproxFloat){
