@@ -123,6 +123,14 @@ public class AudioController : MonoBehaviour
 		GameObject.DontDestroyOnLoad(musicController);
 	}
 
+	void OnDestroy()
+	{
+		if (musicPlaylistController != null)
+		{
+			Destroy(musicPlaylistController.gameObject);
+		}
+	}
+
 	/// <summary>
 	/// Spawn a clip at the specified location with default params
 	/// </summary>
@@ -192,9 +200,8 @@ public class AudioController : MonoBehaviour
 	public bool IsSoundPlaying(string soundGroup)
 	{
 		var group = MasterAudio.GrabGroup(soundGroup);
-		// This reports whether the group object is enabled, not whether a variation is currently
-		// audible.
-		return group != null && group.isActiveAndEnabled;
+		// This reports whether any variation of the group is currently playing.
+		return group != null && MasterAudio.IsSoundGroupPlaying(soundGroup);
 	}
 
 	public AudioSource GetPlayingSource(string soundGroup)

@@ -255,6 +255,18 @@ namespace DarkTonic.MasterAudio
             return group;
         }
 
+        /// <summary>Whether any variation of the group is playing now.</summary>
+        public static bool IsSoundGroupPlaying(string sType)
+        {
+            MasterAudioGroup group = GrabGroup(sType);
+            if (group == null) return false;
+            foreach (SoundGroupVariation variation in group.Variations)
+            {
+                if (variation.IsPlaying) return true;
+            }
+            return false;
+        }
+
         /// <summary>
         /// Plays the next free variation of the group (top to bottom through the group's pool), at
         /// volumePercentage of the group/bus/master volume, after delaySoundTime seconds if given (then the
