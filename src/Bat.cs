@@ -144,7 +144,7 @@ public class Bat : MonoBehaviour
 
 		Vector2 direction = (toMove.position.ToVector2() - previousPosition).normalized;
 		float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg + 180;
-		toMove.rotation = Quaternion.RotateTowards(toMove.rotation, Quaternion.Euler(0, 0, angle), rotationSpeedOnBezier * Time.time);
+		toMove.rotation = Quaternion.RotateTowards(toMove.rotation, Quaternion.Euler(0, 0, angle), rotationSpeedOnBezier * Time.deltaTime);
 
 		previousPosition = toMove.position;
 
