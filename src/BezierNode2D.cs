@@ -139,9 +139,9 @@ public class BezierNode2D
     /// Operator +
     public static BezierNode2D operator + (BezierNode2D b, Vector2 v)
     {
-        // Moving the point already drags the handles, so adding v to them again moves them twice
-        // as far.
-        b.point += v;
+        // The point field is moved directly so that the handles, moved below, shift only once
+        // by v.
+        b.currentPoint += v;
         b.handle1 += v;
         b.handle2 += v;
         return b;
