@@ -623,8 +623,28 @@ public class BezierPath2D : MonoBehaviour, IEnumerable<BezierNode2D>
      */
     private void SolveCubicEquation(List<float> solution, float a, float b, float c, float d)
     {
-        // Normalises to a monic cubic; a zero leading coefficient, e.g. a segment that is
-        // quadratic or straight in this axis, divides by zero.
+        // A zero leading coefficient, e.g. a segment that is quadratic or straight in this axis,
+        // is solved as a quadratic or linear equation instead.
+        if (a == 0)
+        {
+            if (b == 0)
+            {
+                if (c != 0)
+                {
+                    solution.Add(-d / c);
+                }
+                return;
+            }
+            float disc = c * c - 4 * b * d;
+            if (disc >= 0)
+            {
+                solution.Add((-c + Mathf.Sqrt(disc)) / (2 * b));
+                solution.Add((-c - Mathf.Sqrt(disc)) / (2 * b));
+            }
+            return;
+        }
+
+        // Normalises to a monic cubic.
         b /= a;
         c /= a;
         d /= a;
@@ -635,15 +655,19 @@ public class BezierPath2D : MonoBehaviour, IEnumerable<BezierNode2D>
 
         if (sval1 == 0)
         {
-            float Y = Mathf.Pow(Mathf.Abs(-sval2), 1.0f / 3);
-            solution.Add(Y);
+            float Y = SmartPow(-sval2, 1.0f / 3);
+            solution.Add(Y - b / 3);
             return;
         }
 
         if (sval2 == 0)
         {
-            solution.Add(Mathf.Sqrt(-sval1));
-            solution.Add(-Mathf.Sqrt(-sval1));
+            solution.Add(-b / 3);
+            if (sval1 < 0)
+            {
+                solution.Add(Mathf.Sqrt(-sval1) - b / 3);
+                solution.Add(-Mathf.Sqrt(-sval1) - b / 3);
+            }
             return;
         }
 
