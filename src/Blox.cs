@@ -479,10 +479,10 @@ public class Blox : MonoBehaviour
 	const string SPIN_CLOCKWISE_STATIC_ANIM_STATE = "Spin.NoxBlocStaticSpinCW";
 	const string SPIN_COUNTER_CLOCKWISE_STATIC_ANIM_STATE = "Spin.NoxBlocStaticSpinCCW";
 
-	static readonly int SPIN_CLOCKWISE_ANIM_HASH 					= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + SPIN_CLOCKWISE_ANIM_STATE );
-	static readonly int SPIN_COUNTER_CLOCKWISE_ANIM_HASH 			= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + SPIN_COUNTER_CLOCKWISE_ANIM_STATE );
-	static readonly int SPIN_CLOCKWISE_STATIC_ANIM_HASH 			= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + SPIN_CLOCKWISE_STATIC_ANIM_STATE );
-	static readonly int SPIN_COUNTER_CLOCKWISE_STATIC_ANIM_HASH 	= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + SPIN_COUNTER_CLOCKWISE_STATIC_ANIM_STATE );
+	static readonly int SPIN_CLOCKWISE_ANIM_HASH 					= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + "." + SPIN_CLOCKWISE_ANIM_STATE );
+	static readonly int SPIN_COUNTER_CLOCKWISE_ANIM_HASH 			= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + "." + SPIN_COUNTER_CLOCKWISE_ANIM_STATE );
+	static readonly int SPIN_CLOCKWISE_STATIC_ANIM_HASH 			= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + "." + SPIN_CLOCKWISE_STATIC_ANIM_STATE );
+	static readonly int SPIN_COUNTER_CLOCKWISE_STATIC_ANIM_HASH 	= Animator.StringToHash( SPIN_ANIM_LAYER_NAME + "." + SPIN_COUNTER_CLOCKWISE_STATIC_ANIM_STATE );
 
 	[SerializeField] float spinMoveForce = 100000.0f;
     [Header("Spinning")]
