@@ -196,7 +196,7 @@ public class BloxDisabler : MonoBehaviour
 				camAnim.ForceTrigger();
 			}
 		}
-		SetDeafenedMode(isRestrictingBlox);
+		SetDeafenedMode(isActive && isRestrictingBlox);
 		if (cachedAnimator != null && base.isActiveAndEnabled)
 		{
 			cachedAnimator.SetBool("IsActive", isActive);
