@@ -405,7 +405,7 @@ public class Boat : MonoBehaviour {
 
         if (checkpoint != null) {
             OnCheckpointActivated(checkpoint);
-            SetPositionToInitialCheckpoint();
+            Singletons.gameUpdate.DoAtEndOfFrame(SetPositionToInitialCheckpoint);
         }
     }
 
