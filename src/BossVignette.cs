@@ -35,6 +35,11 @@ public class BossVignette : AbstractMenu
 	
 	public void Show()
 	{
+		if (hideTimer != null)
+		{
+			hideTimer.SafeCancel();
+			hideTimer = null;
+		}
 		anim.SetBool(HASH_PARAM_SHOWN, true);
 	}
 	
@@ -43,9 +48,9 @@ public class BossVignette : AbstractMenu
 		isHiding = true;
 		anim.SetBool(HASH_PARAM_SHOWN, false);
 
-		// Each call allocates a fresh timer without cancelling a previous one, and OnDestroy
-		// cancels only the last one stored.
-		hideTimer = new TimerWrapper();
+		// One timer serves every call, so a new call restarts it and Show or OnDestroy cancels it.
+		if (hideTimer == null)
+			hideTimer = new TimerWrapper();
 		// The 0.5 second wait lets the fade-out animation finish before the menu is removed.
 		hideTimer.StartAutoTimer(0.5f, OnHideFinished, true, GameUpdate.ETimerType.Time);
 	}
