@@ -135,7 +135,6 @@ namespace Camera2D
 
         private void AdjustNextPosition(float deltaTime)
         {
-            Vector2 tmpOffset = Vector2.zero;
             if (leadHorizontally)
             {
                 // first, compare the character velocity with the last velocity
@@ -197,6 +196,10 @@ namespace Camera2D
                 }
                 else
                 {
+                    if (Singletons.character.GetVelocity().y >= 0f)
+                    {
+                        currentFallTime = 0f;
+                    }
                     canFall = currentFallTime >= downwardsFallTime;
                     currentFallTime += deltaTime;
                 }
@@ -217,11 +220,10 @@ namespace Camera2D
                 }
             }
 
-            // Lead is normalised by maxLeadAtSpeed and scaled by maxLead and tmpOffset. tmpOffset
-            // is zero at this point, so the added offset is zero.
+            // Lead is normalised by maxLeadAtSpeed and scaled by maxLead.
             Vector2 tmp = (leadVelocity / maxLeadAtSpeed);
-            tmp.x *= maxLead.x * tmpOffset.x;
-            tmp.y *= maxLead.y * tmpOffset.y;
+            tmp.x *= maxLead.x;
+            tmp.y *= maxLead.y;
             nextPosition += tmp.ToVector3();
         }
 
@@ -232,7 +234,7 @@ namespace Camera2D
 
         void FixedUpdate()
         {
-            if (canMove == false)
+            if (canMove == false || actor == null)
             {
                 return;
             }
@@ -333,9 +335,8 @@ namespace Camera2D
             }
 
             // With several blockers, a horizontal block sets x and a vertical one sets y; the last
-            // of each kind wins. An axis no blocker touched stays at zero, not the current
-            // position.
-            float x = 0f, y = 0f;
+            // of each kind wins. An axis no blocker touched keeps the current position.
+            float x = transform.position.x, y = transform.position.y;
 
             int count = 0;
             foreach (BlockedInfo blocked in processInfos)
