@@ -940,7 +940,7 @@ namespace Camera2D
 			// The pivot's offset from the bounds centre grows by the same factor, so the bounds
 			// centre stays in place after scaling. The renderer is resized but not recentred.
 			Vector2 addedPos = r.transform.position.ToVector2 () - rendererBounds.center;
-			addedPos += Vector2.Scale (addedScale, addedPos);
+			addedPos = Vector2.Scale (addedScale, addedPos);
 			r.transform.localScale = Vector3.Scale (r.transform.localScale, (Vector2.one + addedScale).ToVector3 (1f));
 			r.transform.position += addedPos.ToVector3 ();
 		}
