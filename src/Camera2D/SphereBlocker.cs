@@ -3,8 +3,8 @@ using UnityEngine;
 namespace Camera2D
 {
     /// <summary>
-    /// Keeps a point trailing the actor within radius and reports blocked whenever the actor is
-    /// farther than radius from it.
+    /// Keeps a point trailing the actor within radius and reports blocked whenever the actor plus
+    /// offset is farther than radius from it.
     /// </summary>
     public class SphereBlocker : AbstractBlocker
     {
@@ -20,9 +20,8 @@ namespace Camera2D
         {
             // Target position is the actor position plus offset
             Vector3 target = actor.transform.position + offset;
-            // Distance is measured from the actor itself, but the point moves toward actor plus
-            // offset, so a non-zero offset can keep it out of range.
-            float distance = Vector3.Distance(actor.transform.position, position);
+            // Distance is measured from the same actor plus offset target the point moves toward.
+            float distance = Vector3.Distance(target, position);
 
             if (distance > radius)
             {
@@ -39,7 +38,7 @@ namespace Camera2D
             // CameraTarget decides the response.
             info.fallbackPosition = target.nextPosition;
 
-            float distance = Vector3.Distance(actor.transform.position, position);
+            float distance = Vector3.Distance(actor.transform.position + offset, position);
             info.isBlocked = distance > radius;
 
             return info;
