@@ -127,17 +127,17 @@ public class CogDoor : BloxSnappable
 		if (Singletons.gameMode.difficulty == EDifficulty.Hard)
 		{
 			transform.rotation		= Quaternion.AngleAxis(cogRotation.initial, Vector3.forward);
-			cogRotation.current		= cogRotation.initial;
-			cogRotation.previous	= cogRotation.initial;
-			cogRotation.realtime	= cogRotation.initial;
+			cogRotation.current		= 0;
+			cogRotation.previous	= 0;
+			cogRotation.realtime	= 0;
 			for (int i = 0; i < doors.Length; i++)
 			{
 				if (doors[i].door != null)
 				{
 					doors[i].door.transform.rotation	= Quaternion.AngleAxis(doors[i].rotation.initial, Vector3.forward);
-					doors[i].rotation.current			= doors[i].rotation.initial;
-					doors[i].rotation.previous			= doors[i].rotation.initial;
-					doors[i].rotation.realtime			= doors[i].rotation.initial;
+					doors[i].rotation.current			= 0;
+					doors[i].rotation.previous			= 0;
+					doors[i].rotation.realtime			= 0;
 				}
 			}
 		}
@@ -147,17 +147,25 @@ public class CogDoor : BloxSnappable
 
 	private void StopAllTweens()
 	{
-		// This stops every running tween in the shared table, including those started by other
-		// cogs.
-		foreach (var kvp in s_TweenIds)
-			if (kvp.Value >= 0)
+		// This stops the running tweens in the shared table that belong to this cog and its doors.
+		foreach (var kvp in new List<KeyValuePair<GameObject,int>>(s_TweenIds))
+			if (kvp.Value >= 0 && IsOwnTweenTarget(kvp.Key))
 			{
 				Tween.Stop(kvp.Value);
-				// Assigning to an existing key while enumerating changes the dictionary during the
-				// foreach loop.
+				// The loop runs over a copy, so assigning to the table does not disturb it.
 				if (kvp.Key != null)
 					s_TweenIds[kvp.Key] = -1;
 			}
+	}
+
+	private bool IsOwnTweenTarget(GameObject obj)
+	{
+		if (obj == gameObject)
+			return true;
+		for (int i = 0; i < doors.Length; i++)
+			if (doors[i].door == obj)
+				return true;
+		return false;
 	}
 
 	protected override bool doesControlBlox { get { return true; } }
