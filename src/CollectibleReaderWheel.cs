@@ -439,6 +439,7 @@ public class CollectibleReaderWheel : CogDoor
         {
             s_IsFadeOut = isOut;
             s_FadeTime = textFadeTime;
+            s_CurrentFadeTime = 0f;
             s_FadeText = loreText;
             s_Caller = this;
             s_CollectiveFadeOp.SafeReset();
@@ -447,6 +448,7 @@ public class CollectibleReaderWheel : CogDoor
         else
         {
             isFadeOut = isOut;
+            currentFadeTime = 0f;
             fadeOp.SafeReset();
             fadeOp.Run();
         }
