@@ -475,9 +475,13 @@ public class CollectiblesPanel : MenuComponent
 				{
 					if(this.currentAct > CollectiblesPanel.MINIMUM_ACT)
 					{
-						this.currentAct--;
-
-						List<LevelAndCollectibleData> nextValues = this.levelCollectiblesByAct.GetValues(this.currentAct);
+						List<LevelAndCollectibleData> nextValues = null;
+						do
+						{
+							this.currentAct--;
+							nextValues = this.levelCollectiblesByAct.GetValues(this.currentAct);
+						}
+						while((nextValues == null || nextValues.Count < 1) && this.currentAct > CollectiblesPanel.MINIMUM_ACT);
 						if(nextValues == null || nextValues.Count < 1)
 						{
 							this.row = 0; //stay there
@@ -506,9 +510,13 @@ public class CollectiblesPanel : MenuComponent
 				{
 					if(this.currentAct < this.maxAct)
 					{
-						this.currentAct++;
-
-						List<LevelAndCollectibleData> nextValues = this.levelCollectiblesByAct.GetValues(this.currentAct);
+						List<LevelAndCollectibleData> nextValues = null;
+						do
+						{
+							this.currentAct++;
+							nextValues = this.levelCollectiblesByAct.GetValues(this.currentAct);
+						}
+						while((nextValues == null || nextValues.Count < 1) && this.currentAct < this.maxAct);
 						if(nextValues == null || nextValues.Count < 1)
 						{
 							this.row = (values.Count - 1); //stay there
