@@ -23,9 +23,9 @@ public class ColorProxy : MonoBehaviour
 		{
 				spriteRenderer = GetComponent<SpriteRenderer>();
 				paletteColor = Singletons.palettes.GetColor(paletteName);
-				// With no palette name, ratio 0 keeps the Lerp fully on paletteColor, which is the
-				// white fallback from GetColor.
-				if(string.IsNullOrEmpty(paletteName)) { paletteRatio = 0; }
+				// With no palette name, ratio 1 keeps the Lerp fully on the custom colour, since
+				// paletteColor is only the white fallback from GetColor.
+				if(string.IsNullOrEmpty(paletteName)) { paletteRatio = 1; }
 		}
 
 		void Update()
