@@ -30,6 +30,10 @@ public class CoolStoryBroAch : BaseCollectibleAchievement
     protected override bool ShouldUnlockAchievement(Collectible collectible)
     {
         EnsureValidCollectibleIds();
+        if (s_AllLoreCollectibles == null || s_AllLoreCollectibles.Count < 1)
+        {
+            return false; // Story data not ready yet, so nothing can be confirmed as collected
+        }
 
 
         for (int a = 0; a < s_AllLoreCollectibles.Count; a++)

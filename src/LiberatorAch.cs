@@ -27,6 +27,10 @@ public class LiberatorAch : BaseCollectibleAchievement
     protected override bool ShouldUnlockAchievement(Collectible collectible)
     {
         EnsureValidCollectibleIds();
+        if (s_AllKamloopCollectibles == null || s_AllKamloopCollectibles.Count < 1)
+        {
+            return false; // Story data not ready yet, so nothing can be confirmed as collected
+        }
 
 
         for (int a = 0; a < s_AllKamloopCollectibles.Count; a++)
