@@ -356,6 +356,7 @@ public abstract class CrossPlatformUser
 					// The counter is clamped at zero; the waiting actions run once and are
 					// dropped, so later waits need a new registration.
 					s_NumEngagingUsers = 0;
+					isCurrentlyEngaging = value;
 					onNoUsersEngaging.SafeInvoke();
 					onNoUsersEngaging = null;
 				}
@@ -405,6 +406,7 @@ public abstract class CrossPlatformUser
 				else if ( --s_NumRefreshingUsers <= 0 )
 				{
 					s_NumRefreshingUsers = 0;
+					isCurrentlyRefreshing = value;
 					onNoUsersRefreshing.SafeInvoke();
 					onNoUsersRefreshing = null;
 				}
