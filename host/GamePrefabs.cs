@@ -149,6 +149,7 @@ namespace Host
                 masterAudio.groupBuses.Add(new GroupBus { busName = bus });
             }
             masterAudio.soundGroupNames.AddRange(SoundGroups);
+            masterAudio.customEventNames.AddRange(new[] { EAudioEvent.MUSIC_CLIP_ENDED, EAudioEvent.MUSIC_CLIP_STARTED });
             Resources.Register(MasterAudioPath, masterAudioGo);
 
             // The hard-mode objects a level adds on Hard, and the speedrun ghost: blank.

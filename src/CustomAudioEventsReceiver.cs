@@ -10,7 +10,7 @@ public class CustomAudioEventsReceiver : MonoBehaviour, ICustomEventReceiver
 	/// <summary>
 	/// All the events that will be subscribed to.
 	/// </summary>
-	private readonly List<string> eventsSubscribedTo = new List<string>();
+	private readonly List<string> eventsSubscribedTo = new List<string>() { EAudioEvent.MUSIC_CLIP_ENDED, EAudioEvent.MUSIC_CLIP_STARTED };
 
 	private void Start()
 	{

@@ -302,6 +302,7 @@ namespace Game.Tests
             {
                 masterAudio.GetComponent<MasterAudio>().groupBuses.Add(new GroupBus { busName = bus });
             }
+            masterAudio.GetComponent<MasterAudio>().customEventNames.AddRange(new[] { EAudioEvent.MUSIC_CLIP_ENDED, EAudioEvent.MUSIC_CLIP_STARTED });
             startup.masterAudioLoader = Loader("Audio/MasterAudio", masterAudio);
             startup.sfxPlaylistController = Filled(builder.Prefab("SFXPlaylistController", false, typeof(PlaylistController)));
             startup.musicPlayer = Filled(builder.Prefab("MusicPlayer", false, typeof(MusicPlayer)));
