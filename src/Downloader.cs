@@ -78,12 +78,14 @@ public abstract class Downloader
 	protected void BroadcastOnDownloadStarted()
 	{
 		if(this.hasBroadcastStart) return;
+		this.hasBroadcastStart = true;
 		onDownloadStarted.SafeInvoke(this);
 	}
 
 	protected void BroadcastOnDownloadFinished(EResult result)
 	{
 		if(this.hasBroadcastEnd) return;
+		this.hasBroadcastEnd = true;
 		onDownloadFinished.SafeInvoke(this, result);
 	}
 
