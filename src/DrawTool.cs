@@ -98,10 +98,12 @@ public class DrawTool : MonoBehaviour {
   }
 
   void Start() {
-    registeredLines.Clear();
-    registeredLabels.Clear();
-    continuousLines.Clear();
-    nextContinuousLineId = 0;
+    if (s_Instance != null && s_Instance != this) {
+      registeredLines.Clear();
+      registeredLabels.Clear();
+      continuousLines.Clear();
+      nextContinuousLineId = 0;
+    }
 
     Camera.onPostRender += OnShouldDrawLines;
 
@@ -229,7 +231,7 @@ public class DrawTool : MonoBehaviour {
       return;
 
     GUIStyle tagStyle = new GUIStyle();
-    tagStyle.font = new Font();
+    tagStyle.font = GUI.skin.font;
     tagStyle.fontSize = 20;
 
     onDrawGameOrSceneLabels.SafeInvoke();

@@ -32,8 +32,16 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>The styles' defaults of the immediate-mode GUI, its font among them.</summary>
+    public class GUISkin
+    {
+        public Font font = new Font();
+    }
+
     public static class GUI
     {
+        public static GUISkin skin = new GUISkin();
+
         public static void Label(Rect position, GUIContent content, GUIStyle style)
         {
         }
