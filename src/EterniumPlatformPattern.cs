@@ -141,6 +141,7 @@ public class EterniumPlatformPattern
 
     public void DespawnAllPlatforms()
     {
+        hasPassedInitialSpawn = false;
         for (int a = 0; a < platforms.Length; a++)
         {
             if (platforms[a] == null)
@@ -153,6 +154,7 @@ public class EterniumPlatformPattern
         // Reset by hand because Despawn may finish later, and its deactivation events then
         // decrement from zero.
         numActivePlatforms = 0;
+        hasPassedInitialSpawn = false;
     }
 
     public void CancelAllPlatformSpawns()
