@@ -135,7 +135,9 @@ public class EterniumWarlord : MonoBehaviour {
             }
             for (int a = 0; a < attacks.Length; ++a) {
                 for (int b = 0; b < attacks[a].targets.Length; ++b) {
-                    attacks[a].targets[b].Deactivate();
+                    if (attacks[a].targets[b] != null) {
+                        attacks[a].targets[b].Deactivate();
+                    }
                 }
                 for (int b = 0; b < attacks[a].platforms.Length; ++b) {
                     attacks[a].platforms[b].DespawnAllPlatforms();
