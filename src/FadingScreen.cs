@@ -44,8 +44,8 @@ public class FadingScreen : AbstractMenu
 
 		/// <summary>
 		/// Set by Fade when a request is queued, so it can be replayed through the same path
-		/// without being queued again. Never cleared, so a params object already used once in the
-		/// queue is never queued again.
+		/// without being queued again. Cleared when the request is taken from the queue, so the
+		/// same params object can be queued again later.
 		/// </summary>
 		internal bool isInQueue;
 
@@ -77,7 +77,7 @@ public class FadingScreen : AbstractMenu
 		if (fade == null)
 			return;
 
-		// A request that arrives while busy waits its turn. A request that was already queued
+		// A request that arrives while busy waits its turn. A request still waiting in the queue
 		// falls through and replaces the running fade.
 		if (isFading && !fade.isInQueue)
 		{
@@ -242,6 +242,7 @@ public class FadingScreen : AbstractMenu
 
 		if (currentFade != null)
 		{
+			currentFade.isInQueue = false;
 			StartFading();
 		}
 	}
