@@ -58,6 +58,8 @@ public class FirasEnigma : MonoBehaviour
     private SubtitlesUI subtitles;
     private string textWhenLeavingZone;
     private UnhandledOperation subtitleWaitOp;
+    // The text that subtitleWaitOp will show, so a zone exit can keep it for re-entry.
+    private string pendingSubtitle;
 
     public static bool wasDone { get; private set; }
 
@@ -159,8 +161,10 @@ public class FirasEnigma : MonoBehaviour
     {
         // The subtitle waits until the current voice-over sequence ends; text is captured when the
         // step starts, not when shown.
+        pendingSubtitle = text;
         subtitleWaitOp = Singletons.voiceOverPlayer.WaitForCurrentSequence(() =>
         {
+            pendingSubtitle = null;
             isShowingSubtitle = true;
 			subtitles.ShowText(text);
 		});
@@ -169,6 +173,8 @@ public class FirasEnigma : MonoBehaviour
     private void HideSubtitle()
     {
         subtitleTimer.SafeCancel();
+        subtitleWaitOp.SafeCancel();
+        pendingSubtitle = null;
 
         if (isShowingSubtitle && subtitles != null)
         {
@@ -239,7 +245,7 @@ public class FirasEnigma : MonoBehaviour
         if (current < 0)
             this.StartNextStep();
 
-        // Restores the subtitle the player walked away from, if one was showing on exit.
+        // Restores the subtitle the player walked away from, if one was showing or pending on exit.
         if (string.IsNullOrEmpty(textWhenLeavingZone)) 
             return;
 
@@ -251,8 +257,8 @@ public class FirasEnigma : MonoBehaviour
         if (!col.CompareTag("Player"))
             return;
 
-        // Remembers visible text so re-entering the zone can show it again.
-        textWhenLeavingZone = isShowingSubtitle ? subtitles.subtitles.text : null;
+        // Remembers visible or pending text so re-entering the zone can show it again.
+        textWhenLeavingZone = isShowingSubtitle ? subtitles.subtitles.text : pendingSubtitle;
 
         this.HideSubtitle();
     }
