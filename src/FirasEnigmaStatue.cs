@@ -113,7 +113,7 @@ public class FirasEnigmaStatue : InputTrigger
 
         if (isAwaitingResult)
         {
-            isAwaitingResult = true;
+            isAwaitingResult = false;
             
             if (statueAnim != null)
             {
