@@ -346,6 +346,7 @@ public class GameplayBlocker : InteractibleToggle {
         // The base call flips isInteracting; Refresh then applies or undoes the blocking to match
         // the new state.
         base.Activate();
+        if (isInteracting) wasActivated = true;
         Refresh();
     }
 
