@@ -85,9 +85,8 @@ public class GhostCollection : ISavable
 		else
 		{
             GhostDataForLevel ghost = GetGhost(level);
-            // GetGhost returns null when the level has no ghost, and this line dereferences the
-            // result without a check.
-            return ghost.HasGhostData();
+            // GetGhost returns null when the level has no ghost, which counts as no valid data.
+            return ghost != null && ghost.HasGhostData();
 		}
     }
 
