@@ -26,9 +26,8 @@ public class InputSpriteSwapper : MonoBehaviour
 	{
 		cachedRenderer = GetComponent<SpriteRenderer>();
 		cachedImage = GetComponent<UnityEngine.UI.Image>();
-		// The shared material is preferred, so setting _Fill on it may change every renderer that
-		// shares it; the per-renderer material is a fallback.
-		cachedSpriteMaterial = cachedRenderer != null ? (cachedRenderer.sharedMaterial != null ? cachedRenderer.sharedMaterial : cachedRenderer.material) : null;
+		// The per-renderer material is used, so setting _Fill on it changes only this renderer.
+		cachedSpriteMaterial = cachedRenderer != null ? cachedRenderer.material : null;
 	}
 
 	// Use this for initialization
