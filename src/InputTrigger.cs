@@ -238,6 +238,7 @@ public abstract class InputTrigger : MonoBehaviour
     protected virtual void StopHovering()
     {
         isHovering = false;
+        timeoutTimer.SafeCancel();
         inputTriggerAnimator.Play(IDLE_ANIM_HASH);
         HideInputSprite();
         UnregisterFromInputPolling();
@@ -334,7 +335,10 @@ public abstract class InputTrigger : MonoBehaviour
                 break;
             case EInputTriggerType.SimultaneousPress:
             case EInputTriggerType.SimultaneousHold:
-                InputController.UnregisterFromSingleButtonEvent(inputActions[numButtonsCompleted], OnInputSimultaneous);
+                for (int i = 0; i < inputActions.Length; i++)
+                {
+                    InputController.UnregisterFromSingleButtonEvent(inputActions[i], OnInputSimultaneous);
+                }
                 break;
             default:
                 for (int i = 0; i < inputActions.Length; i++)
