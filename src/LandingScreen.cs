@@ -389,7 +389,7 @@ public class LandingScreen : AbstractMenu {
 		// Retry only when input is allowed and a button was pressed this frame; the event is
 		// always fully consumed and the input loop stopped so nothing else reacts while this
 		// screen is up.
-		if (!isInputDisabled && data.WasAnyEventFullyConsumed() && data.rawInput.GetAnyButtonDown()) {
+		if (!isInputDisabled && !data.WasAnyEventFullyConsumed() && data.rawInput.GetAnyButtonDown()) {
 			EngageMainUser();
 		}
 
