@@ -82,6 +82,7 @@ public class LargeDrone : BasicAI {
 	}
 
 	public void SpawnAt(Vector3 pos, Vector2 dir, bool canBePushedOff = true) {
+		animWaitOp.SafeCancel();
 		gameObject.SetActive(true);
 		// Re-enables the collider that Retreat disabled.
 		cachedCollider.enabled = true;
