@@ -120,10 +120,11 @@ public class LaserSequence : MonoBehaviour
 			}
 			// Copies the index because the closure runs after currentIndex has moved on.
 			int indexByValue = currentIndex;
+			bool reversedAfterStep = isReversed || indexByValue >= lasers.Length - 1;
 			sequenceDeactivationTimers[lasers[indexByValue]].StartAutoTimer("DeactivateLaser" + currentIndex, sequenceDeactivationDelay, delegate
 			{
 				lasers[indexByValue].SetBool(activeAnimParam, false);
-				if (isReversed && indexByValue <= 0)
+				if (reversedAfterStep && indexByValue <= 0)
 				{
 					// When laser 0 turns off on the way back, the cycle has finished and the
 					// cooldown restart is scheduled.
