@@ -1,8 +1,9 @@
 using UnityEngine;
 
 /// <summary>
-/// Static per-frame callback hub. The DoAtEnd callbacks are one-shot: each phase invokes them after
-/// its persistent event and then clears them.
+/// Static per-frame callback hub. The DoAtEnd callbacks are one-shot: after its persistent event,
+/// each phase clears them and then invokes the ones registered before, so a callback registered
+/// during that invocation runs in the next frame.
 /// </summary>
 public class LateUpdater : MonoBehaviour
 {
@@ -54,23 +55,24 @@ public class LateUpdater : MonoBehaviour
 	void FixedUpdate()
 	{
 		LightfallExtensions.SafeInvoke(onFixedUpdate, Time.fixedDeltaTime);
-		LightfallExtensions.SafeInvoke(onEndOfFixedUpdate);
-		// Cleared after invoking, so a callback registered during its own invocation is dropped,
-		// not run next frame.
+		System.Action endOfFixedUpdate = onEndOfFixedUpdate;
 		onEndOfFixedUpdate = null;
+		LightfallExtensions.SafeInvoke(endOfFixedUpdate);
 	}
 	
 	void Update()
 	{
 		LightfallExtensions.SafeInvoke(onUpdate, Time.deltaTime);
-		LightfallExtensions.SafeInvoke(onEndOfUpdate);
+		System.Action endOfUpdate = onEndOfUpdate;
 		onEndOfUpdate = null;
+		LightfallExtensions.SafeInvoke(endOfUpdate);
 	}
 	
 	void LateUpdate()
 	{
 		LightfallExtensions.SafeInvoke(onLateUpdate, Time.deltaTime);
-		LightfallExtensions.SafeInvoke(onEndOfLateUpdate);
+		System.Action endOfLateUpdate = onEndOfLateUpdate;
 		onEndOfLateUpdate = null;
+		LightfallExtensions.SafeInvoke(endOfLateUpdate);
 	}
 }
