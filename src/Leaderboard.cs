@@ -564,6 +564,8 @@ public class Leaderboard : MonoBehaviour
             {
                 categoryLoadOp.SafeCancel();
             }
+            isLoadingCategory = false;
+            HideLoadingIcon(ELoadingReason.Category);
         }
     }
 
@@ -583,6 +585,7 @@ public class Leaderboard : MonoBehaviour
         if (HandleEntriesLoadedError(result, entries))
         {
             selfLoadOp.SafeCancel();
+            isLoadingSelf = false;
             return;
         }
 
@@ -1125,6 +1128,7 @@ public class Leaderboard : MonoBehaviour
         ghostLoadOp.SafeCancelQueueOrOperation();
         selfLoadOp.SafeCancel();
         categoryLoadOp.SafeCancel();
+        listExpandOp.SafeCancel();
         // HideLoadingIcon removes the reason it is given, so this loop always shrinks the list and
         // ends when it is empty.
         while (loadingReasons.Count > 0)
