@@ -100,6 +100,7 @@ public class LeaderboardPanel : MonoBehaviour {
         RefreshTitleText();
         SetBrowseInputText();
         UpdateButtonVisibility();
+        UpdateInputVisibility();
     }
 
     public void Hide() {
