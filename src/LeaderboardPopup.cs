@@ -42,6 +42,7 @@ public class LeaderboardPopup : AbstractMenu
 
 	private bool canScrollDown;
 	private bool wantsToSelectTopEntry;
+	private bool isGlobalRankQuery;
 	private int topGlobalRank;
 	private int bottomGlobalRank;
 	private int currentFriendTopIndex;
@@ -522,7 +523,7 @@ public class LeaderboardPopup : AbstractMenu
 				// Highlights the bottom row of the new page, which sits directly above the page
 				// that was left.
 				wantsToSelectTopEntry = false;
-				RefreshLeaderboardForGlobalRank(newTopRank);
+				RefreshLeaderboardForGlobalRank(newTopRank, false);
 			}
 		}
 	}
@@ -543,6 +544,7 @@ public class LeaderboardPopup : AbstractMenu
 
 		DisplaySpinnerPopup();
 		wantsToSelectTopEntry = selectTopEntry;
+		isGlobalRankQuery = false;
 		LeaderboardCacher.GetScoresByFilter(levelNData.LeaderboardId(),
 											filter,
 											ApplicationData.GetInstance().speedRunVersion,
@@ -560,6 +562,7 @@ public class LeaderboardPopup : AbstractMenu
 
 		DisplaySpinnerPopup();
 		wantsToSelectTopEntry = selectTopEntry;
+		isGlobalRankQuery = true;
 
 		// Highest page is rank is 1
 		// Max rank available on a given page is determined by NUM_PAGES_PER_QUERY
@@ -625,11 +628,17 @@ public class LeaderboardPopup : AbstractMenu
 				topIndex = currentFriendTopIndex;
 			}
 		}
+		else if(isGlobalRankQuery)
+		{
+			// A rank query starts at the requested rank, so the page is shown from the head of the list
+			canScrollDown = entries.Count > this.entries.Length;
+			topIndex = 0;
+		}
 		else
 		{
 			// Trim down the entry list, if we can, to show the local player's score in the center
 			int halfwayPoint = ((entries.Count - this.entries.Length) / 2) + this.entries.Length;
-			// Global and self results are always shown from the tail of the fetched list: with 20
+			// Filter query results are always shown from the tail of the fetched list: with 20
 			// fetched and 5 rows, halfwayPoint is 12, so rows show indices 15-19. Only a list
 			// shorter than halfwayPoint, or shorter than one page, clears canScrollDown.
 			if(entries.Count < halfwayPoint)
