@@ -262,13 +262,13 @@ public class LevelOnMap : MonoBehaviour
 				float num7 = num2.ClampAngle();
 				if ((!num3.IsApproxOrMore(0f) && num2.IsApproxOrMore(360f)) || (num4 < num7 && navMap[k].angle > navMap[j].angle))
 				{
-					float num8 = Mathf.Abs(num4 - num7);
+					float num8 = (!num3.IsApproxOrMore(0f) && num2.IsApproxOrMore(360f)) ? (num2 - 360f - num3) : Mathf.Abs(num4 - num7);
 					num2 = Mathf.Max(num2 - num8 / 2f, navMap[j].angle);
 				}
 				float num9 = num.ClampAngle();
 				if ((!num.IsApproxOrMore(0f) && num5.IsApproxOrMore(360f)) || (num6 > num9 && navMap[k].angle < navMap[j].angle))
 				{
-					float num10 = Mathf.Abs(num6 - num9);
+					float num10 = (!num.IsApproxOrMore(0f) && num5.IsApproxOrMore(360f)) ? (num5 - 360f - num) : Mathf.Abs(num6 - num9);
 					num = Mathf.Min(num + num10 / 2f, navMap[j].angle);
 				}
 			}
