@@ -269,11 +269,12 @@ public class LevelScreenshot : MonoBehaviour
 			{
 				// The offset is measured from the camera's current projection: i window widths
 				// along x and k window heights along y, in world units.
-				leftScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.zero);
-				rightScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.right * (gameViewSize.x * i));
+				var screenDepth = Vector3.forward * Mathf.Abs(transform.position.z);
+				leftScreenSide = GetComponent<Camera>().ScreenToWorldPoint(screenDepth);
+				rightScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.right * (gameViewSize.x * i) + screenDepth);
 
-				downScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.zero);
-				upScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.up * (gameViewSize.y * k));
+				downScreenSide = GetComponent<Camera>().ScreenToWorldPoint(screenDepth);
+				upScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.up * (gameViewSize.y * k) + screenDepth);
 
 				transform.position = startPosition + (Vector3.Scale(rightScreenSide - leftScreenSide, Vector3.right) +
 					Vector3.Scale(upScreenSide - downScreenSide, Vector3.up));
@@ -392,6 +393,7 @@ public class LevelScreenshot : MonoBehaviour
 
 		var widthCollected = Vector3.zero;
 		var heightCollected = Vector3.zero;
+		var screenDepth = Vector3.forward * Mathf.Abs(transform.position.z);
 
 		for (int i = 0; i < nbSplits; i++)
 		{
@@ -422,8 +424,8 @@ public class LevelScreenshot : MonoBehaviour
 
 				textureInfos.Add(texInfo);
 
-				rightScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.zero);
-				upScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.up * (gameViewSize.y * currentScreenHeightCount));
+				rightScreenSide = GetComponent<Camera>().ScreenToWorldPoint(screenDepth);
+				upScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.up * (gameViewSize.y * currentScreenHeightCount) + screenDepth);
 
 				// Multiplying by k + 1 holds because every row before the last has the full
 				// maxScreenHeightCount. The value left after the last row is discarded by the
@@ -431,8 +433,8 @@ public class LevelScreenshot : MonoBehaviour
 				heightCollected = Vector3.Scale((upScreenSide - rightScreenSide) * (k + 1), Vector3.up);
 			}
 
-			leftScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.zero);
-			downScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.right * (gameViewSize.x * currentScreenWidthCount));
+			leftScreenSide = GetComponent<Camera>().ScreenToWorldPoint(screenDepth);
+			downScreenSide = GetComponent<Camera>().ScreenToWorldPoint(Vector3.right * (gameViewSize.x * currentScreenWidthCount) + screenDepth);
 
 			// The width offset adds up across columns, while the height offset is rebuilt inside
 			// each column.
@@ -466,11 +468,12 @@ public class LevelScreenshot : MonoBehaviour
 			return;
 
 		// These give the world width and height of a single screen, kept only along x and y.
-		var screenBottomLeft = GetComponent<Camera>().ViewportToWorldPoint(Vector3.zero);
-		var screenBottomRight = GetComponent<Camera>().ViewportToWorldPoint(Vector3.right);
+		var screenDepth = Vector3.forward * Mathf.Abs(transform.position.z);
+		var screenBottomLeft = GetComponent<Camera>().ViewportToWorldPoint(screenDepth);
+		var screenBottomRight = GetComponent<Camera>().ViewportToWorldPoint(Vector3.right + screenDepth);
 
-		var screenTopLeft = GetComponent<Camera>().ViewportToWorldPoint(Vector3.zero);
-		var screenTopRight = GetComponent<Camera>().ViewportToWorldPoint(Vector3.up);
+		var screenTopLeft = GetComponent<Camera>().ViewportToWorldPoint(screenDepth);
+		var screenTopRight = GetComponent<Camera>().ViewportToWorldPoint(Vector3.up + screenDepth);
 
 		var screenWidth = Vector3.Scale(screenBottomRight - screenBottomLeft, Vector3.right);
 		var screenHeight = Vector3.Scale(screenTopRight - screenTopLeft, Vector3.up);
