@@ -796,7 +796,7 @@ public class LevelSelectorPanel : MainMenuPanel
             LevelConfigData data = ELevelsMap.GetData(openingMode.level);
             // A full speedrun counts as act 5, which maps to index 4, the speedrun act.
             int act = data.IsFullSpeedRun() ? 5 : data.Act();
-            curActIndex = act - 1;
+            curActIndex = Mathf.Max(act - 1, 0);
             MoveToAct(curActIndex, true);
             for (int i = 0; i < curLevelIndexPerAct.Length; i++)
             {
