@@ -204,7 +204,7 @@ public static class LightfallExtensions {
 				transform.rotation = targetRotation;
 			} else {		
 				// Rotating the transform to the target by the specified value
-				Quaternion deltaRotation = (Quaternion.Inverse(transform.rotation) * targetRotation);
+				Quaternion deltaRotation = (targetRotation * Quaternion.Inverse(transform.rotation));
 				Vector3 deltaAxis; float deltaValue;
 				LightfallUtilities.QuaternionToAxisAngle(deltaRotation, out deltaAxis, out deltaValue);
 				deltaRotation = Quaternion.AngleAxis(val, deltaAxis);
