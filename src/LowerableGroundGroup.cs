@@ -38,8 +38,8 @@ public class LowerableGroundGroup : MonoBehaviour {
         //Play sfx
         Singletons.audio.PlaySound("FinalBoss_GroundLower");
 
-        // The count is capped at the number of grounds, so the random picks below never run out of
-        // candidates.
+        // The count is capped at the number of grounds. The random pool can still be smaller (the
+        // aligned ground is left out when it may not lower), so the picks below stop once it is empty.
         int numToLower = Mathf.Min(args.numGroundsToLower.Get(), grounds.Count);
         if (numToLower < 1) {
             return;
@@ -87,7 +87,7 @@ public class LowerableGroundGroup : MonoBehaviour {
             // The forced pick is taken out of the random pool so it is not lowered twice.
             available.Remove(adjacentIndex);
         }
-        for (int i = 0; i < numToLower; ++i) {
+        for (int i = 0; i < numToLower && available.Count > 0; ++i) {
             int j = UnityEngine.Random.Range(0, available.Count);
             int index = available[j];
             available.RemoveAt(j);
