@@ -240,12 +240,14 @@ public class MainMenuButtonsConfig : MonoBehaviour
 		else if (panelToShowArrow == EPanelToShowArrow.Child)
 		{
 			childPanel.RegisterCancelButton();
+			childPanel.buttonsList.arrow.gameObject.SetActive(true);
 			childPanel.buttonsList.EnableButtons();
 			childPanel.buttonsList.HoverLastButton();
 		}
 		else if (panelToShowArrow == EPanelToShowArrow.Cinematic)
 		{
 			childPanel.RegisterCancelButton();
+			childPanel.cinematicPanel.buttonsList.arrow.gameObject.SetActive(true);
 			childPanel.cinematicPanel.buttonsList.EnableButtons();
 			childPanel.cinematicPanel.buttonsList.HoverLastButton();
 		}
