@@ -169,6 +169,10 @@ public class MainMenuPanel : MenuComponent {
 
         // Deferred so a preview change cannot overlap a running focus transition.
         DoWhenTransitionDone(() => {
+            if (hasFocus || isInPreview) {
+                onAnimDone.SafeInvoke();
+                return;
+            }
             isInPreview = true;
             onStateChanged.SafeInvoke(this);
 
@@ -189,6 +193,10 @@ public class MainMenuPanel : MenuComponent {
         }
 
         DoWhenTransitionDone(() => {
+            if (!isInPreview) {
+                onAnimDone.SafeInvoke();
+                return;
+            }
             isInPreview = false;
             onStateChanged.SafeInvoke(this);
 
