@@ -1,5 +1,6 @@
 using TelmeTra;
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -175,7 +176,7 @@ public class MenuButton : MenuComponent,
 	/// <summary>
 	/// Walks the chain of buttons in the given direction, skipping disabled or inactive ones, and
 	/// hovers the first usable one. Only the first entry for a direction is used. A chain that
-	/// links back to itself with every button disabled never ends.
+	/// links back to itself with every button disabled stops once a button repeats.
 	/// </summary>
 	protected bool CanNavigationInDirection(EInputDirection direction) {
 		for (int i = 0; i < directions.Length; ++i) {
@@ -183,7 +184,8 @@ public class MenuButton : MenuComponent,
 				// goToPrevious returns to whichever button last handed focus here, if any.
 				MenuButton current = directions[i].goToPrevious ? previousButton : directions[i].button;
 
-				while (current != null) {
+				HashSet<MenuButton> visited = new HashSet<MenuButton>();
+				while (current != null && visited.Add(current)) {
 					if (current.isEnabled && current.isActiveAndEnabled) {
 						Unhover();
 
