@@ -125,6 +125,7 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 			// Order-dependent parts first drop every listener in their tree, then re-register the
 			// whole tree with fresh priorities.
 			this.UnregisterAllFromInput();
+			this.wasRegisteredToInput = true;
 			this.RegisterAllToInput();
 		}
 		else
