@@ -213,9 +213,9 @@ public class MenuFloatSlider : MenuButton
 			if (!timerWrapper.IsRunningSafe())
 			{
 				timerWrapper.StartAutoTimer(this.holdRepeatTime, null, true, GameUpdate.ETimerType.UnscaledTime);
-				// Left and Up lower the value and Right and Down raise it, each flipped when
+				// Left and Down lower the value and Right and Up raise it, each flipped when
 				// isReverse is set.
-				int num = this.isHorz ? ((dir == EInputDirection.Left) ? (this.isReverse ? 1 : -1) : (this.isReverse ? -1 : 1)) : ((dir == EInputDirection.Up) ? (this.isReverse ? 1 : -1) : (this.isReverse ? -1 : 1));
+				int num = this.isHorz ? ((dir == EInputDirection.Left) ? (this.isReverse ? 1 : -1) : (this.isReverse ? -1 : 1)) : ((dir == EInputDirection.Up) ? (this.isReverse ? -1 : 1) : (this.isReverse ? 1 : -1));
 				this.SetValue(this.GetValue() + (float)num * this.incrementSize);
 			}
 			// Input on the slider's axis is consumed even between repeats, so the base class does
@@ -338,8 +338,8 @@ public class MenuFloatSlider : MenuButton
 		{
 			component.sprite = ((difficulty == EDifficulty.Hard) ? this.hardHandleSprite : this.normalHandleSprite);
 		}
-		// fill is dereferenced here without the null check that UpdateFill has.
-		Image component2 = this.fill.GetComponent<Image>();
+		// fill may be absent, as in UpdateFill.
+		Image component2 = (this.fill != null) ? this.fill.GetComponent<Image>() : null;
 		if (component2 != null)
 		{
 			component2.sprite = ((difficulty == EDifficulty.Hard) ? this.hardFillSprite : this.normalFillSprite);
