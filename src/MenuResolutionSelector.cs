@@ -60,8 +60,8 @@ public class MenuResolutionSelector : MenuListSelector
 
     private void SetCurrentSelectionToResolution(Resolution resolution)
     {
-        // An exact refresh-rate match wins at once. Otherwise currentSelection keeps its old value
-        // even when a same-size entry was found.
+        // An exact refresh-rate match wins at once. Otherwise the same-size entry with the nearest
+        // refresh rate is selected, and with none currentSelection keeps its old value.
         int closestRefreshRateIndex = -1;
         int bestDelta = -1;
 
@@ -72,7 +72,7 @@ public class MenuResolutionSelector : MenuListSelector
                 if (res[i].refreshRate == resolution.refreshRate)
                 {
                     currentSelection = i;
-                    break;
+                    return;
                 }
                 else
                 {
@@ -93,6 +93,9 @@ public class MenuResolutionSelector : MenuListSelector
                 }
             }
         }
+
+        if (closestRefreshRateIndex >= 0)
+            currentSelection = closestRefreshRateIndex;
     }
 
     private void EnsureResolutionsInit()
