@@ -42,21 +42,20 @@ public class MenuSettingListSelector : MenuListSelector
             {
                 // calculate the delta between each item
                 int deltaCount = 0;
-                // The tolerance is the mean gap to neighbouring entries, at least 0.001. For
-                // example, values 0.5, 1 and 2 give 0.75 for the middle entry.
-                float delta = 0.001f;
+                // The tolerance is half the smaller gap to neighbouring entries, at least 0.001. For
+                // example, values 0.5, 1 and 2 give 0.25 for the middle entry.
+                float delta = float.MaxValue;
                 if (i > 0)
                 {
-                    delta += Mathf.Abs(metaData[i].settingFloatValue - metaData[i - 1].settingFloatValue);
+                    delta = Mathf.Min(delta, Mathf.Abs(metaData[i].settingFloatValue - metaData[i - 1].settingFloatValue));
                     ++deltaCount;
                 }
                 if (i < metaData.Length - 1)
                 {
-                    delta += Mathf.Abs(metaData[i].settingFloatValue - metaData[i + 1].settingFloatValue);
+                    delta = Mathf.Min(delta, Mathf.Abs(metaData[i].settingFloatValue - metaData[i + 1].settingFloatValue));
                     ++deltaCount;
                 }
-                if (deltaCount > 0)
-                    delta = Mathf.Max(0.001f, delta / deltaCount);
+                delta = deltaCount > 0 ? Mathf.Max(0.001f, delta * 0.5f) : 0.001f;
 
                 float value = Singletons.saveGame.settings.GetFloatValue(affectedSetting);
                 if (LightfallUtilities.IsApproxEqual(value, metaData[i].settingFloatValue, delta))
