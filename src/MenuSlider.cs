@@ -241,8 +241,8 @@ public class MenuSlider : MenuButton
             if (!timer.IsRunningSafe())
             {
                 timer.StartAutoTimer(holdRepeatTime, null, true, GameUpdate.ETimerType.UnscaledTime);
-                // Left or up steps -1 and right or down steps +1; isReverse flips both.
-                int dirVal = isHorz? dir == EInputDirection.Left ? isReverse ? 1 : -1 : isReverse ? -1 : 1 : dir == EInputDirection.Up ? isReverse ? 1 : -1 : isReverse ? -1 : 1;
+                // Left or down steps -1 and right or up steps +1; isReverse flips both.
+                int dirVal = isHorz? dir == EInputDirection.Left ? isReverse ? 1 : -1 : isReverse ? -1 : 1 : dir == EInputDirection.Up ? isReverse ? -1 : 1 : isReverse ? 1 : -1;
                 SetValue(GetValue() + dirVal);
             }
 
@@ -378,8 +378,8 @@ public class MenuSlider : MenuButton
             handleImg.sprite = difficulty == EDifficulty.Hard ? hardHandleSprite : normalHandleSprite;
         }
 
-        // fill is used without a null check here, unlike in UpdateFill.
-        Image fillImg = fill.GetComponent<Image>();
+        // fill may be absent, as in UpdateFill.
+        Image fillImg = fill != null ? fill.GetComponent<Image>() : null;
         if (fillImg != null)
         {
             fillImg.sprite = difficulty == EDifficulty.Hard ? hardFillSprite : normalFillSprite;
