@@ -128,7 +128,7 @@ public class NoxBlox : MonoBehaviour
 			isPlatformUnlocked = level > ELevel.A1L01 || (level == ELevel.A1L01 && checkpoint >= 3) || Singletons.gameMode.isSpeedRun;
 			isFreeMoveUnlocked = level > ELevel.A1L02 || (level == ELevel.A1L02 && checkpoint >= 2) || Singletons.gameMode.isSpeedRun;
 			isRotobloxUnlocked = level > ELevel.A1L02 || (level == ELevel.A1L02 && checkpoint >= 4) || Singletons.gameMode.isSpeedRun;
-			isSocketRotationUnlocked = level > ELevel.A1L02 || Singletons.gameMode.isSpeedRun;
+			isSocketRotationUnlocked = level > ELevel.A1L02 || (level == ELevel.A1L02 && checkpoint >= 3) || Singletons.gameMode.isSpeedRun;
             isWallJumpUnlocked = level > ELevel.A2L01_Sentinel || (level == ELevel.A2L01_Sentinel && checkpoint >= 8) || Singletons.gameMode.isSpeedRun;
 		});
 

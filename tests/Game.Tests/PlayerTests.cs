@@ -214,7 +214,7 @@ namespace Game.Tests
             NoxBlox noxBlox = Singletons.noxBlox;
             List<string> unlocked = RecordUnlocks();
             Assert.True(noxBlox.IsAnyBloxFeatureUnlocked());
-            Assert.False(noxBlox.HasUnlockedSocketRotation());
+            Assert.True(noxBlox.HasUnlockedSocketRotation());
 
             // The platform answers its input: spawned under the player in mid-air.
             Blox blox = noxBlox.blox;
@@ -234,7 +234,7 @@ namespace Game.Tests
                 unlocker.unlock = type;
                 unlocker.Activate();
             }
-            Assert.Equal(new[] { "Rotoblox", "something", "WallJump", "something", "SocketRotation", "something", "full" }, unlocked.ToArray());
+            Assert.Equal(new[] { "Rotoblox", "something", "WallJump", "something", "full" }, unlocked.ToArray());
             Assert.True(noxBlox.HasUnlockedSocketRotation());
         }
 
