@@ -75,14 +75,14 @@ public class NoxChargesBelt : MonoBehaviour
 
 	private void OnNoxHidden()
 	{
-		Hide(maxChargesCount);
+		Hide(0);
 	}
 
 	private void OnNoxShown()
 	{
 		if (Singletons.noxBlox.IsAnyBloxFeatureUnlocked())
 		{
-			Show(maxChargesCount);
+			Show(previousChargesCount);
 		}
 	}
 
@@ -117,13 +117,12 @@ public class NoxChargesBelt : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Hides from index 0 upward, clearing charges.Length - chargesCount indicators; with 5
-	/// indicators and 3 charges, indices 1 and 0 go off.
+	/// Hides from the last index downward, clearing indicators from index chargesCount upward; with 5
+	/// indicators and 3 charges, indices 4 and 3 go off.
 	/// </summary>
 	private void Hide(int chargesCount)
 	{
-		int num = charges.Length - chargesCount;
-		for (int num2 = num - 1; num2 >= 0; num2--)
+		for (int num2 = charges.Length - 1; num2 >= chargesCount; num2--)
 		{
 			charges[num2].SetBool(IS_SHOWN_HASH, false);
 		}
