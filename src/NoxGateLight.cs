@@ -312,8 +312,8 @@ public class NoxGateLight : MonoBehaviour
 
     private RectInt GetCurrentTextureArea()
     {
-        // The square has a side of twice the outer radius, centred on the light. Clamping at zero
-        // shrinks it by however far it overhangs.
+        // The square has a side of twice the outer radius, centred on the light. Clamping to the
+        // texture bounds shrinks it by however far it overhangs.
         RectInt t = new RectInt(currentCutoutX - currentOuterRadius, currentCutoutY - currentOuterRadius, currentOuterRadius * 2, currentOuterRadius * 2);
 
         if (t.x < 0)
@@ -325,6 +325,14 @@ public class NoxGateLight : MonoBehaviour
         {
             t.height += t.y;
             t.y = 0;
+        }
+        if (t.x + t.width > tex.width)
+        {
+            t.width = tex.width - t.x;
+        }
+        if (t.y + t.height > tex.height)
+        {
+            t.height = tex.height - t.y;
         }
 
         return t;
