@@ -565,7 +565,7 @@ public class NoxGhost : MonoBehaviour
 			isReload = false;
 
 			// transfer the leftover time between reload and finishing relooading into the level timer
-			timeAtStartOfLevel -= GameUpdate.GetTime(timeType) - timeAtReloadCall;
+			timeAtStartOfLevel += GameUpdate.GetTime(timeType) - timeAtReloadCall;
 
 			// resume tracking data because we just reloaded
 			isTracking = true;
