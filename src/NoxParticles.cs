@@ -83,7 +83,7 @@ public class NoxParticles : MonoBehaviour
 					// is unparented, keeping world position so old particles do not follow the
 					// hero.
 					if (wallJumpParticles.transform.parent != null) {
-						wallJumpParticlesOffset = (wallJumpParticles.transform.position - Singletons.noxAnim.anim.transform.position).ToVector2 ();
+						wallJumpParticlesOffset = Singletons.noxAnim.anim.transform.InverseTransformPoint (wallJumpParticles.transform.position).ToVector2 ();
 						wallJumpParticles.transform.SetParent (null, true);
 					}
 
