@@ -115,9 +115,9 @@ public class OrloggPlatform : MonoBehaviour
         }
         else if (newDist <= 0f)
         {
-            // The change becomes negative, but velocity already points backward when inverted. In
-            // that case the product is the forward step back to the start.
-            change = 0f - cur.currentDistance;
+            // The change is the remaining distance, and velocity already points backward when
+            // inverted. In that case the product is the step back to the start.
+            change = cur.currentDistance;
             cur.currentDistance = 0f;
             wasDirectionChanged = true;
         }
