@@ -255,10 +255,10 @@ public class OutroPlayer {
         }
         else if (Singletons.gameMode.isSpeedRun) {
             if (!Singletons.gameMode.isSingleLevel) {
-                // When there is no next speed-run level, the same level is reloaded.
+                // When there is no next speed-run level, a default LoadLevelInfo ends the run.
                 levelToLoad = ELevelsMap.GetNextSpeedRunLevel(next, false, false);
                 if (levelToLoad == null) {
-                    info = new LoadLevelInfo(next);
+                    info = new LoadLevelInfo();
                 } else {
                     info = new LoadLevelInfo(levelToLoad.Level());
                 }
