@@ -276,6 +276,11 @@ public class PCSteamUser : CrossPlatformUser
 
 	private void OnPictureLoaded( AvatarImageLoaded_t result )
 	{
+		if ( result.m_steamID != steamUser )
+		{
+			return;
+		}
+
 		if ( !IsLocalUser() )
 		{
 			hasRefreshedRemoteAvatar = true;
@@ -402,12 +407,12 @@ public class PCSteamUser : CrossPlatformUser
 			//Check for name, first name, or nickname change
 			if ( ( change.m_nChangeFlags & EPersonaChange.k_EPersonaChangeName ) != 0 || ( change.m_nChangeFlags & EPersonaChange.k_EPersonaChangeNameFirstSet ) != 0 || ( change.m_nChangeFlags & EPersonaChange.k_EPersonaChangeNickname ) != 0 )
 			{
-				// Name and avatar changes are handled as alternatives; an event carrying both only
-				// refreshes the name.
+				// Name and avatar changes are handled independently; an event carrying both
+				// refreshes each.
 				RefreshRemoteUserDisplayName();
 			}
-			else
-//Check for avatar change
+
+			//Check for avatar change
 			if ( ( change.m_nChangeFlags & EPersonaChange.k_EPersonaChangeAvatar ) != 0 )
 			{
 				if ( remoteUserData.loadAvatar )
