@@ -246,7 +246,7 @@ public class PatrolDrone : BasicAI {
             float dot = Vector2.Dot(noxDirection, this.dir);
             // Both detection and losing sight use this angle test against detectionAngle and
             // loseSightAngle.
-            float angle = Mathf.Acos(dot / (distance * this.dir.magnitude) * Mathf.Deg2Rad);
+            float angle = Mathf.Acos(dot / (distance * this.dir.magnitude)) * Mathf.Rad2Deg;
             if (dot < 0f) {
               angle += 90f;
             }
@@ -473,7 +473,8 @@ public class PatrolDrone : BasicAI {
       return true;
     }
     float dot = Vector2.Dot(noxDir, this.dir);
-    float angle = Mathf.Acos(dot / distance * Mathf.Deg2Rad);
+    // The chase starts with a zero direction, which has no heading to measure against.
+    float angle = LightfallUtilities.IsApproxEqual(this.dir, Vector2.zero) ? 0f : Mathf.Acos(dot / distance) * Mathf.Rad2Deg;
     if (dot < 0f) {
       angle += 90f;
     }
