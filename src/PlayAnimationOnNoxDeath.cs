@@ -9,7 +9,7 @@ public class PlayAnimationOnNoxDeath : MonoBehaviour
 
 	void Start()
     {
-		// Both flags may be set, which plays the animation twice per death; nothing unsubscribes
+		// Both flags may be set, which plays the animation twice per death; handlers are removed
 		// on destroy.
 		if(onDeath)
 			Singletons.noxState.onDeath += PlayAnim;
@@ -24,5 +24,11 @@ public class PlayAnimationOnNoxDeath : MonoBehaviour
 	void PlayAnim()
 	{
 		anim.Play(animToPlay);
+	}
+
+	void OnDestroy()
+	{
+		Singletons.noxState.onDeath -= PlayAnim;
+		Singletons.noxState.onDeathTeleport -= PlayAnim;
 	}
 }
