@@ -12,6 +12,7 @@ public class RepeatSprite : MonoBehaviour {
     // Accessing .material gives this renderer its own material instance, so the texture scale does
     // not change shared materials.
     mat = GetComponent<Renderer>().material;
+    mat.mainTextureScale = new Vector2(previousScale.x, previousScale.y);
   }
 
   void OnDestroy() {
