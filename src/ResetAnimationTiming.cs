@@ -56,7 +56,7 @@ public class ResetAnimationTiming : MonoBehaviour {
     }
 
     public void DoReset() {
-        // Example: length 2s, delay 0.5s gives normalized time (2 - 0.5) % 2 = 1.5; a delay equal
+        // Example: length 2s, delay 0.5s gives normalized time ((2 - 0.5) % 2) / 2 = 0.75; a delay equal
         // to the length wraps to 0.
         AnimatorStateInfo resetState = resetToInitialState ? initialState : anim.GetCurrentAnimatorStateInfo(ANIM_LAYER);
 
@@ -64,7 +64,7 @@ public class ResetAnimationTiming : MonoBehaviour {
             // Note: we need to modulo things to use normalizedTime, since playing an animator's inital state at time 0
             //    will also play the end states of any animator state machine.
 
-            float normTime = (resetState.length - animDelay.delay) % resetState.length;
+            float normTime = ((resetState.length - animDelay.delay) % resetState.length) / resetState.length;
             anim.Play(resetState.fullPathHash, ANIM_LAYER, normTime);
         }
         else {
