@@ -66,6 +66,10 @@ public class ResetOnPlayerDeath : MonoBehaviour
         // black.
         Singletons.noxState.onDeathTeleport += OnPlayerDeath;
     }
+    void OnDestroy()
+    {
+        Singletons.noxState.onDeathTeleport -= OnPlayerDeath;
+    }
     void OnPlayerDeath()
     {
         if(resetTransform)
@@ -75,7 +79,7 @@ public class ResetOnPlayerDeath : MonoBehaviour
             otherTransform.rotation = startRotation;
         }
     
-        if (resetCollider)
+        if (resetCollider && GetComponent<Collider2D>() != null)
             GetComponent<Collider2D>().enabled = true;
 
         if(resetAnim)
