@@ -17,6 +17,8 @@ public class RewiredInputPoller : InputPoller
 
     private Dictionary<string, int> blockedButtons = null;
 
+    private static Dictionary<int, RewiredInputPoller> s_ActivePollers = new Dictionary<int, RewiredInputPoller>();
+
     /// <summary>
     /// Mode starts as KeyboardMouse so the SetMode call in ControllerInit only fires
     /// onUseController when a joystick is found, since SetMode ignores a mode equal to the current
@@ -26,6 +28,15 @@ public class RewiredInputPoller : InputPoller
     {
         player = ReInput.players.GetPlayer(playerId);
         blockedButtons = new Dictionary<string, int>();
+
+        RewiredInputPoller previousPoller;
+        if (s_ActivePollers.TryGetValue(playerId, out previousPoller) && previousPoller != null)
+        {
+            Singletons.gameUpdate.onUpdate -= previousPoller.OnUpdate;
+            // Its finalizer would only remove the same handler again, from the finalizer thread.
+            System.GC.SuppressFinalize(previousPoller);
+        }
+        s_ActivePollers[playerId] = this;
 
         Singletons.gameUpdate.onUpdate += OnUpdate;
 
