@@ -31,9 +31,8 @@ public class RotatingPlatform : MonoBehaviour
 		{
 			currentRotationTime += Time.fixedDeltaTime;
 
-			// curve.length is the key count, not its duration, so a turn lasts as many seconds as
-			// the curve has keys.
-			if(currentRotationTime > rotation.length)
+			// The turn lasts until the time of the curve's last key.
+			if(currentRotationTime > (rotation.length > 0 ? rotation[rotation.length - 1].time : 0.0f))
 			{
 				isRotating = false;
 				timeUntilRotation = delay;
