@@ -106,6 +106,11 @@ public class RotationPuzzle : MonoBehaviour
 			toggle.Activate();
 		}
 
+		if (activateOnBecomeIncomplete != null)
+		{
+			activateOnBecomeIncomplete.Activate();
+		}
+
 		LightF.SafeInvoke(onBecomeIncomplete, this);
 	}
 
