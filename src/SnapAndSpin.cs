@@ -187,12 +187,11 @@ public abstract class SnapAndSpin : BloxSnappable
 		Singletons.camera2d.RemoveActor(Singletons.noxBlox.blox.actor);
 		Singletons.noxBlox.bloxAsset.canTilt = true;
 		if (removeBloxOnUnsnap) {
-			// UnSpawn removes the Blox entirely; otherwise it stays out and keeps the StaticSpin
-			// control mode.
+			// UnSpawn removes the Blox entirely; otherwise it stays out as a static block.
 			Singletons.noxBlox.blox.UnSpawn();
 		}
 		else {
-			Singletons.noxBlox.blox.controlMode = BloxControlMode.StaticSpin;
+			Singletons.noxBlox.blox.controlMode = BloxControlMode.StaticBlock;
 		}
 		Blox.onSpinAnimStarted -= OnStartSpinning;
 		Blox.onSpinAnimFinished -= OnFinishSpinning;
