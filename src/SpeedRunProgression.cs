@@ -56,6 +56,8 @@ public class SpeedRunProgression
     /// </summary>
     private List<LevelConfigData> speedRunExclusiveLevels = new List<LevelConfigData>();
 
+    private static SpeedRunProgression s_active = null;
+
     /// <summary>
     /// Event for when the player starts a new global speed run.
     /// </summary>
@@ -76,8 +78,13 @@ public class SpeedRunProgression
         speedRunStoryLevels = new List<LevelConfigData>();
         speedRunExclusiveLevels = new List<LevelConfigData>();
 
-        // These subscriptions keep this object reachable from static events, so the finalizer only
-        // runs once those references are gone.
+        // These subscriptions keep this object reachable from static events, so a newer instance
+        // removes the previous one's subscriptions.
+        if (s_active != null)
+        {
+            s_active.Unsubscribe();
+        }
+        s_active = this;
         Collectible.onUnlocked += OnCollectibleUnlocked;
         GameMode.onPreGlobalRunStart += OnStartGlobalRun;
         Singletons.levelManager.onLevelLoaded += OnLevelLoaded;
@@ -88,6 +95,18 @@ public class SpeedRunProgression
     {
         Collectible.onUnlocked -= OnCollectibleUnlocked;
         GameMode.onPreGlobalRunStart -= OnStartGlobalRun;
+        if (Singletons.levelManager != null)
+        {
+            Singletons.levelManager.onLevelLoaded -= OnLevelLoaded;
+            Singletons.levelManager.onLevelEnd_BlackFade -= OnLevelUnloaded;
+        }
+    }
+
+    private void Unsubscribe()
+    {
+        Collectible.onUnlocked -= OnCollectibleUnlocked;
+        GameMode.onPreGlobalRunStart -= OnStartGlobalRun;
+        OnLevelUnloaded();
         if (Singletons.levelManager != null)
         {
             Singletons.levelManager.onLevelLoaded -= OnLevelLoaded;
