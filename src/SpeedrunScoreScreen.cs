@@ -502,7 +502,7 @@ public class SpeedrunScoreScreen : AbstractMenu
         // disagree.
         if (isAnyPrct == Singletons.gameMode.isAttempting100Pct)
         {
-            Singletons.gameMode.SetGameMode(Singletons.gameMode.difficulty, Singletons.gameMode.isSingleLevel, !isAnyPrct, false);
+            Singletons.gameMode.SetGameMode(Singletons.gameMode.difficulty, true, Singletons.gameMode.isSingleLevel, !isAnyPrct);
         }
 
         // The loading screen is shown right away, and the main menu opens 0.1 s later, in

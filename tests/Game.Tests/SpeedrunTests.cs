@@ -202,6 +202,10 @@ namespace Game.Tests
             Assert.False(screen.opponentResult.timeDifference.gameObject.activeSelf);
             // No Steam: the local leaderboards take no score, so the upload is reported as failed.
             Assert.Equal("The score could not be uploaded.", screen.infoText.text);
+
+            // Back to the menu: A1L01 holds no collectible, so the run counts as 100%, and the mode follows it.
+            GameBoot.Tap(world, "MenuCancel");
+            Assert.True(Singletons.gameMode.isSpeedRun && Singletons.gameMode.isSingleLevel && Singletons.gameMode.isAttempting100Pct);
         }
 
         [Fact]
