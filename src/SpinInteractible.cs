@@ -101,6 +101,7 @@ public abstract class SpinInteractible : MonoBehaviour
 	{
 		Singletons.noxState.onDeathTeleport -= ResetOnDeath;
 		Singletons.noxBlox.blox.onUnspawn -= OnBloxUnspawn;
+		collisionBufferTimer.SafeCancel();
 		NotifyInteractionEnd();
 		Blox.onSpinAnimStarted -= OnStartSpinning;
 		Blox.onSpinAnimFinished -= OnFinishSpinning;
@@ -178,8 +179,10 @@ public abstract class SpinInteractible : MonoBehaviour
 			// the exit buffer.
 			isCollidingRaw = true;
 			isCollidingWithBlox = true;
-			// Entering again without an exit in between subscribes these handlers a second time,
-			// doubling step counts per spin.
+			// Handlers are removed before being added so entering again without an exit in between
+			// keeps a single subscription.
+			Blox.onSpinAnimStarted -= OnStartSpinning;
+			Blox.onSpinAnimFinished -= OnFinishSpinning;
 			Blox.onSpinAnimStarted += OnStartSpinning;
 			Blox.onSpinAnimFinished += OnFinishSpinning;
 
@@ -289,8 +292,7 @@ public abstract class SpinInteractible : MonoBehaviour
 	/// </summary>
 	private void NotifyInteractionEnd()
 	{
-		// Both timers are cancelled so a pending buffer cannot end a later interaction or contact.
-		collisionBufferTimer.SafeCancel();
+		// The interaction timer is cancelled so a pending buffer cannot end a later interaction.
 		interactionBufferTimer.SafeCancel();
 		Singletons.gameUpdate.onUpdate -= InteractionUpdate;
 		if (isInteracting)
