@@ -91,9 +91,9 @@ public class SprintTutorial : BaseInputTutorial
 				Deactivate();
 		}
 		
-		// Stores isActive rather than the computed value, so an entry-triggered Deactivate is
-		// later undone if the setting says active.
-		wasActiveLastTick = isActive;
+		// Stores the computed value, so an entry-triggered Deactivate stays in effect until the
+		// setting itself changes.
+		wasActiveLastTick = active;
 	}
 
 	void SetRunAnim()
