@@ -65,6 +65,7 @@ public class Startup : MonoBehaviour
     private bool canSkipIntro;
     private int currentStryxAnim;
     private bool wasCheckpointActivated;
+    private bool wasCheckpointClapped;
 
     public Animator introAnimator { get; private set; }
 
@@ -382,7 +383,14 @@ public class Startup : MonoBehaviour
     {
         if (wasCheckpointActivated)
         {
-            onCheckpointClap.SafeInvoke();
+            if (wasCheckpointClapped)
+            {
+                onCheckpointClap.SafeInvoke();
+            }
+            else
+            {
+                this.onCheckpointClap = onCheckpointClap;
+            }
             return;
         }
         // Only one pending callback is kept; a second call made before the clap replaces the first
@@ -430,6 +438,7 @@ public class Startup : MonoBehaviour
         // Unsubscribes so that a repeated activation of the checkpoint cannot spawn the player
         // twice.
         initialCheckpoint.onActivationClap -= OnCheckpointClap;
+        wasCheckpointClapped = true;
 
         Singletons.noxController.RestoreControl(PreventNoxControlSource.LevelIntro, false);
         Singletons.noxState.Spawn();
