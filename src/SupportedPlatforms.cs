@@ -85,7 +85,8 @@ public class SupportedPlatforms : ScriptableObject
 	/// <returns>The current platform.</returns>
 	public static RuntimePlatform GetCurrentPlatform()
 	{
-		// This is WindowsEditor until an instance's OnEnable sets it to Application.platform.
+		// Loading the instance first lets its OnEnable set the platform to Application.platform.
+		GetInstance();
 		return s_Platform;
 	}
 
