@@ -66,14 +66,15 @@ public class TeleportOnContact : MonoBehaviour
 	
 	private void HandleTriggerEnter(Collider2D col)
 	{
-		// wasActivated is never set here, so with the code shown disableOnContact does not stop
-		// repeat teleports.
+		// wasActivated is set on a valid contact, so disableOnContact stops repeat teleports
+		// until reset.
 		if(wasActivated == true && disableOnContact == true)
 			return;
 		
 		if(IsValidCollider(col) == false)
 			return;
 		
+		wasActivated = true;
 		DoTeleport(col.transform);
 	}
 	
