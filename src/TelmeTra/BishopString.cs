@@ -467,7 +467,7 @@ namespace TelmeTra
 
         public BishopString Replace(string old, string val)
         {
-            return new BishopString(ReplaceIntoStringBuilder(old,val));
+            return new BishopString(new StringBuilder(ToString()).Replace(old,val));
         }
         public void ReplaceInPlace(string old, string val)
         {
@@ -482,7 +482,7 @@ namespace TelmeTra
 
         public BishopString Replace(string old, string val, int index, int count)
         {
-            return new BishopString(ReplaceIntoStringBuilder(old,val,index,count));
+            return new BishopString(new StringBuilder(ToString()).Replace(old,val,index,count));
         }
         public void ReplaceInPlace(string old, string val, int index, int count)
         {
@@ -496,7 +496,7 @@ namespace TelmeTra
 
         public BishopString Remove(int index, int count)
         {
-            return new BishopString(RemoveIntoStringBuilder(index,count));
+            return new BishopString(new StringBuilder(ToString()).Remove(index,count));
         }
         public void RemoveInPlace(int index, int count)
         {
@@ -571,12 +571,12 @@ namespace TelmeTra
         }
 
         /// <summary>
-        /// This uses the builder's object hash, not the text, so equal strings can hash
-        /// differently. It is not consistent with Equals.
+        /// This uses the hash of the text, so equal strings hash the same. It is consistent
+        /// with Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return inner.GetHashCode();
+            return ToString().GetHashCode();
         }
 
         public override string ToString()
