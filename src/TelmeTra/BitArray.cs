@@ -33,9 +33,9 @@ namespace TelmeTra
             {
                 // Rounds the current capacity to a power of two, then doubles until the target
                 // fits. Example: current 16, target 40 gives 16, 32, 64, so 64 bytes.
-                int newCapacity = Mathf.ClosestPowerOfTwo(currentCapacity);
-                // A current capacity of 0 would keep this loop doubling 0 forever, so the array
-                // must start with at least one byte before growing through this allocator.
+                int newCapacity = Mathf.Max(Mathf.ClosestPowerOfTwo(currentCapacity), 1);
+                // A current capacity of 0 starts the doubling from 1, so the loop always reaches
+                // the target.
                 for( ; newCapacity < targetCapacity; newCapacity *= 2);
                 return newCapacity;
             }
@@ -345,7 +345,7 @@ namespace TelmeTra
                 int oldBitCount = bitCount;
                 int newBitMod   = bitMod + bitsInUse;
                 // The new bits still fit in the current partial byte.
-                if(newBitMod < SZ_IN_BITS)
+                if(newBitMod <= SZ_IN_BITS)
                 {
                     bitCount += bitsInUse;
                     for(int i = 0; i < bitsInUse; ++i)
@@ -515,7 +515,12 @@ namespace TelmeTra
         {
             // The allocator may return a size no larger than the current one, and then nothing
             // changes.
-            int newCapacity = alloc.Allocate(data.Length,byteCapacity);
+            int newCapacity = data.Length;
+            int grown;
+            while(newCapacity < byteCapacity && (grown = alloc.Allocate(newCapacity,byteCapacity)) > newCapacity)
+            {
+                newCapacity = grown;
+            }
             if(newCapacity > data.Length)
             {
                 byte[] oldData = data;
