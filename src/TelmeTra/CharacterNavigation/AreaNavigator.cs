@@ -2355,7 +2355,7 @@ namespace TelmeTra.CharacterNavigation
 					{
 						bool isLedgeOnOppositeEdge = config.verticalLedge == EVerticalLedgeHandling.UseCurrentSpace ||
 						                             (config.verticalLedge == EVerticalLedgeHandling.UseCurrentSpaceIfNotGrabbable &&
-						                              navData.hit.canGrabWall);
+						                              !navData.hit.canGrabWall);
 						space = new Vector2(yAlignment, isLedgeOnOppositeEdge ? navData.hit.hit.point.space.y : 0);
 						world = navData.endOfLinePoint;
 					}
