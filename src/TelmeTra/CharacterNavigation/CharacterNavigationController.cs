@@ -334,8 +334,8 @@ namespace TelmeTra.CharacterNavigation
 						// The weights are the upward share of each force, measured against the
 						// full Physics2D.gravity rather than frameGravity. Plain gravityForce only
 						// gets a weight when it points upward.
-						var gravityTotalWeight = -Vector2.Dot(gravityForce, Physics2D.gravity);
-						var trueGravityWeight = gravityTotalWeight > 0 ? gravityTotalWeight : 0;
+						var trueGravityWeight = Mathf.Max(0, -Vector2.Dot(gravityForce, Physics2D.gravity));
+						var gravityTotalWeight = trueGravityWeight;
 
 						for (var i = 0; i < gravityTaggedForces.Count; i++)
 						{
