@@ -19,9 +19,9 @@ namespace TelmeTra.CharacterNavigation
 				if(v != null)
 				{
 					pos = v.pos;
-					// Copies metadata through meta.Copy(), so a non-null vertex whose meta is null
-					// throws here; subclasses of MetaData decide how deep the copy goes.
-					meta = v.meta.Copy();
+					// Copies metadata through meta.Copy(), and a vertex whose meta is null gets a
+					// fresh empty MetaData; subclasses of MetaData decide how deep the copy goes.
+					meta = v.meta != null ? v.meta.Copy() : new MetaData();
 				}
 				else
 				{
@@ -186,8 +186,8 @@ namespace TelmeTra.CharacterNavigation
 				for(int i = 0; i < other.vertices.Count; i++)
 				{
 					// Each vertex is rebuilt through the copy constructor, so positions are
-					// independent and metadata goes through Copy, but a null meta in the source
-					// throws.
+					// independent and metadata goes through Copy, with a null meta in the source
+					// replaced by an empty one.
 					this.vertices.Add( new Vertex( other.vertices[i] ) );
 				}
 
@@ -505,13 +505,14 @@ namespace TelmeTra.CharacterNavigation
 					float distance;
 					if(point.x.IsApproxOrMore( min ) && point.x.IsApproxOrLess( max ))
 					{
-						isOnPoly = true;
+						if(point.y.IsApproxEqual( ls[i].from.y )) isOnPoly = true;
 						distance = 0.0f;
 					}
 					else if(point.x < min)
 					{
 						// For horizontal edges the distance is horizontal only; a point above or
-						// below a horizontal edge's span reports 0 and is marked on the outline.
+						// below a horizontal edge's span reports 0, but only a point at the edge's
+						// height is marked on the outline.
 						distance = min - point.x;
 					}
 					else
