@@ -1965,17 +1965,13 @@ namespace TelmeTra.CharacterNavigation
         }
 
         /// <summary>
-        /// Sorts ascending by sqDistance. Differences within the approx tolerance count as equal,
-        /// and the difference is scaled by 10 before truncation, so gaps under 0.1 also sort as
-        /// equal.
+        /// Sorts ascending by sqDistance.
         /// </summary>
         public void SortByDistance(List<NavRaycastHit> hits)
         {
             hits.Sort(delegate (NavRaycastHit h0, NavRaycastHit h1)
             {
-                float distance = h0.sqDistance - h1.sqDistance;
-                if(distance.IsApproxEqual(0f)) { return 0; }
-                else { return (int)(distance * 10); }
+                return h0.sqDistance.CompareTo(h1.sqDistance);
             });
         }
 
