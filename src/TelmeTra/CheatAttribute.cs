@@ -91,7 +91,11 @@ namespace TelmeTra
 			object cachedInvokeTarget;
 			// One instance is shared by every cheat method declared on the same type.
 			if (s_InvokeTargets.TryGetValue(methodOwnerType, out cachedInvokeTarget))
+			{
 				target = cachedInvokeTarget;
+				if (methodOwnerType.IsSubclassOf(typeof(UnityEngine.Object)))
+					unityObjectType = methodOwnerType;
+			}
 			else if (methodOwnerType != null)
 			{
 				target = null;
