@@ -76,9 +76,13 @@ namespace TelmeTra
 			{
 				// Loading every type of every assembly can be slow, and GetTypes throws if any
 				// type in an assembly fails to load.
-				var types = asms[i].GetTypes();
+				Type[] types;
+				try { types = asms[i].GetTypes(); }
+				catch (ReflectionTypeLoadException e) { types = e.Types; }
 				for (int j = 0; j < types.Length; ++j)
 				{
+					if (types[j] == null)
+						continue;
 					var methodInfos = types[j].GetMethods(BindingFlags.Public | BindingFlags.NonPublic
 						| BindingFlags.Static | BindingFlags.Instance);
 					
