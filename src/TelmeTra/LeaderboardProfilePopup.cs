@@ -216,8 +216,8 @@ public class LeaderboardProfilePopup : AbstractMenu
 
     private void OnGhostDownloadResult(LeaderboardManager.EResult result, object attachment)
     {
-        // The download popup is closed before the spinner shows. The spinner stays up on error
-        // paths too, until the next DisplaySpinnerPopup or the discovery callback hides it.
+        // The download popup is closed before the spinner shows. The spinner is hidden when an
+        // error message is displayed, or by the discovery callback.
         HideCurrentPopups();
         DisplaySpinnerPopup();
 
@@ -384,10 +384,13 @@ public class LeaderboardProfilePopup : AbstractMenu
     {
         HideInfoPopup();
         HideDownloadPopup();
+        HideSpinnerPopup();
     }
 
     private void DisplayErrorMessage(string locKey, string debugMsg, System.Action callback)
     {
+        HideSpinnerPopup();
+
         if (!string.IsNullOrEmpty(debugMsg))
         {
             UnityEngine.Debug.LogError(debugMsg);
