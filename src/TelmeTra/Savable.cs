@@ -64,34 +64,51 @@ namespace TelmeTra
 		public static Savable GetSavableById(ulong uniqueId, global::CrossPlatformUser user)
 		{
 			// Users are matched by reference, not by equality, and a collected user reads as null.
-			int index = s_SavablesById.FindValue(uniqueId, (Info info) => object.ReferenceEquals(info.user, user));
-			if(index >= 0)
+			lock(s_SavablesById)
 			{
-				return s_SavablesById.GetValuesUnchecked(uniqueId)[index].obj;
+				int index = s_SavablesById.FindValue(uniqueId, (Info info) => object.ReferenceEquals(info.user, user));
+				if(index >= 0)
+				{
+					return s_SavablesById.GetValuesUnchecked(uniqueId)[index].obj;
+				}
+				return null;
 			}
-			return null;
 		}
 
 		private static void TrackSavable(Savable obj)
 		{
-			int index = s_SavablesById.FindValue(obj.id, (Info info) => object.ReferenceEquals(info.user, obj.user));
-			if(index < 0)
+			lock(s_SavablesById)
 			{
-				s_SavablesById.AddValue(obj.id, new Info(obj));
-			}
-			else
-			{
-				// An entry already held for this id and user is overwritten instead of added a
-				// second time.
-				s_SavablesById.GetValuesUnchecked(obj.id)[index] = new Info(obj);
+				int index = s_SavablesById.FindValue(obj.id, (Info info) => object.ReferenceEquals(info.user, obj.user));
+				if(index < 0)
+				{
+					s_SavablesById.AddValue(obj.id, new Info(obj));
+				}
+				else
+				{
+					// An entry already held for this id and user is overwritten instead of added a
+					// second time.
+					s_SavablesById.GetValuesUnchecked(obj.id)[index] = new Info(obj);
+				}
 			}
 		}
 
 		private static void StopTrackingSavable(Savable obj)
 		{
-			int index = s_SavablesById.FindValue(obj.id, (Info info) => object.ReferenceEquals(info.user, obj.user));
-			// The index is not checked here; this relies on the object having been tracked before.
-			s_SavablesById.RemoveValueAt(obj.id, index);
+			lock(s_SavablesById)
+			{
+				// Only this object's own entry is removed; once it is being finalized its weak
+				// reference reads as null, so a dead entry under the same id is removed instead.
+				int index = s_SavablesById.FindValue(obj.id, (Info info) => object.ReferenceEquals(info.obj, obj));
+				if(index < 0)
+				{
+					index = s_SavablesById.FindValue(obj.id, (Info info) => info.obj == null);
+				}
+				if(index >= 0)
+				{
+					s_SavablesById.RemoveValueAt(obj.id, index);
+				}
+			}
 		}
 
 		/// <summary>
