@@ -87,7 +87,7 @@ namespace TelmeTra
 						SolveResult(writeResult.m_eResult, writeIOFailure, out saveResult, out syncResult);
 
 						// Fall back to local save file if Steam didn't solve it perfectly... :/
-						if(saveResult == ESaveResult.Success) // Assume bad result means the save file wasn't saved!
+						if(saveResult == ESaveResult.Success && syncResult == ECloudSyncSaveResult.Success) // Assume bad result means the save file wasn't saved!
 							onResult?.SafeInvoke(saveResult, syncResult);
 						else
 							AttemptToSaveLocalFile(saveResult, syncResult, onResult);
