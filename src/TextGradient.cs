@@ -41,6 +41,8 @@ public class TextGradient : BaseMeshEffect
 		vertices.Clear();
 		vh.GetUIVertexStream(vertices);
 		ModifyVertices(vertices);
+		vh.Clear();
+		vh.AddUIVertexTriangleStream(vertices);
 	}
 
 	private void ModifyVertices(List<UIVertex> vertexList) 

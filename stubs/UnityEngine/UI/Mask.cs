@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.UI mask and mesh-effect types (Mask, BaseMeshEffect, VertexHelper): a Mask names
-// the rect that would clip its children; meshes are never built here, so a VertexHelper stays empty.
+// the rect that would clip its children; meshes are never built here, so a VertexHelper holds only what an effect puts back.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -22,6 +22,17 @@ namespace UnityEngine.UI
         {
             stream.Clear();
             stream.AddRange(vertexStream);
+        }
+
+        public void Clear()
+        {
+            vertexStream.Clear();
+        }
+
+        /// <summary>Adds the vertices, three for each triangle.</summary>
+        public void AddUIVertexTriangleStream(List<UIVertex> verts)
+        {
+            vertexStream.AddRange(verts);
         }
     }
 
