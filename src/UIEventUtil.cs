@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 public static class UIEventUtil {
     public static void AddUIEvent (this GameObject obj, EventTriggerType type, UnityEngine.Events.UnityAction<BaseEventData> callback)
     {
-        var et = obj.GetComponentInParent<EventTrigger>();
+        var et = obj.GetComponent<EventTrigger>();
         if (et == null) {
             et = obj.AddComponent <EventTrigger>();
         }
