@@ -183,6 +183,8 @@ public class UnityVideoPlayerWrapper : VideoPlayerWrapper
 
 	void OnVideoError(VideoPlayer source, string error)
 	{
+		playbackCallback = null;
+		LightfallUtilities.SafeInvokeAndNull(ref failureCallback, EResult.InvalidVideo);
 	}
 
 	void DisablePlayerAfterDelay()
