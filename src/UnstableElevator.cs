@@ -363,11 +363,14 @@ public class UnstableElevator : MonoBehaviour
 
 	/// <summary>
 	/// Runs for every elevator whenever any piece's static onShouldFall fires, including pieces
-	/// that belong to other elevators. In TouchedPieceByPairs mode a foreign instigator matches no
-	/// pair, but the shake, the touch reset and the collider rebuild still happen.
+	/// that belong to other elevators. An instigator that is not one of this elevator's pieces is
+	/// ignored.
 	/// </summary>
 	public void SelectFallingPieces(UnstableElevatorPiece instigator)
 	{
+		if (instigator != null && !data.Exists((PieceData d) => d.piece == instigator))
+			return;
+
 		// Get all the active pairs
 		PiecesPair pair;
 		switch (fallingPieceSelection)
