@@ -18,7 +18,10 @@ public class Vector2Util {
     // tolerance at the edges.
     Vector2 result = FindIntersectionPoint(fromV1, toV1, fromV2, toV2);
 
-    doIntersect = FloatUtil.ASoE(Mathf.Min(fromV1.x, toV1.x), result.x) && FloatUtil.ASoE(result.x, Mathf.Max(fromV1.x, toV1.x))
+    float d = ((toV1.y - fromV1.y) * (fromV2.x - toV2.x)) - ((toV2.y - fromV2.y) * (fromV1.x - toV1.x));
+
+    doIntersect = d != 0
+      && FloatUtil.ASoE(Mathf.Min(fromV1.x, toV1.x), result.x) && FloatUtil.ASoE(result.x, Mathf.Max(fromV1.x, toV1.x))
       && FloatUtil.ASoE(Mathf.Min(fromV1.y, toV1.y), result.y) && FloatUtil.ASoE(result.y, Mathf.Max(fromV1.y, toV1.y))
       && FloatUtil.ASoE(Mathf.Min(fromV2.x, toV2.x), result.x) && FloatUtil.ASoE(result.x, Mathf.Max(fromV2.x, toV2.x))
       && FloatUtil.ASoE(Mathf.Min(fromV2.y, toV2.y), result.y) && FloatUtil.ASoE(result.y, Mathf.Max(fromV2.y, toV2.y));
