@@ -87,6 +87,9 @@ public abstract class VideoPlayerWrapper
 
 	LevelManager.LoadSceneOp lsOp;
 	TimerWrapper lsDelay;
+	// Counts play requests, so the result of an empty-scene load that a stop or a later request
+	// replaced is ignored.
+	int playRequestId;
 
 	/// <summary>
 	/// Starts with canReinitialize true and wasInitialized false, so the call below always runs
@@ -377,9 +380,13 @@ public abstract class VideoPlayerWrapper
 		// stopping midway.
 		isChangingScene = true;
 
-		// When the empty scene fails to load nothing is reported, and the flags stay set with
-		// currentVideoClip still holding the name.
+		// When the empty scene fails to load the session is cleared and FailedToChangeScene is
+		// reported.
+		int requestId = ++playRequestId;
 		LevelManager.LoadEmptySceneAsync((bool isEmptySceneSuccess) => {
+			if(!isChangingScene || requestId != playRequestId)
+				return;
+
 			if(isEmptySceneSuccess)
 			{
 				// A half-second delay after the empty scene before loading the video scene.
@@ -422,6 +429,13 @@ public abstract class VideoPlayerWrapper
 						}
 					});
 				}, true);
+			}
+			else
+			{
+				isChangingScene = false;
+				StopCurrentVideo_Internal(false);
+				LightfallUtilities.SafeInvokeAndNull(ref currentCallback, EResult.FailedToChangeScene, video);
+				onFailedToPlayVideo.SafeInvoke(EResult.FailedToChangeScene, this);
 			}
 		});
 	}
@@ -476,11 +490,20 @@ public abstract class VideoPlayerWrapper
 			// retried with the same flag.
 			if(isChangingScene)
 			{
-				// Depends on lsOp being set; while the empty scene is still loading or during the
-				// half-second delay, lsOp can still be null here.
-				lsOp.SetEndCallback(() => {
+				// While the empty scene is still loading or during the half-second delay, lsOp is
+				// null, so the delay is cancelled and the stop happens now.
+				if(lsOp != null)
+				{
+					lsOp.SetEndCallback(() => {
+						StopCurrentVideo_Internal(withCallback);
+					});
+				}
+				else
+				{
+					lsDelay.SafeCancel();
+					isChangingScene = false;
 					StopCurrentVideo_Internal(withCallback);
-				});
+				}
 			}
 			else
 			{

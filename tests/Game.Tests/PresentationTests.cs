@@ -56,6 +56,14 @@ namespace Game.Tests
                 player.PlayVideo("Video-H264/Missing", false, (result, clip) => results.Add(result + " " + clip));
                 world.Run(60);
                 Assert.Equal(new[] { "InvalidVideo Video-H264/Missing" }, results);
+
+                // A stop while the empty scene is still loading stops at once; the late load changes nothing.
+                results.Clear();
+                player.PlayVideo("Video-H264/Intro", false, (result, clip) => results.Add(result + " " + clip));
+                player.StopCurrentVideo();
+                world.Run(60);
+                Assert.Equal(new[] { "Stopped Video-H264/Intro" }, results);
+                Assert.False(player.IsPlayingOrReadying());
             }
         }
 
