@@ -305,6 +305,7 @@ public class Wasp : BasicAI {
 		deathWaitOp.SafeCancel();
 
 		CancelCurrentIdleTween();
+		idleTimer.SafeCancel();
 
 		(attackSound as PlaySoundResult).SafeStop();
 
@@ -1093,11 +1094,12 @@ public class Wasp : BasicAI {
 		explosionTimer.StartAutoTimer(explosionDelay, () => {
 			Singletons.audio.PlaySound("Wasp_Die");
 
-			// Without the animation event, the projectiles fire immediately and no explosion
-			// animation or state change follows here.
+			// Without the animation event, the projectiles fire immediately, before the explosion
+			// animation plays.
 			if (!useAnimEventForDamage) {
 				FireExplosionProjectiles(null);
-			} else if (cachedAnimator != null) {
+			}
+			if (cachedAnimator != null) {
 				deathWaitOp.SafeCancel();
 				deathWaitOp.operation = cachedAnimator.WaitForAnimation(
 					explosionAnimStateName, WASP_ANIM_LAYER, null, OnExplosionAnimFinished
