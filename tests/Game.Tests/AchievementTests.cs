@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>E1-E2: the achievements framework as the bootstrap makes it, and each achievement's rule.</summary>
+    /// <summary>The achievements framework as the bootstrap makes it, and each achievement's rule.</summary>
     public class AchievementTests : IDisposable
     {
         private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -24,7 +24,7 @@ namespace Game.Tests
             ClearRuleCaches();
         }
 
-        #region E1 Framework
+        #region Framework
 
         [Fact]
         public void BootstrapAchievementsSyncWithSteamAndUnlockThroughIt()
@@ -73,7 +73,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region E2 Rules
+        #region Rules
 
         [Fact]
         public void LevelEndsUnlockTheStoryAndSpeedRunAchievementsInTheirMode()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C17: the 2D camera.</summary>
+    /// <summary>The 2D camera.</summary>
     public class CameraTests : IDisposable
     {
         public void Dispose()

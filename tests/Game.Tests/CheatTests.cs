@@ -12,12 +12,12 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>I1-I3: the developer cheat menu, the secret-code skins and the debug overlays.</summary>
+    /// <summary>The developer cheat menu, the secret-code skins and the debug overlays.</summary>
     public class CheatTests
     {
         private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        #region I1. Cheat menu
+        #region Cheat menu
 
         [Fact]
         public void CheatMenuListsTheCheatsAndRunsTheChosenOne()
@@ -101,7 +101,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region I2. Secret-code skins
+        #region Secret-code skins
 
         // The sequences of the character's and the pet's skin 1 in Config/CharacterCustomization.
         private static readonly string[] NoxCode = { EInputMenu.EXTRA_OPTION, EInputMenu.UP, EInputMenu.UP, EInputMenu.DOWN, EInputMenu.DOWN };
@@ -140,7 +140,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region I3. Debug overlays
+        #region Debug overlays
 
         [Fact]
         public void DrawToolKeepsLinesUntilTheyExpire()

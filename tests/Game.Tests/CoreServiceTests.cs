@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>A7-A9: game mode and pause, update and timers, menu framework, on the booted game's managers.</summary>
+    /// <summary>Game mode and pause, update and timers, menu framework, on the booted game's managers.</summary>
     public class CoreServiceTests : IDisposable
     {
         /// <summary>Leaves no launch behind (the tests that follow start as a fresh process), and the saves folder at its default.</summary>
@@ -16,7 +16,7 @@ namespace Game.Tests
             TelmeTra.LocalSaveGameManager.defaultSaveDirectory = null;
         }
 
-        #region A7 Game mode and pause
+        #region Game mode and pause
 
         [Fact]
         public void PauseStopsTimeAtOnceAndUnpauseRestoresTheScaleAfterATenthOfARealSecond()
@@ -104,7 +104,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A8 Update and timers
+        #region Update and timers
 
         [Fact]
         public void AutoTimerFiresOnceAfterItsDelayAndNeverWhenCancelledOrReplaced()
@@ -209,7 +209,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A9 Menu framework
+        #region Menu framework
 
         [Fact]
         public void ShownMenusTakeFreeSlotsTwoThousandApartAndHidingFreesTheSlot()

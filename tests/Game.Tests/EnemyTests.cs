@@ -7,13 +7,13 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C6, C7: enemies and bosses, in a level with the player (see GameplayLevel in GameBoot.cs).</summary>
+    /// <summary>Enemies and bosses, in a level with the player (see GameplayLevel in GameBoot.cs).</summary>
     public class EnemyTests
     {
         private const float Frame = 0.02f;
         private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-        #region C6 Enemies
+        #region Enemies
 
         [Fact]
         public void RhinoPatrolsThenChargesAndFiresWhenThePlayerEntersItsPen()
@@ -122,7 +122,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C7 Bosses
+        #region Bosses
 
         [Fact]
         public void WarlordPhasesAdvanceAsTheirTargetsBreakAndTheLastOneEndsTheLevel()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>F5-F8: ghost recording and its file format, racing a rival, the ghost library and workshop ghosts.</summary>
+    /// <summary>Ghost recording and its file format, racing a rival, the ghost library and workshop ghosts.</summary>
     public class GhostTests
     {
         [Fact]

@@ -9,10 +9,10 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>H1-H4: input polling and dispatch, layouts and glyphs, the disconnect popup, vibration.</summary>
+    /// <summary>Input polling and dispatch, layouts and glyphs, the disconnect popup, vibration.</summary>
     public class InputTests
     {
-        #region H1. Input polling and dispatch
+        #region Input polling and dispatch
 
         [Fact]
         public void PressReachesListenersInPriorityOrderUntilConsumed()
@@ -183,7 +183,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region H2. Control layouts and button glyphs
+        #region Control layouts and button glyphs
 
         [Fact]
         public void LayoutChoiceSwitchesMapsAndGlyphs()
@@ -270,7 +270,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region H3. Controller disconnect handling
+        #region Controller disconnect handling
 
         [Fact]
         public void UnpluggingThePadPausesUntilItComesBack()
@@ -341,7 +341,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region H4. Vibration
+        #region Vibration
 
         [Fact]
         public void VibrationRequestsReachNoEffectOnThisPlatform()

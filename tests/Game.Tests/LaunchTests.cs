@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>A1-A6, A10: boot loader, bootstrap, per-level setup, landing screen, launcher, level loading, platform config.</summary>
+    /// <summary>Boot loader, bootstrap, per-level setup, landing screen, launcher, level loading, platform config.</summary>
     public class LaunchTests : IDisposable
     {
         /// <summary>Leaves no launch behind (the tests that follow start as a fresh process), and the saves folder at its default.</summary>
@@ -20,7 +20,7 @@ namespace Game.Tests
             TelmeTra.LocalSaveGameManager.defaultSaveDirectory = null;
         }
 
-        #region A1 Boot loader
+        #region Boot loader
 
         [Fact]
         public void FirstSceneLoaderHidesTheWarningAndLoadsTheSplashOnceOnItsThirdFrame()
@@ -44,7 +44,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A2 Bootstrap
+        #region Bootstrap
 
         [Fact]
         public void BootstrapBuildsThePersistentManagersOncePerLaunch()
@@ -86,7 +86,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A3 Per-level setup
+        #region Per-level setup
 
         [Fact]
         public void LevelStartupSpawnsAtTheSavedCheckpointWelcomesThenPlaysTheLevelMusicOnItsSixthUpdate()
@@ -126,7 +126,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A4 Landing screen
+        #region Landing screen
 
         [Fact]
         public void LandingScreenEngagesALocalUserWithoutSteamAndCompletes()
@@ -210,7 +210,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A5 Launcher
+        #region Launcher
 
         /// <summary>Sees, in the splash scene's first Start pass, which main menu the launchers opened.</summary>
         private sealed class LauncherProbe : MonoBehaviour
@@ -248,7 +248,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A6 Level loading
+        #region Level loading
 
         [Fact]
         public void LoadNextLevelFadesShowsTheLoadingScreenAndLoadsTheLevelThroughTheEmptyScene()
@@ -307,7 +307,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region A10 Platform and app configuration
+        #region Platform and app configuration
 
         [Fact]
         public void PlatformAndAppConfigurationComeFromTheConfigAssets()

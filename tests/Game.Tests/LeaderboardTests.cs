@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>F9-F11 and J8: the leaderboard service, its screens, the local table and the exporter.</summary>
+    /// <summary>The leaderboard service, its screens, the local table and the exporter.</summary>
     public class LeaderboardTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C19: level completion and chaining to the next level (with C14's outro at a level end).</summary>
+    /// <summary>Level completion and chaining to the next level (with the outro at a level end).</summary>
     public class LevelEndTests : IDisposable
     {
         public void Dispose()

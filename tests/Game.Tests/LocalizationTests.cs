@@ -15,10 +15,10 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>G1-G3: language choice, localized text and assets, and the online sheet refresh.</summary>
+    /// <summary>Language choice, localized text and assets, and the online sheet refresh.</summary>
     public class LocalizationTests
     {
-        #region G1. Language choice and auto-detect
+        #region Language choice and auto-detect
 
         [Fact]
         public void ChosenLanguageIsAppliedToTextAndVoice()
@@ -108,7 +108,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region G2. Localized text, fonts, images and platform keys
+        #region Localized text, fonts, images and platform keys
 
         [Fact]
         public void PlatformKeysPreferTheCurrentPlatform()
@@ -239,7 +239,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region G3. Online localization refresh
+        #region Online localization refresh
 
         [Fact]
         public void OnlineSheetIsMergedIntoTheTerms()

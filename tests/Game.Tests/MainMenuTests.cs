@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>B1-B8: the main menu hub and the panels a player reaches from it.</summary>
+    /// <summary>The main menu hub and the panels a player reaches from it.</summary>
     public class MainMenuTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>B9-B12: news, options, pause menu and the collectibles gallery.</summary>
+    /// <summary>News, options, pause menu and the collectibles gallery.</summary>
     public class MenuScreenTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C2: the navigation and collision engine.</summary>
+    /// <summary>The navigation and collision engine.</summary>
     public class NavigationTests
     {
         [Fact]

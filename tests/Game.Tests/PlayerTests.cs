@@ -9,12 +9,12 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C1, C3, C4, C5: the player character, the Blox and its unlocks, death and respawn, collectibles.</summary>
+    /// <summary>The player character, the Blox and its unlocks, death and respawn, collectibles.</summary>
     public class PlayerTests
     {
         private const float Frame = 0.02f;
 
-        #region C1 Character control
+        #region Character control
 
         [Fact]
         public void CharacterRunsSprintsAndJumpsOnANavigationArea()
@@ -200,7 +200,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C3 Blox
+        #region Blox
 
         [Fact]
         public void BloxAbilitiesFollowStoryProgressAndUnlockersCompleteThem()
@@ -294,7 +294,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C4 Death, checkpoints and respawn
+        #region Death, checkpoints and respawn
 
         [Fact]
         public void DeathFadesThenRespawnsAtTheActiveCheckpointWithTheLevelReset()
@@ -427,7 +427,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C5 Collectibles
+        #region Collectibles
 
         [Fact]
         public void ACarriedCollectibleIsLostOnDeathAndUnlockedAtTheNextCheckpoint()

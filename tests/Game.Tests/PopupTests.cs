@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>B13-B15: generic popups and overlays, the HUD, and the end screens, shown through the booted menu system.</summary>
+    /// <summary>Generic popups and overlays, the HUD, and the end screens, shown through the booted menu system.</summary>
     public class PopupTests : IDisposable
     {
         /// <summary>Leaves no launch behind (the tests that follow start as a fresh process), and the saves folder at its default.</summary>
@@ -15,7 +15,7 @@ namespace Game.Tests
             TelmeTra.LocalSaveGameManager.defaultSaveDirectory = null;
         }
 
-        #region B13 Popups and overlays
+        #region Popups and overlays
 
         [Fact]
         public void YesNoPopupAnswersOnceWithOkAndKeepsThePressFromTheMenuBelow()
@@ -216,7 +216,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region B14 HUD
+        #region HUD
 
         [Fact]
         public void HudShowsTheRunTimerAndTheSelfGhostLabelInASpeedrunLevel()
@@ -289,7 +289,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region B15 End screens
+        #region End screens
 
         [Fact]
         public void SpeedrunEndScreenNamesANewBestAndAnyButtonReturnsToTheMainMenu()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C14 cinematics and video, C15 voice-over and subtitles, C16 audio, C18 visual presentation.</summary>
+    /// <summary>Cinematics and video, voice-over and subtitles, audio, visual presentation.</summary>
     public class PresentationTests : IDisposable
     {
         public void Dispose()
@@ -16,7 +16,7 @@ namespace Game.Tests
             GameplayStage.Cleanup();
         }
 
-        #region C14 Cinematics and video
+        #region Cinematics and video
 
         [Fact]
         public void VideoPlayersReportTheirResultThroughTheCallback()
@@ -116,7 +116,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C15 Voice-over and subtitles
+        #region Voice-over and subtitles
 
         [Fact]
         public void VoiceOverShowsItsLinesInOrderFollowingPauseAndTheSubtitlesSetting()
@@ -178,7 +178,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C16 Audio, music and ambience
+        #region Audio, music and ambience
 
         [Fact]
         public void MusicCrossfadesFromOneGroupToTheOther()
@@ -282,7 +282,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C18 Visual presentation
+        #region Visual presentation
 
         [Fact]
         public void LevelPaletteTintsTheRenderersThatNameIt()

@@ -9,12 +9,12 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C8, C9: puzzles, moving platforms and traversal, in a level with the player (see GameplayLevel in GameBoot.cs).</summary>
+    /// <summary>Puzzles, moving platforms and traversal, in a level with the player (see GameplayLevel in GameBoot.cs).</summary>
     public class PuzzleTests
     {
         private const float Frame = 0.02f;
 
-        #region C8 Puzzles
+        #region Puzzles
 
         [Fact]
         public void AWrongStatueSendsTheEnigmaBackToItsFirstStep()
@@ -129,7 +129,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C9 Moving platforms and traversal
+        #region Moving platforms and traversal
 
         [Fact]
         public void APlatformFollowsItsBezierPathAndCarriesThePlayer()

@@ -14,10 +14,10 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>D1-D6: the save-file engine, the game's save and its parts, the analytics queue; J5: the save demo.</summary>
+    /// <summary>The save-file engine, the game's save and its parts, the analytics queue; the save demo.</summary>
     public class SaveTests
     {
-        #region D1 Save-file engine
+        #region Save-file engine
 
         [Fact]
         public void LocalSaveFileHoldsHeaderTableAndDataAndReadsBack()
@@ -118,7 +118,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region D2 Game save orchestration
+        #region Game save orchestration
 
         [Fact]
         public void EngagedUserWithoutFilesGetsDefaultsAndQueuedCallbacksRunOnce()
@@ -215,7 +215,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region D3 Story progression
+        #region Story progression
 
         [Fact]
         public void StoryProgressFollowsLevelsCheckpointsAndTheLastLevel()
@@ -338,7 +338,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region D4 Settings
+        #region Settings
 
         [Fact]
         public void SettingsAreStoredAndAppliedOnTheNextLaunch()
@@ -451,7 +451,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region D5 Player stats
+        #region Player stats
 
         [Fact]
         public void StatsKeepCompletionsAndCountersAndANewSeasonWipesTheGhosts()
@@ -562,7 +562,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region D6 Analytics
+        #region Analytics
 
         [Fact]
         public void AnalyticsEventsStayQueuedUntilTheEngineTakesThem()
@@ -603,7 +603,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region J5 SaveGameDemo
+        #region SaveGameDemo
 
         [Fact]
         public void SaveGameDemoSavesItsSlots()

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C10 to C13: level scripting, content by mode, tutorials, companions and points of interest.</summary>
+    /// <summary>Level scripting, content by mode, tutorials, companions and points of interest.</summary>
     public class ScriptingTests : IDisposable
     {
         public void Dispose()
@@ -20,7 +20,7 @@ namespace Game.Tests
             GameplayStage.Cleanup();
         }
 
-        #region C10 Level scripting
+        #region Level scripting
 
         [Fact]
         public void ActivateAfterCountFiresOnItsCountAndStartsOverOnDeathInHard()
@@ -171,7 +171,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C11 Content by mode or difficulty
+        #region Content by mode or difficulty
 
         [Theory]
         [InlineData(EDifficulty.Normal, false)]
@@ -226,7 +226,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C12 Tutorials and prompts
+        #region Tutorials and prompts
 
         [Fact]
         public void TutorialShowsThePromptOfTheDeviceInUse()
@@ -296,7 +296,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C13 Companions and points of interest
+        #region Companions and points of interest
 
         [Fact]
         public void FollowersTrailTheirTargetWithLagAndQueueSpacing()
@@ -443,7 +443,7 @@ namespace Game.Tests
 
     /// <summary>
     /// Builds the managers a job uses, the way Startup.InitOnce makes them, and the level objects a scene would hold
-    /// (blank placeholders). Shared by the gameplay tests of C10 to C19.
+    /// (blank placeholders). Shared by the gameplay tests.
     /// </summary>
     internal static class GameplayStage
     {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>F1-F4, F12: the run timer, run progression, finishing a run, the results screens and seasons.</summary>
+    /// <summary>The run timer, run progression, finishing a run, the results screens and seasons.</summary>
     public class SpeedrunTests
     {
         [Fact]

@@ -17,10 +17,10 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J1-J3, J6, J7, J9: the code tool, the Twitch login, users and profiles, and the samples.</summary>
+    /// <summary>The code tool, the Twitch login, users and profiles, and the samples.</summary>
     public class ToolTests
     {
-        #region J1. Download-code tool (refusal paths only: no code is made or redeemed)
+        #region Download-code tool (refusal paths only: no code is made or redeemed)
 
         [Fact]
         public void KeyGenRefusesWhatItCannotIssue()
@@ -64,7 +64,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region J2. Twitch login
+        #region Twitch login
 
         [Fact]
         public void TwitchLoginPostsAPasswordGrantAndReportsTheAnswer()
@@ -115,7 +115,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region J3. User identity, avatars and profiles
+        #region User identity, avatars and profiles
 
         [Fact]
         public void LocalUserEngagesAsPlayerZeroAndNamesTheLabel()
@@ -239,7 +239,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region J6, J7, J9. Samples and the screenshot tool
+        #region Samples and the screenshot tool
 
         [Fact]
         public void LocalizationDemoSetsTheLanguageAndShowsLocalizedSubtitles()

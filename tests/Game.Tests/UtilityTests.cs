@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J4: the shared utility library.</summary>
+    /// <summary>The shared utility library.</summary>
     public class UtilityTests
     {
         [Fact]
