@@ -41,7 +41,7 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 		{
 			if (!(this.parentMenu != null))
 			{
-				return 0;
+				return DEFAULT_OWNER_PLAYER_ID;
 			}
 			return this.parentMenu.ownerLocalPlayerId;
 		}
@@ -170,40 +170,40 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 				{
 					return false;
 				}
-				return priority > -100000;
+				return priority > MIN_AUTO_INPUT_PRIORITY;
 			};
-			Func<string, int, int, bool> isValid2 = delegate(string inputName, int playerId, int priority)
+			Func<string, int, int, bool> isValidSingleButton = delegate(string inputName, int playerId, int priority)
 			{
 				return isValid(playerId, priority);
 			};
-			int num = int.MaxValue;
-			int num2;
-			bool preInputUpdateLowestPriority = InputController.GetPreInputUpdateLowestPriority(isValid, out num2);
-			if (preInputUpdateLowestPriority && num2 < num)
+			int lowestPriority = int.MaxValue;
+			int foundPriority;
+			bool hasLowestPriority = InputController.GetPreInputUpdateLowestPriority(isValid, out foundPriority);
+			if (hasLowestPriority && foundPriority < lowestPriority)
 			{
-				num = num2;
+				lowestPriority = foundPriority;
 			}
-			preInputUpdateLowestPriority = InputController.GetPostInputUpdateLowestPriority(isValid, out num2);
-			if (preInputUpdateLowestPriority && num2 < num)
+			hasLowestPriority = InputController.GetPostInputUpdateLowestPriority(isValid, out foundPriority);
+			if (hasLowestPriority && foundPriority < lowestPriority)
 			{
-				num = num2;
+				lowestPriority = foundPriority;
 			}
-			preInputUpdateLowestPriority = InputController.GetAxisEventLowestPriority(isValid, out num2);
-			if (preInputUpdateLowestPriority && num2 < num)
+			hasLowestPriority = InputController.GetAxisEventLowestPriority(isValid, out foundPriority);
+			if (hasLowestPriority && foundPriority < lowestPriority)
 			{
-				num = num2;
+				lowestPriority = foundPriority;
 			}
-			preInputUpdateLowestPriority = InputController.GetButtonEventLowestPriority(isValid, out num2);
-			if (preInputUpdateLowestPriority && num2 < num)
+			hasLowestPriority = InputController.GetButtonEventLowestPriority(isValid, out foundPriority);
+			if (hasLowestPriority && foundPriority < lowestPriority)
 			{
-				num = num2;
+				lowestPriority = foundPriority;
 			}
-			preInputUpdateLowestPriority = InputController.GetSingleButtonEventLowestPriority(isValid2, out num2);
-			if (preInputUpdateLowestPriority && num2 < num)
+			hasLowestPriority = InputController.GetSingleButtonEventLowestPriority(isValidSingleButton, out foundPriority);
+			if (hasLowestPriority && foundPriority < lowestPriority)
 			{
-				num = num2;
+				lowestPriority = foundPriority;
 			}
-			this.inputPriority = Mathf.Max(num - 1, -100000);
+			this.inputPriority = Mathf.Max(lowestPriority - 1, MIN_AUTO_INPUT_PRIORITY);
 			this.wasInputPrioritySet = true;
 		}
 		return this.inputPriority;
@@ -250,10 +250,10 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 		else if (this.data.autoDetectComponents)
 		{
 			this.children = this.GetComponentsInHierarchy<MenuComponent>();
-			int num = this.children.IndexOf(this);
-			if (num >= 0)
+			int selfIndex = this.children.IndexOf(this);
+			if (selfIndex >= 0)
 			{
-				this.children.RemoveAt(num);
+				this.children.RemoveAt(selfIndex);
 			}
 			// This part is moved to the end, so after the reverse below it comes first and gets
 			// the highest priority.
@@ -270,10 +270,10 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 
 	private void PreventDependentChildrenInputRegistry()
 	{
-		bool flag = this.preventInputRegistration;
+		bool wasPreventingRegistration = this.preventInputRegistration;
 		this.ignore.Clear();
 		this.PreventInputRegistry_Internal(ref this.ignore);
-		this.preventInputRegistration = flag;
+		this.preventInputRegistration = wasPreventingRegistration;
 	}
 
 	private void PreventInputRegistry_Internal(ref List<MenuComponent> processed)
@@ -320,17 +320,14 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 			}
 			// Where this part appears in its own list it registers itself in place instead of
 			// recursing, which would stop at the processed check.
-			int num = this.children.IndexOf(this);
+			int selfIndex = this.children.IndexOf(this);
 			for (int i = 0; i < this.children.Count; i++)
 			{
-				if (num >= 0 && i == num)
+				if (selfIndex >= 0 && i == selfIndex)
 				{
-					int num2 = priority;
-					int num3 = priority;
 					// Each registered part takes the current priority and leaves one less for the
 					// next; from 10, three parts get 10, 9 and 8.
-					priority = num2 - 1;
-					this.Wrapper_RegisterInput_Internal(num3);
+					this.Wrapper_RegisterInput_Internal(priority--);
 				}
 				else
 				{
@@ -339,10 +336,7 @@ public class MenuComponent : MonoBehaviour, ISerializationCallbackReceiver
 			}
 			return;
 		}
-		int num4 = priority;
-		int num5 = priority;
-		priority = num4 - 1;
-		this.Wrapper_RegisterInput_Internal(num5);
+		this.Wrapper_RegisterInput_Internal(priority--);
 	}
 
 	private void UnregisterAllFromInput()
