@@ -61,10 +61,10 @@ public class MenuFloatSlider : MenuButton
 
 	public void SetValue(float value)
 	{
-		float num = this.val;
+		float previousValue = this.val;
 		this.val = Mathf.Clamp(value, this.values.min, this.values.max);
 		// Changes under 0.001 after clamping neither refresh visuals nor raise onValueChanged.
-		if (LightfallUtilities.IsApproxEqual(this.val, num, 0.001f))
+		if (LightfallUtilities.IsApproxEqual(this.val, previousValue, 0.001f))
 		{
 			return;
 		}
@@ -104,19 +104,19 @@ public class MenuFloatSlider : MenuButton
 	{
 		// Normalised position from 0 to 1; min 0, max 10 and value 2.5 give 0.25. Equal min and
 		// max divide by zero.
-		float num = (this.val - this.values.min) / (this.values.max - this.values.min);
+		float normalizedValue = (this.val - this.values.min) / (this.values.max - this.values.min);
 		if (this.isReverse)
 		{
-			num = 1f - num;
+			normalizedValue = 1f - normalizedValue;
 		}
 		Vector2 localPosition = this.handle.localPosition.ToVector2();
 		if (this.isHorz)
 		{
-			localPosition.x = this.handlePlacementBounds.x + this.handlePlacementBounds.width * num;
+			localPosition.x = this.handlePlacementBounds.x + this.handlePlacementBounds.width * normalizedValue;
 		}
 		else
 		{
-			localPosition.y = this.handlePlacementBounds.y + this.handlePlacementBounds.height * num;
+			localPosition.y = this.handlePlacementBounds.y + this.handlePlacementBounds.height * normalizedValue;
 		}
 		this.handle.localPosition = localPosition.ToVector3();
 		this.UpdateFill();
@@ -128,21 +128,21 @@ public class MenuFloatSlider : MenuButton
 		{
 			return;
 		}
-		float num = (this.val - this.values.min) / (this.values.max - this.values.min);
+		float normalizedValue = (this.val - this.values.min) / (this.values.max - this.values.min);
 		if (this.isReverse)
 		{
-			num = 1f - num;
+			normalizedValue = 1f - normalizedValue;
 		}
 		Vector2 sizeDelta = this.fill.sizeDelta;
 		if (this.isHorz)
 		{
 			// The negative size delta shrinks the fill by the unfilled part of the track plus the
 			// end offset.
-			sizeDelta.x = (this.handlePlacementBounds.width - this.handlePlacementBounds.width * num + this.minOffsetFromEnd) * -1f;
+			sizeDelta.x = (this.handlePlacementBounds.width - this.handlePlacementBounds.width * normalizedValue + this.minOffsetFromEnd) * -1f;
 		}
 		else
 		{
-			sizeDelta.y = (this.handlePlacementBounds.height - this.handlePlacementBounds.height * num + this.minOffsetFromEnd) * -1f;
+			sizeDelta.y = (this.handlePlacementBounds.height - this.handlePlacementBounds.height * normalizedValue + this.minOffsetFromEnd) * -1f;
 		}
 		this.fill.sizeDelta = sizeDelta;
 	}
@@ -176,47 +176,47 @@ public class MenuFloatSlider : MenuButton
 	{
 		if (this.CanProcessSliderInput() && e.IsButtonCurrentlyPressed())
 		{
-			TimerWrapper timerWrapper;
+			TimerWrapper repeatTimer;
 			if (this.isHorz)
 			{
 				if (dir == EInputDirection.Left)
 				{
-					timerWrapper = this.leftTimer;
+					repeatTimer = this.leftTimer;
 				}
 				else if (dir == EInputDirection.Right)
 				{
-					timerWrapper = this.rightTimer;
+					repeatTimer = this.rightTimer;
 				}
 				else
 				{
-					timerWrapper = null;
+					repeatTimer = null;
 				}
 			}
 			else if (dir == EInputDirection.Up)
 			{
-				timerWrapper = this.upTimer;
+				repeatTimer = this.upTimer;
 			}
 			else if (dir == EInputDirection.Down)
 			{
-				timerWrapper = this.downTimer;
+				repeatTimer = this.downTimer;
 			}
 			else
 			{
-				timerWrapper = null;
+				repeatTimer = null;
 			}
-			if (timerWrapper == null)
+			if (repeatTimer == null)
 			{
 				return false;
 			}
 			// A step happens only when no repeat timer is running, so holding repeats once per
 			// holdRepeatTime in unscaled time.
-			if (!timerWrapper.IsRunningSafe())
+			if (!repeatTimer.IsRunningSafe())
 			{
-				timerWrapper.StartAutoTimer(this.holdRepeatTime, null, true, GameUpdate.ETimerType.UnscaledTime);
+				repeatTimer.StartAutoTimer(this.holdRepeatTime, null, true, GameUpdate.ETimerType.UnscaledTime);
 				// Left and Down lower the value and Right and Up raise it, each flipped when
 				// isReverse is set.
-				int num = this.isHorz ? ((dir == EInputDirection.Left) ? (this.isReverse ? 1 : -1) : (this.isReverse ? -1 : 1)) : ((dir == EInputDirection.Up) ? (this.isReverse ? -1 : 1) : (this.isReverse ? 1 : -1));
-				this.SetValue(this.GetValue() + (float)num * this.incrementSize);
+				int step = this.isHorz ? ((dir == EInputDirection.Left) ? (this.isReverse ? 1 : -1) : (this.isReverse ? -1 : 1)) : ((dir == EInputDirection.Up) ? (this.isReverse ? -1 : 1) : (this.isReverse ? 1 : -1));
+				this.SetValue(this.GetValue() + (float)step * this.incrementSize);
 			}
 			// Input on the slider's axis is consumed even between repeats, so the base class does
 			// not move focus meanwhile.
@@ -300,31 +300,30 @@ public class MenuFloatSlider : MenuButton
 			// along its axis.
 			Vector2 pointer = this.cam.ScreenToWorldPoint(Input.mousePosition).ToVector2();
 			Vector2 screenPoint = this.cam.WorldToScreenPoint(this.background.position).ToVector2();
-			LightFallRect lightFallRect = this.handlePlacementBounds;
-			lightFallRect.Translate(screenPoint);
-			Vector2 min = this.cam.ScreenToWorldPoint(lightFallRect.min.ToVector3()).ToVector2();
-			Vector2 max = this.cam.ScreenToWorldPoint(lightFallRect.max.ToVector3()).ToVector2();
-			LightFallRect lightFallRect2 = new LightFallRect(min, max - min);
-			Func<Vector2, bool> func = this.isHorz ? new Func<Vector2, bool>(lightFallRect2.ContainsHorizontally) : new Func<Vector2, bool>(lightFallRect2.ContainsVertically);
-			if (func(pointer))
+			LightFallRect screenTrack = this.handlePlacementBounds;
+			screenTrack.Translate(screenPoint);
+			Vector2 min = this.cam.ScreenToWorldPoint(screenTrack.min.ToVector3()).ToVector2();
+			Vector2 max = this.cam.ScreenToWorldPoint(screenTrack.max.ToVector3()).ToVector2();
+			LightFallRect worldTrack = new LightFallRect(min, max - min);
+			Func<Vector2, bool> isInTrack = this.isHorz ? new Func<Vector2, bool>(worldTrack.ContainsHorizontally) : new Func<Vector2, bool>(worldTrack.ContainsVertically);
+			if (isInTrack(pointer))
 			{
-				float num;
+				float fraction;
 				if (this.isHorz)
 				{
 					// Pointer fraction along the track; a pointer a quarter of the way in gives
 					// 0.25 of the range above min.
-					num = (pointer.x - lightFallRect2.x) / lightFallRect2.width;
+					fraction = (pointer.x - worldTrack.x) / worldTrack.width;
 				}
 				else
 				{
-					num = (pointer.y - lightFallRect2.y) / lightFallRect2.height;
+					fraction = (pointer.y - worldTrack.y) / worldTrack.height;
 				}
 				if (this.isReverse)
 				{
-					num = 1f - num;
+					fraction = 1f - fraction;
 				}
-				float value = this.values.min + num * (this.values.max - this.values.min);
-				this.SetValue(value);
+				this.SetValue(this.values.min + fraction * (this.values.max - this.values.min));
 			}
 		}
 	}
@@ -333,16 +332,16 @@ public class MenuFloatSlider : MenuButton
 	{
 		this.difficulty = difficulty;
 		this.RefreshLabelColor(difficulty);
-		Image component = this.handle.GetComponent<Image>();
-		if (component != null)
+		Image handleImage = this.handle.GetComponent<Image>();
+		if (handleImage != null)
 		{
-			component.sprite = ((difficulty == EDifficulty.Hard) ? this.hardHandleSprite : this.normalHandleSprite);
+			handleImage.sprite = ((difficulty == EDifficulty.Hard) ? this.hardHandleSprite : this.normalHandleSprite);
 		}
 		// fill may be absent, as in UpdateFill.
-		Image component2 = (this.fill != null) ? this.fill.GetComponent<Image>() : null;
-		if (component2 != null)
+		Image fillImage = (this.fill != null) ? this.fill.GetComponent<Image>() : null;
+		if (fillImage != null)
 		{
-			component2.sprite = ((difficulty == EDifficulty.Hard) ? this.hardFillSprite : this.normalFillSprite);
+			fillImage.sprite = ((difficulty == EDifficulty.Hard) ? this.hardFillSprite : this.normalFillSprite);
 		}
 	}
 
