@@ -75,11 +75,11 @@ public class LoreCollectiblePopup : AbstractMenu
 	public override void Init(object info)
 	{
 		base.Init(info);
-		Info info2 = info as Info;
-		if (info2 != null)
+		Info popupInfo = info as Info;
+		if (popupInfo != null)
 		{
-			SetCollectible((int)info2.id, false);
-			onClosedCallback = info2.onClosed;
+			SetCollectible((int)popupInfo.id, false);
+			onClosedCallback = popupInfo.onClosed;
 		}
 		else
 		{
@@ -274,8 +274,8 @@ public class LoreCollectiblePopup : AbstractMenu
 			{
 				// Handle size is the visible fraction of the text. For a 100-high mask and
 				// 400-high text, the handle covers a quarter of the bar.
-				float num = Mathf.Clamp01(maskBounds.height / textBounds.height);
-				handle.rectTransform.offsetMin = new Vector2(0f, scrollbarBounds.height * (1f - num));
+				float visibleFraction = Mathf.Clamp01(maskBounds.height / textBounds.height);
+				handle.rectTransform.offsetMin = new Vector2(0f, scrollbarBounds.height * (1f - visibleFraction));
 				handle.rectTransform.offsetMax = Vector2.zero;
 			}
 			handleBounds = (LightFallRect)handle.rectTransform.rect;
@@ -331,10 +331,10 @@ public class LoreCollectiblePopup : AbstractMenu
 			{
 				// Moves the handle along the remaining free space in proportion to the scroll
 				// position, keeping its size unchanged.
-				float num = Mathf.Clamp01(currentPos / textHeight);
-				float num2 = scrollbarBounds.height - handleBounds.height;
-				handle.rectTransform.offsetMin = new Vector2(0f, (1f - num) * num2);
-				handle.rectTransform.offsetMax = new Vector2(0f, (0f - num) * num2);
+				float scrollFraction = Mathf.Clamp01(currentPos / textHeight);
+				float freeSpace = scrollbarBounds.height - handleBounds.height;
+				handle.rectTransform.offsetMin = new Vector2(0f, (1f - scrollFraction) * freeSpace);
+				handle.rectTransform.offsetMax = new Vector2(0f, (0f - scrollFraction) * freeSpace);
 			}
 		}
 	}
