@@ -61,15 +61,15 @@ public class NoxFX : MonoBehaviour
 		// explosion, or since Start.
 		if (!(Time.time - buttExplosionStartTime < buttMinDelayBeforeNextExplosion))
 		{
-			float num = Mathf.Abs(controller.GetVelocity().x);
-			if (!isButtCharging && num > buttChargeActivateAboveSpeed)
+			float speed = Mathf.Abs(controller.GetVelocity().x);
+			if (!isButtCharging && speed > buttChargeActivateAboveSpeed)
 			{
 				buttChargeStartTime = Time.time;
 				isButtCharging = true;
 			}
 			// Dropping below the lower threshold resets charging, ends hyperspeed and re-arms the
 			// burst; the gap between the two speeds keeps small speed changes from toggling it.
-			if (num < buttChargeDeactivateBellowSpeed)
+			if (speed < buttChargeDeactivateBellowSpeed)
 			{
 				isButtCharging = false;
 				isButtExploding = false;
@@ -81,9 +81,9 @@ public class NoxFX : MonoBehaviour
 			{
 				// Normalized charge progress; 0.25 s into a 0.5 s charge plays the charge state at
 				// 0.5.
-				float num2 = (Time.time - buttChargeStartTime) / buttChargeDuration;
-				buttAnimator.Play(HASH_CHARGE_STATE, 0, num2);
-				if (num2 >= 1f && !isButtExploding)
+				float chargeProgress = (Time.time - buttChargeStartTime) / buttChargeDuration;
+				buttAnimator.Play(HASH_CHARGE_STATE, 0, chargeProgress);
+				if (chargeProgress >= 1f && !isButtExploding)
 				{
 					buttExplosionStartTime = Time.time;
 					isButtCharging = false;
