@@ -1486,7 +1486,7 @@ public class NoxGhost : MonoBehaviour
 						if (!lastBloxControlMode.Equals(BloxControlMode.Nothing))
 						{
 							// store off the present last position of the blox transform
-							gdfl.AddBloxVisiblePosition(currentTime, ((Blox)Singletons.noxBlox.blox).transform.position.ToVector2(), false, false);
+							gdfl.AddBloxVisiblePosition(currentTime, Singletons.noxBlox.blox.transform.position.ToVector2(), false, false);
 							gdfl.AddBloxDespawn(currentTime, false);
 						}
 
@@ -1527,7 +1527,7 @@ public class NoxGhost : MonoBehaviour
 					if (bloxTimer >= maxDelay)
 					{
 						bloxTimer = 0;
-						Vector2 bloxPos = ((Blox)Singletons.noxBlox.blox).transform.position.ToVector2();
+						Vector2 bloxPos = Singletons.noxBlox.blox.transform.position.ToVector2();
 
 						// don't add new points if the blox position hasn't changed
 						if (!LightfallUtilities.IsApproxEqual(bloxPos, lastBloxPos))
