@@ -985,8 +985,8 @@ public class GhostDataForLevel : ISavable
                     writer.Write(animation[i].runSpeed);
                     writer.Write(animation[i].moveSpeedModifier);
 
-                    bits.GetData(ref byteBuffer, out var wcb, out var wcbl);
-                    writer.Write(byteBuffer, 0, wcb);
+                    bits.GetData(ref byteBuffer, out var writeCntBytes, out var writeCntBitsLast);
+                    writer.Write(byteBuffer, 0, writeCntBytes);
                 }
                 else
                 {
@@ -1107,8 +1107,8 @@ public class GhostDataForLevel : ISavable
                         // the byte comes before the flag byte, matching Read.
                         writer.Write((byte)bloxAnim[i].numCharges);
 
-                        bits.GetData(ref byteBuffer, out var wcb, out var wcbl);
-                        writer.Write(byteBuffer, 0, wcb);
+                        bits.GetData(ref byteBuffer, out var writeCntBytes, out var writeCntBitsLast);
+                        writer.Write(byteBuffer, 0, writeCntBytes);
                     }
                     else
                     {
