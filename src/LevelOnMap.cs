@@ -132,9 +132,9 @@ public class LevelOnMap : MonoBehaviour
 			{
 				ELevel lastUnlockedLevel;
 				EDifficulty lastUnlockedDifficulty;
-				int num2;
-				float num3;
-				Singletons.saveGame.currentProgressionSlot.GetProgression(out lastUnlockedLevel, out lastUnlockedDifficulty, out num2, out num3);
+				int lastUnlockedCheckpoint;
+				float lastUnlockedPlayTime;
+				Singletons.saveGame.currentProgressionSlot.GetProgression(out lastUnlockedLevel, out lastUnlockedDifficulty, out lastUnlockedCheckpoint, out lastUnlockedPlayTime);
 				isUnlocked = this.level <= lastUnlockedLevel;
 				if (anim != null)
 				{
@@ -168,12 +168,12 @@ public class LevelOnMap : MonoBehaviour
 		{
 			return new MapNavigationData[0];
 		}
-		MapNavigationData[] array = new MapNavigationData[rawData.Length];
-		for (int i = 0; i < array.Length; i++)
+		MapNavigationData[] neighbors = new MapNavigationData[rawData.Length];
+		for (int i = 0; i < neighbors.Length; i++)
 		{
 			if (rawData[i] == null || rawData[i].target == null)
 			{
-				array[i] = null;
+				neighbors[i] = null;
 				continue;
 			}
 			if (rawData[i].target.level == ELevel.Max)
@@ -187,20 +187,20 @@ public class LevelOnMap : MonoBehaviour
 			LevelConfigData levelConfigData = ((!isSpeedRun) ? ((rawData[i].target.level >= level) ? ELevelsMap.GetNextStoryLevel(rawData[i].target.level) : ELevelsMap.GetPreviousStoryLevel(rawData[i].target.level)) : ((rawData[i].target.level >= level) ? ELevelsMap.GetNextSpeedRunLevel(rawData[i].target.level) : ELevelsMap.GetPreviousSpeedRunLevel(rawData[i].target.level)));
 			if (levelConfigData == null)
 			{
-				array[i] = null;
+				neighbors[i] = null;
 				continue;
 			}
 			MapLevelContainerUI levelContainer = parentMap.GetLevel(levelConfigData.Level());
 			if (levelContainer == null)
 			{
-				array[i] = null;
+				neighbors[i] = null;
 			}
 			else
 			{
-				array[i] = new MapNavigationData(levelContainer);
+				neighbors[i] = new MapNavigationData(levelContainer);
 			}
 		}
-		return array;
+		return neighbors;
 	}
 
 	private void BuildNavigationMap(MapNavigationData[] data, float tolerance, bool isSpeedRun)
@@ -218,23 +218,23 @@ public class LevelOnMap : MonoBehaviour
 		{
 			navMap.Clear();
 		}
-		Vector2 v = base.transform.position.ToVector2();
+		Vector2 ownPosition = base.transform.position.ToVector2();
 		for (int i = 0; i < data.Length; i++)
 		{
 			if (data[i] == null || data[i].target == null || data[i].target.spawnedObject == null)
 			{
 				continue;
 			}
-			LevelOnMap obj = data[i].target.obj;
-			if (!(obj == null))
+			LevelOnMap targetIcon = data[i].target.obj;
+			if (!(targetIcon == null))
 			{
-				LevelConfigData data2 = ELevelsMap.GetData(data[i].target.level);
+				LevelConfigData targetConfig = ELevelsMap.GetData(data[i].target.level);
 				// Speedrun maps keep only speedrun-capable levels, and story maps drop levels that
 				// exist only in speedrun mode.
-				if (!(data2 == null) && (!isSpeedRun || data2.CanSpeedRun()) && (isSpeedRun || !data2.IsSpeedRunExclusive()))
+				if (!(targetConfig == null) && (!isSpeedRun || targetConfig.CanSpeedRun()) && (isSpeedRun || !targetConfig.IsSpeedRunExclusive()))
 				{
-					Vector2 vector = data[i].GetDir(v);
-					navMap.Add(new MapNavigationAngles(vector.PolarAngle(), obj, data[i].target.level));
+					Vector2 direction = data[i].GetDir(ownPosition);
+					navMap.Add(new MapNavigationAngles(direction.PolarAngle(), targetIcon, data[i].target.level));
 				}
 			}
 		}
@@ -247,33 +247,33 @@ public class LevelOnMap : MonoBehaviour
 		// tolerance 20 split at about 90°.
 		for (int j = 0; j < navMap.Count; j++)
 		{
-			float num = navMap[j].angle - tolerance;
-			float num2 = navMap[j].angle + tolerance;
+			float sectorMin = navMap[j].angle - tolerance;
+			float sectorMax = navMap[j].angle + tolerance;
 			for (int k = 0; k < navMap.Count; k++)
 			{
 				if (j == k)
 				{
 					continue;
 				}
-				float num3 = navMap[k].angle - tolerance;
-				float num4 = num3.ClampAngle();
-				float num5 = navMap[k].angle + tolerance;
-				float num6 = num5.ClampAngle();
-				float num7 = num2.ClampAngle();
-				if ((!num3.IsApproxOrMore(0f) && num2.IsApproxOrMore(360f)) || (num4 < num7 && navMap[k].angle > navMap[j].angle))
+				float otherMin = navMap[k].angle - tolerance;
+				float otherMinClamped = otherMin.ClampAngle();
+				float otherMax = navMap[k].angle + tolerance;
+				float otherMaxClamped = otherMax.ClampAngle();
+				float sectorMaxClamped = sectorMax.ClampAngle();
+				if ((!otherMin.IsApproxOrMore(0f) && sectorMax.IsApproxOrMore(360f)) || (otherMinClamped < sectorMaxClamped && navMap[k].angle > navMap[j].angle))
 				{
-					float num8 = (!num3.IsApproxOrMore(0f) && num2.IsApproxOrMore(360f)) ? (num2 - 360f - num3) : Mathf.Abs(num4 - num7);
-					num2 = Mathf.Max(num2 - num8 / 2f, navMap[j].angle);
+					float maxOverlap = (!otherMin.IsApproxOrMore(0f) && sectorMax.IsApproxOrMore(360f)) ? (sectorMax - 360f - otherMin) : Mathf.Abs(otherMinClamped - sectorMaxClamped);
+					sectorMax = Mathf.Max(sectorMax - maxOverlap / 2f, navMap[j].angle);
 				}
-				float num9 = num.ClampAngle();
-				if ((!num.IsApproxOrMore(0f) && num5.IsApproxOrMore(360f)) || (num6 > num9 && navMap[k].angle < navMap[j].angle))
+				float sectorMinClamped = sectorMin.ClampAngle();
+				if ((!sectorMin.IsApproxOrMore(0f) && otherMax.IsApproxOrMore(360f)) || (otherMaxClamped > sectorMinClamped && navMap[k].angle < navMap[j].angle))
 				{
-					float num10 = (!num.IsApproxOrMore(0f) && num5.IsApproxOrMore(360f)) ? (num5 - 360f - num) : Mathf.Abs(num6 - num9);
-					num = Mathf.Min(num + num10 / 2f, navMap[j].angle);
+					float minOverlap = (!sectorMin.IsApproxOrMore(0f) && otherMax.IsApproxOrMore(360f)) ? (otherMax - 360f - sectorMin) : Mathf.Abs(otherMaxClamped - sectorMinClamped);
+					sectorMin = Mathf.Min(sectorMin + minOverlap / 2f, navMap[j].angle);
 				}
 			}
-			navMap[j].min = num.ClampAngle();
-			navMap[j].max = num2.ClampAngle();
+			navMap[j].min = sectorMin.ClampAngle();
+			navMap[j].max = sectorMax.ClampAngle();
 		}
 	}
 
@@ -281,7 +281,7 @@ public class LevelOnMap : MonoBehaviour
 	{
 		float polarAngle = direction.PolarAngle();
 		// Returns the first sector that contains the direction, or null when none does.
-		int num = navMap.FindIndex((MapNavigationAngles nav) => (!(nav.max < nav.min)) ? (polarAngle.IsApproxOrMore(nav.min) && polarAngle.IsApproxOrLess(nav.max)) : (polarAngle < nav.max || polarAngle > nav.min));
-		return (num >= 0) ? navMap[num].target : null;
+		int sectorIndex = navMap.FindIndex((MapNavigationAngles nav) => (!(nav.max < nav.min)) ? (polarAngle.IsApproxOrMore(nav.min) && polarAngle.IsApproxOrLess(nav.max)) : (polarAngle < nav.max || polarAngle > nav.min));
+		return (sectorIndex >= 0) ? navMap[sectorIndex].target : null;
 	}
 }
