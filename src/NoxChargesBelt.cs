@@ -50,27 +50,27 @@ public class NoxChargesBelt : MonoBehaviour
 
 	private void FixedUpdate()
 	{
-		Vector2 vector = default(Vector2);
-		Vector2 vector2 = (Vector2)anchor.position;
-		vector.x = vector2.x;
-		float num = vector2.y - base.transform.position.y;
-		if (Mathf.Abs(num) < 0.01f)
+		Vector2 targetPosition = default(Vector2);
+		Vector2 anchorPosition = (Vector2)anchor.position;
+		targetPosition.x = anchorPosition.x;
+		float verticalOffset = anchorPosition.y - base.transform.position.y;
+		if (Mathf.Abs(verticalOffset) < MIN_MOVE)
 		{
-			vector.y = vector2.y;
+			targetPosition.y = anchorPosition.y;
 		}
-		else if (Mathf.Abs(num) > maxDistance)
+		else if (Mathf.Abs(verticalOffset) > maxDistance)
 		{
 			// Beyond maxDistance the belt is held just past that distance from the anchor, on the
 			// side it already lies.
-			vector.y = vector2.y + (maxDistance + Mathf.Epsilon) * (0f - Mathf.Sign(num));
+			targetPosition.y = anchorPosition.y + (maxDistance + Mathf.Epsilon) * (0f - Mathf.Sign(verticalOffset));
 		}
 		else
 		{
 			// Example: anchor 0.2 above the belt with moveRatio 0.7 puts the belt 0.14 below the
 			// anchor, closing 30% of the gap each step.
-			vector.y = vector2.y + moveRatio * (0f - num);
+			targetPosition.y = anchorPosition.y + moveRatio * (0f - verticalOffset);
 		}
-		base.transform.position = (Vector3)vector;
+		base.transform.position = (Vector3)targetPosition;
 	}
 
 	private void OnNoxHidden()
@@ -122,9 +122,9 @@ public class NoxChargesBelt : MonoBehaviour
 	/// </summary>
 	private void Hide(int chargesCount)
 	{
-		for (int num2 = charges.Length - 1; num2 >= chargesCount; num2--)
+		for (int i = charges.Length - 1; i >= chargesCount; i--)
 		{
-			charges[num2].SetBool(IS_SHOWN_HASH, false);
+			charges[i].SetBool(IS_SHOWN_HASH, false);
 		}
 	}
 }
