@@ -50,9 +50,9 @@ public class LightFallProgression : Savable
     {
         return slots.Length;
     }
-    public void SetNumSlots(int num)
+    public void SetNumSlots(int numSlots)
     {
-        SetNumSlots_Internal(num);
+        SetNumSlots_Internal(numSlots);
     }
 
     /// <summary>
@@ -60,9 +60,9 @@ public class LightFallProgression : Savable
     /// runs on every slot, kept or new; a negative count does nothing. Example: going from 3 to 5
     /// keeps slots 0 to 2 and adds 3 and 4.
     /// </summary>
-    void SetNumSlots_Internal(int num, Action<StoryProgressionData> doForEach = null)
+    void SetNumSlots_Internal(int numSlots, Action<StoryProgressionData> doForEach = null)
     {
-        if (num < 0)
+        if (numSlots < 0)
             return;
         
         var oldData = slots;
@@ -70,15 +70,15 @@ public class LightFallProgression : Savable
         if (slots == null)
         {
             copyN = 0;
-            slots = new StoryProgressionData[num];
+            slots = new StoryProgressionData[numSlots];
         }
         else
         {
             copyN = slots.Length;
             // Same size keeps the same array, so copyN equals its length and no new slots are
             // made.
-            if (slots.Length != num)
-                slots = new StoryProgressionData[num];
+            if (slots.Length != numSlots)
+                slots = new StoryProgressionData[numSlots];
         }
 
         for (int i = 0; i < slots.Length; ++i)
@@ -128,10 +128,10 @@ public class LightFallProgression : Savable
         if (version >= 1)
         {
             activeSlot = reader.ReadInt32();
-            int num = reader.ReadInt32();
+            int numSlots = reader.ReadInt32();
             // Slots are read in index order straight from the stream, so this order has to match
             // Write.
-            SetNumSlots_Internal(num, data => { data.Read(reader, version); } );
+            SetNumSlots_Internal(numSlots, data => { data.Read(reader, version); } );
         }
         else
         {
