@@ -8,26 +8,26 @@ public static class StorageSizeUtilities
     /// <summary>
     /// Integer division truncates each step, e.g. 1,572,864 bytes give 1 MB.
     /// </summary>
-    public static UInt64 BytesToMegaBytes(UInt64 num)
+    public static UInt64 BytesToMegaBytes(UInt64 bytes)
     {
-        return BytesToKiloBytes(num) / NUM_KB_IN_MB;
+        return BytesToKiloBytes(bytes) / NUM_KB_IN_MB;
     }
 
-    public static UInt64 BytesToKiloBytes(UInt64 num)
+    public static UInt64 BytesToKiloBytes(UInt64 bytes)
     {
-        return num / NUM_BYTES_IN_KB;
+        return bytes / NUM_BYTES_IN_KB;
     }
 
     /// <summary>
     /// Multiplication can overflow UInt64 silently for very large inputs.
     /// </summary>
-    public static UInt64 MegaBytesToBytes(UInt64 num)
+    public static UInt64 MegaBytesToBytes(UInt64 megaBytes)
     {
-        return KiloBytesToBytes(num * NUM_KB_IN_MB);
+        return KiloBytesToBytes(megaBytes * NUM_KB_IN_MB);
     }
 
-    public static UInt64 KiloBytesToBytes(UInt64 num)
+    public static UInt64 KiloBytesToBytes(UInt64 kiloBytes)
     {
-        return num * NUM_BYTES_IN_KB;
+        return kiloBytes * NUM_BYTES_IN_KB;
     }
 }
