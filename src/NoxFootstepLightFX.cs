@@ -34,12 +34,12 @@ public class NoxFootstepLightFX : MonoBehaviour
 
 	public void Play(Color color)
 	{
-		SpriteRenderer[] array = ((num + 1) % 2 == 0) ? colorableSprites0 : colorableSprites1;
-		for (int i = 0; i < array.Length; i++)
+		SpriteRenderer[] sprites = ((num + 1) % 2 == 0) ? colorableSprites0 : colorableSprites1;
+		for (int i = 0; i < sprites.Length; i++)
 		{
 			// Only the RGB is replaced; each sprite keeps its own alpha.
-			color.a = array[i].color.a;
-			array[i].color = color;
+			color.a = sprites[i].color.a;
+			sprites[i].color = color;
 		}
 		Play_Internal();
 	}
