@@ -213,20 +213,20 @@ public class ShenBlades : BasicAI
 			{
 				return;
 			}
-			Type typeFromHandle = typeof(EElement);
-			EElement[] array = (EElement[])Enum.GetValues(typeFromHandle);
-			string[] names = Enum.GetNames(typeFromHandle);
+			Type elementType = typeof(EElement);
+			EElement[] values = (EElement[])Enum.GetValues(elementType);
+			string[] names = Enum.GetNames(elementType);
 			// Values and names are paired by index, so the tag compared must equal the enum name,
 			// e.g. a collider tagged "FireElement".
-			if (array.Length != names.Length)
+			if (values.Length != names.Length)
 			{
 				return;
 			}
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < values.Length; i++)
 			{
-				if (array[i] != EElement.None && !completedElements.Contains(array[i]) && col.CompareTag(names[i]))
+				if (values[i] != EElement.None && !completedElements.Contains(values[i]) && col.CompareTag(names[i]))
 				{
-					SwitchElement(array[i]);
+					SwitchElement(values[i]);
 					break;
 				}
 			}
@@ -242,7 +242,7 @@ public class ShenBlades : BasicAI
 				wakeWaitOp.SafeCancel();
 				// Activation waits until the wake animation moves to its next state, so the
 				// guardian does not chase while still waking.
-				wakeWaitOp = cachedAnimator.WaitForNextAnimation(0, null, Activate);
+				wakeWaitOp = cachedAnimator.WaitForNextAnimation(ANIM_LAYER, null, Activate);
 				cachedAnimator.SetBool(awakeAnimParam, true);
 			}
 			else
@@ -262,7 +262,7 @@ public class ShenBlades : BasicAI
 			attackWaitOp.SafeCancel();
 			// The hit check also runs when the animation ends, so an attack whose clip has no hit
 			// event still resolves; hasAttackHit keeps it to one resolution.
-			attackWaitOp = cachedAnimator.WaitForNextAnimation(0, null, delegate
+			attackWaitOp = cachedAnimator.WaitForNextAnimation(ANIM_LAYER, null, delegate
 			{
 				OnAttackHit(null);
 				isAttacking = false;
@@ -286,10 +286,10 @@ public class ShenBlades : BasicAI
 			// Mirrors the offset on x when facing against the default, e.g. (1.25, 0.1) becomes
 			// (-1.25, 0.1).
 			Vector2 offset = (IsGoingLeft() == facesLeftByDefault) ? attackOffset : new Vector2(0f - attackOffset.x, attackOffset.y);
-			Collider2D[] array = Physics2D.OverlapCircleAll(base.transform.position.ToVector2() + offset, attackRadius, attackMask.value);
-			for (int i = 0; i < array.Length; i++)
+			Collider2D[] hits = Physics2D.OverlapCircleAll(base.transform.position.ToVector2() + offset, attackRadius, attackMask.value);
+			for (int i = 0; i < hits.Length; i++)
 			{
-				HandleAttackCollision(array[i]);
+				HandleAttackCollision(hits[i]);
 			}
 		}
 	}
@@ -301,15 +301,15 @@ public class ShenBlades : BasicAI
 			Singletons.noxState.Kill();
 			return;
 		}
-		ShenElementalStatue component = col.GetComponent<ShenElementalStatue>();
-		if (!(component != null) || component.elementToDestroy == EElement.None)
+		ShenElementalStatue statue = col.GetComponent<ShenElementalStatue>();
+		if (!(statue != null) || statue.elementToDestroy == EElement.None)
 		{
 			return;
 		}
-		if (currentElement == component.elementToDestroy)
+		if (currentElement == statue.elementToDestroy)
 		{
 			completedElements.Add(currentElement);
-			component.Activate();
+			statue.Activate();
 			SwitchElement(EElement.None);
 			// The count rises only on a matching hit, and completedElements keeps an element from
 			// being picked up again.
@@ -330,16 +330,16 @@ public class ShenBlades : BasicAI
 		{
 			return;
 		}
-		Vector3 a = Singletons.noxController.transform.position - base.transform.position;
-		a.z = 0f;
-		float magnitude = a.magnitude;
+		Vector3 direction = Singletons.noxController.transform.position - base.transform.position;
+		direction.z = 0f;
+		float magnitude = direction.magnitude;
 		if (!LightfallUtilities.IsApproxEqual(magnitude, 0f))
 		{
-			a /= magnitude;
+			direction /= magnitude;
 		}
 		// Clamping the step to the remaining distance stops the guardian overshooting and
 		// jittering on top of the player.
-		base.transform.position += a * Mathf.Clamp(moveSpeed * Time.fixedDeltaTime, 0f, magnitude);
+		base.transform.position += direction * Mathf.Clamp(moveSpeed * Time.fixedDeltaTime, 0f, magnitude);
 		if (IsGoingLeft())
 		{
 			if (!IsFacingLeft())
@@ -351,9 +351,9 @@ public class ShenBlades : BasicAI
 		}
 		else if (!IsFacingRight())
 		{
-			Vector3 localScale2 = base.transform.localScale;
-			localScale2.x = 0f - localScale2.x;
-			base.transform.localScale = localScale2;
+			Vector3 localScale = base.transform.localScale;
+			localScale.x = 0f - localScale.x;
+			base.transform.localScale = localScale;
 		}
 	}
 
