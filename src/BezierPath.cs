@@ -650,54 +650,54 @@ public class BezierPath2D : MonoBehaviour, IEnumerable<BezierNode2D>
         d /= a;
 
         // Depressed cubic y^3 + p y + q = 0 with x = y - b/3.
-        float sval1 = (3 * c - b * b) / 3;
-        float sval2 = (2 * b * b * b - 9 * b * c + 27 * d) / 27;
+        float p = (3 * c - b * b) / 3;
+        float q = (2 * b * b * b - 9 * b * c + 27 * d) / 27;
 
-        if (sval1 == 0)
+        if (p == 0)
         {
-            float Y = SmartPow(-sval2, 1.0f / 3);
-            solution.Add(Y - b / 3);
+            float y = SmartPow(-q, 1.0f / 3);
+            solution.Add(y - b / 3);
             return;
         }
 
-        if (sval2 == 0)
+        if (q == 0)
         {
             solution.Add(-b / 3);
-            if (sval1 < 0)
+            if (p < 0)
             {
-                solution.Add(Mathf.Sqrt(-sval1) - b / 3);
-                solution.Add(-Mathf.Sqrt(-sval1) - b / 3);
+                solution.Add(Mathf.Sqrt(-p) - b / 3);
+                solution.Add(-Mathf.Sqrt(-p) - b / 3);
             }
             return;
         }
 
         // Discriminant: positive means one real root, zero a repeated root, negative three real
         // roots.
-        float v8 = Mathf.Pow(sval2 / 2, 2) + Mathf.Pow(sval1 / 3, 3);
+        float discriminant = Mathf.Pow(q / 2, 2) + Mathf.Pow(p / 3, 3);
 
-        if (v8 == 0)
+        if (discriminant == 0)
         {
-            solution.Add(SmartPow(sval2 / 2, 1.0f / 3) - b / 3);
+            solution.Add(SmartPow(q / 2, 1.0f / 3) - b / 3);
             return;
         }
 
-        if (v8 > 0)
+        if (discriminant > 0)
         {
             // Cardano's formula; SmartPow keeps the sign so cube roots of negative values stay
             // real.
-            solution.Add(SmartPow(-(sval2 / 2) + Mathf.Sqrt(v8), 1.0f / 3) - SmartPow(sval2 / 2 + Mathf.Sqrt(v8), 1.0f / 3) - b / 3);
+            solution.Add(SmartPow(-(q / 2) + Mathf.Sqrt(discriminant), 1.0f / 3) - SmartPow(q / 2 + Mathf.Sqrt(discriminant), 1.0f / 3) - b / 3);
             return;
         }
 
         // Trigonometric method for three real roots: angle from acos, then spaced by 2π/3.
-        float v9 = Mathf.Sqrt(Mathf.Pow(-(sval1 / 3), 3));
-        float v10 = Mathf.Acos(-(sval2 / (2 * Mathf.Sqrt(Mathf.Pow(-(sval1 / 3), 3)))));
-        float v11 = 2 * Mathf.Pow(Mathf.Abs(v9), 1.0f / 3);
-        v11 *= Mathf.Sign(v9);
+        float radius = Mathf.Sqrt(Mathf.Pow(-(p / 3), 3));
+        float angle = Mathf.Acos(-(q / (2 * Mathf.Sqrt(Mathf.Pow(-(p / 3), 3)))));
+        float amplitude = 2 * Mathf.Pow(Mathf.Abs(radius), 1.0f / 3);
+        amplitude *= Mathf.Sign(radius);
 
-        solution.Add(v11 * Mathf.Cos(v10 / 3) - b / 3);
-        solution.Add(v11 * Mathf.Cos((v10 + 2 * Mathf.PI) / 3) - b / 3);
-        solution.Add(v11 * Mathf.Cos((v10 + 4 * Mathf.PI) / 3) - b / 3);
+        solution.Add(amplitude * Mathf.Cos(angle / 3) - b / 3);
+        solution.Add(amplitude * Mathf.Cos((angle + 2 * Mathf.PI) / 3) - b / 3);
+        solution.Add(amplitude * Mathf.Cos((angle + 4 * Mathf.PI) / 3) - b / 3);
     }
 
     public List<Vector2> GetLineIntersections(Vector2 lineP1, Vector2 lineP2)
