@@ -281,8 +281,8 @@ namespace TelmeTra
             {
                 int iTo    = i;
                 int iFrom  = iTo+1;
-                bool issat = Get_Internal(iFrom);
-                Set_Internal(iTo,issat);
+                bool isSet = Get_Internal(iFrom);
+                Set_Internal(iTo,isSet);
             }
 
             RemoveTrailingBit();
@@ -303,13 +303,13 @@ namespace TelmeTra
                 bitCount = 0;
             }
         }
-        public void RemoveTrailingBits(int num)
+        public void RemoveTrailingBits(int bitsToRemove)
         {
-            if(num < 1) { return; }
+            if(bitsToRemove < 1) { return; }
 
-            if(bitCount > num)
+            if(bitCount > bitsToRemove)
             {
-                bitCount -= num;
+                bitCount -= bitsToRemove;
                 count = BitToByteCount(bitCount);
             }
             else
@@ -406,13 +406,13 @@ namespace TelmeTra
                 bitCount = 0;
             }
         }
-        public void RemoveTrailingBytes(int num)
+        public void RemoveTrailingBytes(int bytesToRemove)
         {
-            if(num < 1) { return; }
+            if(bytesToRemove < 1) { return; }
 
-            if(count > num)
+            if(count > bytesToRemove)
             {
-                count -= num;
+                count -= bytesToRemove;
                 bitCount = ByteToBitCount(count);
             }
             else
