@@ -152,8 +152,8 @@ public class GameUpdate : MonoBehaviour {
     if (lst != null) {
       for (int i = 0; i < lst.Count; ++i) {
         lst[i].frames--;
-        // Fires when the count goes below zero, so num = 0 runs on the next matching update and
-        // num = 2 on the third.
+        // Fires when the count goes below zero, so frameCount = 0 runs on the next matching update and
+        // frameCount = 2 on the third.
         if (lst[i].frames < 0) {
           if (!lst[i].op.wasCanceled)
             lst[i].callback.SafeInvoke();
@@ -221,12 +221,12 @@ public class GameUpdate : MonoBehaviour {
   }
 
   // Note that if you want to wait just one frame, use ETimerType.FixedTime
-  public UnhandledOperation WaitFrames(ETimerType timeType, int num, System.Action callback) {
+  public UnhandledOperation WaitFrames(ETimerType timeType, int frameCount, System.Action callback) {
     // Since nothing cares about the result of this, we can create and run and forget it
     UnhandledOperation result = new UnhandledOperation(true);
     result.Run();
 
-    frameWaits.AddValue(timeType, new RegisteredCallback { frames = num, callback = callback, op = result });
+    frameWaits.AddValue(timeType, new RegisteredCallback { frames = frameCount, callback = callback, op = result });
 
     return result;
   }
