@@ -24,8 +24,8 @@ public class AchievementsSaveData : Savable {
         }
 
         if (version >= 13) {
-            int num = reader.ReadInt32();
-            for (int i = 0; i < num; ++i) {
+            int achievementCount = reader.ReadInt32();
+            for (int i = 0; i < achievementCount; ++i) {
                 EAchievement achievement = (EAchievement)reader.ReadInt32();
                 // The flag is read only for non-NONE entries, matching Write which stores no flag
                 // for NONE.
