@@ -852,13 +852,13 @@ public class Mictlan : MonoBehaviour {
         PhaseData curPhase = GetCurrentPhase();
 
         //1. Determine max and random spawn
-        int len = spawner.horzSectors * spawner.vertSectors;
+        int sectorCount = spawner.horzSectors * spawner.vertSectors;
         // The spawn count is capped at the sector count so every platform gets its own sector.
-        int num = Mathf.Min(curPhase.platforms.spawnAmount.Get().random, len);
+        int spawnCount = Mathf.Min(curPhase.platforms.spawnAmount.Get().random, sectorCount);
 
         //2. Reset the sectors list 
         sectors.Clear();
-        for (int i = 0; i < len; i++) {
+        for (int i = 0; i < sectorCount; i++) {
             sectors.Add(i);
         }
 
@@ -890,7 +890,7 @@ public class Mictlan : MonoBehaviour {
         }
 
         //getting a random platform for the remaining spots
-        for (int j = 0, count = num - spawnBuffer.Count; j < count; j++) {
+        for (int j = 0, count = spawnCount - spawnBuffer.Count; j < count; j++) {
             //get random number in range of max
             float value = UnityEngine.Random.Range(0, max);
 
