@@ -57,35 +57,35 @@ public class ListSelectionPopup : AbstractMenu
 	public override void Init(object info)
 	{
 		base.Init(info);
-		ListSelectionPopup.Info info2 = info as ListSelectionPopup.Info;
-		if (info2 == null)
+		ListSelectionPopup.Info popupInfo = info as ListSelectionPopup.Info;
+		if (popupInfo == null)
 		{
-			info2 = new ListSelectionPopup.Info();
+			popupInfo = new ListSelectionPopup.Info();
 			this.numDisplay = 0;
 		}
 		else
 		{
 			// Entries beyond the number of child buttons are dropped, so the shown count is the
 			// smaller of the two.
-			this.numDisplay = Mathf.Min(this.buttons.Count, info2.items.Count);
-			this.onSelection += info2.callback;
+			this.numDisplay = Mathf.Min(this.buttons.Count, popupInfo.items.Count);
+			this.onSelection += popupInfo.callback;
 		}
 		if (this.confirm != null)
 		{
-			LocalizationUtils.LocalizeFont(ref this.confirm, info2.confirm, "Font_UI-Text");
+			LocalizationUtils.LocalizeFont(ref this.confirm, popupInfo.confirm, "Font_UI-Text");
 		}
 		if (this.cancel != null)
 		{
-			LocalizationUtils.LocalizeFont(ref this.cancel, info2.cancel, "Font_UI-Text");
+			LocalizationUtils.LocalizeFont(ref this.cancel, popupInfo.cancel, "Font_UI-Text");
 		}
 		// Buttons sit one step below the popup's own priority, so popup-level handlers such as
 		// cancel run first.
-		int num = this.GetInputPriority() - 1;
+		int buttonPriority = this.GetInputPriority() - 1;
 		for (int i = 0; i < this.buttons.Count; i++)
 		{
 			if (this.buttons[i] != null)
 			{
-				this.buttons[i].SetInputPriority(num);
+				this.buttons[i].SetInputPriority(buttonPriority);
 			}
 			// Unused buttons are disabled and hidden so stale entries from a previous Init cannot
 			// be picked.
@@ -99,11 +99,11 @@ public class ListSelectionPopup : AbstractMenu
 				this.buttons[i].gameObject.SetActive(true);
 				this.buttons[i].isDefaultSelection = (i == 0);
 				this.buttons[i].id = i;
-				this.buttons[i].text = info2.items[i].name;
+				this.buttons[i].text = popupInfo.items[i].name;
 				// The click handler is added on every Init, so calling Init twice on the same
 				// popup subscribes it twice.
 				this.buttons[i].onClick += this.OnButtonClick;
-				if (info2.items[i].enabled)
+				if (popupInfo.items[i].enabled)
 				{
 					this.buttons[i].Enable();
 				}
@@ -169,8 +169,8 @@ public class ListSelectionPopup : AbstractMenu
 
 	private void OnButtonClick(MenuButton btn)
 	{
-		ListSelectionButton buttonId = (ListSelectionButton)btn;
-		this.Close(buttonId.id);
+		ListSelectionButton selectedButton = (ListSelectionButton)btn;
+		this.Close(selectedButton.id);
 	}
 
 	public void Close(int selection)
