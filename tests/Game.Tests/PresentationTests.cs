@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>C14 cinematics and video, C15 voice-over and subtitles, C16 audio, C18 visual presentation.</summary>
+    /// <summary>Cinematics and video, voice-over and subtitles, audio, visual presentation.</summary>
     public class PresentationTests : IDisposable
     {
         public void Dispose()
@@ -16,7 +16,7 @@ namespace Game.Tests
             GameplayStage.Cleanup();
         }
 
-        #region C14 Cinematics and video
+        #region Cinematics and video
 
         [Fact]
         public void VideoPlayersReportTheirResultThroughTheCallback()
@@ -56,6 +56,14 @@ namespace Game.Tests
                 player.PlayVideo("Video-H264/Missing", false, (result, clip) => results.Add(result + " " + clip));
                 world.Run(60);
                 Assert.Equal(new[] { "InvalidVideo Video-H264/Missing" }, results);
+
+                // A stop while the empty scene is still loading stops at once; the late load changes nothing.
+                results.Clear();
+                player.PlayVideo("Video-H264/Intro", false, (result, clip) => results.Add(result + " " + clip));
+                player.StopCurrentVideo();
+                world.Run(60);
+                Assert.Equal(new[] { "Stopped Video-H264/Intro" }, results);
+                Assert.False(player.IsPlayingOrReadying());
             }
         }
 
@@ -108,7 +116,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C15 Voice-over and subtitles
+        #region Voice-over and subtitles
 
         [Fact]
         public void VoiceOverShowsItsLinesInOrderFollowingPauseAndTheSubtitlesSetting()
@@ -170,7 +178,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C16 Audio, music and ambience
+        #region Audio, music and ambience
 
         [Fact]
         public void MusicCrossfadesFromOneGroupToTheOther()
@@ -274,7 +282,7 @@ namespace Game.Tests
 
         #endregion
 
-        #region C18 Visual presentation
+        #region Visual presentation
 
         [Fact]
         public void LevelPaletteTintsTheRenderersThatNameIt()
