@@ -55,24 +55,18 @@ public class LateUpdater : MonoBehaviour
 	void FixedUpdate()
 	{
 		LightfallExtensions.SafeInvoke(onFixedUpdate, Time.fixedDeltaTime);
-		System.Action endOfFixedUpdate = onEndOfFixedUpdate;
-		onEndOfFixedUpdate = null;
-		LightfallExtensions.SafeInvoke(endOfFixedUpdate);
+		LightfallUtilities.SafeInvokeAndNull(ref onEndOfFixedUpdate);
 	}
 	
 	void Update()
 	{
 		LightfallExtensions.SafeInvoke(onUpdate, Time.deltaTime);
-		System.Action endOfUpdate = onEndOfUpdate;
-		onEndOfUpdate = null;
-		LightfallExtensions.SafeInvoke(endOfUpdate);
+		LightfallUtilities.SafeInvokeAndNull(ref onEndOfUpdate);
 	}
 	
 	void LateUpdate()
 	{
 		LightfallExtensions.SafeInvoke(onLateUpdate, Time.deltaTime);
-		System.Action endOfLateUpdate = onEndOfLateUpdate;
-		onEndOfLateUpdate = null;
-		LightfallExtensions.SafeInvoke(endOfLateUpdate);
+		LightfallUtilities.SafeInvokeAndNull(ref onEndOfLateUpdate);
 	}
 }
