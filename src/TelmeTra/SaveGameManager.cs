@@ -951,8 +951,8 @@ namespace TelmeTra
 				numCurrSavables = reader.ReadInt32();
 
 				// Entries are read in file order. Entries whose savable isn't instantiated are
-				// skipped, but `i` still advances, so the insert/swap below uses the file position
-				// rather than the position in `savables`.
+				// skipped, so the insert/swap below uses the position in `savables`, not the file
+				// position `i`.
 				for (int i = 0; i < numCurrSavables; ++i)
 				{
 					var savableInfo = new SavableInfo();
@@ -968,26 +968,27 @@ namespace TelmeTra
 						continue;
 					}
 
+					int position = savables.Count;
 					savables.Add(savable);
 					
 					int savableIndex = buffer.savables.FindIndex(bufferInfo => savableInfo.savableId == bufferInfo.savableId);
 
-					// The loop moves this entry to position i in buffer.savables, either by
+					// The loop moves this entry to its position in buffer.savables, either by
 					// inserting it or by swapping it into place. That keeps buffer.savables in
-					// file order for the read loop below.
+					// the order of `savables` for the read loop below.
 					if (savableIndex < 0)
 					{
-						buffer.savables.Insert(i, savableInfo);
+						buffer.savables.Insert(position, savableInfo);
 					}
-					else if (savableIndex != i)
+					else if (savableIndex != position)
 					{
-						var tmp = buffer.savables[i];
-						buffer.savables[i] = savableInfo;
+						var tmp = buffer.savables[position];
+						buffer.savables[position] = savableInfo;
 						buffer.savables[savableIndex] = tmp;
 					}
 					else
 					{
-						buffer.savables[i] = savableInfo;
+						buffer.savables[position] = savableInfo;
 					}
 				}
 				
@@ -1397,8 +1398,7 @@ namespace TelmeTra
 			// grows by 10. Only the payload moves, and the table on disk is refreshed at the next
 			// full write.
 			long diff = after - before;
-			// If the size is unchanged, the cached bytes are left untouched and only the date is
-			// refreshed.
+			// If the size is unchanged, the new bytes are copied over the old ones in place.
 			if (diff != 0)
 			{
 				byte[] clonedBufferData = new byte[buffer.data.LongLength + diff];
@@ -1432,6 +1432,11 @@ namespace TelmeTra
 					buffer.savables[i].byteStart += diff;
 				}
 			}
+			else
+			{
+				Array.Copy(bytes, 0L, buffer.data, buffer.savables[savableInBufferIndex].byteStart, after);
+			}
+			buffer.savables[savableInBufferIndex].byteCount = after;
 			
 			buffer.RefreshDate();
 			return true;
