@@ -1039,9 +1039,9 @@ public class LightFallSettings : Savable
         }
 
         PlatformData data = SupportedPlatforms.GetData();
-        // The stored master value already includes the platform factor, while the Master Audio
-        // level is set to the raw platform value.
-        audioVolume.Add(MASTER_VOLUME_CATEGORY, data.masterVolume * DEFAULT_VOLUME);
+        // The stored master value is the setting alone; the platform factor is applied when it is
+        // refreshed, as the Master Audio level set here already has it.
+        audioVolume.Add(MASTER_VOLUME_CATEGORY, DEFAULT_VOLUME);
 
         // Bus names come from Master Audio only while playing. Outside play mode, the five fixed
         // categories stand in.

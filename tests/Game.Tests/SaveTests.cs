@@ -49,6 +49,30 @@ namespace Game.Tests
             unit.value = 0;
             Assert.Equal(ELoadResult.Success, GameBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
             Assert.Equal(42, unit.value);
+
+            // The table's first entry belongs to a savable the game no longer has: the next one still reads its own bytes.
+            using (BinaryWriter writer = new BinaryWriter(File.Create(Path.Combine(world.DataPath, "Unit.dat"))))
+            {
+                writer.Write(OneInt.BUFFER);
+                writer.Write(SaveGameManager.VERSION);
+                writer.Write("Player 0");
+                foreach (int field in new[] { 2020, 5, 17, 10, 30, 0 })
+                {
+                    writer.Write(field);
+                }
+                writer.Write(2);
+                long data = writer.BaseStream.Position + 48;
+                writer.Write(99UL);
+                writer.Write(data);
+                writer.Write(4L);
+                writer.Write(OneInt.ID);
+                writer.Write(data + 4);
+                writer.Write(4L);
+                writer.Write(1111);
+                writer.Write(43);
+            }
+            Assert.Equal(ELoadResult.Success, GameBoot.Await<ELoadResult>(world, cb => SaveGameManager.LoadBufferForUser(user, OneInt.BUFFER, true, cb)));
+            Assert.Equal(43, unit.value);
         }
 
         [Fact]
@@ -433,7 +457,13 @@ namespace Game.Tests
 
             MemoryStream stream = new MemoryStream();
             settings.Write(new BinaryWriter(stream), SaveGameManager.VERSION);
+            // A platform that turns the master volume down has it applied once, by the refresh after the reset.
+            PlatformData platform = SupportedPlatforms.GetData();
+            platform.masterVolume = 0.5f;
             settings.ResetData();
+            settings.RefreshAllVolumes();
+            platform.masterVolume = 1f;
+            Assert.Equal(0.5f, MasterAudio.MasterVolumeLevel);
             Assert.Equal(0, settings.GetIntValue(ELightFallSetting.InvertSprint));
             stream.Position = 0;
             settings.Read(new BinaryReader(stream), SaveGameManager.VERSION);
