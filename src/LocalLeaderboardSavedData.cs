@@ -200,6 +200,9 @@ public class LocalLeaderboardSavedData : TelmeTra.Savable
             {
                 if (values[i] == null || values[i].Count < 1)
                 {
+                    // An empty list still takes its block, as the count above includes it.
+                    writer.Write((int)keys[i]);
+                    writer.Write(0);
                     continue;
                 }
 

@@ -247,6 +247,9 @@ namespace Game.Tests
             Assert.Equal(new[] { "b", "a", "A" }, top.ConvertAll(s => s.name).ToArray());
             Assert.Equal(12.3f, top[1].score);
             Assert.False(table.GetScores(ELeaderboardId.A1L02, 1, 1, ref top));
+            // A list emptied through the quick getter, which hands out the stored list, still takes its place in the save.
+            Assert.True(table.SetScore(ELeaderboardId.A1L02, "c", 1f, null));
+            table.GetScoresQuick(ELeaderboardId.A1L02).Clear();
 
             ESaveResult saved = ESaveResult.BadBufferData;
             table.Save(result => saved = result);
