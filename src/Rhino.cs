@@ -134,10 +134,10 @@ public class Rhino : BasicAI {
     }
 
     private void ResetOnDeath() {
-        // The Idle enter callback starts the idle timer here, so the timers must be cancelled only
-        // after the state change. Cancelling first would leave no patrol restart.
-        stateMachine.ChangeState(RhinoState.Idle, true);
+        // The Idle enter callback starts the idle timer here, so that timer is cancelled before the
+        // state change and the others after it, since leaving Firing starts the aggro cooldown.
         idleTimer.SafeCancel();
+        stateMachine.ChangeState(RhinoState.Idle, true);
         aggroTimer.SafeCancel();
         fireTimer.SafeCancel();
         footstepLoopSfx.SafeStop();

@@ -72,6 +72,10 @@ namespace Game.Tests
                 world.Run(1, Frame);
             }
             Assert.False(Singletons.noxState.isDead);
+            // The reset leaves it idle, and it patrols again after idleTime.
+            states.Clear();
+            world.Run(60, Frame);
+            Assert.Equal(new[] { Rhino.RhinoState.Patrolling }, states.ToArray());
             states.Clear();
             Singletons.noxController.TeleportTo(new Vector2(6f, 1f));
             world.Run(5, Frame);
