@@ -63,9 +63,9 @@ public class DelayDeath : InteractibleToggle
 	protected override void Start()
 	{
 		base.Start();
-		// Start registers the initial state; an inactive toggle also decrements here, which the
-		// clamp at zero absorbs.
-		Set_Internal();
+		// Start registers the initial state; an inactive toggle holds no delay to release.
+		if (isInteracting)
+			Set_Internal();
 	}
 
 	protected virtual void OnDestroy()

@@ -371,6 +371,10 @@ namespace Game.Tests
             world.Run(10, Frame);
             Assert.False(nox.isDead);
             Assert.False(controller.CanControl());
+            // A delayer that starts inactive leaves the one that is on holding.
+            world.Add<DelayDeath>();
+            world.Run(1, Frame);
+            Assert.False(nox.isDead);
             delay.MakeInactivate();
             Assert.True(nox.isDead);
             GameBoot.RunUntil(world, () => nox.isSpawned && !nox.isDead, 300, Frame);
