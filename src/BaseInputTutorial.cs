@@ -43,12 +43,9 @@ public class BaseInputTutorial : MonoBehaviour
 
 	private void OnInputUpdate()
 	{
-		// Device changes while inactive are ignored; the prompt is picked again on the next
-		// UpdateAssets call.
-		if(isActive)
-		{
-			UpdateAssets();
-		}
+		// Device changes while inactive pick the prompt too; UpdateAssets shows it only while
+		// active, so Activate shows the current device's prompt.
+		UpdateAssets();
 	}
 
 	protected virtual void UpdateAssets()

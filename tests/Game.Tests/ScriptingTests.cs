@@ -256,11 +256,14 @@ namespace Game.Tests
             Assert.True(keyboard.activeSelf);
             Assert.False(xbox.activeSelf);
 
-            // An inactive tutorial ignores device changes and stays hidden.
+            // An inactive tutorial stays hidden through a device change, then shows that device's prompt.
             tutorial.Deactivate();
             GameplayStage.Tap("Jump", pad, world);
             Assert.False(tutorial.gameObject.activeSelf);
             Assert.False(xbox.activeSelf);
+            tutorial.Activate();
+            Assert.True(xbox.activeSelf);
+            Assert.False(keyboard.activeSelf);
         }
 
         [Fact]
