@@ -530,9 +530,6 @@ public static class LightfallUtilities
         // remain and no division by zero happens.
         if (outerRadius < innerRadius)
             outerRadius = innerRadius;
-        // This overload always treats the image as a single row whatever outputHeight is passed,
-        // unlike RadialGradient32.
-        outputHeight = 1;
 
         //Set up the variables we need
         int totalPixels = outputWidth * outputHeight;

@@ -185,9 +185,8 @@ namespace TelmeTra
 
         public void Clear()
         {
-            // The flag follows whether any text was there to clear, and overwrites any earlier
-            // true.
-            wasEverModified = inner.Length > 0;
+            // The flag is set when any text was there to clear, and keeps any earlier true.
+            wasEverModified |= inner.Length > 0;
             Clear_Internal();
         }
         private void Clear_Internal() // no modification set
@@ -197,8 +196,8 @@ namespace TelmeTra
 
         public void Append(string str)
         {
-            // A null or empty string leaves the text as it was but sets the flag to false.
-            wasEverModified = !string.IsNullOrEmpty(str);
+            // A null or empty string leaves the text and the flag as they were.
+            wasEverModified |= !string.IsNullOrEmpty(str);
             inner.Append(str);
         }
         public void Append(short s)
@@ -273,12 +272,12 @@ namespace TelmeTra
         }
         public void Append(char[] c)
         {
-            wasEverModified = c != null && c.Length > 0;
+            wasEverModified |= c != null && c.Length > 0;
             inner.Append(c);
         }
         public void Append(object o)
         {
-            wasEverModified = o != null;
+            wasEverModified |= o != null;
             inner.Append(o);
         }
 

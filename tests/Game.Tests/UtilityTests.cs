@@ -52,6 +52,19 @@ namespace Game.Tests
             AssertNear(path.GetPositionAtLength(loop - 0.3f), path.GetPositionAtLength(-0.3f));
         }
 
+        [Fact]
+        public void RadialGradientsFillEveryRowAndSharedStringsKeepTheirAppendedText()
+        {
+            // A 3x3 image: the centre takes the inner colour, the corners the outer one.
+            Color[] image = LightfallUtilities.RadialGradient(1, 1, 1, 0, 3, 3, Color.black, Color.white);
+            Assert.Equal(9, image.Length);
+            Assert.Equal(Color.white, image[4]);
+            Assert.Equal(Color.black, image[8]);
+
+            // An empty part appended after real text leaves that text in place.
+            Assert.Equal("Base.", (TelmeTra.BishopStringUtilities.GetGameThreadSharedString("Base") + "." + "").ToString());
+        }
+
         private static void AssertNear(Vector2 expected, Vector2 actual)
         {
             Assert.True((expected - actual).magnitude < 0.001f, "expected " + expected + ", got " + actual);
