@@ -19,12 +19,14 @@ public class AnimusElevator : MonoBehaviour
 			loseControl.onTriggerEnter2D += OnLoseControl;
 			restoreControl.onTriggerEnter2D += OnReactivateControl;
 		}
+		Singletons.noxState.onDeath += OnDeath;
 	}
 
 	private void OnDestroy()
 	{
 		if (loseControl != null) loseControl.onTriggerEnter2D -= OnLoseControl;
 		if (restoreControl != null) restoreControl.onTriggerEnter2D -= OnReactivateControl;
+		if (Singletons.noxState != null) Singletons.noxState.onDeath -= OnDeath;
 	}
 
 	/// <summary>
