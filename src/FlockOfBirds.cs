@@ -35,10 +35,13 @@ public class FlockOfBirds : BasicAI
         initialTransform.SetFromTransform(transform, true, true, true);
 
         wasLastGoingLeft = facesLeftByDefault;
+        Singletons.noxState.onDeathTeleport += ResetOnDeath;
     }
 
     private void OnDestroy()
     {
+        if (Singletons.noxState != null)
+            Singletons.noxState.onDeathTeleport -= ResetOnDeath;
     }
 
     private void ResetOnDeath()
