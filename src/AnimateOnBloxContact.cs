@@ -32,12 +32,13 @@ public class AnimateOnBloxContact : AnimateOnContact {
 
     #region Collision
     protected override void HandleCollisionExit(Collider2D col) {
-        // Clears the record only when the recorded layer matches the current blox's layer.
+        // The base exit re-runs IsValidCollider, which records the blox again, so the record is
+        // cleared after it, and only when the recorded layer matches the current blox's layer.
+        base.HandleCollisionExit(col);
+
         if(col.CompareTag("Blox") && bloxCollision != null && bloxCollision.layer == Singletons.noxBlox.blox.gameObject.layer) {
             bloxCollision = null;
         }
-
-        base.HandleCollisionExit(col);
     }
 
     protected override bool IsValidCollider(Collider2D col) {
