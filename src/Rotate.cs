@@ -183,16 +183,14 @@ public class Rotate : MonoBehaviour {
 		{
 			for (int i = 0; i < toRotate.Length; ++i) {
 				toRotate[i].rotation *= Quaternion.AngleAxis(rotation, Vector3.forward);
-				totalRotation += rotation;
 			}
+			totalRotation += rotation;
 		}
 		else
 		{
-			// While hidden only the angle advances, once per target, matching the visible branch
-			// so the restored pose lines up.
-			for (int i = 0; i < toRotate.Length; ++i) {
-				totalRotation += rotation;
-			}
+			// While hidden only the angle advances, once a step, matching the visible branch so
+			// the restored pose lines up.
+			totalRotation += rotation;
 		}
 	}
 }
