@@ -3,7 +3,7 @@ using UnityEngine;
 public class WormHole : MonoBehaviour
 {
 	[SerializeField]
-	private string enterHoleAnimTrigger = "ExitHole";
+	private string enterHoleAnimTrigger = "EnterHole";
 
 	[SerializeField]
 	private string exitHoleAnimTrigger = "ExitHole";
