@@ -440,6 +440,7 @@ public static class LightfallExtensions {
 				}
 			} else {
 				// Fake that we would have entered the animation if the Animator was disabled so far
+				op.Complete(false);
 				onExit.SafeInvoke();
 				Singletons.gameUpdate.onUpdate -= pollAnimator;
 			}
