@@ -428,7 +428,10 @@ public abstract class GhostReplaysManager
 			{
 				if (doSetInternalDataIfInexistant)
 				{
-					GetGhosts(ref this.internalGhosts);
+					// Gathered into a local: GetGhosts reads the field to choose where the ghosts come from.
+					List<GhostDataWrapper> gathered = null;
+					GetGhosts(ref gathered);
+					this.internalGhosts = gathered;
 					if (this.internalGhosts == null) { return false; }
 				}
 				else
