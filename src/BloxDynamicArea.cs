@@ -15,7 +15,7 @@ public class BloxDynamicArea : BloxSpinInstanceDynamicArea
     }
 
     /// <summary>
-    /// Navigation obstacle for the blox is off in Ground, RotoBlox and FreeControl, and on in every
+    /// Navigation obstacle for the blox is off in Nothing, RotoBlox and FreeControl, and on in every
     /// other mode.
     /// </summary>
     private void OnBloxControlChanged(BloxControlMode old, BloxControlMode mode)
