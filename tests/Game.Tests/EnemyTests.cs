@@ -83,6 +83,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AnIdleDroneActsOnThePlayerWhoComesNear()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            InteractibleToggle door = world.Add<InteractibleToggle>();
+            Singletons.noxController.TeleportTo(new Vector2(-5f, 1f));
+            GameObject go = new GameObject("Drone");
+            go.SetActive(false);
+            go.transform.position = new Vector3(-2f, 1f, 0f);
+            PatrolDrone drone = go.AddComponent<PatrolDrone>();
+            drone.idleDuration = 100f;
+            GameBoot.SetField(drone, "interaction", PatrolDrone.EInteractionMode.ActivateInteractibleObject);
+            GameBoot.SetField(drone, "activateParams", new PatrolDrone.ActivateObjectParams { objects = new AbstractActivable[] { door } });
+            go.SetActive(true);
+            world.Run(3, Frame);
+            Assert.True(door.isInteracting);
+        }
+
+        [Fact]
         public void LaserIsCutShortByTheBlockAndKillsThePlayerItReaches()
         {
             using var world = new TestWorld();

@@ -223,6 +223,36 @@ namespace Game.Tests
             Assert.False(nox.IsTouchingGround());
         }
 
+        [Fact]
+        public void TheAnimusElevatorHoldsThePlayerUntilItsReleaseOrADeath()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            NoxCharacterController nox = Singletons.noxController;
+            GameObject lose = new GameObject("LoseControl");
+            lose.transform.position = nox.transform.position;
+            lose.AddComponent<BoxCollider2D>();
+            GameObject restore = new GameObject("RestoreControl");
+            restore.AddComponent<BoxCollider2D>();
+            AnimusElevator elevator = world.Add<AnimusElevator>();
+            elevator.loseControl = lose.AddComponent<CollisionProxy>();
+            elevator.restoreControl = restore.AddComponent<CollisionProxy>();
+            world.Run(2, Frame);
+
+            GameBoot.Contact(lose, nox.cachedCollider);
+            Assert.False(nox.CanControl());
+            GameBoot.Contact(restore, nox.cachedCollider);
+            world.Run(5, Frame);
+            Assert.True(nox.CanControl());
+
+            // A death on the way gives control back too.
+            GameBoot.Contact(lose, nox.cachedCollider);
+            Singletons.noxState.Kill();
+            GameBoot.RunUntil(world, () => Singletons.noxState.isSpawned && !Singletons.noxState.isDead, 300, Frame);
+            world.Run(5, Frame);
+            Assert.True(nox.CanControl());
+        }
+
         #endregion
 
         #region Helpers
