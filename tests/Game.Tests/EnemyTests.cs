@@ -39,6 +39,8 @@ namespace Game.Tests
             GameBoot.SetField(rhino, "projectiles", new[] { horn });
             GameBoot.SetField(rhino, "aggroCooldown", 10f);
             go.SetActive(true);
+            FlockOfBirds flock = world.Add<FlockOfBirds>();
+            flock.transform.position = new Vector3(3f, 6f, 0f);
             world.Run(1, Frame);
             List<Rhino.RhinoState> states = RecordStates(rhino);
 
@@ -65,13 +67,16 @@ namespace Game.Tests
             world.Run(50, Frame);
             Assert.DoesNotContain(Rhino.RhinoState.Charging, states);
 
-            // ...but a death resets it: back in the pen after the respawn, well within the cooldown, it charges.
+            // ...but a death resets it, and the flock that flew off with it: back in the pen after the respawn, well
+            // within the cooldown, it charges.
+            flock.transform.position = new Vector3(9f, 8f, 0f);
             Singletons.noxState.Kill();
             for (int i = 0; i < 300 && Singletons.noxState.isDead; i++)
             {
                 world.Run(1, Frame);
             }
             Assert.False(Singletons.noxState.isDead);
+            Assert.Equal(new Vector3(3f, 6f, 0f), flock.transform.position);
             // The reset leaves it idle, and it patrols again after idleTime.
             states.Clear();
             world.Run(60, Frame);

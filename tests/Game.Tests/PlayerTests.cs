@@ -277,6 +277,28 @@ namespace Game.Tests
             Assert.Equal(interactions + 2, stats.GetNumInteractions());
             Assert.Equal(attacks + 1, stats.GetNumTotalAttacks());
             Assert.Equal(blocks + 1, stats.GetNumShieldBlocks());
+
+            // A bat the blox touches raises it too, and again when the blox left it and comes back on another layer.
+            GameObject go = new GameObject("Bat");
+            go.SetActive(false);
+            AnimateOnBloxContact contact = go.AddComponent<AnimateOnBloxContact>();
+            contact.collisionTags = new[] { "Blox" };
+            contact.disableOnContact = false;
+            contact.objectType = EInteractionTarget.Enemy_Bat;
+            contact.bloxInteractionMode = EInteractionMode.Attack;
+            go.SetActive(true);
+            world.Run(2, Frame);
+            raised.Clear();
+            GameObject spin = new GameObject("SpinInstance");
+            spin.tag = "Blox";
+            Collider2D blox = spin.AddComponent<BoxCollider2D>();
+            GameBoot.Contact(go, blox);
+            world.Run(1, Frame);
+            typeof(AnimateOnContact).GetMethod("OnTriggerExit2D", GameBoot.AnyInstance).Invoke(contact, new object[] { blox });
+            Singletons.noxBlox.blox.gameObject.layer += 1;
+            GameBoot.Contact(go, blox);
+            world.Run(1, Frame);
+            Assert.Equal(2, raised.Count);
         }
 
         private static List<string> RecordUnlocks()

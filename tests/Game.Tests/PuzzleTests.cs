@@ -224,6 +224,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ARotatorOffCameraComesBackAtTheAngleItWouldHaveShown()
+        {
+            using var world = new TestWorld();
+            GameplayLevel.Enter(world, ELevel.A1L02, 0);
+            // One rotator always turns (no collider, so never skipped); the other, with two targets, is far off camera.
+            Rotate shown = world.Add<Rotate>();
+            shown.speed = 2f;
+            GameObject go = new GameObject("Rotor");
+            go.SetActive(false);
+            go.transform.position = new Vector3(300f, 0f, 0f);
+            go.AddComponent<BoxCollider2D>();
+            Rotate hidden = go.AddComponent<Rotate>();
+            hidden.speed = 2f;
+            hidden.useBoundsSize = true;
+            hidden.toRotate = new[] { GameBoot.Child(go, "A").transform, GameBoot.Child(go, "B").transform };
+            go.SetActive(true);
+            world.Run(30, Frame);
+            Assert.Equal(0f, hidden.toRotate[1].rotation.eulerAngles.z);
+
+            hidden.SetVisible(true);
+            Assert.Equal(shown.transform.rotation.eulerAngles.z, hidden.toRotate[1].rotation.eulerAngles.z, 3);
+        }
+
+        [Fact]
         public void TheAnimusElevatorHoldsThePlayerUntilItsReleaseOrADeath()
         {
             using var world = new TestWorld();

@@ -23,6 +23,21 @@ namespace Game.Tests
         #region Level scripting
 
         [Fact]
+        public void AWaitOnAPlayingAnimationEndsWhenItsAnimatorIsSwitchedOff()
+        {
+            using var world = new TestWorld();
+            GameplayStage.Core();
+            Animator animator = world.Add<Animator>();
+            animator.Play("Open");
+            bool exited = false;
+            UnhandledOperation wait = animator.WaitIfPlayingAnimation("Open", onExit: () => exited = true);
+            animator.enabled = false;
+            world.Run(2);
+            Assert.True(exited);
+            Assert.True(wait.wasCompleted);
+        }
+
+        [Fact]
         public void ActivateAfterCountFiresOnItsCountAndStartsOverOnDeathInHard()
         {
             using var world = new TestWorld();
