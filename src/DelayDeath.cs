@@ -65,7 +65,7 @@ public class DelayDeath : InteractibleToggle
 		base.Start();
 		// Start registers the initial state; an inactive toggle holds no delay to release.
 		if (isInteracting)
-			Set_Internal();
+			StartDelayingDeath();
 	}
 
 	protected virtual void OnDestroy()
