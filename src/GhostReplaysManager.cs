@@ -428,7 +428,8 @@ public abstract class GhostReplaysManager
 			{
 				if (doSetInternalDataIfInexistant)
 				{
-					// Gathered into a local: GetGhosts reads the field to choose where the ghosts come from.
+					// Gathered into a local: GetGhosts reads the field to choose where the ghosts
+					// come from.
 					List<GhostDataWrapper> gathered = null;
 					GetGhosts(ref gathered);
 					this.internalGhosts = gathered;

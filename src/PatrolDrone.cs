@@ -245,7 +245,8 @@ public class PatrolDrone : BasicAI {
           if (distance <= this.detectionDistance) {
             float dot = Vector2.Dot(noxDirection, this.dir);
             // Both detection and losing sight use this angle test against detectionAngle and
-            // loseSightAngle. An idle drone has a zero direction, which has no heading to measure against.
+            // loseSightAngle. An idle drone has a zero direction, which has no heading to measure
+            // against.
             float angle = LightfallUtilities.IsApproxEqual(this.dir, Vector2.zero) ? 0f : Mathf.Acos(dot / (distance * this.dir.magnitude)) * Mathf.Rad2Deg;
             if (dot < 0f) {
               angle += 90f;
