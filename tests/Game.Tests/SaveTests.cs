@@ -53,13 +53,7 @@ namespace Game.Tests
             // The table's first entry belongs to a savable the game no longer has: the next one still reads its own bytes.
             using (BinaryWriter writer = new BinaryWriter(File.Create(Path.Combine(world.DataPath, "Unit.dat"))))
             {
-                writer.Write(OneInt.BUFFER);
-                writer.Write(SaveGameManager.VERSION);
-                writer.Write("Player 0");
-                foreach (int field in new[] { 2020, 5, 17, 10, 30, 0 })
-                {
-                    writer.Write(field);
-                }
+                WriteBufferHeader(writer, OneInt.BUFFER, SaveGameManager.VERSION);
                 writer.Write(2);
                 long data = writer.BaseStream.Position + 48;
                 writer.Write(99UL);
@@ -723,18 +717,24 @@ namespace Game.Tests
         {
             using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
             {
-                writer.Write(name);
-                writer.Write(version);
-                writer.Write("Player 0");
-                foreach (int field in new[] { 2020, 5, 17, 10, 30, 0 })
-                {
-                    writer.Write(field);
-                }
+                WriteBufferHeader(writer, name, version);
                 writer.Write(1);
                 writer.Write(id);
                 writer.Write(writer.BaseStream.Position + 16);
                 writer.Write((long)payload.Length);
                 writer.Write(payload);
+            }
+        }
+
+        /// <summary>Writes a save file's header (name, version, user and date) before its table.</summary>
+        private static void WriteBufferHeader(BinaryWriter writer, string name, int version)
+        {
+            writer.Write(name);
+            writer.Write(version);
+            writer.Write("Player 0");
+            foreach (int field in new[] { 2020, 5, 17, 10, 30, 0 })
+            {
+                writer.Write(field);
             }
         }
 
